@@ -38,19 +38,19 @@ namespace Pribedex.PrintableCal.Addins.Templates.YearMonthRowsTemplate {
             ValidationRules.Add(new NamedCellValidation(
                     "Year",
                     "This name is used to determine where the year label should be placed.",
-                    ValidationResultType.Failure
+                    ValidationResultType.Error
                     ));
             for (int month = 1; month <= 12; ++month) {
                 ValidationRules.Add(new NamedCellValidation(
                         String.Format("Month{0}", month),
                         String.Format("This name is used to determine where month {0} should be placed.", month),
-                        ValidationResultType.Failure
+                        ValidationResultType.Error
                         ));
             }
             ValidationRules.Add(new NamedCellValidation(
                     "DayOfWeekRow",
                     "This name is used to determine which row should contain the day of week names.",
-                    ValidationResultType.Failure
+                    ValidationResultType.Error
                     ));
             // Only a warning, since extra sheets do not stop generation.
             ValidationRules.Add(new WorksheetCountValidation(
@@ -243,7 +243,7 @@ namespace Pribedex.PrintableCal.Addins.Templates.YearMonthRowsTemplate {
 
                                     ScheduleItemCell cell = new ScheduleItemCell();
 
-                                    cell.Initialize(scheduleItem, TimeFormat.None, true, true, true, false, false, false, false);
+                                    cell.Initialize(scheduleItem, TimeFormat.Default, true, true, true, false, false, false, false);
 
                                     text += cell.Text + "\n";
 

@@ -157,7 +157,7 @@ namespace Pribedex.PrintableCal.Addins.Templates.YearMonthColumnsTemplate
 
                                 // Construct the tooltip
                                 ScheduleItemCell cell = new ScheduleItemCell();
-                                cell.Initialize(item, TimeFormat.StandardLower, true, true, true, false, false, false, false);
+                                cell.Initialize(item, TimeFormat.Short, true, true, true, false, false, false, false);
                                 toolTip += cell.Text + "\n";
 
                                 // Add the item to the calendar

@@ -1,0 +1,40 @@
+using System;
+using Pribedex.PrintableCal.Interfaces;
+
+namespace Pribedex.PrintableCal.Common
+{
+    /// <summary>
+    /// Base of the items that calendar sources read. An all-day item ends at midnight after its
+    /// last day; an item with no date keeps DateTime.MinValue as its start.
+    /// </summary>
+    public class ScheduleItem : IScheduleItem, IComparable
+    {
+        public ScheduleItem(ICalendarSource owner)
+        {
+            Owner = owner;
+        }
+
+        public ICalendarSource Owner { get; }
+        public string Title { get; set; } = "";
+        public string Description { get; set; } = "";
+        public string Location { get; set; } = "";
+        public DateTime StartDateTime { get; set; }
+        public DateTime EndDateTime { get; set; }
+        public bool IsAllDay { get; set; }
+        public int? OccurrenceNumber { get; set; }
+        public ScheduleItemType ItemType { get; set; }
+        public bool IsCompleted { get; set; }
+        public IAppearance Appearance { get; set; }
+
+        /// <summary>All-day items first, then by start, longer items first, then by title.</summary>
+        public int CompareTo(object obj)
+        {
+            var other = (IScheduleItem)obj;
+            int result = other.IsAllDay.CompareTo(IsAllDay);
+            if (result == 0) result = StartDateTime.CompareTo(other.StartDateTime);
+            if (result == 0) result = other.EndDateTime.CompareTo(EndDateTime);
+            if (result == 0) result = string.Compare(Title, other.Title, StringComparison.CurrentCulture);
+            return result;
+        }
+    }
+}

@@ -1,0 +1,78 @@
+// Stand-in for the Excel object model (Microsoft.Office.Interop.Excel): Application and its Workbooks.
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+
+namespace Microsoft.Office.Interop.Excel
+{
+    public class Application
+    {
+        internal int BookCounter;
+
+        public Application()
+        {
+            Workbooks = new Workbooks(this);
+        }
+
+        public Workbooks Workbooks { get; }
+        public Workbook ActiveWorkbook { get; internal set; }
+        public dynamic ActiveSheet => ActiveWorkbook?.Active;
+
+        // The stand-in keeps no selection: the active cell is A1 of the active sheet.
+        public Range ActiveCell => ActiveWorkbook?.Active == null ? null : new Range(ActiveWorkbook.Active, new Rect(1, 1, 1, 1));
+
+        public bool ScreenUpdating { get; set; } = true;
+        public bool DisplayAlerts { get; set; } = true;
+        public bool Visible { get; set; }
+        public string Version => "16.0";
+    }
+
+    public class Workbooks
+    {
+        private readonly Application _application;
+        internal readonly List<Workbook> List = new List<Workbook>();
+
+        internal Workbooks(Application application) { _application = application; }
+
+        public int Count => List.Count;
+
+        public Workbook this[object Index]
+        {
+            get
+            {
+                if (Index is string name)
+                    return List.FirstOrDefault(b => string.Equals(b.Name, name, StringComparison.OrdinalIgnoreCase))
+                           ?? throw new ArgumentException("There is no workbook '" + name + "'.", nameof(Index));
+                var i = Xl.ToInt(Index);
+                if (i < 1 || i > List.Count) throw new ArgumentOutOfRangeException(nameof(Index), "There is no workbook number " + i + ".");
+                return List[i - 1];
+            }
+        }
+
+        // Reads a SpreadsheetML 2003 file.
+        public Workbook Open(string Filename)
+        {
+            var path = Path.GetFullPath(Filename);
+            var book = new Workbook(_application, Path.GetFileName(path)) { FullName = path };
+            SpreadsheetML.Read(book, path);
+            return Opened(book);
+        }
+
+        // A new workbook "BookN": empty with one sheet "Sheet1", or a copy of the SpreadsheetML file given as Template.
+        public Workbook Add(object Template = null)
+        {
+            var book = new Workbook(_application, "Book" + ++_application.BookCounter);
+            if (Template is string file) SpreadsheetML.Read(book, Path.GetFullPath(file));
+            else book.Active = book.AddSheet(0, "Sheet1");
+            return Opened(book);
+        }
+
+        private Workbook Opened(Workbook book)
+        {
+            List.Add(book);
+            _application.ActiveWorkbook = book;
+            return book;
+        }
+    }
+}

@@ -1,0 +1,69 @@
+using System;
+using System.Collections.Generic;
+using System.ComponentModel.Composition.Hosting;
+using System.Drawing;
+using System.IO;
+using System.Linq;
+using Microsoft.Office.Interop.Excel;
+using Pribedex.PrintableCal.Common;
+using Pribedex.PrintableCal.Data;
+using Pribedex.PrintableCal.Interfaces;
+
+namespace Tests
+{
+    /// <summary>A calendar whose items the test gives.</summary>
+    public class TestCalendar : ICalendarSource
+    {
+        public TestCalendar(string name, Color background)
+        {
+            CalendarName = name;
+            ItemAppearance = new Appearance { ForeColor = Color.White, BackgroundColor = background, BorderColor = Color.Navy };
+        }
+
+        public string CalendarName { get; set; }
+        public IAppearance ItemAppearance { get; set; }
+        public string ItemPrefix { get; set; } = "";
+        public bool IsSelected { get; set; } = true;
+        public List<IScheduleItem> Items { get; } = new List<IScheduleItem>();
+
+        public bool InitializeItems(DateTime startRange, DateTime endRange, ref string errors) => true;
+
+        public ScheduleItem AddItem(string title, DateTime start, DateTime end, bool allDay = false)
+        {
+            var item = new ScheduleItem(this) { Title = title, StartDateTime = start, EndDateTime = end, IsAllDay = allDay };
+            Items.Add(item);
+            return item;
+        }
+    }
+
+    /// <summary>What the add-in does before a template generates: templates composed through MEF, a template file opened.</summary>
+    public static class Host
+    {
+        private static readonly CompositionContainer Container = new CompositionContainer(new AggregateCatalog(
+            Directory.GetFiles(AppDomain.CurrentDomain.BaseDirectory, "Pribedex.PrintableCal.Addins.Templates.*.dll")
+                .Select(file => new AssemblyCatalog(file))));
+
+        public static ITemplate Template(string style) =>
+            Container.GetExports<ITemplate, ITemplateType>().Single(export => export.Metadata.Style == style).Value;
+
+        public static Workbook OpenTemplateFile(string style) =>
+            new Application().Workbooks.Open(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "templates", style + ".xltp"));
+
+        public static Workbook Generate(string style, ICalendarCollection calendars, params (string label, object value)[] options)
+        {
+            ITemplate template = Template(style);
+            foreach (var (label, value) in options)
+                template.TemplateOptions.Single(option => option.Label == label).Value = value;
+            Workbook workbook = OpenTemplateFile(style);
+            template.Generate(workbook, calendars, new Status());
+            return workbook;
+        }
+
+        public static CalendarCollection Calendars(params ICalendarSource[] sources)
+        {
+            var calendars = new CalendarCollection();
+            foreach (var source in sources) calendars.Add(source);
+            return calendars;
+        }
+    }
+}

@@ -1,0 +1,52 @@
+using System;
+using System.Linq;
+using Microsoft.Office.Interop.Excel;
+using Pribedex.PrintableCal.Interfaces;
+using Xunit;
+
+namespace Tests
+{
+    public class ValidationTests
+    {
+        [Theory]
+        [InlineData("Year - Months as Rows")]
+        [InlineData("Year - Months as Columns")]
+        public void EachTemplateFileFollowsItsTemplatesRules(string style)
+        {
+            var results = Host.Template(style).Validate(Host.OpenTemplateFile(style));
+
+            Assert.All(results, result => Assert.Equal(ValidationResultType.Success, result.Type));
+        }
+
+        [Fact]
+        public void ATemplateFileLackingANamedCellFailsWithTheRulesMessage()
+        {
+            Workbook workbook = Host.OpenTemplateFile("Year - Months as Columns");
+            workbook.Names.Item("Date5").Delete();
+
+            var failed = Host.Template("Year - Months as Columns").Validate(workbook).Single(result => result.Type != ValidationResultType.Success);
+
+            Assert.Equal(ValidationResultType.Error, failed.Type);
+            Assert.Contains("'Date5'", failed.Summary);
+            Assert.Equal("This name is used to determine where the date number should be placed.", failed.Rationale);
+        }
+
+        [Fact]
+        public void MisplacedCellsAndExtraSheetsAreReportedWithTheRulesType()
+        {
+            Workbook workbook = Host.OpenTemplateFile("Year - Months as Columns");
+            Worksheet sheet = workbook.Sheets[1];
+            workbook.Names.Item("Date3").Delete();
+            workbook.Names.Add("Date3", sheet.Cells[5, 2]);
+            workbook.Sheets.Add(Type.Missing, sheet);
+
+            var failed = Host.Template("Year - Months as Columns").Validate(workbook).Where(result => result.Type != ValidationResultType.Success).ToList();
+
+            Assert.Equal(3, failed.Count);
+            Assert.Equal(new[] { ValidationResultType.Error, ValidationResultType.Error, ValidationResultType.Warning }, failed.Select(result => result.Type).ToArray());
+            Assert.Contains("'Date3'", failed[0].Summary);
+            Assert.Contains("'Date4'", failed[1].Summary);
+            Assert.Equal("This template assumes each day of the month starts in the same column.", failed[1].Rationale);
+        }
+    }
+}
