@@ -4,7 +4,10 @@ using System.ComponentModel.Composition.Hosting;
 using System.Drawing;
 using System.IO;
 using System.Linq;
+using System.Threading.Tasks;
+using DialogResult = System.Windows.Forms.DialogResult;
 using Microsoft.Office.Interop.Excel;
+using Application = Microsoft.Office.Interop.Excel.Application;
 using Pribedex.PrintableCal.Common;
 using Pribedex.PrintableCal.Data;
 using Pribedex.PrintableCal.Interfaces;
@@ -20,13 +23,32 @@ namespace Tests
             ItemAppearance = new Appearance { ForeColor = Color.White, BackgroundColor = background, BorderColor = Color.Navy };
         }
 
+        public string SourceName => "Test";
+        public Image CalendarIcon => null;
+        public string CalendarIconXaml => "";
+        public string CalendarId { get; set; } = "";
         public string CalendarName { get; set; }
+        public List<ICalendarSourceOption> CalendarOptions { get; } = new List<ICalendarSourceOption>();
+        public string DataLocation { get; set; } = "";
+        public bool IsAbleToImportCategories => false;
+        public bool IsDataLocationVisible => false;
+        public bool IsFeatured => false;
+        public bool IsOnline => false;
         public IAppearance ItemAppearance { get; set; }
         public string ItemPrefix { get; set; } = "";
         public bool IsSelected { get; set; } = true;
         public List<IScheduleItem> Items { get; } = new List<IScheduleItem>();
+        public event EventHandler OnInvalidCredentials;
 
+        public ICalendarSource Create() => new TestCalendar("", Color.White);
+        public void Dispose() { }
+        public List<ICategory> ImportCategories(ICalendarCollection calendars) => new List<ICategory>();
+        public Task<List<ICategory>> ImportCategoriesAsync(ICalendarCollection calendars) => Task.FromResult(ImportCategories(calendars));
         public bool InitializeItems(DateTime startRange, DateTime endRange, ref string errors) => true;
+        public void LoadSettings(Dictionary<string, object> settings) { }
+        public void SaveSettings(Dictionary<string, object> settings) { }
+        public DialogResult ShowAddCalendarForm(ICalendarCollection calendars) => DialogResult.Cancel;
+        public bool UpdateCredentials(ICalendarCollection calendars) => false;
 
         public ScheduleItem AddItem(string title, DateTime start, DateTime end, bool allDay = false)
         {

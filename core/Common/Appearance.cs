@@ -9,6 +9,7 @@ namespace Pribedex.PrintableCal.Common
     /// </summary>
     public class Appearance : IAppearance
     {
+        public string Source { get; set; } = "";
         public Color ForeColor { get; set; } = Color.Black;
         public Color BackgroundColor { get; set; } = Color.White;
         public Color BorderColor { get; set; } = Color.Transparent;

@@ -16,6 +16,12 @@ namespace Pribedex.PrintableCal.Common
             return lastMoment.Date > item.StartDateTime.Date;
         }
 
+        /// <summary>Whether two time ranges overlap; ranges that only touch do not.</summary>
+        public static bool TimeRangesIntersect(DateTime start1, DateTime end1, DateTime start2, DateTime end2)
+        {
+            return start1 < end2 && start2 < end1;
+        }
+
         public static string GetTimeString(TimeFormat timeFormat, DateTime time)
         {
             switch (timeFormat)

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using Pribedex.PrintableCal.Interfaces;
 
 namespace Pribedex.PrintableCal.Common
@@ -15,6 +16,10 @@ namespace Pribedex.PrintableCal.Common
         }
 
         public ICalendarSource Owner { get; }
+        public string ID { get; set; } = "";
+        public List<string> Categories { get; } = new List<string>();
+        public bool IsRecurring { get; set; }
+        public List<MeetingAttendee> MeetingAttendees { get; } = new List<MeetingAttendee>();
         public string Title { get; set; } = "";
         public string Description { get; set; } = "";
         public string Location { get; set; } = "";
@@ -36,5 +41,21 @@ namespace Pribedex.PrintableCal.Common
             if (result == 0) result = string.Compare(Title, other.Title, StringComparison.CurrentCulture);
             return result;
         }
+    }
+}
+
+namespace Pribedex.PrintableCal.Common
+{
+    /// <summary>A person invited to a meeting.</summary>
+    public class MeetingAttendee
+    {
+        public MeetingAttendee(string name, string address)
+        {
+            Name = name;
+            Address = address;
+        }
+
+        public string Name { get; }
+        public string Address { get; }
     }
 }

@@ -21,6 +21,8 @@ namespace Pribedex.PrintableCal.Interfaces
     /// <summary>How the items of a calendar or category are drawn.</summary>
     public interface IAppearance
     {
+        /// <summary>The calendar or category the appearance belongs to, as the legend names it.</summary>
+        string Source { get; set; }
         Color ForeColor { get; set; }
         Color BackgroundColor { get; set; }
         Color BorderColor { get; set; }
