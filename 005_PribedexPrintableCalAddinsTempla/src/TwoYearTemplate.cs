@@ -73,7 +73,7 @@ namespace Pribedex.PrintableCal.Addins.Templates.TwoYearTemplate
             var f = DateTimeFormatInfo.CurrentInfo;
             this.TemplateOptions.Add(new TemplateOptionComboBox(OPTION_FIRST_DAY_OF_WEEK, f.GetDayName(f.FirstDayOfWeek), new object[] { f.GetDayName(DayOfWeek.Sunday), f.GetDayName(DayOfWeek.Monday), f.GetDayName(DayOfWeek.Tuesday), f.GetDayName(DayOfWeek.Wednesday), f.GetDayName(DayOfWeek.Thursday), f.GetDayName(DayOfWeek.Friday), f.GetDayName(DayOfWeek.Saturday) }, true, ""));
 
-            this.TemplateOptions.Add(new TemplateOptionTimeFormat(OPTION_TIME_FORMAT, TimeFormat.Twelve, true));
+            this.TemplateOptions.Add(new TemplateOptionTimeFormat(OPTION_TIME_FORMAT, TimeFormat.Hour12, true));
             this.TemplateOptions.Add(new TemplateOptionCheckbox(OPTION_COLOR_DATES, true, true));
 
             for (int yearIndex = 1; yearIndex <= 2; yearIndex++)

@@ -125,7 +125,7 @@ namespace Pribedex.PrintableCal.Addins.Templates.FourYearTemplate
                 ValidationRules.Add(new NamedCellValidation($"Month11_{i}", $"This name is used to determine where the 11th month should be placed for year {i}."));
                 ValidationRules.Add(new NamedCellValidation($"Month12_{i}", $"This name is used to determine where the 12th month should be placed for year {i}."));
 
-                ValidationRules.Add(new WorksheetCountValidation(1, "The entire template is defined on a single worksheet. Additional worksheets are unnecessary and may clutter the generated output.", ValidationResultType.Info));
+                ValidationRules.Add(new WorksheetCountValidation(1, "The entire template is defined on a single worksheet. Additional worksheets are unnecessary and may clutter the generated output.", ValidationResultType.Warning));
             }
 
             //Word options
@@ -378,7 +378,7 @@ namespace Pribedex.PrintableCal.Addins.Templates.FourYearTemplate
                         foreach (var item in calendars.GetItemsInRange(currentDate, currentDate.AddDays(1).AddSeconds(-1), true, true, true))
                         {
                             var itemInfo = new ScheduleItemCell();
-                            itemInfo.Initialize(item, _timeFormat, includeLocation: true, includeRecurrence: true, includeStartTime: true);
+                            itemInfo.Initialize(item, _timeFormat, includeLocation: true, includeEndTime: true, includeStartTime: true);
 
                             if (dateInfo == null)
                             {

@@ -83,7 +83,7 @@ namespace Pribedex.PrintableCal.Addins.Templates.YearPhotoTemplate
 			TemplateOptions.Add(new TemplateOptionComboBox(OPTION_TEXT_BEHAVIOR, OPTION_TEXT_BEHAVIOR_WRAP_TEXT, new object[] { OPTION_TEXT_BEHAVIOR_WRAP_TEXT, OPTION_TEXT_BEHAVIOR_DO_NOT_WRAP_TEXT, OPTION_TEXT_BEHAVIOR_SHRINK_TEXT }));
 			TemplateOptions.Add(new TemplateOptionComboBox(OPTION_ITEM_FONT_SIZE, OPTION_ITEM_FONT_SIZE_DEFAULT, new object[] { OPTION_ITEM_FONT_SIZE_DEFAULT, 5, 6, 7, 8, 9, 10, 11, 12, 14, 16, 18, 20, 22, 24, 26, 28, 30 }));
 			TemplateOptions.Add(new TemplateOptionComboBox(OPTION_SORT_ORDER, OPTION_SORT_BY_STARTING_TIME, new object[] { OPTION_SORT_BY_STARTING_TIME, OPTION_SORT_BY_CALENDAR_DATA_SOURCE }));
-			TemplateOptions.Add(new TemplateOptionTimeFormat(OPTION_TIME_FORMAT, TimeFormat.TwentyFourHour, true, OPTION_SHOW_START_TIME, true));
+			TemplateOptions.Add(new TemplateOptionTimeFormat(OPTION_TIME_FORMAT, TimeFormat.Hour24, true, OPTION_SHOW_START_TIME, true));
 			TemplateOptions.Add(new TemplateOptionCheckbox(OPTION_ONLY_USE_BACKGROUND_COLOR_FOR_ALL_DAY_ITEMS, true));
 			TemplateOptions.Add(new TemplateOptionCheckbox(OPTION_SHOW_START_TIME, true));
 			TemplateOptions.Add(new TemplateOptionCheckbox(OPTION_SHOW_END_TIME, false, true, OPTION_SHOW_START_TIME, true));
@@ -110,21 +110,21 @@ namespace Pribedex.PrintableCal.Addins.Templates.YearPhotoTemplate
 				"Image",
 				"This name is used to determine the range of cells " +
 				"where the image should be placed.",
-				ValidationResultType.Failed));
+				ValidationResultType.Error));
 			ValidationRules.Add(new NamedCellValidation(
 				"MonthAndYear",
 				"This name is used to determine where the month and year should be placed.",
-				ValidationResultType.Failed));
+				ValidationResultType.Error));
 			for(int i = 1; i <= 7; i++)
 				ValidationRules.Add(new NamedCellValidation(
 					"DayName" + i,
 					"This name is used to determine where a day-of-week name should be placed.",
-					ValidationResultType.Failed));
+					ValidationResultType.Error));
 			for(int i = 1; i <= 36; i++)
 				ValidationRules.Add(new NamedCellValidation(
 					"DayNumber" + i,
 					"This name is used to determine where a day number should be placed.",
-					ValidationResultType.Failed));
+					ValidationResultType.Error));
 			string templateDesc = "The month template consists of 6 week rows containing 7 days each. " +
 				"The cell names are used to determine which row and column should be used for each date, " +
 				"and must be defined in the correct order. Also, each date needs at least 3 placeholder rows.";
@@ -132,27 +132,27 @@ namespace Pribedex.PrintableCal.Addins.Templates.YearPhotoTemplate
 			// giving room for items.
 			for(int i = 1; i <= 29; i++)
 				ValidationRules.Add(new CellOffsetValidation(
-					"DayNumber" + i, 3, Common.Validation.Direction.Down,
-					"DayNumber" + (i + 7), templateDesc, ValidationResultType.Failed));
+					"DayNumber" + i, 3, Common.Validation.Direction.Below,
+					"DayNumber" + (i + 7), templateDesc, ValidationResultType.Error));
 			for(int i = 1; i < 7; i++)
 				ValidationRules.Add(new CellPositionValidation(
-					"DayNumber" + i, Common.Validation.Direction.Right, new string[] { "DayNumber" + (i + 1), }, templateDesc, ValidationResultType.Failed));
+					"DayNumber" + i, Common.Validation.Direction.Right, new string[] { "DayNumber" + (i + 1), }, templateDesc, ValidationResultType.Error));
 			for(int i = 8; i < 14; i++)
 				ValidationRules.Add(new CellPositionValidation(
-					"DayNumber" + i, Common.Validation.Direction.Right, new string[] { "DayNumber" + (i + 1), }, templateDesc, ValidationResultType.Failed));
+					"DayNumber" + i, Common.Validation.Direction.Right, new string[] { "DayNumber" + (i + 1), }, templateDesc, ValidationResultType.Error));
 			for(int i = 15; i < 21; i++)
 				ValidationRules.Add(new CellPositionValidation(
-					"DayNumber" + i, Common.Validation.Direction.Right, new string[] { "DayNumber" + (i + 1), }, templateDesc, ValidationResultType.Failed));
+					"DayNumber" + i, Common.Validation.Direction.Right, new string[] { "DayNumber" + (i + 1), }, templateDesc, ValidationResultType.Error));
 			for(int i = 22; i < 28; i++)
 				ValidationRules.Add(new CellPositionValidation(
-					"DayNumber" + i, Common.Validation.Direction.Right, new string[] { "DayNumber" + (i + 1), }, templateDesc, ValidationResultType.Failed));
+					"DayNumber" + i, Common.Validation.Direction.Right, new string[] { "DayNumber" + (i + 1), }, templateDesc, ValidationResultType.Error));
 			for(int i = 29; i < 34; i++)
 				ValidationRules.Add(new CellPositionValidation(
-					"DayNumber" + i, Common.Validation.Direction.Right, new string[] { "DayNumber" + (i + 1), }, templateDesc, ValidationResultType.Failed));
+					"DayNumber" + i, Common.Validation.Direction.Right, new string[] { "DayNumber" + (i + 1), }, templateDesc, ValidationResultType.Error));
 			// DayNumber36 and 37 form the partial seventh row; DayNumber35 is not linked to
 			// DayNumber36 because they sit in different rows.
 			ValidationRules.Add(new CellPositionValidation(
-				"DayNumber36", Common.Validation.Direction.Right, new string[] { "DayNumber37", }, templateDesc, ValidationResultType.Failed));
+				"DayNumber36", Common.Validation.Direction.Right, new string[] { "DayNumber37", }, templateDesc, ValidationResultType.Error));
 			ValidationRules.Add(new WorksheetCountValidation(
 				1, "The template is defined on a single worksheet. Additional worksheets " +
 				"are unnecessary and may clutter the generated output.", ValidationResultType.Warning));

@@ -121,6 +121,70 @@ namespace Pribedex.PrintableCal.Common
             }
         }
 
+        /// <summary>
+        /// Sets the sheet to print on one page, after fitting the width of the given columns to
+        /// their contents.
+        /// </summary>
+        public static void FitToPage(Worksheet worksheet, params int[] columnsToFit)
+        {
+            foreach (int column in columnsToFit ?? new int[0])
+                worksheet.Columns[column].AutoFit();
+            worksheet.PageSetup.Zoom = false;
+            worksheet.PageSetup.FitToPagesWide = 1;
+            worksheet.PageSetup.FitToPagesTall = 1;
+        }
+
+        /// <summary>
+        /// Turns the &lt;b&gt;…&lt;/b&gt; marks that ScheduleItemCell puts around a bold time or title
+        /// into bold characters of the cell's text.
+        /// </summary>
+        [Obsolete("Formats the characters one run at a time, which is slow on large calendars.")]
+        public static void FormatCellText(Range cell)
+        {
+            string text = Convert.ToString(cell.Value);
+            if (text == null || !text.Contains("<b>")) return;
+            var boldRuns = new List<Tuple<int, int>>();
+            var plain = new System.Text.StringBuilder();
+            foreach (string part in text.Split(new[] { "</b>" }, StringSplitOptions.None))
+            {
+                int open = part.IndexOf("<b>", StringComparison.Ordinal);
+                if (open < 0)
+                {
+                    plain.Append(part);
+                    continue;
+                }
+                plain.Append(part.Substring(0, open));
+                string bold = part.Substring(open + 3);
+                if (bold.Length > 0) boldRuns.Add(Tuple.Create(plain.Length + 1, bold.Length));
+                plain.Append(bold);
+            }
+            cell.Value = plain.ToString();
+            foreach (var run in boldRuns)
+                cell.Characters[run.Item1, run.Item2].Font.Bold = true;
+        }
+
+        /// <summary>Removes the cell's conditional formats, which would hide the colours of the item written to it.</summary>
+        public static void ClearConditionalFormats(Worksheet worksheet, Range cell, ScheduleItemCell itemCell)
+        {
+            if (itemCell.Appearance.BackgroundColor.A > 0 || itemCell.Appearance.BorderColor.A > 0)
+                cell.FormatConditions.Delete();
+        }
+
+        /// <summary>
+        /// Gives the workbook's Normal style the font that items are written in: the font of the
+        /// template sheet's first cell, in the override size or else the first selected calendar's
+        /// size, so that cells measured on a new sheet wrap as the item cells do.
+        /// </summary>
+        public static void UpdateNormalStyle(Workbook workbook, Worksheet templateSheet, int? fontSize, ICalendarCollection calendars)
+        {
+            Microsoft.Office.Interop.Excel.Font normalFont = workbook.Styles["Normal"].Font;
+            IAppearance appearance = calendars.SelectedCalendars.FirstOrDefault()?.ItemAppearance;
+            string fontName = string.IsNullOrEmpty(appearance?.FontName) ? templateSheet.Cells[1, 1].Font.Name : appearance.FontName;
+            if (!string.IsNullOrEmpty(fontName)) normalFont.Name = fontName;
+            if (fontSize.HasValue) normalFont.Size = fontSize.Value;
+            else if (appearance != null && appearance.FontSize > 1) normalFont.Size = appearance.FontSize;
+        }
+
         public static XlBorderWeight ConvertToBorderWeight(this BorderThicknessType thickness)
         {
             switch (thickness)

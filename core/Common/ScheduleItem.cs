@@ -31,15 +31,9 @@ namespace Pribedex.PrintableCal.Common
         public bool IsCompleted { get; set; }
         public IAppearance Appearance { get; set; }
 
-        /// <summary>All-day items first, then by start, longer items first, then by title.</summary>
         public int CompareTo(object obj)
         {
-            var other = (IScheduleItem)obj;
-            int result = other.IsAllDay.CompareTo(IsAllDay);
-            if (result == 0) result = StartDateTime.CompareTo(other.StartDateTime);
-            if (result == 0) result = other.EndDateTime.CompareTo(EndDateTime);
-            if (result == 0) result = string.Compare(Title, other.Title, StringComparison.CurrentCulture);
-            return result;
+            return new ScheduleItemComparer().Compare(this, (IScheduleItem)obj);
         }
     }
 }

@@ -6,7 +6,8 @@ namespace Pribedex.PrintableCal.Common
     /// <summary>
     /// The text, tooltip and appearance with which one item is written into a cell. The text
     /// follows ItemTemplate, whose [Time], [Time Zone], [Calendar Name], [Calendar Prefix], [Title],
-    /// [Location] and [Occurrence] parts are each filled from their own template's [Value].
+    /// [Location] and [Occurrence] parts are each filled from their own template's [Value]. A bold
+    /// time or title is marked &lt;b&gt;…&lt;/b&gt; in Text, for ExcelUtils.FormatCellText.
     /// </summary>
     public class ScheduleItemCell
     {
@@ -26,7 +27,7 @@ namespace Pribedex.PrintableCal.Common
 
         public void Initialize(IScheduleItem item, TimeFormat timeFormat, bool includeStartTime = false, bool includeEndTime = false,
             bool includeLocation = false, bool includeDescription = false, bool includeDescriptionInTooltip = false,
-            bool timeOnSeparateLine = false, bool locationOnSeparateLine = false)
+            bool timeOnSeparateLine = false, bool locationOnSeparateLine = false, bool boldTime = false, bool boldTitle = false)
         {
             IsAllDay = item.IsAllDay;
             IsMultiday = CalendarUtils.IsMultiday(item);
@@ -38,6 +39,7 @@ namespace Pribedex.PrintableCal.Common
                 time = CalendarUtils.GetTimeString(timeFormat, item.StartDateTime);
                 if (includeEndTime && item.EndDateTime != item.StartDateTime)
                     time += " - " + CalendarUtils.GetTimeString(timeFormat, item.EndDateTime);
+                if (boldTime) time = "<b>" + time + "</b>";
                 time = TimeTemplate.Replace("[Value]", time);
                 if (timeOnSeparateLine) time = time.Trim() + "\n";
             }
@@ -52,13 +54,14 @@ namespace Pribedex.PrintableCal.Common
                 .Replace("[Time Zone]", ItemTemplate.Contains("[Time Zone]") && time != "" ? TimeZoneTemplate.Replace("[Value]", TimeZoneInfo.Local.StandardName) : "")
                 .Replace("[Calendar Name]", item.Owner == null ? "" : CalendarNameTemplate.Replace("[Value]", item.Owner.CalendarName))
                 .Replace("[Calendar Prefix]", string.IsNullOrEmpty(prefix) ? "" : CalendarPrefixTemplate.Replace("[Value]", prefix))
-                .Replace("[Title]", item.Title)
+                .Replace("[Title]", boldTitle && !string.IsNullOrEmpty(item.Title) ? "<b>" + item.Title + "</b>" : item.Title)
                 .Replace("[Location]", location)
                 .Replace("[Occurrence]", item.OccurrenceNumber == null ? "" : OccurrenceTemplate.Replace("[Value]", item.OccurrenceNumber.ToString()));
 
             string description = string.IsNullOrEmpty(item.Description) ? "" : "\n" + item.Description.Trim();
             Text = (includeDescription ? text + description : text).Trim();
-            Tooltip = (includeDescriptionInTooltip ? text + description : text).Trim();
+            // The tooltip is plain text: only cell text is formatted from the bold marks.
+            Tooltip = (includeDescriptionInTooltip ? text + description : text).Replace("<b>", "").Replace("</b>", "").Trim();
         }
     }
 }

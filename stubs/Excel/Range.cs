@@ -129,6 +129,7 @@ namespace Microsoft.Office.Interop.Excel
         private void SetCellValue(int row, int col, object v)
         {
             var cell = _ws.GetCell(row, col);
+            cell?.BoldRuns.Clear();
             if (Xl.IsMissing(v) || v is string e && e.Length == 0)
             {
                 if (cell != null) cell.Value = null;
@@ -217,6 +218,9 @@ namespace Microsoft.Office.Interop.Excel
         }
 
         // ---- comments ---------------------------------------------------------------------------------------------
+
+        // Characters[Start, Length]: a run of the top-left cell's text (1-based Start), whose font can be made bold.
+        public CharactersAccessor Characters => new CharactersAccessor(this);
 
         public Comment Comment { get { var r = Rect; return _ws.GetCell(r.R1, r.C1)?.Comment; } }
 
@@ -350,5 +354,44 @@ namespace Microsoft.Office.Interop.Excel
         public dynamic Height { get { var r = Rect; return _ws.SumRowHeights(r.R1, r.R2); } }
         public dynamic Left { get { var r = Rect; return r.C1 == 1 ? 0.0 : _ws.SumColumnPoints(1, r.C1 - 1); } }
         public dynamic Top { get { var r = Rect; return r.R1 == 1 ? 0.0 : _ws.SumRowHeights(1, r.R1 - 1); } }
+    }
+
+    public class CharactersAccessor
+    {
+        private readonly Range _range;
+        internal CharactersAccessor(Range range) { _range = range; }
+
+        public Characters this[object Start = null, object Length = null] =>
+            new Characters(_range, Xl.IsMissing(Start) ? 1 : Xl.ToInt(Start), Xl.IsMissing(Length) ? int.MaxValue : Xl.ToInt(Length));
+    }
+
+    public class Characters
+    {
+        internal Characters(Range range, int start, int length) { Font = new CharactersFont(range, start, length); }
+
+        public CharactersFont Font { get; }
+    }
+
+    public class CharactersFont
+    {
+        private readonly Range _range;
+        private readonly int _start, _length;
+        internal CharactersFont(Range range, int start, int length) { _range = range; _start = start; _length = length; }
+
+        // True when every character of the run is bold.
+        public dynamic Bold
+        {
+            get
+            {
+                var runs = _range.Worksheet.GetCell(_range.Row, _range.Column)?.BoldRuns;
+                return runs != null && runs.Any(r => r.Start <= _start && r.Start + r.Length >= _start + _length);
+            }
+            set
+            {
+                var cell = _range.Worksheet.GetOrCreate(_range.Row, _range.Column);
+                cell.BoldRuns.RemoveAll(r => r.Start == _start && r.Length == _length);
+                if ((bool)value) cell.BoldRuns.Add((_start, _length));
+            }
+        }
     }
 }

@@ -235,9 +235,10 @@ namespace Microsoft.Office.Interop.Excel
         public object Value;
         public Fmt Fmt = new Fmt();
         public Comment Comment;
+        public List<(int Start, int Length)> BoldRuns = new List<(int Start, int Length)>();  // rich text (kept in memory only)
 
         public bool IsUsed => Value != null || Comment != null || !Fmt.IsEmpty;
-        public Cell Clone() => new Cell { Value = Value, Fmt = Fmt.Clone(), Comment = Comment?.Clone() };
+        public Cell Clone() => new Cell { Value = Value, Fmt = Fmt.Clone(), Comment = Comment?.Clone(), BoldRuns = new List<(int Start, int Length)>(BoldRuns) };
     }
 
     public class Worksheet

@@ -4,9 +4,14 @@ using Pribedex.PrintableCal.Interfaces;
 
 namespace Pribedex.PrintableCal.Common.Validation
 {
+    /// <summary>Where other named cells lie from a named cell.</summary>
     public enum Direction
     {
-        Below
+        Above,
+        Below,
+        Left,
+        Right,
+        SameRow
     }
 
     /// <summary>A rule that a template file must follow for its template to generate from it.</summary>
@@ -65,19 +70,32 @@ namespace Pribedex.PrintableCal.Common.Validation
         }
     }
 
-    /// <summary>Other named cells lie in a direction from a named cell.</summary>
+    /// <summary>
+    /// Other named cells lie in a direction from a named cell: directly above or below it in its
+    /// column, left or right of it in its row, or anywhere on its row.
+    /// </summary>
     public class CellPositionValidation : ValidationRule
     {
         private readonly string _name;
         private readonly Direction _direction;
         private readonly string[] _others;
+        private readonly int _offset;
+        private readonly bool _inLine;
 
         public CellPositionValidation(string name, Direction direction, string[] others, string message, ValidationResultType resultType = ValidationResultType.Error)
+            : this(name, direction, others, 1, direction != Direction.SameRow, message, resultType)
+        {
+        }
+
+        /// <summary>Each other cell lies at least offset rows or columns in the direction, and on the named cell's row or column when inLine.</summary>
+        protected CellPositionValidation(string name, Direction direction, string[] others, int offset, bool inLine, string message, ValidationResultType resultType)
             : base(message, resultType)
         {
             _name = name;
             _direction = direction;
             _others = others;
+            _offset = offset;
+            _inLine = inLine;
         }
 
         public override ValidationResult Validate(Workbook workbook)
@@ -89,12 +107,44 @@ namespace Pribedex.PrintableCal.Common.Validation
             {
                 Range other = FindNamedRange(workbook, otherName);
                 if (other == null) continue;
-                bool isPlaced = other.Row > cell.Row && other.Column == cell.Column;
+                int rowsDown = other.Row - cell.Row, columnsRight = other.Column - cell.Column;
+                bool isPlaced;
+                switch (_direction)
+                {
+                    case Direction.Above:
+                        isPlaced = -rowsDown >= _offset && (!_inLine || columnsRight == 0);
+                        break;
+                    case Direction.Below:
+                        isPlaced = rowsDown >= _offset && (!_inLine || columnsRight == 0);
+                        break;
+                    case Direction.Left:
+                        isPlaced = -columnsRight >= _offset && (!_inLine || rowsDown == 0);
+                        break;
+                    case Direction.Right:
+                        isPlaced = columnsRight >= _offset && (!_inLine || rowsDown == 0);
+                        break;
+                    default:
+                        isPlaced = rowsDown == 0;
+                        break;
+                }
                 if (!isPlaced)
-                    return Failed(string.Format("'{0}' is not {1} '{2}'.", otherName, _direction.ToString().ToLowerInvariant(), _name),
-                        string.Format("Move the name '{0}' so that it lies {1} '{2}'.", otherName, _direction.ToString().ToLowerInvariant(), _name));
+                {
+                    string where = _direction == Direction.SameRow ? "on the row of"
+                        : (_offset > 1 ? "at least " + _offset + " cells " : "") + _direction.ToString().ToLowerInvariant();
+                    return Failed(string.Format("'{0}' is not {1} '{2}'.", otherName, where, _name),
+                        string.Format("Move the name '{0}' so that it lies {1} '{2}'.", otherName, where, _name));
+                }
             }
             return Passed();
+        }
+    }
+
+    /// <summary>Another named cell lies at least a number of rows or columns in a direction from a named cell.</summary>
+    public class CellOffsetValidation : CellPositionValidation
+    {
+        public CellOffsetValidation(string name, int offset, Direction direction, string other, string message, ValidationResultType resultType = ValidationResultType.Error)
+            : base(name, direction, new[] { other }, offset, false, message, resultType)
+        {
         }
     }
 

@@ -1,0 +1,25 @@
+using System;
+using System.Collections.Generic;
+using Pribedex.PrintableCal.Interfaces;
+
+namespace Pribedex.PrintableCal.Common
+{
+    /// <summary>
+    /// The order of items in a cell: grouped by calendar when GroupByCalendarDataSource is set,
+    /// then all-day items first, then by start, longer items first, then by title.
+    /// </summary>
+    public class ScheduleItemComparer : IComparer<IScheduleItem>
+    {
+        public static bool GroupByCalendarDataSource { get; set; }
+
+        public int Compare(IScheduleItem x, IScheduleItem y)
+        {
+            int result = GroupByCalendarDataSource ? string.Compare(x.Owner?.CalendarName, y.Owner?.CalendarName, StringComparison.CurrentCulture) : 0;
+            if (result == 0) result = y.IsAllDay.CompareTo(x.IsAllDay);
+            if (result == 0) result = x.StartDateTime.CompareTo(y.StartDateTime);
+            if (result == 0) result = y.EndDateTime.CompareTo(x.EndDateTime);
+            if (result == 0) result = string.Compare(x.Title, y.Title, StringComparison.CurrentCulture);
+            return result;
+        }
+    }
+}
