@@ -12,6 +12,10 @@ using Pribedex.PrintableCal.Common;
 using Pribedex.PrintableCal.Data;
 using Pribedex.PrintableCal.Interfaces;
 
+// The program keeps global state (shared template exports, the item order, the item text
+// templates), as the add-in does in its one process, so tests run one at a time.
+[assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
+
 namespace Tests
 {
     /// <summary>A calendar whose items the test gives.</summary>
@@ -56,6 +60,10 @@ namespace Tests
             Items.Add(item);
             return item;
         }
+
+        /// <summary>An all-day item, ending as the sources end them: at the last minute of its last day.</summary>
+        public ScheduleItem AddAllDayItem(string title, DateTime firstDay, int days = 1) =>
+            AddItem(title, firstDay, firstDay.AddDays(days).AddMinutes(-1), allDay: true);
     }
 
     /// <summary>What the add-in does before a template generates: templates composed through MEF, a template file opened.</summary>
@@ -68,8 +76,9 @@ namespace Tests
         public static ITemplate Template(string style) =>
             Container.GetExports<ITemplate, ITemplateType>().Single(export => export.Metadata.Style == style).Value;
 
+        /// <summary>Opens the template file of a style: its file name is the style, with '-' for '/'.</summary>
         public static Workbook OpenTemplateFile(string style) =>
-            new Application().Workbooks.Open(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "templates", style + ".xltp"));
+            new Application().Workbooks.Open(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "templates", style.Replace('/', '-') + ".xltp"));
 
         public static Workbook Generate(string style, ICalendarCollection calendars, params (string label, object value)[] options)
         {

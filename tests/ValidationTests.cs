@@ -11,6 +11,11 @@ namespace Tests
         [Theory]
         [InlineData("Year - Months as Rows")]
         [InlineData("Year - Months as Columns")]
+        [InlineData("Year - 2 Years/Page")]
+        [InlineData("Year - 3 Years/Page")]
+        [InlineData("Year - 4 Years/Page")]
+        [InlineData("Month - Span Multiple Pages")]
+        [InlineData("Year - Photo Calendar")]
         public void EachTemplateFileFollowsItsTemplatesRules(string style)
         {
             var results = Host.Template(style).Validate(Host.OpenTemplateFile(style));

@@ -13,7 +13,7 @@ namespace Tests
         {
             var work = new TestCalendar("Work", Color.Red);
             work.AddItem("Dentist", new DateTime(2025, 3, 14, 10, 0, 0), new DateTime(2025, 3, 14, 11, 0, 0)).Location = "Main St";
-            work.AddItem("Holiday", new DateTime(2025, 7, 4), new DateTime(2025, 7, 5), allDay: true);
+            work.AddAllDayItem("Holiday", new DateTime(2025, 7, 4));
             string sunday = DateTimeFormatInfo.CurrentInfo.GetDayName(DayOfWeek.Sunday);
 
             Workbook workbook = Host.Generate("Year - Months as Rows", Host.Calendars(work),
@@ -59,6 +59,36 @@ namespace Tests
             Assert.Equal(4, ((string)date.Comment.Text()).Split('\n').Length);
             // Days outside March are left empty.
             Assert.Null((object)sheet.Cells[4, 10].Value);
+        }
+    
+        [Theory]
+        [InlineData("Year - 2 Years/Page", "2025-2026")]
+        [InlineData("Year - 3 Years/Page", "2025-2027")]
+        [InlineData("Year - 4 Years/Page", "2025-2028")]
+        public void MultiYearGridsColourEachYearsDatesWithItems(string style, string sheetName)
+        {
+            var work = new TestCalendar("Work", Color.Red);
+            work.AddItem("Dentist", new DateTime(2025, 3, 14, 10, 0, 0), new DateTime(2025, 3, 14, 11, 0, 0)).Location = "Main St";
+            work.AddItem("Review", new DateTime(2025, 3, 14, 15, 0, 0), new DateTime(2025, 3, 14, 16, 0, 0));
+            work.AddAllDayItem("Trip", new DateTime(2026, 3, 14));
+
+            Workbook workbook = Host.Generate(style, Host.Calendars(work), ("Starting year:", 2025),
+                ("First day of week:", DateTimeFormatInfo.CurrentInfo.GetDayName(DayOfWeek.Sunday)));
+
+            Worksheet sheet = workbook.Sheets[1];
+            Assert.Equal(sheetName, sheet.Name);
+            Assert.Equal(2026.0, (double)sheet.Cells[30, 3].Value);
+            // March of the first year is Month3_1 at row 2, column 21; its grid starts on Sunday 23 February.
+            Range march14 = sheet.Cells[6, 26];
+            Assert.Equal(new DateTime(2025, 3, 14), (DateTime)march14.Value);
+            Assert.Equal(ColorTranslator.ToOle(Color.Red), (int)march14.Interior.Color);
+            string[] comment = ((string)march14.Comment.Text()).Split('\n');
+            Assert.Equal(2, comment.Length);
+            Assert.EndsWith("Dentist; Main St", comment[0]);
+            Assert.EndsWith("Review", comment[1]);
+            // March of the second year (Month3_2, row 31) starts on Sunday 1 March 2026.
+            Assert.Equal("Trip", (string)sheet.Cells[34, 27].Comment.Text());
+            Assert.Null((object)sheet.Cells[6, 25].Comment);
         }
     }
 }

@@ -397,22 +397,22 @@ namespace Pribedex.PrintableCal.Addins.Templates.MonthMultiPageTemplate
                     var expectedMonth = startDate.Month;
                     var weeksInMonth = 1;
 
-                    // Counts how many 7-day steps from the start date stay inside its month.
-                    // Example: a start on Sunday the 1st of a 30-day month gives steps on the 8th,
-                    // 15th, 22nd and 29th, so 5 weeks.
-                    var stepper = startDate.AddDays(7);
-                    while (stepper.Month == currentDate.Month)
-                    {
-                        weeksInMonth++;
-                        stepper = stepper.AddDays(7);
-                    }
-
                     // currentDate moves back to the week's first day, so the first row's day cells
                     // line up with DayNumber1 to DayNumber7. Dates outside the month are left
                     // blank.
                     while (currentDate.DayOfWeek != originalFirstDayOfWeek)
                     {
                         currentDate = currentDate.AddDays(-1);
+                    }
+
+                    // Counts how many 7-day steps from the first week's start stay inside the month.
+                    // Example: a Saturday 1st of a 31-day month, in Sunday-first weeks, gives steps
+                    // on the 2nd, 9th, 16th, 23rd and 30th, so 6 weeks.
+                    var stepper = currentDate.AddDays(7);
+                    while (stepper.Month == expectedMonth)
+                    {
+                        weeksInMonth++;
+                        stepper = stepper.AddDays(7);
                     }
 
                     currentDateEnd = currentDate.AddDays(1).AddMinutes(-1);
@@ -627,13 +627,14 @@ namespace Pribedex.PrintableCal.Addins.Templates.MonthMultiPageTemplate
 
                     var populatedCells = new Dictionary<int, List<int>>();
                     IList<IScheduleItem> items = null;
+                    var monthItems = new List<IScheduleItem>();
 
                     // Populate week by week
                     for (var row = 1; row <= weeksInMonth; row++)
                     {
                         // The week window covers from iterDate to the end of that day, and is then
                         // extended until the week's last day or the end of the month.
-                        currentDateEnd = iterDate.AddDays(1).AddMinutes(1439);
+                        currentDateEnd = iterDate.AddMinutes(1439);
 
 
                         // The extension stops at the week's last day or at a date outside the
@@ -645,6 +646,7 @@ namespace Pribedex.PrintableCal.Addins.Templates.MonthMultiPageTemplate
                         }
 
                         items = calendars.GetItemsInRange(iterDate, currentDateEnd, true, true, true, false);
+                        monthItems.AddRange(items);
                         PopulateItems(workbook, ws, wrapText, iterDate,
                                       currentDateEnd, daysToCells,
                                       populatedCells, items);
@@ -667,8 +669,8 @@ namespace Pribedex.PrintableCal.Addins.Templates.MonthMultiPageTemplate
                         ExcelUtils.FitToPage(ws);
                     }
 
-                    // The legend uses the items of the month's final week only.
-                    ExcelUtils.InsertLegend(names, workbook, items);
+                    // The legend uses the items of every week of the month.
+                    ExcelUtils.InsertLegend(names, workbook, monthItems);
                     ExcelUtils.InsertMiniMonthCalendar(names, workbook, startDate);
 
                     // Later months always start on the 1st. The back-up to the week start is done

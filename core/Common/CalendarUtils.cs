@@ -6,14 +6,10 @@ namespace Pribedex.PrintableCal.Common
 {
     public static class CalendarUtils
     {
-        /// <summary>
-        /// Whether the item runs over more than one day. An all-day item ends at midnight after its
-        /// last day, so that midnight is not a day of its own.
-        /// </summary>
+        /// <summary>Whether the item runs over more than one day.</summary>
         public static bool IsMultiday(IScheduleItem item)
         {
-            DateTime lastMoment = item.IsAllDay && item.EndDateTime > item.StartDateTime ? item.EndDateTime.AddTicks(-1) : item.EndDateTime;
-            return lastMoment.Date > item.StartDateTime.Date;
+            return item.EndDateTime.Date > item.StartDateTime.Date;
         }
 
         /// <summary>Whether two time ranges overlap; ranges that only touch do not.</summary>

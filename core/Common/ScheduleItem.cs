@@ -5,7 +5,7 @@ using Pribedex.PrintableCal.Interfaces;
 namespace Pribedex.PrintableCal.Common
 {
     /// <summary>
-    /// Base of the items that calendar sources read. An all-day item ends at midnight after its
+    /// Base of the items that calendar sources read. An all-day item ends at the last minute of its
     /// last day; an item with no date keeps DateTime.MinValue as its start.
     /// </summary>
     public class ScheduleItem : IScheduleItem, IComparable
