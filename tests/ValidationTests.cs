@@ -16,6 +16,12 @@ namespace Tests
         [InlineData("Year - 4 Years/Page")]
         [InlineData("Month - Span Multiple Pages")]
         [InlineData("Year - Photo Calendar")]
+        [InlineData("Week - Columns, 2 Weeks/Page")]
+        [InlineData("Day - 1 Day/Page with Timeslot Columns")]
+        [InlineData("Day - 1 Day/Page With Week Grid")]
+        [InlineData("Day - 1 Day/Page with Split Timeslots")]
+        [InlineData("Week - Columns with Task List")]
+        [InlineData("Week - Grid with Task List")]
         public void EachTemplateFileFollowsItsTemplatesRules(string style)
         {
             var results = Host.Template(style).Validate(Host.OpenTemplateFile(style));

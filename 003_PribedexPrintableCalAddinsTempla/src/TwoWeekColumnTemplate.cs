@@ -77,7 +77,7 @@ namespace Pribedex.PrintableCal.Addins.Templates.TwoWeekColumnTemplate
 			TemplateOptions.Add(new MK.TemplateOptionComboBox(OPTION_MAX_ALL_DAY_ROWS, 4, 3, 20));
 			TemplateOptions.Add(new MK.TemplateOptionComboBox(OPTION_TEXT_BEHAVIOR, OPTION_TEXT_BEHAVIOR_WRAP_TEXT, new object[] { OPTION_TEXT_BEHAVIOR_WRAP_TEXT, OPTION_TEXT_BEHAVIOR_DO_NOT_WRAP_TEXT, OPTION_TEXT_BEHAVIOR_SHRINK_TEXT }));
 			TemplateOptions.Add(new MK.TemplateOptionComboBox(OPTION_ITEM_FONT_SIZE, OPTION_ITEM_FONT_SIZE_DEFAULT, new object[] { OPTION_ITEM_FONT_SIZE_DEFAULT, 5, 6, 7, 8, 9, 10, 11, 12, 14, 16, 18, 20, 22, 24, 26, 28, 30 }));
-			TemplateOptions.Add(new MK.TemplateOptionTimeFormat(OPTION_TIME_FORMAT, MK.TimeFormat.HourAndMinute, dependentOn: OPTION_SHOW_START_TIME, dependentValue: true));
+			TemplateOptions.Add(new MK.TemplateOptionTimeFormat(OPTION_TIME_FORMAT, MK.TimeFormat.Numeric, dependentOn: OPTION_SHOW_START_TIME, dependentValue: true));
 			TemplateOptions.Add(new MK.TemplateOptionCheckbox(OPTION_SHOW_TIMED_MULTIDAY_ITEMS_IN_ALL_DAY_AREA, true));
 			TemplateOptions.Add(new MK.TemplateOptionCheckbox(OPTION_SHOW_START_TIME, true));
 			TemplateOptions.Add(new MK.TemplateOptionCheckbox(OPTION_SHOW_END_TIME, false, dependentOn: OPTION_SHOW_START_TIME, dependentValue: true));
@@ -106,11 +106,11 @@ namespace Pribedex.PrintableCal.Addins.Templates.TwoWeekColumnTemplate
 			ValidationRules.Add(new MK.Validation.NamedCellValidation("Week1DayName6", "This name is used to determine where the first week day-of-week name of the sixth day is to be placed.", INT.ValidationResultType.Error));
 			ValidationRules.Add(new MK.Validation.NamedCellValidation("Week1DayName7", "This name is used to determine where the first week day-of-week name of the seventh day is to be placed.", INT.ValidationResultType.Error));
 			ValidationRules.Add(new MK.Validation.NamedCellValidation("Week1StartTime", "This name is used to determine where the first week time slots begin. The name should reference the cell where the first time slot label is to be placed, such as 7:00 AM.", INT.ValidationResultType.Error));
-			ValidationRules.Add(new MK.Validation.CellOffsetValidation("Week1AllDayRow1", 3, Pribedex.PrintableCal.Common.Validation.Direction.Below, "StartTime", "The first week all-day area must be above the first week time slot area, with at least 3 rows in the all-day area.", INT.ValidationResultType.Error));
+			ValidationRules.Add(new MK.Validation.CellOffsetValidation("Week1AllDayRow1", 3, Pribedex.PrintableCal.Common.Validation.Direction.Below, "Week1StartTime", "The first week all-day area must be above the first week time slot area, with at least 3 rows in the all-day area.", INT.ValidationResultType.Error));
 			for (int dayInWeek = 1; dayInWeek < 7; dayInWeek++)
-				ValidationRules.Add(new MK.Validation.CellPositionValidation("Week1Date" + dayInWeek, Pribedex.PrintableCal.Common.Validation.Direction.Right, new string[] { "Date" + (dayInWeek + 1) }, "The week template is arranged with columns for each date, from left to right. The cell name for each date must be in the correct order relative to other dates.", INT.ValidationResultType.Error));
+				ValidationRules.Add(new MK.Validation.CellPositionValidation("Week1Date" + dayInWeek, Pribedex.PrintableCal.Common.Validation.Direction.Right, new string[] { "Week1Date" + (dayInWeek + 1) }, "The week template is arranged with columns for each date, from left to right. The cell name for each date must be in the correct order relative to other dates.", INT.ValidationResultType.Error));
 			for (int dayInWeek = 1; dayInWeek <= 7; dayInWeek++)
-				ValidationRules.Add(new MK.Validation.CellPositionValidation("Week1Date" + dayInWeek, Pribedex.PrintableCal.Common.Validation.Direction.Right, new string[] { "DayName" + dayInWeek }, "Each date column includes a header where the date number and day of week are shown. The Week template requires the date number to be to the left of the day of week name.", INT.ValidationResultType.Error));
+				ValidationRules.Add(new MK.Validation.CellPositionValidation("Week1Date" + dayInWeek, Pribedex.PrintableCal.Common.Validation.Direction.Right, new string[] { "Week1DayName" + dayInWeek }, "Each date column includes a header where the date number and day of week are shown. The Week template requires the date number to be to the left of the day of week name.", INT.ValidationResultType.Error));
 
 			ValidationRules.Add(new MK.Validation.NamedCellValidation("Week2DateRange", "This name is used to determine where the second week date-range label should be placed.", INT.ValidationResultType.Error));
 			ValidationRules.Add(new MK.Validation.NamedCellValidation("Week2AllDayRow1", "This name is used to determine where the second week all-day area begins. The name should reference the top-left cell in the area where all-day items are to be listed.", INT.ValidationResultType.Error));
@@ -129,11 +129,11 @@ namespace Pribedex.PrintableCal.Addins.Templates.TwoWeekColumnTemplate
 			ValidationRules.Add(new MK.Validation.NamedCellValidation("Week2DayName6", "This name is used to determine where the second week day-of-week name of the sixth day is to be placed.", INT.ValidationResultType.Error));
 			ValidationRules.Add(new MK.Validation.NamedCellValidation("Week2DayName7", "This name is used to determine where the second week day-of-week name of the seventh day is to be placed.", INT.ValidationResultType.Error));
 			ValidationRules.Add(new MK.Validation.NamedCellValidation("Week2StartTime", "This name is used to determine where the second week time slots begin. The name should reference the cell where the first time slot label is to be placed, such as 7:00 AM.", INT.ValidationResultType.Error));
-			ValidationRules.Add(new MK.Validation.CellOffsetValidation("Week2AllDayRow1", 3, Pribedex.PrintableCal.Common.Validation.Direction.Below, "StartTime", "The all-day area must be above the time slot area, with at least 3 rows in the all-day area.", INT.ValidationResultType.Error));
+			ValidationRules.Add(new MK.Validation.CellOffsetValidation("Week2AllDayRow1", 3, Pribedex.PrintableCal.Common.Validation.Direction.Below, "Week2StartTime", "The all-day area must be above the time slot area, with at least 3 rows in the all-day area.", INT.ValidationResultType.Error));
 			for (int dayInWeek = 1; dayInWeek < 7; dayInWeek++)
-				ValidationRules.Add(new MK.Validation.CellPositionValidation("Week2Date" + dayInWeek, Pribedex.PrintableCal.Common.Validation.Direction.Right, new string[] { "Date" + (dayInWeek + 1) }, "The week template is arranged with columns for each date, from left to right. The cell name for each date must be in the correct order relative to other dates.", INT.ValidationResultType.Error));
+				ValidationRules.Add(new MK.Validation.CellPositionValidation("Week2Date" + dayInWeek, Pribedex.PrintableCal.Common.Validation.Direction.Right, new string[] { "Week2Date" + (dayInWeek + 1) }, "The week template is arranged with columns for each date, from left to right. The cell name for each date must be in the correct order relative to other dates.", INT.ValidationResultType.Error));
 			for (int dayInWeek = 1; dayInWeek <= 7; dayInWeek++)
-				ValidationRules.Add(new MK.Validation.CellPositionValidation("Week2Date" + dayInWeek, Pribedex.PrintableCal.Common.Validation.Direction.Right, new string[] { "DayName" + dayInWeek }, "Each date column includes a header where the date number and day of week are shown. The Week template requires the date number to be to the left of the day of week name.", INT.ValidationResultType.Error));
+				ValidationRules.Add(new MK.Validation.CellPositionValidation("Week2Date" + dayInWeek, Pribedex.PrintableCal.Common.Validation.Direction.Right, new string[] { "Week2DayName" + dayInWeek }, "Each date column includes a header where the date number and day of week are shown. The Week template requires the date number to be to the left of the day of week name.", INT.ValidationResultType.Error));
 
 			ValidationRules.Add(new MK.Validation.NamedCellValidation("Legend", "This name is used to determine where the calendar legend should be placed. A warning message will appear if the 'Insert legend' option is selected when generating and the 'Legend' name isn't defined.", INT.ValidationResultType.Warning));
 
@@ -494,7 +494,7 @@ namespace Pribedex.PrintableCal.Addins.Templates.TwoWeekColumnTemplate
 							if (rowsToCut > 0)
 							{
 								var mergeArea = ws.Cells[height + 1, 1];
-								var spareArea = ws.Cells[height + 1 + rowsToCut, 1];
+								var spareArea = ws.Cells[height + rowsToCut, 1];
 								ws.Range[mergeArea.EntireRow, spareArea.EntireRow].Delete();
 							}
 						}

@@ -25,7 +25,7 @@ namespace Pribedex.PrintableCal.Addins.Templates.SingleDayWithTimeSlotColumnsTem
             TemplateOptions.Add(new TemplateOptionDate(OPTION_START_DATE, defaultStartDate, false));
             TemplateOptions.Add(new TemplateOptionComboBox(OPTION_NUMBER_OF_DAYS, 1, 1, 180));
             TemplateOptions.Add(new TemplateOptionTimeslots(OPTION_TIMESLOTS, new TimeslotOptionData()));
-            TemplateOptions.Add(new TemplateOptionTimeFormat(OPTION_TIME_FORMAT, TimeFormat.HoursAndMinutes12));
+            TemplateOptions.Add(new TemplateOptionTimeFormat(OPTION_TIME_FORMAT, TimeFormat.Hour12));
             TemplateOptions.Add(new TemplateOptionComboBox(OPTION_CALENDAR_ROWS, 6, 1, 60));
             TemplateOptions.Add(new TemplateOptionComboBox(OPTION_TEXT_BEHAVIOR, OPTION_TEXT_BEHAVIOR_WRAP_TEXT, new object[] {
         OPTION_TEXT_BEHAVIOR_WRAP_TEXT,

@@ -48,7 +48,7 @@ namespace Pribedex.PrintableCal.Addins.Templates.DayAndWeekTemplate
             TemplateOptions.Add(new TemplateOptionComboBox(OPTION_LAST_TIMESLOT, defaultLastTimeslot, timeslots.ToArray(), true, "", null));
             TemplateOptions.Add(new TemplateOptionComboBox(OPTION_TEXT_BEHAVIOR, OPTION_TEXT_BEHAVIOR_WRAP_TEXT, new object[] { OPTION_TEXT_BEHAVIOR_WRAP_TEXT, OPTION_TEXT_BEHAVIOR_DO_NOT_WRAP_TEXT, OPTION_TEXT_BEHAVIOR_SHRINK_TEXT }, true, "", null));
             TemplateOptions.Add(new TemplateOptionComboBox(OPTION_ITEM_FONT_SIZE, OPTION_ITEM_FONT_SIZE_DEFAULT, new object[] { OPTION_ITEM_FONT_SIZE_DEFAULT, 5, 6, 7, 8, 9, 10, 11, 12, 14, 16, 18, 20, 22, 24, 26, 28, 30 }, true, "", null));
-            TemplateOptions.Add(new TemplateOptionTimeFormat(OPTION_TIME_FORMAT, TimeFormat.AMPM, true, OPTION_SHOW_START_TIME, true));
+            TemplateOptions.Add(new TemplateOptionTimeFormat(OPTION_TIME_FORMAT, TimeFormat.Hour12, true, OPTION_SHOW_START_TIME, true));
             TemplateOptions.Add(new TemplateOptionCheckbox(OPTION_SHOW_TIMED_MULTIDAY_ITEMS_IN_ALL_DAY_AREA, true, true, "", null));
             TemplateOptions.Add(new TemplateOptionCheckbox(OPTION_SHOW_START_TIME, true, true, "", null));
             TemplateOptions.Add(new TemplateOptionCheckbox(OPTION_SHOW_END_TIME, false, true, OPTION_SHOW_START_TIME, true));
@@ -69,17 +69,17 @@ namespace Pribedex.PrintableCal.Addins.Templates.DayAndWeekTemplate
 
             ValidationRules.Add(new NamedCellValidation("FirstAllDayRow", "This name is used to determine where the all-day area begins. The name should reference the top-left cell in the area where all-day items are to be listed.", ValidationResultType.Error));
             ValidationRules.Add(new NamedCellValidation("LastAllDayRow", "This name is used to determine where the all-day area ends. The name should reference the top-left cell in the area where all-day items are to be listed.", ValidationResultType.Error));
-            ValidationRules.Add(new CellPositionValidation("LastAllDayRow", Direction.Down, new string[] { "FirstAllDayRow" }, "The last all-day row must be below the first all-day row.", ValidationResultType.Error));
+            ValidationRules.Add(new CellPositionValidation("LastAllDayRow", Direction.Above, new string[] { "FirstAllDayRow" }, "The last all-day row must be below the first all-day row.", ValidationResultType.Error));
 
             ValidationRules.Add(new NamedCellValidation("Date", "This name is used to determine where the date title is to be placed.", ValidationResultType.Error));
 
             ValidationRules.Add(new NamedCellValidation("FirstTimeSlot", "This name is used to determine where the time slots begin. The name should reference the cell where the first time slot label is to be placed, such as 7:00 AM.", ValidationResultType.Error));
             ValidationRules.Add(new NamedCellValidation("LastTimeSlot", "This name is used to determine where the time slots end. The name should reference the cell where the last time slot label is to be placed, such as 8:00 PM.", ValidationResultType.Error));
-            ValidationRules.Add(new CellPositionValidation("LastTimeSlot", Direction.Down, new string[] { "FirstTimeSlot" }, "The last time slot row must be below the first time slot row.", ValidationResultType.Error));
+            ValidationRules.Add(new CellPositionValidation("LastTimeSlot", Direction.Above, new string[] { "FirstTimeSlot" }, "The last time slot row must be below the first time slot row.", ValidationResultType.Error));
 
             ValidationRules.Add(new NamedCellValidation("FirstColumnInDay", "This name is used to determine where the first column in the day area is located.", ValidationResultType.Error));
             ValidationRules.Add(new NamedCellValidation("LastColumnInDay", "This name is used to determine where the last column in the day area is located.", ValidationResultType.Error));
-            ValidationRules.Add(new CellPositionValidation("LastColumnInDay", Direction.Right, new string[] { "FirstColumnInDay" }, "The last column in the day area should be to the right of the first column in the day area.", ValidationResultType.Error));
+            ValidationRules.Add(new CellPositionValidation("LastColumnInDay", Direction.Left, new string[] { "FirstColumnInDay" }, "The last column in the day area should be to the right of the first column in the day area.", ValidationResultType.Error));
 
             for (int i = 1; i <= 7; i++)
             {
@@ -171,15 +171,15 @@ namespace Pribedex.PrintableCal.Addins.Templates.DayAndWeekTemplate
 
                 status.StartOperation("Retrieving data from calendar sources...", 50);
 
-                // Initialize the calendar data for the week containing the selected date.
+                // Initialize the calendar data for the weeks containing the days generated.
                 DateTime searchStart = selectedDate;
                 // Steps back at most six days to the Monday on or before the selected date.
                 for (; searchStart.DayOfWeek != DayOfWeek.Monday; searchStart = searchStart.AddDays(-1))
                 {
                 }
-                // Covers Monday 00:00:00 through Sunday 23:59:59 of that week. The data is loaded
-                // only for this one week, even when more days are generated.
-                DateTime searchEnd = searchStart.AddDays(7).AddSeconds(-1);
+                // Covers Monday 00:00:00 of the first day's week through Sunday 23:59:59 of the
+                // last day's week, since each day's sheet shows its whole week.
+                DateTime searchEnd = searchStart.AddDays(7 * (((selectedDate - searchStart).Days + numberOfDays - 1) / 7 + 1)).AddSeconds(-1);
                 calendars.Initialize(searchStart, searchEnd, status);
                 status.EndOperation();
 

@@ -52,7 +52,7 @@ namespace Pribedex.PrintableCal.Addins.Templates.SingleDayWithTwoColumnsTemplate
         private bool _showLocationOnSeparateLine = true;
         private bool _showStartTime = true;
         private bool _showTimeOnSeparateLine = true;
-        private TimeFormat _timeFormat = TimeFormat.Format12Hour;
+        private TimeFormat _timeFormat = TimeFormat.Hour12;
 
         public SingleDayWithTwoColumnsTemplate()
             : base(SingleDayWithTwoColumnsTemplate.STYLE)
@@ -65,7 +65,7 @@ namespace Pribedex.PrintableCal.Addins.Templates.SingleDayWithTwoColumnsTemplate
             // The first entry is text, not a number. Any code reading this option must handle "Use
             // default" alongside the font sizes.
             this.TemplateOptions.Add(new TemplateOptionComboBox(OPTION_ITEM_FONT_SIZE, OPTION_ITEM_FONT_SIZE_DEFAULT, new object[]{OPTION_ITEM_FONT_SIZE_DEFAULT, 5, 6, 7, 8, 9, 10, 11, 12, 14, 16, 18, 20, 22, 24, 26, 28, 30}, true));
-            this.TemplateOptions.Add(new TemplateOptionTimeFormat(OPTION_TIME_FORMAT, TimeFormat.Format12Hour, true, OPTION_SHOW_START_TIME, true));
+            this.TemplateOptions.Add(new TemplateOptionTimeFormat(OPTION_TIME_FORMAT, TimeFormat.Hour12, true, OPTION_SHOW_START_TIME, true));
             this.TemplateOptions.Add(new TemplateOptionCheckbox(OPTION_SHOW_START_TIME, true, true));
             // The trailing arguments tie this option to Show start time. Options that depend on
             // start time are only meaningful when start times are shown.
@@ -94,10 +94,10 @@ namespace Pribedex.PrintableCal.Addins.Templates.SingleDayWithTwoColumnsTemplate
             this.ValidationRules.Add(new NamedCellValidation("StartTime2", "This name is used to determine where the time slots begin on the right side of the page."));
             // Populating the day assumes the all-day area sits directly above StartTime1. The
             // count of all-day rows is taken from the gap between AllDayRow1 and StartTime1.
-            this.ValidationRules.Add(new CellPositionValidation("AllDayRow1", Direction.Above, new string[] { "StartTime1", "StartTime2" }, "The all-day area must be above the time slot area."));
+            this.ValidationRules.Add(new CellPositionValidation("AllDayRow1", Direction.Below, new string[] { "StartTime1" }, "The all-day area must be above the time slot area."));
             // StartTime2 must be to the right of StartTime1, because the item column count in
             // Generate is StartTime2.Column minus StartTime1.Column minus 2.
-            this.ValidationRules.Add(new CellPositionValidation("StartTime1", Direction.Left, new string[] { "StartTime2" }, "The column containing the first timeslots should be to the left of the column containing the second timeslots."));
+            this.ValidationRules.Add(new CellPositionValidation("StartTime1", Direction.Right, new string[] { "StartTime2" }, "The column containing the first timeslots should be to the left of the column containing the second timeslots."));
         }
 
         public override System.Drawing.Image Icon

@@ -9,6 +9,7 @@ using Excel = Microsoft.Office.Interop.Excel;
 
 namespace Pribedex.PrintableCal.Addins.Templates.WeekColumnWithTaskListTemplate
 {
+	using Validation = Pribedex.PrintableCal.Common.Validation;
 	/// <summary>
 	/// This class implements a week template with a column for each day and a task list.
 	/// </summary>
@@ -272,7 +273,7 @@ namespace Pribedex.PrintableCal.Addins.Templates.WeekColumnWithTaskListTemplate
 			TemplateOptions.Add(new TemplateOptionComboBox(OPTION_ITEM_FONT_SIZE, OPTION_ITEM_FONT_SIZE_DEFAULT,
 				new object[] { OPTION_ITEM_FONT_SIZE_DEFAULT, 5, 6, 7, 8, 9, 10, 11, 12, 14, 16, 18, 20, 22, 24, 26, 28, 30 },
 				true, "", null));
-			TemplateOptions.Add(new TemplateOptionTimeFormat(OPTION_TIME_FORMAT, TimeFormat.AMPM, true, OPTION_SHOW_START_TIME, true));
+			TemplateOptions.Add(new TemplateOptionTimeFormat(OPTION_TIME_FORMAT, TimeFormat.Hour12, true, OPTION_SHOW_START_TIME, true));
 			TemplateOptions.Add(new TemplateOptionCheckbox(OPTION_SHOW_TIMED_MULTIDAY_ITEMS_IN_ALL_DAY_AREA, true, true, "", null));
 			TemplateOptions.Add(new TemplateOptionCheckbox(OPTION_SHOW_START_TIME, true, true, "", null));
 			TemplateOptions.Add(new TemplateOptionCheckbox(OPTION_SHOW_END_TIME, false, true, OPTION_SHOW_START_TIME, true));
@@ -359,7 +360,7 @@ namespace Pribedex.PrintableCal.Addins.Templates.WeekColumnWithTaskListTemplate
 
 			// The all-day area must sit above StartTime. Generate relies on this when it counts
 			// the rows between AllDayRow1 and StartTime as the all-day area.
-			ValidationRules.Add(new Validation.CellOffsetValidation("AllDayRow1", 3, Validation.Direction.Down, "StartTime",
+			ValidationRules.Add(new Validation.CellOffsetValidation("AllDayRow1", 3, Validation.Direction.Below, "StartTime",
 				"The all-day area must be above the time slot area, with at least 3 rows in the all-day area.",
 				ValidationResultType.Error));
 
@@ -603,8 +604,8 @@ namespace Pribedex.PrintableCal.Addins.Templates.WeekColumnWithTaskListTemplate
 						}
 						else if (timeslotCell.Value != null)
 						{
-							TimeSpan v;
-							if (CalendarUtils.StringToTimeOfDay(Convert.ToString(timeslotCell.Value), out v, false))
+							TimeSpan v = TimeSpan.Zero;
+							if (CalendarUtils.StringToTimeOfDay(Convert.ToString(timeslotCell.Value), ref v, false))
 							{
 								cflag = false;
 							}
@@ -656,8 +657,8 @@ namespace Pribedex.PrintableCal.Addins.Templates.WeekColumnWithTaskListTemplate
 							}
 							else
 							{
-								TimeSpan t;
-								if (CalendarUtils.StringToTimeOfDay(Convert.ToString(ruleRow.Value), out t, false))
+								TimeSpan t = TimeSpan.Zero;
+								if (CalendarUtils.StringToTimeOfDay(Convert.ToString(ruleRow.Value), ref t, false))
 								{
 									if (lastDataRow < 0)
 									{

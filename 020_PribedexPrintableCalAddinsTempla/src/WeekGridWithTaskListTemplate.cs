@@ -83,14 +83,14 @@ namespace Pribedex.PrintableCal.Addins.Templates.WeekGridWithTaskListTemplate
 			{
 				ValidationRules.Add(new NamedCellValidation("DayName" + dayIndex, "This name is used to determine where a day-of-week name should be placed.", ValidationResultType.Error));
 				ValidationRules.Add(new NamedCellValidation("DayNumber" + dayIndex, "This name is used to determine where a day number should be placed.", ValidationResultType.Error));
-				// Day names must lie on the same row as their numbers, to the left of them,
+				// Day names must lie on the same row as their numbers,
 				// because the grid rows are counted from the number cell's row.
-				ValidationRules.Add(new CellPositionValidation("DayName" + dayIndex, Common.Validation.Direction.Right, new string[] { "DayNumber" + dayIndex }, "The day name and number cells must be on the same row for the template to properly generate.", ValidationResultType.Error));
+				ValidationRules.Add(new CellPositionValidation("DayName" + dayIndex, Common.Validation.Direction.SameRow, new string[] { "DayNumber" + dayIndex }, "The day name and number cells must be on the same row for the template to properly generate.", ValidationResultType.Error));
 			}
 
 			ValidationRules.Add(new NamedCellValidation("TaskListDueRow1", "This name is used to determine the row where the task list should begin and the column where the due date/times are to be shown. The name should reference the cell where the first task should be shown. Additional tasks will be shown in the following rows.", ValidationResultType.Error));
 			ValidationRules.Add(new NamedCellValidation("TaskListTitleRow1", "This name is used to determine the row where the task list should begin and the column where the task titles are to be shown. The name should reference the cell where the first task should be shown. Additional tasks will be shown in the following rows.", ValidationResultType.Error));
-			ValidationRules.Add(new CellPositionValidation("TaskListTitleRow1", Common.Validation.Direction.Right, new string[] { "TaskListDueRow1" }, "Each task will be listed on a single row. The cell names referencing where the task list begins should all be on the same row but in different columns.", ValidationResultType.Error));
+			ValidationRules.Add(new CellPositionValidation("TaskListTitleRow1", Common.Validation.Direction.SameRow, new string[] { "TaskListDueRow1" }, "Each task will be listed on a single row. The cell names referencing where the task list begins should all be on the same row but in different columns.", ValidationResultType.Error));
 			ValidationRules.Add(new WorksheetCountValidation(1, "The entire Week template is defined on a single worksheet. Additional worksheets are unnecessary and may clutter the generated output.", ValidationResultType.Warning));
 			
 			WordOptions.IsOrientationPortrait = true;
