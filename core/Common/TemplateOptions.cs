@@ -138,6 +138,7 @@ namespace Pribedex.PrintableCal.Common
         }
     }
 
+    [Serializable]
     public class TimeslotOptionData
     {
         public TimeslotOptionData()

@@ -19,9 +19,26 @@ namespace Pribedex.PrintableCal.Data
         public IEnumerable<IScheduleItem> ItemsWithoutDates =>
             SelectedCalendars.SelectMany(calendar => calendar.Items).Where(item => item.StartDateTime == DateTime.MinValue);
 
+        public event EventHandler<CalendarEventArgs> CalendarAdded;
+        public event EventHandler<CalendarEventArgs> CalendarRemoved;
+        public event EventHandler<CalendarEventArgs> CalendarUpdated;
+
         public void Add(ICalendarSource calendar)
         {
             _calendars.Add(calendar);
+            CalendarAdded?.Invoke(this, new CalendarEventArgs(calendar));
+        }
+
+        public void Remove(ICalendarSource calendar)
+        {
+            if (_calendars.Remove(calendar)) CalendarRemoved?.Invoke(this, new CalendarEventArgs(calendar));
+        }
+
+        public void Reorder(List<ICalendarSource> calendars)
+        {
+            List<ICalendarSource> order = calendars.Where(_calendars.Contains).Concat(_calendars.Except(calendars)).ToList();
+            _calendars.Clear();
+            _calendars.AddRange(order);
         }
 
         public void Initialize(DateTime start, DateTime end, IStatus status)

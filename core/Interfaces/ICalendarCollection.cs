@@ -12,7 +12,15 @@ namespace Pribedex.PrintableCal.Interfaces
         /// <summary>Items of the selected calendars that have no date, such as tasks with no due date.</summary>
         IEnumerable<IScheduleItem> ItemsWithoutDates { get; }
 
+        event EventHandler<CalendarEventArgs> CalendarAdded;
+        event EventHandler<CalendarEventArgs> CalendarRemoved;
+        event EventHandler<CalendarEventArgs> CalendarUpdated;
+
         void Add(ICalendarSource calendar);
+        void Remove(ICalendarSource calendar);
+
+        /// <summary>Puts the calendars in the given order; calendars not given follow it, in their old order.</summary>
+        void Reorder(List<ICalendarSource> calendars);
 
         /// <summary>Loads the items of each selected calendar for the range.</summary>
         void Initialize(DateTime start, DateTime end, IStatus status);
@@ -22,5 +30,15 @@ namespace Pribedex.PrintableCal.Interfaces
         /// spanning several days only when includeMultiday, and only tasks when tasksOnly.
         /// </summary>
         List<IScheduleItem> GetItemsInRange(DateTime start, DateTime end, bool includeTimed, bool includeAllDay, bool includeMultiday, bool tasksOnly = false);
+    }
+
+    public class CalendarEventArgs : EventArgs
+    {
+        public CalendarEventArgs(ICalendarSource calendar)
+        {
+            Calendar = calendar;
+        }
+
+        public ICalendarSource Calendar { get; }
     }
 }
