@@ -4,5 +4,11 @@ namespace Pribedex.PrintableCal.Data.Licensing
     public class CachedSubscription
     {
         public long CacheExpirationTicks { get; set; }
+
+        /// <summary>
+        /// The subscription and CacheExpirationTicks, encrypted for the current user by
+        /// Subscription.ToCache, so that neither can be changed in the settings file.
+        /// </summary>
+        public string SealedSubscription { get; set; }
     }
 }
