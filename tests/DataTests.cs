@@ -32,25 +32,11 @@ namespace Tests
     }
 
     /// <summary>The user's settings, calendars and templates, kept in a temporary home.</summary>
-    public class DataTests : IDisposable
+    public class DataTests
     {
-        private readonly string _home = Path.Combine(Path.GetTempPath(), "DataTests-" + Guid.NewGuid().ToString("N"));
-        private readonly string _config = Environment.GetEnvironmentVariable("XDG_CONFIG_HOME");
-        private readonly string _data = Environment.GetEnvironmentVariable("XDG_DATA_HOME");
-
         public DataTests()
         {
-            // Mono reads HOME once at start-up, but finds the application-data folders through these on every call.
-            Directory.CreateDirectory(_home);
-            Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(_home, ".config"));
-            Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(_home, ".local", "share"));
-        }
-
-        public void Dispose()
-        {
-            Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", _config);
-            Environment.SetEnvironmentVariable("XDG_DATA_HOME", _data);
-            Directory.Delete(_home, true);
+            UserFolders.Clear();
         }
 
         [Fact]
@@ -123,7 +109,7 @@ namespace Tests
             Assert.StartsWith("Twelve months as rows", rows.Description);
 
             // A copy under another title, imported as the ribbon's Import button does with the file chosen.
-            string copy = Path.Combine(_home, "My Year.xltp");
+            string copy = Path.Combine(Path.GetTempPath(), "My Year.xltp");
             File.WriteAllText(copy, File.ReadAllText(rows.Filename).Replace("<Title>Year - Months as Rows</Title>", "<Title>My Year</Title>"));
             Assert.True(DataUtils.ImportTemplate(new ProgramSettings(), copy));
             TemplateFile imported = DataUtils.GetTemplateFiles().Single(file => file.Title == "My Year");
@@ -137,7 +123,7 @@ namespace Tests
         [Fact]
         public void AFileThatIsNotATemplateIsRefused()
         {
-            string notes = Path.Combine(_home, "notes.xltp");
+            string notes = Path.Combine(Path.GetTempPath(), "notes.xltp");
             File.WriteAllText(notes, "Dentist on Tuesday");
             Assert.False(new TemplateFile(notes).IsValid);
             File.WriteAllText(notes, "<Workbook><Title>Notes</Title></Workbook>");

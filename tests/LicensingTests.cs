@@ -21,9 +21,8 @@ namespace Tests
     /// </summary>
     public class LicensingTests : IDisposable
     {
-        private static readonly string[] Variables = { "LICENSE_SERVER_URL", "STORE_URL", "UPDATE_SERVER_URL", "XDG_CONFIG_HOME", "XDG_DATA_HOME" };
+        private static readonly string[] Variables = { "LICENSE_SERVER_URL", "STORE_URL", "UPDATE_SERVER_URL" };
         private readonly Dictionary<string, string> _saved = Variables.ToDictionary(name => name, Environment.GetEnvironmentVariable);
-        private readonly string _home = Path.Combine(Path.GetTempPath(), "LicensingTests-" + Guid.NewGuid().ToString("N"));
         private readonly LocalStore _store = new LocalStore();
         private readonly LocalLicenseServer _licenseServer;
         private readonly LocalUpdateServer _updateServer = new LocalUpdateServer();
@@ -35,9 +34,7 @@ namespace Tests
             Environment.SetEnvironmentVariable("LICENSE_SERVER_URL", _licenseServer.BaseAddress);
             Environment.SetEnvironmentVariable("STORE_URL", _store.BaseAddress);
             Environment.SetEnvironmentVariable("UPDATE_SERVER_URL", _updateServer.BaseAddress);
-            // Mono reads HOME once at start-up, but finds the application-data folders through these on every call.
-            Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(_home, ".config"));
-            Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(_home, ".local", "share"));
+            UserFolders.Clear();
             Licensing.Settings = new ProgramSettings();
         }
 
@@ -47,7 +44,6 @@ namespace Tests
             _licenseServer.Dispose();
             _store.Dispose();
             _updateServer.Dispose();
-            if (Directory.Exists(_home)) Directory.Delete(_home, true);
         }
 
         [Fact]

@@ -66,6 +66,31 @@ namespace Tests
             AddItem(title, firstDay, firstDay.AddDays(days).AddMinutes(-1), allDay: true);
     }
 
+    /// <summary>
+    /// The user's folders for the whole test run, in a temporary folder removed when the run ends.
+    /// Mono reads HOME once at start-up, but finds the application-data folders through XDG_* on
+    /// every call; it keeps the folder of its data-protection key from first use to the end of the
+    /// process, so the folders outlive each test and only the program's own folders are cleared.
+    /// </summary>
+    public static class UserFolders
+    {
+        private static readonly string Home = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "printablecal-tests-" + Guid.NewGuid().ToString("N"))).FullName;
+
+        static UserFolders()
+        {
+            Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(Home, ".config"));
+            Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(Home, ".local", "share"));
+            AppDomain.CurrentDomain.ProcessExit += (sender, e) => Directory.Delete(Home, true);
+        }
+
+        /// <summary>Starts a test with no settings, calendars or user templates saved.</summary>
+        public static void Clear()
+        {
+            foreach (string folder in new[] { FileUtils.RoamingDataPath, FileUtils.LocalDataPath })
+                if (Directory.Exists(folder)) Directory.Delete(folder, true);
+        }
+    }
+
     /// <summary>What the add-in does before a template generates: templates composed through MEF, a template file opened.</summary>
     public static class Host
     {
