@@ -186,6 +186,7 @@ namespace UI.Wpf.ViewModel
             !string.Equals(ItemTitleTemplate, DefaultItemTitleTemplate, StringComparison.OrdinalIgnoreCase) ||
             !string.Equals(TimeTemplate, DefaultTimeTemplate, StringComparison.OrdinalIgnoreCase) ||
             !string.Equals(TimeZoneTemplate, DefaultTimeZoneTemplate, StringComparison.OrdinalIgnoreCase) ||
+            !string.Equals(CalendarNameTemplate, DefaultCalendarNameTemplate, StringComparison.OrdinalIgnoreCase) ||
             !string.Equals(CalendarPrefixTemplate, DefaultCalendarPrefixTemplate, StringComparison.OrdinalIgnoreCase) ||
             !string.Equals(OccurrenceTemplate, DefaultOccurrenceTemplate, StringComparison.OrdinalIgnoreCase) ||
             !string.Equals(LocationTemplate, DefaultLocationTemplate, StringComparison.OrdinalIgnoreCase);
@@ -198,6 +199,7 @@ namespace UI.Wpf.ViewModel
                 ItemTitleTemplate = DefaultItemTitleTemplate;
                 TimeTemplate = DefaultTimeTemplate;
                 TimeZoneTemplate = DefaultTimeZoneTemplate;
+                CalendarNameTemplate = DefaultCalendarNameTemplate;
                 CalendarPrefixTemplate = DefaultCalendarPrefixTemplate;
                 OccurrenceTemplate = DefaultOccurrenceTemplate;
                 LocationTemplate = DefaultLocationTemplate;
@@ -409,7 +411,7 @@ namespace UI.Wpf.ViewModel
 
                     // The time preview always uses the 12-hour format, whatever format the
                     // calendars are printed with.
-                    var timeText = CalendarUtils.GetTimeString(TimeFormat.Format12Hour, _exampleItem.StartDateTime);
+                    var timeText = CalendarUtils.GetTimeString(TimeFormat.Hour12, _exampleItem.StartDateTime);
 
                     TimeTemplatePreview = _timeTemplate.Replace("[Value]", timeText);
                     ScheduleItemCell.TimeTemplate = _timeTemplate;
@@ -567,7 +569,7 @@ namespace UI.Wpf.ViewModel
         /// </summary>
         private void RefreshTemplatePreview()
         {
-            _exampleCell.Initialize(_exampleItem, TimeFormat.Format12Hour, true, false, true, false, false, false,
+            _exampleCell.Initialize(_exampleItem, TimeFormat.Hour12, true, false, true, false, false, false,
                 false);
             ItemTitleTemplatePreview = _exampleCell.Text;
         }
@@ -580,6 +582,7 @@ namespace UI.Wpf.ViewModel
             ProgramSettings.ItemTitleTemplate = ItemTitleTemplate;
             ProgramSettings.TimeTemplate = TimeTemplate;
             ProgramSettings.TimeZoneTemplate = TimeZoneTemplate;
+            ProgramSettings.CalendarNameTemplate = CalendarNameTemplate;
             ProgramSettings.CalendarPrefixTemplate = CalendarPrefixTemplate;
             ProgramSettings.OccurrenceTemplate = OccurrenceTemplate;
             ProgramSettings.LocationTemplate = LocationTemplate;

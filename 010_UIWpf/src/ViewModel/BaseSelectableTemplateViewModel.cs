@@ -241,7 +241,7 @@ namespace UI.Wpf.ViewModel
                             // nothing.
                             templateFile.IsFiltered =
                                 templateFile.Title.IndexOf(search, StringComparison.OrdinalIgnoreCase) < 0 &&
-                                templateFile.Description.IndexOf(_searchText, StringComparison.OrdinalIgnoreCase) < 0;
+                                templateFile.Description.IndexOf(search, StringComparison.OrdinalIgnoreCase) < 0;
 
                             // A hidden file is deselected so it cannot stay highlighted while out
                             // of view.
@@ -255,7 +255,7 @@ namespace UI.Wpf.ViewModel
                         // its own name contains the text. For example, "week" hides a style with
                         // no matching file unless its name contains "week".
                         templateStyle.IsFiltered = !style && !string.IsNullOrEmpty(search) &&
-                                                   templateStyle.Name.IndexOf(_searchText, StringComparison.OrdinalIgnoreCase) < 0;
+                                                   templateStyle.Name.IndexOf(search, StringComparison.OrdinalIgnoreCase) < 0;
                         templateStyle.IsExpanded = !templateStyle.IsFiltered;
                     }
 
@@ -516,9 +516,9 @@ namespace UI.Wpf.ViewModel
         {
             try
             {
-                // Starter and Free licences do not pick up changes in the user template folder.
-                if (LicenseValidator.Instance.LicenseType != LicenseType.Starter
-                    && LicenseValidator.Instance.LicenseType != LicenseType.Free)
+                // Unlicensed (None) and Lite licences do not pick up changes in the user template folder.
+                if (LicenseValidator.Instance.LicenseType != LicenseType.None
+                    && LicenseValidator.Instance.LicenseType != LicenseType.Lite)
                 {
                     var templateFile = new TemplateFile(e.FullPath);
                     // Invalid files, such as partly written ones, are skipped.
@@ -609,7 +609,7 @@ namespace UI.Wpf.ViewModel
             if (!LicenseValidator.Instance.IsFeatureAvailable(FeatureType.Export))
             {
                 var message = $"The ability to export templates is not available in {LicenseValidator.Instance.LicenseType.GetDescription()}. Would you like to upgrade?";
-                if (Licensing.IsAffiliate)
+                if (Pribedex.PrintableCal.Data.Licensing.Licensing.IsAffiliate)
                 {
                     try
                     {

@@ -493,7 +493,7 @@ namespace UI.Wpf.ViewModel
          // rather than by the caller.
          try
          {
-            if (Licensing.IsAffiliate && LicenseValidator.Instance.LicenseType == LicenseType.Pro)
+            if (Pribedex.PrintableCal.Data.Licensing.Licensing.IsAffiliate && LicenseValidator.Instance.LicenseType == LicenseType.None)
             {
                string url = "https://www.product-site.example/License";
                ProcessUtils.OpenWebPage(url);

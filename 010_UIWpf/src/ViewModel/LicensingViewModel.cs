@@ -19,9 +19,9 @@ public class LicensingViewModel : BaseViewModel
 	{
 		// The Licensing statics are set before SubscriptionCode is read. With no code, the lookup
 		// is skipped and the app is treated as a new installation.
-		Licensing.Settings = ProgramSettings;
-		Licensing.Calendars = calendars;
-		IsNewInstallation = string.IsNullOrEmpty(Licensing.SubscriptionCode);
+		Pribedex.PrintableCal.Data.Licensing.Licensing.Settings = ProgramSettings;
+		Pribedex.PrintableCal.Data.Licensing.Licensing.Calendars = calendars;
+		IsNewInstallation = string.IsNullOrEmpty(Pribedex.PrintableCal.Data.Licensing.Licensing.SubscriptionCode);
 		Welcome = new WelcomeViewModel(this);
 
 		if(!IsNewInstallation)
@@ -78,7 +78,7 @@ public class LicensingViewModel : BaseViewModel
 			if(cacheExpiration > System.DateTime.Now) //This is NOT past the cached expiration
 			{
 				subscription = Pribedex.PrintableCal.Data.Licensing.Subscription.FromCache(ProgramSettings.CachedSubscription);
-				Licensing.UpdateLicenseType(subscription, ProgramSettings.RegisteredTo);
+				Pribedex.PrintableCal.Data.Licensing.Licensing.UpdateLicenseType(subscription, ProgramSettings.RegisteredTo);
 			}
 
 			if(subscription?.Status == "trialing")
@@ -106,7 +106,7 @@ public class LicensingViewModel : BaseViewModel
 				//read a license stored in a local file
 				try
 				{
-					subscription = Licensing.ReadLicenseFile(licenseFilePath, ProgramSettings.RegisteredTo);
+					subscription = Pribedex.PrintableCal.Data.Licensing.Licensing.ReadLicenseFile(licenseFilePath, ProgramSettings.RegisteredTo);
 				}
 				catch(System.Exception ex)
 				{
@@ -125,7 +125,7 @@ public class LicensingViewModel : BaseViewModel
 				//go out to the web and get the subscription
 				try
 				{
-					subscription = Licensing.GetSubscription(Licensing.SubscriptionCode, ProgramSettings.RegisteredTo);
+					subscription = Pribedex.PrintableCal.Data.Licensing.Licensing.GetSubscription(Pribedex.PrintableCal.Data.Licensing.Licensing.SubscriptionCode, ProgramSettings.RegisteredTo);
 				}
 				catch //timeout, offline, or unable to reach web site, etc. Handled below...
 				{
@@ -161,7 +161,7 @@ public class LicensingViewModel : BaseViewModel
 		}
 		else if(!string.IsNullOrEmpty(ProgramSettings.SubscriptionCode))
 		{
-			var existingTrial = Licensing.GetTrialActivation(Licensing.SubscriptionCode);
+			var existingTrial = Pribedex.PrintableCal.Data.Licensing.Licensing.GetTrialActivation(Pribedex.PrintableCal.Data.Licensing.Licensing.SubscriptionCode);
 			if(existingTrial != null)
 			{
 				Trial = new TrialViewModel(existingTrial);

@@ -46,9 +46,10 @@ public class TemplateOptionComboBoxViewModel : TemplateOptionViewModelBase
 
 	public override void ResetValue()
 	{
-		// A numeric option with a step of 1 writes its default as a double instead of using the
-		// base reset. Nothing happens when the value is already the default.
-		if(IsNumeric && Increment is 1)
+		// A numeric option with a step of 1 and more than ten values, shown as a spinner whose
+		// values are doubles, writes its default as a double instead of using the base reset.
+		// Nothing happens when the value is already the default.
+		if(IsNumeric && Increment is 1 && AllowedValues.Count > 10)
 		{
 			if(!Option.IsDefault)
 			{

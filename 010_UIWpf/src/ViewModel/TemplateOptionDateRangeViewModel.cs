@@ -7,7 +7,7 @@ namespace UI.Wpf.ViewModel;
 
 public class TemplateOptionDateRangeViewModel : TemplateOptionViewModelBase
 {
-	private readonly DateRangeOptionData _dateRange;
+	private DateRangeOptionData _dateRange;
 
 	/// <summary>
 	/// Construct the view model with a calendar option in mind.<br />
@@ -52,6 +52,7 @@ public class TemplateOptionDateRangeViewModel : TemplateOptionViewModelBase
 	public override void ResetValue()
 	{
 		base.ResetValue();
+		_dateRange = (DateRangeOptionData)Option.Value;
 		// Start and end are announced again so the date pickers reread them after the base reset.
 		RaisePropertyChanged(() => StartDate);
 		RaisePropertyChanged(() => EndDate);

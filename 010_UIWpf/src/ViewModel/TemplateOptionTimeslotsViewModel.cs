@@ -99,12 +99,20 @@ namespace UI.Wpf.ViewModel
         }
 
         /// <summary>
-        /// The base reset only announces Value, so the typed properties are announced here for
+        /// The base reset only announces Value, so the cached timeslots are read again from the
+        /// reset value (as in the constructor) and the typed properties are announced here for
         /// their bindings.
         /// </summary>
         public override void ResetValue()
         {
             base.ResetValue();
+
+            _firstTimeslot = ((TimeslotOptionData)Option.Value).FirstTimeslot;
+            _lastTimeslot = ((TimeslotOptionData)Option.Value).LastTimeslot;
+            if (_lastTimeslot.Hours == 23 && _lastTimeslot.Minutes == 59 && _lastTimeslot.Seconds == 59)
+            {
+                _lastTimeslot = new TimeSpan(0, 0, 0);
+            }
 
             RaisePropertyChanged(() => FirstTimeslot);
             RaisePropertyChanged(() => LastTimeslot);

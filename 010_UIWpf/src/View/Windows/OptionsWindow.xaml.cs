@@ -31,8 +31,6 @@ namespace UI.Wpf.View.Windows
         {
             InitializeComponent();
 
-            DataContext = programOptionsViewModel;
-
             // Source tabs are built only when all three are given. The rest of the window still
             // works with just the program options view model.
             if (sourceTypes != null && calendars != null && calendarData != null)
@@ -57,7 +55,7 @@ namespace UI.Wpf.View.Windows
 
                     var icon = new Image
                     {
-                        Source = sourceType.Icon,
+                        Source = (ImageSource)sourceType.Icon,
                         Width = 24,
                         Height = 24,
                         Margin = new Thickness(0, 4, 7, 4)
@@ -129,7 +127,7 @@ namespace UI.Wpf.View.Windows
                                     // Numeric combos get a fixed, left-aligned 80 px width instead
                                     // of stretching across column 1.
                                     inputElement.Width = 80;
-                                    inputElement.HorizontalAlignment = HorizontalAlignment.Left;
+                                    inputElement.HorizontalAlignment = System.Windows.HorizontalAlignment.Left;
                                 }
 
                                 label = new Label
@@ -186,6 +184,9 @@ namespace UI.Wpf.View.Windows
                     TabControl.Items.Add(tabItem);
                 }
             }
+
+            // Set once CalendarDataSources is assigned, so the category tab, bound to it, sees it.
+            DataContext = programOptionsViewModel;
 
             // view model's password property doesn't work for some reason so we have to do some work outside the view model
             if (!string.IsNullOrEmpty(BaseViewModel.ProgramSettings.ProxySettings?.EncryptedPassword))
