@@ -76,12 +76,12 @@ namespace Pribedex.PrintableCal.Addins.CalendarSources.ExchangeOnlineSource
 					await InitializeUserAsync();
 					await InitializeCalendarsAsync();
 					// This second profile request overwrites the values InitializeUserAsync just
-					// set, so the header shows the mail address or, failing that, the principal
-					// name.
+					// set, with the same values: the principal name or, failing that, the mail
+					// address.
 					var user = await _client.Me.GetAsync(x => x.QueryParameters.Select = new[] { "displayName", "id", "mail", "userPrincipalName"});
 					_user = user;
 					AccountDisplayName = _user.DisplayName;
-					AccountMailbox = _user.Mail ?? _user.UserPrincipalName;
+					AccountMailbox = _user.UserPrincipalName ?? _user.Mail;
 				}
 				catch (Microsoft.Identity.Client.MsalClientException ex)
 				{
@@ -123,7 +123,8 @@ namespace Pribedex.PrintableCal.Addins.CalendarSources.ExchangeOnlineSource
 		public RelayCommand InitializeCommand
 		{
 			// Runs on window load and signs in silently with the first cached account, if any;
-			// with no cached account the error text shows instead.
+			// with no cached account the interactive sign-in opens, and its failure shows in the
+			// error text.
 			get { return _initializeCommand ?? (_initializeCommand = new RelayCommand(async () =>
 			{
 				try
@@ -134,6 +135,7 @@ namespace Pribedex.PrintableCal.Addins.CalendarSources.ExchangeOnlineSource
 					// stuck.
 					Mouse.OverrideCursor = Cursors.Wait;
 					var accounts = await ExchangeOnlineSource.GetAccountsAsync().ConfigureAwait(true);
+					AccountNames.Clear();
 					AccountNames.AddRange(accounts.Select(x => x.Username));
 					var client = await ExchangeOnlineSource.GetServiceClientAsync(accounts.FirstOrDefault()).ConfigureAwait(true);
 					_client = client;
@@ -327,15 +329,15 @@ namespace Pribedex.PrintableCal.Addins.CalendarSources.ExchangeOnlineSource
 		}
 
 		/// <summary>
-		/// Sets the header from the full profile; Mail can be null, so the principal name is used
-		/// instead.
+		/// Sets the header from the full profile. The principal name is the sign-in's user name, which
+		/// the account menu and the calendars' DataLocation are matched against; Mail is the fallback.
 		/// </summary>
 		private async Task InitializeUserAsync()
 		{
 			var user = await _client.Me.GetAsync();
 			_user = user;
 			AccountDisplayName = _user.DisplayName;
-			AccountMailbox = _user.Mail ?? _user.UserPrincipalName;
+			AccountMailbox = _user.UserPrincipalName ?? _user.Mail;
 		}
 	}
 }

@@ -13,7 +13,7 @@ namespace Pribedex.PrintableCal.Addins.CalendarSources.ExchangeOnlineSource
     /// Do task. Each constructor maps dates, text, categories and completion onto the common
     /// ScheduleItem fields.
     /// </summary>
-    class ExchangeOnlineScheduleItem : ScheduleItem
+    class ExchangeOnlineScheduleItem : Pribedex.PrintableCal.Common.ScheduleItem
     {
         public ExchangeOnlineScheduleItem(ICalendarSource owner, Event evt) : base(owner)
         {
@@ -79,9 +79,8 @@ namespace Pribedex.PrintableCal.Addins.CalendarSources.ExchangeOnlineSource
                 case LocationType.StreetAddress:
                 case LocationType.PostalAddress:
                     {
-                        // Empty address parts still leave their separators, so a location with
-                        // only a city prints as ", City,", and Trim only removes outer spaces.
-                        Location = $"{evt.Location.Address.Street}, {evt.Location.Address.City}, {evt.Location.Address.State} {evt.Location.Address.PostalCode} {evt.Location.Address.CountryOrRegion}".Trim();
+                        // "Street, City, State PostalCode Country"; empty parts are left out with their separators.
+                        Location = string.Join(", ", new[] { evt.Location.Address.Street, evt.Location.Address.City, string.Join(" ", new[] { evt.Location.Address.State, evt.Location.Address.PostalCode, evt.Location.Address.CountryOrRegion }.Where(x => !string.IsNullOrWhiteSpace(x)).Select(x => x.Trim())) }.Where(x => !string.IsNullOrWhiteSpace(x)).Select(x => x.Trim()));
                         break;
                     }
                 case LocationType.GeoCoordinates:

@@ -121,7 +121,7 @@ namespace Pribedex.PrintableCal.Addins.CalendarSources.ExchangeOnlineSource
             {
                 authResult = await app.AcquireTokenInteractive(_scopes)
                     .WithAccount(account)
-                    .WithPrompt(Prompt.SelectAccount)
+                    .WithPrompt(Microsoft.Identity.Client.Prompt.SelectAccount)
                     .ExecuteAsync();
             }
 
@@ -130,7 +130,10 @@ namespace Pribedex.PrintableCal.Addins.CalendarSources.ExchangeOnlineSource
                 // The client is tied to this one token result, so a new client must be created
                 // after the token expires.
                 var authProvider = new Microsoft.Kiota.Abstractions.Authentication.BaseBearerTokenAuthenticationProvider(new TokenProvider(authResult));
-                graphClient = new GraphServiceClient(authProvider);
+                // The service root is read from GRAPH_API_URL and defaults to Graph v1.0. Requests go
+                // through HttpClientHandler: Graph's default on .NET Framework, WinHttpHandler, needs
+                // Windows' winhttp.dll and does not run under Mono.
+                graphClient = new GraphServiceClient(GraphClientFactory.Create(finalHandler: new System.Net.Http.HttpClientHandler()), authProvider, Environment.GetEnvironmentVariable("GRAPH_API_URL") ?? "https://graph.microsoft.com/v1.0");
             }
             
             return graphClient;
@@ -366,9 +369,9 @@ namespace Pribedex.PrintableCal.Addins.CalendarSources.ExchangeOnlineSource
                     {
                         ICalendarSource newCalendar = new ExchangeOnlineSource()
                         {
+                            CalendarName = calendar.Name,
                             ItemAppearance = ToAppearance(calendar.Color),
                             CalendarId = calendar.Id,
-                            CalendarName = calendar.Name,
                             DataLocation = calendar.MailboxName,
                             IsSelected = true,
                             GroupId = calendar.GroupId,
@@ -382,6 +385,12 @@ namespace Pribedex.PrintableCal.Addins.CalendarSources.ExchangeOnlineSource
             }
 
             return result;
+        }
+
+        public bool UpdateCredentials(ICalendarCollection calendars)
+        {
+            // Always throws: sign-in is renewed by GetServiceClientAsync when items are loaded.
+            throw new NotSupportedException();
         }
 
         // Internal
