@@ -1,22 +1,25 @@
-// The host's part, first form: what Excel and the add-in's host code do around a calendar
-// generation, done with the stand-ins. It starts the Todoist stand-in with todoist.json, builds the
-// calendar collection with a Todoist calendar composed through MEF, opens the template file of the
-// style given in the Excel stand-in, generates the calendar from the month given, saves the
-// workbook and prints where the items landed.
+// The host's part: what Excel does around the Excel add-in (007), done with the stand-ins. It starts
+// the Todoist stand-in with todoist.json, creates Excel's application and a workbook, and starts the
+// add-in as Excel does: the add-in made with VSTO's factory and Excel's services, then VSTO's start
+// calls (this Excel shows no ribbon). Then, as the user would in the add-in's panes, it adds a
+// Todoist calendar (the add-calendar dialog), sets the template's start month and chooses the
+// template of the style given (Create Calendar), and runs the add-in's own calendar generation on
+// that workbook with the program's status. It saves the workbook (SpreadsheetML 2003) and prints
+// the cells where the items landed.
 //
 //     mono Example.exe "Year - Months as Rows" 2025-01 out.xml
 using System;
 using System.Collections.Generic;
-using System.ComponentModel.Composition.Hosting;
+using System.ComponentModel.Design;
 using System.Drawing;
 using System.Globalization;
 using System.IO;
 using System.Linq;
-using System.Reflection;
 using Microsoft.Office.Interop.Excel;
+using Microsoft.Office.Tools.Excel;
 using Pribedex.PrintableCal.Common;
-using Pribedex.PrintableCal.Data;
 using Pribedex.PrintableCal.Interfaces;
+using PrintableCalExcel;
 using Todoist.Server;
 using Application = Microsoft.Office.Interop.Excel.Application;
 
@@ -33,58 +36,46 @@ namespace Example
             }
             string style = args[0];
             DateTime start = DateTime.ParseExact(args[1], new[] { "yyyy-MM", "yyyy-MM-dd" }, CultureInfo.InvariantCulture, DateTimeStyles.None);
-            string folder = AppDomain.CurrentDomain.BaseDirectory;
 
-            TodoistData account = TodoistData.Load(Path.Combine(folder, "todoist.json"));
+            TodoistData account = TodoistData.Load(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "todoist.json"));
             using (var server = new TodoistServer(account))
             {
                 Environment.SetEnvironmentVariable("TODOIST_API_URL", server.BaseAddress);
 
-                // The calendar source, found by its SourceName among the MEF exports, and set up as
-                // the add dialog sets up a checked project.
-                var sources = new CompositionContainer(SourceCatalog(Path.Combine(folder, "Pribedex.PrintableCal.Addins.CalendarSources.TodoistSource.dll")));
-                ICalendarSource calendar = sources.GetExports<ICalendarSource, ICalendarSourceType>()
-                    .Single(export => export.Metadata.SourceName == "Todoist").Value.Create();
+                var excel = new Application();
+                Workbook workbook = excel.Workbooks.Add();
+                var services = new ServiceContainer();
+                services.AddService(typeof(Application), excel);
+                var addIn = new ThisAddIn(new ApplicationFactory(), services);
+                addIn.Initialize();
+                addIn.FinishInitialization();
+
+                ITemplate template = addIn.Templates.SingleOrDefault(export => export.Metadata.Style == style)?.Value;
+                if (template == null)
+                {
+                    Console.Error.WriteLine("No template of the style '" + style + "'. Styles: " +
+                        string.Join(", ", addIn.Templates.Select(export => "'" + export.Metadata.Style + "'")));
+                    return 2;
+                }
+
+                ICalendarSource calendar = addIn.Session.Sources.Single(export => export.Metadata.SourceName == "Todoist").Value.Create();
                 calendar.ItemAppearance = new Appearance { BackgroundColor = ColorTranslator.FromHtml("#158fad"), BorderColor = ColorTranslator.FromHtml("#0b4a5a"), ForeColor = Color.White };
                 calendar.CalendarId = account.Projects[0].Id.ToString(CultureInfo.InvariantCulture);
                 calendar.CalendarName = account.Projects[0].Name;
                 calendar.IsSelected = true;
                 calendar.DataLocation = "me@example.com";
                 calendar.LoadSettings(new Dictionary<string, object> { { "ApiToken", account.Token } });
-                var calendars = new CalendarCollection();
-                calendars.Add(calendar);
+                addIn.Session.Calendars.Add(calendar);
 
-                var templates = new CompositionContainer(new AggregateCatalog(
-                    Directory.GetFiles(folder, "Pribedex.PrintableCal.Addins.Templates.*.dll").Select(file => new AssemblyCatalog(file))));
-                ITemplate template = templates.GetExports<ITemplate, ITemplateType>().SingleOrDefault(export => export.Metadata.Style == style)?.Value;
-                if (template == null)
-                {
-                    Console.Error.WriteLine("No template of the style '" + style + "'. Styles: " +
-                        string.Join(", ", templates.GetExports<ITemplate, ITemplateType>().Select(export => "'" + export.Metadata.Style + "'")));
-                    return 2;
-                }
                 template.TemplateOptions.First(option => option.Value is DateTime).Value = start;
-
-                Workbook workbook = new Application().Workbooks.Open(Path.Combine(folder, "templates", style.Replace('/', '-') + ".xltp"));
-                template.Generate(workbook, calendars, new Status());
+                addIn.Session.Settings.DefaultTemplateTitle = style;
+                addIn.Session.GenerateCalendar(excel, workbook, new Status());
                 workbook.SaveAs(args[2]);
                 Console.WriteLine("Wrote " + workbook.FullName);
 
                 Report(workbook, calendar.Items);
             }
             return 0;
-        }
-
-        /// <summary>
-        /// The types of a source assembly. Mono has no WPF, so the types of the add dialog's window
-        /// cannot load here; the catalog holds the others, as an AssemblyCatalog would under Windows.
-        /// </summary>
-        private static TypeCatalog SourceCatalog(string path)
-        {
-            Type[] types;
-            try { types = Assembly.LoadFrom(path).GetTypes(); }
-            catch (ReflectionTypeLoadException ex) { types = ex.Types.Where(type => type != null).ToArray(); }
-            return new TypeCatalog(types);
         }
 
         /// <summary>Prints each cell whose value or comment names one of the items.</summary>

@@ -29,6 +29,7 @@ namespace PrintableCalExcel
         private int _largeButtonSize;
         private ProgramSettings _programSettings;
         private PurchaseViewModel _purchaseViewModel;
+        public LicensingViewModel License { get; set; }
         /// <summary>
         /// Reflects and drives the Create Calendar pane. Setting it to true hides every other
         /// PrintableCal pane, so only one pane is open at a time.
@@ -728,9 +729,9 @@ namespace PrintableCalExcel
                     }
                     groupAbout.Label = licenseType.GetDescription();
 
-                    // A full license has nothing left to upgrade to, so the button is hidden.
+                    // An Ultimate license has nothing left to upgrade to, so the button is hidden.
                     // Every other license type shows it with the upgrade wording.
-                    if (licenseType == LicenseType.Full)
+                    if (licenseType == LicenseType.Ultimate)
                     {
                         buttonUpgrade.Visible = false;
                     }

@@ -36,6 +36,9 @@ namespace PrintableCalPowerPoint {
         internal RibbonGroup groupInsert;
         internal RibbonGroup groupTemplates;
         internal RibbonGroup groupAbout;
+        internal RibbonToggleButton toggleButtonShow, toggleButtonDatePicker, toggleButtonMiniCalendar, toggleButtonLegend;
+        internal RibbonButton buttonQuickCalendar, buttonCustomize, buttonImportTemplate, buttonUpgrade, buttonOptions, buttonGetVueMinder, buttonAbout, buttonActivate, buttonHelp;
+        internal RibbonMenu menuRecentTemplates;
         private System.Windows.Forms.Timer timerRefresh;
 
         #endregion Private Fields
@@ -412,7 +415,7 @@ namespace PrintableCalPowerPoint {
 
         private async void buttonCustomize_Click(object sender, RibbonControlEventArgs e) {
             try {
-                if(!LicenseValidator.Instance.IsFeatureAvailable(FeatureType.CustomizeTemplates)) {
+                if(!LicenseValidator.Instance.IsFeatureAvailable(FeatureType.CustomizeTemplate)) {
                     await UpgradeAsync("The ability to customize templates is not available in " + EnumUtils.GetDescription(LicenseValidator.Instance.LicenseType) + ". Would you like to upgrade?");
                     return;
                 }
@@ -446,7 +449,7 @@ namespace PrintableCalPowerPoint {
 
         private async void buttonImportTemplate_Click(object sender, RibbonControlEventArgs e) {
             try {
-                if(!LicenseValidator.Instance.IsFeatureAvailable(FeatureType.ImportTemplates)) {
+                if(!LicenseValidator.Instance.IsFeatureAvailable(FeatureType.ImportTemplate)) {
                     await UpgradeAsync("The ability to import templates is not available in " + EnumUtils.GetDescription(LicenseValidator.Instance.LicenseType) + ". Would you like to upgrade?");
                     return;
                 }
@@ -493,7 +496,7 @@ namespace PrintableCalPowerPoint {
         /// </summary>
         private void CreateCalendarTaskPane_VisibleChanged(object sender, EventArgs e) {
             try {
-                CustomTaskPane taskPane = (CustomTaskPane)sender;
+                Microsoft.Office.Tools.CustomTaskPane taskPane = (Microsoft.Office.Tools.CustomTaskPane)sender;
                 if(taskPane.Visible)
                     ((BaseSelectableTemplateViewModel)((CreateCalendarPaneControl)taskPane.Control).CreateCalendar).IsExampleCarouselVisible = _programSettings.ShowExampleCarousel;
             } catch(Exception ex) {
@@ -562,7 +565,7 @@ namespace PrintableCalPowerPoint {
         /// <summary>
         /// During a trial the timer repeats the refresh every 60000 ms (one minute), so the expiry
         /// text stays current. Stop then Start restarts the countdown on each call. Outside a trial
-        /// the timer is stopped, and PlanD hides Upgrade entirely.
+        /// the timer is stopped, and Ultimate hides Upgrade entirely.
         /// </summary>
         private void RefreshVisibleButtons() {
             if(_isInitialized) {
@@ -593,7 +596,7 @@ namespace PrintableCalPowerPoint {
                         default: buttonUpgrade.Image = Properties.Resources.upgrade; break;
                     }
                     groupAbout.Label = EnumUtils.GetDescription(value);
-                    if(value == LicenseType.PlanD) {
+                    if(value == LicenseType.Ultimate) {
                         buttonUpgrade.Visible = false;
                     } else {
                         buttonUpgrade.Visible = true;
@@ -899,6 +902,7 @@ namespace PrintableCalPowerPoint {
             this.RibbonType = "Microsoft.PowerPoint.Presentation";
             this.Tabs.Add(this.tabPrintableCal);
             this.Load += new RibbonUIEventHandler(this.PrintableCalRibbon_Load);
+            this.Close += new EventHandler(this.PrintableCalRibbon_Close);
             this.tabPrintableCal.ResumeLayout(false);
             this.tabPrintableCal.PerformLayout();
             this.groupGenerate.ResumeLayout(false);

@@ -20,6 +20,13 @@ namespace PrintableCalWord
 {
 	public partial class PrintableCalRibbon
 	{
+		private ProgramSettings _programSettings;
+		private PurchaseViewModel _purchaseViewModel;
+		private AboutViewModel _aboutViewModel;
+		private ActivateLicenseWindow _activateLicenseWindow;
+		private bool _isInitialized;
+		private int _largeButtonSize;
+		public LicensingViewModel License { get; set; }
 		/// <summary>
 		/// At most one of the four task panes is shown at a time. This property drives the Create
 		/// Calendar pane and its ribbon toggle together.
@@ -325,14 +332,14 @@ namespace PrintableCalWord
 
 		/// <summary>
 		/// restriction replaces the purchase window's intro text when it is not empty. Affiliate
-		/// builds send users without a subscription, or with a trial one, to a web page instead of
+		/// builds send users without a subscription, or with an unlicensed one, to a web page instead of
 		/// the window.
 		/// </summary>
 		public async Task UpgradeAsync(string restriction = "")
 		{
 			if (Licensing.IsAffiliate)
 			{
-				if (License?.Subscription == null || License.Subscription.LicenseType == LicenseType.Trial)
+				if (License?.Subscription == null || License.Subscription.LicenseType == LicenseType.None)
 				{
 					ProcessUtils.OpenWebPage("https://www.calendar-vendor.example/License");
 					return;
@@ -664,7 +671,7 @@ namespace PrintableCalWord
 		/// <summary>
 		/// While on trial, the timer re-runs this method every 60 seconds to keep the expiry text
 		/// current. Otherwise the timer is stopped, and the upgrade button is hidden only for
-		/// ProPlus.
+		/// Ultimate.
 		/// </summary>
 		private void RefreshVisibleButtons()
 		{
@@ -727,7 +734,7 @@ namespace PrintableCalWord
 					}
 
 					groupAbout.Label = licenseType.GetDescription();
-					if (licenseType == LicenseType.ProPlus)
+					if (licenseType == LicenseType.Ultimate)
 					{
 						buttonUpgrade.Visible = false;
 					}

@@ -96,14 +96,21 @@ namespace Pribedex.PrintableCal.Common
         }
 
         /// <summary>
-        /// Writes a month calendar of the date's month at the cell named "MiniCalendar": the month,
-        /// a row of day initials from the culture's first day of the week, and six weeks of day
-        /// numbers. A template without that name gets no mini calendar.
+        /// Writes a month calendar of the date's month at the cell named "MiniCalendar". A template
+        /// without that name gets no mini calendar.
         /// </summary>
         public static void InsertMiniMonthCalendar(Names names, Workbook workbook, DateTime date)
         {
             Range anchor = GetNamedRange(names, "MiniCalendar");
-            if (anchor == null) return;
+            if (anchor != null) InsertMiniMonthCalendar(anchor, date);
+        }
+
+        /// <summary>
+        /// Writes a month calendar of the date's month at the cell: the month, a row of day initials
+        /// from the culture's first day of the week, and six weeks of day numbers.
+        /// </summary>
+        public static void InsertMiniMonthCalendar(Range anchor, DateTime date)
+        {
             Worksheet worksheet = anchor.Worksheet;
             int row = anchor.Row, column = anchor.Column;
             DateTimeFormatInfo format = DateTimeFormatInfo.CurrentInfo;

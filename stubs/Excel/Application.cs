@@ -19,13 +19,19 @@ namespace Microsoft.Office.Interop.Excel
         public Workbook ActiveWorkbook { get; internal set; }
         public dynamic ActiveSheet => ActiveWorkbook?.Active;
 
-        // The stand-in keeps no selection: the active cell is A1 of the active sheet.
-        public Range ActiveCell => ActiveWorkbook?.Active == null ? null : new Range(ActiveWorkbook.Active, new Rect(1, 1, 1, 1));
+        // The active sheet's active cell: the cell last selected there (Range.Select), at first A1.
+        public Range ActiveCell => ActiveWorkbook?.Active?.ActiveCell;
 
         public bool ScreenUpdating { get; set; } = true;
         public bool DisplayAlerts { get; set; } = true;
         public bool Visible { get; set; }
         public string Version => "16.0";
+
+        // The stand-in has no window: 0, no window handle.
+        public int Hwnd => 0;
+
+        // The stand-in has no keyboard: keys sent go nowhere.
+        public void SendKeys(object Keys, object Wait = null) { }
     }
 
     public class Workbooks

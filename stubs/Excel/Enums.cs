@@ -20,6 +20,8 @@ namespace Microsoft.Office.Interop.Excel
     public enum XlSheetVisibility { xlSheetVisible = -1, xlSheetHidden = 0, xlSheetVeryHidden = 2 }
 
     public enum XlColorIndex { xlColorIndexNone = -4142 }
+
+    public enum XlFileFormat { xlXMLSpreadsheet = 46 }
 }
 
 namespace Microsoft.Office.Core

@@ -222,6 +222,15 @@ namespace Microsoft.Office.Interop.Excel
         // Characters[Start, Length]: a run of the top-left cell's text (1-based Start), whose font can be made bold.
         public CharactersAccessor Characters => new CharactersAccessor(this);
 
+        // Activates the sheet and makes the range's top-left cell its active cell.
+        public object Select()
+        {
+            var r = Rect;
+            _ws.Activate();
+            _ws.ActiveCell = new Range(_ws, new Rect(r.R1, r.C1, r.R1, r.C1));
+            return true;
+        }
+
         public Comment Comment { get { var r = Rect; return _ws.GetCell(r.R1, r.C1)?.Comment; } }
 
         public void ClearComments()
@@ -294,10 +303,12 @@ namespace Microsoft.Office.Interop.Excel
         }
 
         // Copies values, formats, comments and merged areas (and row heights / column widths of entire rows / columns);
-        // a destination that is a multiple of the source's size is filled with repeated copies.
+        // a destination that is a multiple of the source's size is filled with repeated copies. Without a destination,
+        // the range goes onto the clipboard (OfficeClipboard).
         public void Copy(object Destination = null)
         {
-            if (!(Destination is Range d)) throw new NotSupportedException("The Excel stand-in has no clipboard: give a destination range.");
+            if (Xl.IsMissing(Destination)) { OfficeClipboard.Range = this; return; }
+            if (!(Destination is Range d)) throw new NotSupportedException("The Excel stand-in copies to a range or to the clipboard.");
             _ws.CopyTo(Rect, d.Worksheet, d.Rect);
         }
 

@@ -1,4 +1,4 @@
-// Stand-in for the Excel object model (Microsoft.Office.Interop.Excel): Workbook, its sheets and its Normal style.
+// Stand-in for the Excel object model (Microsoft.Office.Interop.Excel): Workbook, its sheets, its Normal style and its document properties.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -34,8 +34,10 @@ namespace Microsoft.Office.Interop.Excel
         public string Name { get; internal set; }
         public string FullName { get; internal set; }
 
-        // Writes the workbook as SpreadsheetML 2003 (the XML spreadsheet format).
-        public void SaveAs(string Filename)
+        public dynamic BuiltinDocumentProperties => new Microsoft.Office.Core.DocumentProperties(this);
+
+        // Writes the workbook as SpreadsheetML 2003 (the XML spreadsheet format), whatever FileFormat says.
+        public void SaveAs(string Filename, object FileFormat = null)
         {
             var path = Path.GetFullPath(Filename);
             SpreadsheetML.Write(this, path);

@@ -313,16 +313,20 @@ namespace Microsoft.Office.Interop.Excel
 
         public void Activate() => Book.Active = this;
 
+        private Range _activeCell;
+        internal Range ActiveCell { get => _activeCell ?? new Range(this, new Rect(1, 1, 1, 1)); set => _activeCell = value; }
+
         public void Copy(object Before = null, object After = null)
         {
             Worksheet anchor;
             int at;
             if (!Xl.IsMissing(After)) { anchor = (Worksheet)After; at = anchor.Index; }
             else if (!Xl.IsMissing(Before)) { anchor = (Worksheet)Before; at = anchor.Index - 1; }
-            else throw new NotSupportedException("The Excel stand-in copies a sheet only within its workbook (give Before or After).");
-            if (anchor.Book != Book) throw new NotSupportedException("The Excel stand-in copies a sheet only within its workbook.");
+            else throw new NotSupportedException("The Excel stand-in copies a sheet only next to another (give Before or After).");
 
-            var copy = new Worksheet(Book, CopyName()) { DefaultRowHeight = DefaultRowHeight, DefaultColWidth = DefaultColWidth, _visible = _visible };
+            // Into another workbook the copy keeps its name when that is free there, as in Excel.
+            var book = anchor.Book;
+            var copy = new Worksheet(book, book != Book && book.FindSheet(_name) == null ? _name : CopyName(book)) { DefaultRowHeight = DefaultRowHeight, DefaultColWidth = DefaultColWidth, _visible = _visible };
             foreach (var kv in CellMap) copy.CellMap[kv.Key] = kv.Value.Clone();
             copy.Merges.AddRange(Merges);
             foreach (var kv in RowHeights) copy.RowHeights[kv.Key] = kv.Value;
@@ -330,23 +334,23 @@ namespace Microsoft.Office.Interop.Excel
             copy.PageSetup.CopyFrom(PageSetup);
             copy.HPageBreaks.Rows.AddRange(HPageBreaks.Rows);
             foreach (var s in Shapes.List) copy.Shapes.List.Add(s.Clone());
-            Book.SheetList.Insert(at, copy);
+            book.SheetList.Insert(at, copy);
 
             // Sheet-level names move to the copy; workbook-level names on this sheet get a sheet-level twin on the copy, as in Excel.
             foreach (var n in Names.List) copy.Names.CopyOf(n, this, copy);
             foreach (var n in Book.Names.List)
                 if (n.Ref != null && n.Ref.Worksheet == this && copy.Names.Find(n.Name) == null) copy.Names.CopyOf(n, this, copy);
-            Book.Active = copy;
+            book.Active = copy;
         }
 
-        private string CopyName()
+        private string CopyName(Workbook book)
         {
             var baseName = Regex.Replace(_name, @" \(\d+\)$", "");
             for (var n = 2; ; n++)
             {
                 var suffix = " (" + n + ")";
                 var candidate = (baseName.Length + suffix.Length > 31 ? baseName.Substring(0, 31 - suffix.Length) : baseName) + suffix;
-                if (Book.FindSheet(candidate) == null) return candidate;
+                if (book.FindSheet(candidate) == null) return candidate;
             }
         }
 
