@@ -308,5 +308,20 @@ namespace Tests
             Assert.Equal(new[] { "Due" }, Listed(false, false, false));
             Assert.Equal(new[] { "Overdue", "Due" }, Listed(false, true, true, lastRow: 4));
         }
+    
+        [Fact]
+        public void AnEditedTimeslotOptionIsRestoredToItsDefault()
+        {
+            ITemplateOption option = Host.Template("Week - Columns with Task List").TemplateOptions.Single(x => x.Label == "Timeslots:");
+            var timeslots = (TimeslotOptionData)option.Value;
+            TimeSpan firstByDefault = timeslots.FirstTimeslot;
+
+            timeslots.FirstTimeslot = firstByDefault.Add(TimeSpan.FromHours(1));
+            Assert.False(option.IsDefault);
+            option.ResetValue();
+
+            Assert.Equal(firstByDefault, ((TimeslotOptionData)option.Value).FirstTimeslot);
+            Assert.True(option.IsDefault);
+        }
     }
 }

@@ -39,7 +39,7 @@ namespace Pribedex.PrintableCal.Common
     /// <summary>The value of a TemplateOptionDateRange. Serializable, because option values are kept
     /// with the template settings as serialized bytes.</summary>
     [Serializable]
-    public class DateRangeOptionData
+    public class DateRangeOptionData : ICloneable
     {
         public DateRangeOptionData(DateTime startDate, DateTime endDate)
         {
@@ -49,5 +49,11 @@ namespace Pribedex.PrintableCal.Common
 
         public DateTime StartDate { get; set; }
         public DateTime EndDate { get; set; }
+
+        public object Clone() => MemberwiseClone();
+
+        public override bool Equals(object obj) => obj is DateRangeOptionData other && StartDate == other.StartDate && EndDate == other.EndDate;
+
+        public override int GetHashCode() => StartDate.GetHashCode() ^ EndDate.GetHashCode();
     }
 }

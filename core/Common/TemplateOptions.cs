@@ -14,7 +14,7 @@ namespace Pribedex.PrintableCal.Common
         {
             Label = label;
             DefaultValue = defaultValue;
-            Value = defaultValue;
+            Value = CopyOf(defaultValue);
             IsPersistent = isPersistent;
             DependencyLabel = dependentOn ?? "";
             DependencyValue = dependentValue;
@@ -30,7 +30,13 @@ namespace Pribedex.PrintableCal.Common
 
         public void ResetValue()
         {
-            Value = DefaultValue;
+            Value = CopyOf(DefaultValue);
+        }
+
+        /// <summary>A value that is edited in place, such as the timeslots, is a copy, so editing it leaves the default as it was.</summary>
+        private static object CopyOf(object value)
+        {
+            return value is ICloneable cloneable ? cloneable.Clone() : value;
         }
     }
 
@@ -139,7 +145,7 @@ namespace Pribedex.PrintableCal.Common
     }
 
     [Serializable]
-    public class TimeslotOptionData
+    public class TimeslotOptionData : ICloneable
     {
         public TimeslotOptionData()
             : this(new TimeSpan(7, 0, 0), new TimeSpan(19, 0, 0), TimeSpan.FromMinutes(30))
@@ -156,6 +162,13 @@ namespace Pribedex.PrintableCal.Common
         public TimeSpan FirstTimeslot { get; set; }
         public TimeSpan LastTimeslot { get; set; }
         public TimeSpan TimeslotLength { get; set; }
+
+        public object Clone() => MemberwiseClone();
+
+        public override bool Equals(object obj) =>
+            obj is TimeslotOptionData other && FirstTimeslot == other.FirstTimeslot && LastTimeslot == other.LastTimeslot && TimeslotLength == other.TimeslotLength;
+
+        public override int GetHashCode() => FirstTimeslot.GetHashCode() ^ LastTimeslot.GetHashCode() ^ TimeslotLength.GetHashCode();
     }
 
     /// <summary>A month, kept as the first day of that month.</summary>
