@@ -1,15 +1,15 @@
 // The part of ThisAddIn that VSTO generates for an Excel add-in: the entry that Excel calls, the
-// Globals, and the ribbon collection.
+// Globals, and the ribbon collection. Its base is OfficeAddIn (ui/), on VSTO's AddInBase,
+// where the task panes and the Startup handler are.
 using System;
-using Microsoft.Office.Tools;
 using Microsoft.Office.Tools.Excel;
 using Microsoft.Office.Tools.Ribbon;
+using Pribedex.PrintableCal.UI;
 
 namespace PrintableCalExcel
 {
-    public sealed partial class ThisAddIn : AddInBase
+    public sealed partial class ThisAddIn : OfficeAddIn
     {
-        internal CustomTaskPaneCollection CustomTaskPanes;
         internal Microsoft.Office.Interop.Excel.Application Application;
 
         public ThisAddIn(ApplicationFactory factory, IServiceProvider serviceProvider)
@@ -23,13 +23,6 @@ namespace PrintableCalExcel
             base.Initialize();
             Application = GetHostItem<Microsoft.Office.Interop.Excel.Application>(typeof(Microsoft.Office.Interop.Excel.Application), "Application");
             Globals.ThisAddIn = this;
-            CustomTaskPanes = new CustomTaskPaneCollection();
-        }
-
-        public override void FinishInitialization()
-        {
-            Startup += ThisAddIn_Startup;
-            base.FinishInitialization();
         }
 
         protected override RibbonBase[] CreateRibbonObjects() => new RibbonBase[] { new PrintableCalRibbon() };

@@ -1,15 +1,16 @@
 // The part of ThisAddIn that VSTO generates for a PowerPoint add-in: the entry that PowerPoint
 // calls, the Globals, and the ribbon collection, with the ribbon's property that a ribbon designer
-// file adds (this ribbon has none).
+// file adds (this ribbon has none). Its base is PastingAddIn (ui/), on VSTO's AddInBase through
+// OfficeAddIn, where the task panes and the Startup handler are.
 using System;
 using Microsoft.Office.Tools;
 using Microsoft.Office.Tools.Ribbon;
+using Pribedex.PrintableCal.UI;
 
 namespace PrintableCalPowerPoint
 {
-    public sealed partial class ThisAddIn : AddInBase
+    public sealed partial class ThisAddIn : PastingAddIn<Microsoft.Office.Interop.PowerPoint.Slide>
     {
-        internal CustomTaskPaneCollection CustomTaskPanes;
         internal Microsoft.Office.Interop.PowerPoint.Application Application;
 
         public ThisAddIn(Factory factory, IServiceProvider serviceProvider)
@@ -23,13 +24,6 @@ namespace PrintableCalPowerPoint
             base.Initialize();
             Application = GetHostItem<Microsoft.Office.Interop.PowerPoint.Application>(typeof(Microsoft.Office.Interop.PowerPoint.Application), "Application");
             Globals.ThisAddIn = this;
-            CustomTaskPanes = new CustomTaskPaneCollection();
-        }
-
-        public override void FinishInitialization()
-        {
-            Startup += ThisAddIn_Startup;
-            base.FinishInitialization();
         }
 
         protected override RibbonBase[] CreateRibbonObjects() => new RibbonBase[] { new PrintableCalRibbon() };

@@ -1,15 +1,15 @@
 // The part of ThisAddIn that VSTO generates for a Word add-in: the entry that Word calls, the
-// Globals, and the ribbon collection.
+// Globals, and the ribbon collection. Its base is PastingAddIn (ui/), on VSTO's AddInBase through
+// OfficeAddIn, where the task panes and the Startup handler are.
 using System;
-using Microsoft.Office.Tools;
 using Microsoft.Office.Tools.Ribbon;
 using Microsoft.Office.Tools.Word;
+using Pribedex.PrintableCal.UI;
 
 namespace PrintableCalWord
 {
-    public sealed partial class ThisAddIn : AddInBase
+    public sealed partial class ThisAddIn : PastingAddIn<Microsoft.Office.Interop.Word.Selection>
     {
-        internal CustomTaskPaneCollection CustomTaskPanes;
         internal Microsoft.Office.Interop.Word.Application Application;
 
         public ThisAddIn(ApplicationFactory factory, IServiceProvider serviceProvider)
@@ -23,13 +23,6 @@ namespace PrintableCalWord
             base.Initialize();
             Application = GetHostItem<Microsoft.Office.Interop.Word.Application>(typeof(Microsoft.Office.Interop.Word.Application), "Application");
             Globals.ThisAddIn = this;
-            CustomTaskPanes = new CustomTaskPaneCollection();
-        }
-
-        public override void FinishInitialization()
-        {
-            Startup += ThisAddIn_Startup;
-            base.FinishInitialization();
         }
 
         protected override RibbonBase[] CreateRibbonObjects() => new RibbonBase[] { new PrintableCalRibbon() };

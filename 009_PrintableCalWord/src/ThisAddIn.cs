@@ -1,29 +1,17 @@
 using System;
 using System.Collections.Generic;
-using System.Linq;
-using System.Windows.Forms;
-using System.Windows.Interop;
 using Microsoft.Office.Interop.Word;
-using Microsoft.Office.Tools;
-using Pribedex.PrintableCal.Common;
+using Microsoft.Office.Tools.Ribbon;
 using Pribedex.PrintableCal.Data;
-using Pribedex.PrintableCal.Data.Utilities;
-using Pribedex.PrintableCal.Interfaces;
-using Pribedex.PrintableCal.UI;
-using UI.Wpf.View.Windows;
 using UI.Wpf.ViewModel;
-using Excel = Microsoft.Office.Interop.Excel;
-using Window = System.Windows.Window;
 
 namespace PrintableCalWord
 {
     /// <summary>
-    /// The Word add-in, as Word calls it. At start it takes up its session: the settings, the
-    /// licence, the saved calendars, and the templates and calendar sources composed through MEF.
-    /// When Word shows its ribbon, it initializes the ribbon and shows the Welcome or Trial window
-    /// as the licence state calls for. It gives the ribbon its task panes, the generation and the
-    /// dialogs. Calendars, mini calendars and legends are made in a hidden Excel workbook and
-    /// pasted into the document at the selection; a date is typed there.
+    /// The Word add-in, as Word calls it: the start, the panes, the generation and the dialogs that
+    /// the three add-ins share (OfficeAddIn). Calendars, mini calendars and legends are made in a
+    /// hidden Excel workbook and pasted into the document at the selection (PastingAddIn); a date
+    /// is typed there.
     /// </summary>
     public partial class ThisAddIn
     {
@@ -35,143 +23,38 @@ namespace PrintableCalWord
             [PasteFormatType.Html] = WdPasteDataType.wdPasteHTML
         };
 
-        private Excel.Application _excel;
+        protected override RibbonBase Ribbon => Globals.Ribbons.PrintableCalRibbon;
 
-        public AddInSession Session { get; private set; }
+        protected override int Hwnd => Application.ActiveWindow.Hwnd;
 
-        public IEnumerable<Lazy<ITemplate, ITemplateType>> Templates => Session?.Templates;
-
-        /// <summary>The Excel the calendars are made in, started unseen on first use.</summary>
-        public Excel.Application ExcelApplication => _excel ?? (_excel = new Excel.Application());
-
-        private void ThisAddIn_Startup(object sender, EventArgs e)
+        protected override void InitializeRibbon(ProgramSettings settings, LicensingViewModel license)
         {
-            Session = new AddInSession();
-            // Word makes the ribbon only when it shows its UI; without it there is nothing to show.
-            if (Globals.Ribbons.PrintableCalRibbon != null) StartUI();
+            Globals.Ribbons.PrintableCalRibbon.Initialize(settings, license);
         }
 
-        private void StartUI()
-        {
-            Globals.Ribbons.PrintableCalRibbon.Initialize(Session.Settings, Session.License);
-            ActivateLicenseViewModel.ShowProxyOptionsCommanded += (sender, e) => ShowOptions(ProgramOptionsViewModel.ProxyServerTabIndex);
-            if (Session.License.IsNewInstallation)
-                ShowDialog(new WelcomeWindow(Session.License.Welcome));
-            else if (Session.License.Trial != null && !Session.Settings.SuppressNag)
-                ShowDialog(new TrialWindow(Session.License.Trial));
-        }
-
-        /// <summary>The pane of the title, made on first asking when create is true; otherwise null until then.</summary>
-        public CustomTaskPane GetTaskPane(string title, bool create)
-        {
-            CustomTaskPane pane = CustomTaskPanes.FirstOrDefault(x => x.Title == title);
-            return pane != null || !create ? pane : CustomTaskPanes.Add(CreatePaneControl(title), title);
-        }
-
-        private UserControl CreatePaneControl(string title)
-        {
-            switch (title)
-            {
-                case "PrintableCal - Create Calendar":
-                    return new CreateCalendarPaneControl(new CreateCalendarViewModel(Templates, DataUtils.GetTemplateFiles(), AddInType.Print), GenerateCalendar, CustomizeTemplate);
-                case "PrintableCal - Insert Date":
-                    return new InsertDatePaneControl(new InsertDateViewModel(false), InsertDate);
-                case "PrintableCal - Insert Mini Calendar":
-                    return new InsertMiniCalendarPaneControl(new InsertMiniCalendarViewModel(), InsertMiniCalendar);
-                case "PrintableCal - Insert Legend":
-                    var calendars = new CalendarDataSourcesViewModel(Session.Sources, Session.Calendars, Session.CalendarData, new CategoriesViewModel());
-                    return new InsertLegendPaneControl(new InsertLegendViewModel(calendars, false), InsertLegend);
-                default:
-                    throw new ArgumentException("There is no pane '" + title + "'.", nameof(title));
-            }
-        }
-
-        /// <summary>Generates the calendar of the template chosen last and pastes it at the selection, showing the status window meanwhile.</summary>
-        public void GenerateCalendar()
-        {
-            var status = new Status();
-            var window = new StatusWindow(status);
-            window.Show();
-            try
-            {
-                Excel.Workbook workbook = Session.GenerateCalendar(ExcelApplication, null, status);
-                if (workbook != null) Paste(workbook, Session.Settings.PasteFormatType);
-                RefreshQuickCalendarMenu();
-            }
-            finally
-            {
-                window.Close();
-            }
-        }
-
-        /// <summary>Pastes the cells of each sheet at the selection in the format, a page break between sheets, and closes the workbook.</summary>
-        public void Paste(Excel.Workbook workbook, PasteFormatType format)
-        {
-            foreach (Excel.Worksheet sheet in workbook.Sheets)
-            {
-                if (sheet.Index > 1) Application.Selection.InsertBreak(WdBreakType.wdPageBreak);
-                sheet.UsedRange.Copy();
-                Application.Selection.PasteSpecial(DataType: PasteDataTypes[format]);
-            }
-            workbook.Close(false);
-        }
-
-        public void RefreshQuickCalendarMenu()
+        public override void RefreshQuickCalendarMenu()
         {
             Globals.Ribbons.PrintableCalRibbon.RefreshQuickCalendarButton();
         }
 
-        /// <summary>Shows the window as a dialog of Word's window.</summary>
-        public bool? ShowDialog(Window window)
+        /// <summary>Each sheet goes in at the selection, a page break between sheets.</summary>
+        protected override Selection FirstTarget => Application.Selection;
+
+        protected override Selection NextTarget(Selection previous)
         {
-            new WindowInteropHelper(window).Owner = new IntPtr(Application.ActiveWindow.Hwnd);
-            return window.ShowDialog();
+            previous.InsertBreak(WdBreakType.wdPageBreak);
+            return previous;
         }
 
-        public void ShowOptions(int tabIndex = ProgramOptionsViewModel.ItemTemplateTabIndex)
+        protected override void PasteSpecial(Selection selection, PasteFormatType format)
         {
-            var options = new ProgramOptionsViewModel(Session.Settings) { SelectedTabIndex = tabIndex };
-            ShowDialog(new OptionsWindow(Session.Sources, Session.Calendars, Session.CalendarData, options, new CategoriesViewModel()));
-        }
-
-        public void ShowCarouselWindowOnTop(bool onTop)
-        {
-            TemplateCarouselWindow.ShowOnTop(onTop);
+            selection.PasteSpecial(DataType: PasteDataTypes[format]);
         }
 
         /// <summary>Types the date at the selection: its long text when that format is chosen, otherwise its short text.</summary>
-        public void InsertDate(DateTime date)
+        public override void InsertDate(DateTime date)
         {
             Application.Selection.TypeText(Session.Settings.InsertDateFormat == "Long" ? date.ToLongDateString() : date.ToShortDateString());
-        }
-
-        public void InsertMiniCalendar(MiniCalendarSettings settings)
-        {
-            InsertPicture(cell => SheetInserts.InsertMiniCalendar(cell, settings));
-        }
-
-        public void InsertLegend(LegendSettings settings)
-        {
-            InsertPicture(cell => SheetInserts.InsertLegend(cell, settings, Session.Calendars.SelectedCalendars, Session.Settings.Categories));
-        }
-
-        /// <summary>
-        /// Puts cells into a new hidden workbook from A1 on, and pastes them at the selection as a
-        /// picture: what the Insert panes can't put into cells here goes in as a picture.
-        /// </summary>
-        private void InsertPicture(Action<Excel.Range> insert)
-        {
-            Excel.Workbook workbook = ExcelApplication.Workbooks.Add();
-            insert(workbook.ActiveSheet.Cells[1, 1]);
-            Paste(workbook, PasteFormatType.Picture);
-        }
-
-        /// <summary>Templates are customized in Excel: a template's Customize in the pane says so, as the ribbon's Customize does.</summary>
-        private void CustomizeTemplate(TemplateFile templateFile)
-        {
-            ShowCarouselWindowOnTop(false);
-            MessageBox.Show("PrintableCal templates can only be customized from within Excel.", "Customize Template", MessageBoxButtons.OK, MessageBoxIcon.Information);
-            ShowCarouselWindowOnTop(true);
         }
     }
 }
