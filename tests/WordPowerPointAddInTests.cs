@@ -184,6 +184,61 @@ namespace Tests
             Assert.Equal(0, addIn.ExcelApplication.Workbooks.Count);
         }
 
+        [Fact]
+        public void WordPutsTheCalendarIntoANewDocumentOfThePaperSizeOrTheOpenOneAsChosen()
+        {
+            var word = new Word.Application();
+            PrintableCalWord.ThisAddIn addIn = Start(word);
+            ChooseCalendar(addIn.Session, PasteFormatType.Picture);
+            Word.Document open = word.ActiveDocument;
+            word.Selection.TypeText("Notes");
+            addIn.Session.Settings.PaperSize = PaperSize.A4;
+
+            addIn.Generate(new Status());
+            Word.Document made = word.ActiveDocument;
+            Assert.NotSame(open, made);
+            Assert.Equal((595.3f, 841.9f, 2), (made.PageSetup.PageWidth, made.PageSetup.PageHeight, made.InlineShapes.Count));
+            Assert.Equal(("Notes", 0, 612f), (open.Content.Text, open.InlineShapes.Count, open.PageSetup.PageWidth));
+
+            addIn.Session.Settings.TargetCurrent = true;
+            addIn.Generate(new Status());
+            Assert.Equal((2, 4), (word.Documents.Count, made.InlineShapes.Count));
+        }
+
+        [Fact]
+        public void PowerPointPutsTheCalendarIntoANewPresentationOfThePaperSizeOrTheOpenOneAsChosen()
+        {
+            var powerPoint = new PowerPoint.Application();
+            PrintableCalPowerPoint.ThisAddIn addIn = Start(powerPoint);
+            ChooseCalendar(addIn.Session, PasteFormatType.Picture);
+            PowerPoint.Presentation open = powerPoint.ActivePresentation;
+            addIn.Session.Settings.PaperSize = PaperSize.A4;
+
+            addIn.Generate(new Status());
+            PowerPoint.Presentation made = powerPoint.ActivePresentation;
+            Assert.NotSame(open, made);
+            Assert.Equal((595.3f, 841.9f), (made.PageSetup.SlideWidth, made.PageSetup.SlideHeight));
+            Assert.Equal((2, 1, 1), (made.Slides.Count, made.Slides[1].Shapes.Count, made.Slides[2].Shapes.Count));
+            Assert.Equal((1, 0, 960f), (open.Slides.Count, open.Slides[1].Shapes.Count, open.PageSetup.SlideWidth));
+
+            addIn.Session.Settings.TargetCurrent = true;
+            addIn.Generate(new Status());
+            // March onto the slide shown, April onto a new slide after it.
+            Assert.Equal((2, 3, 2), (powerPoint.Presentations.Count, made.Slides.Count, made.Slides[1].Shapes.Count));
+        }
+
+        [Fact]
+        public void TheHiddenExcelIsQuitWhenTheAddInShutsDown()
+        {
+            PrintableCalWord.ThisAddIn addIn = Start(new Word.Application());
+            Excel.Application excel = addIn.ExcelApplication;
+            excel.Workbooks.Add();
+
+            addIn.OnShutdown();
+
+            Assert.Throws<InvalidOperationException>(() => excel.Workbooks);
+        }
+
         /// <summary>What Word does: the add-in made with VSTO's factory and Word's services, then VSTO's start calls.</summary>
         private static PrintableCalWord.ThisAddIn Start(Word.Application word)
         {

@@ -2,29 +2,36 @@ using System;
 using Pribedex.PrintableCal.Common;
 using Pribedex.PrintableCal.Data.Utilities;
 using UI.Wpf.View;
+using UI.Wpf.View.Controls;
 using UI.Wpf.ViewModel;
 
 namespace Pribedex.PrintableCal.UI
 {
     /// <summary>
     /// The Create Calendar pane: the template list (CreateCalendarControl), then, on Next, the
-    /// chosen template's options (TemplateOptionsControl). Next there makes the template the one
-    /// chosen last and has the add-in generate its calendar; Back returns to the list. A
-    /// template's Customize command hands its file to the add-in.
+    /// chosen template's options (TemplateOptionsControl), then, on Next there, the calendar list
+    /// (CalendarDataSourcesControl), where the calendars to include are chosen. Done there makes
+    /// the template the one chosen last and has the add-in generate its calendar; each Back
+    /// returns to the step before. A template's Customize command hands its file to the add-in.
     /// </summary>
     public class CreateCalendarPaneControl : TemplatePaneControl
     {
         private readonly CreateCalendarControl _templateList;
+        private readonly CalendarDataSourcesControl _calendarList;
         private readonly Action _generateCalendar;
+        private TemplateOptionsControl _templateOptions;
 
-        public CreateCalendarPaneControl(CreateCalendarViewModel createCalendar, Action generateCalendar, Action<TemplateFile> customizeTemplate)
+        public CreateCalendarPaneControl(CreateCalendarViewModel createCalendar, CalendarDataSourcesViewModel calendars, Action generateCalendar, Action<TemplateFile> customizeTemplate)
             : base(createCalendar)
         {
             CreateCalendar = createCalendar;
             _generateCalendar = generateCalendar;
             View = _templateList = new CreateCalendarControl(createCalendar);
+            _calendarList = new CalendarDataSourcesControl { DataContext = calendars };
             createCalendar.NextCommanded += Handler(ShowOptions);
             createCalendar.CustomizeTemplateCommanded += Handler(() => customizeTemplate(createCalendar.SelectedTemplateFile.File));
+            calendars.BackCommanded += Handler(() => View = _templateOptions);
+            calendars.DoneCommanded += Handler(Generate);
         }
 
         public CreateCalendarViewModel CreateCalendar { get; }
@@ -37,7 +44,7 @@ namespace Pribedex.PrintableCal.UI
             templateFile.BackCommanded += TemplateFile_BackCommanded;
             templateFile.NextCommanded -= TemplateFile_NextCommanded;
             templateFile.NextCommanded += TemplateFile_NextCommanded;
-            View = new TemplateOptionsControl(templateFile);
+            View = _templateOptions = new TemplateOptionsControl(templateFile);
         }
 
         private void TemplateFile_BackCommanded(object sender, EventArgs e)
@@ -47,16 +54,14 @@ namespace Pribedex.PrintableCal.UI
 
         private void TemplateFile_NextCommanded(object sender, EventArgs e)
         {
-            try
-            {
-                // The options are saved by now; the add-in generates from the template chosen last.
-                BaseViewModel.ProgramSettings.DefaultTemplateTitle = ((TemplateFileViewModel)sender).Title;
-                _generateCalendar();
-            }
-            catch (Exception ex)
-            {
-                FormError.ShowError(ex);
-            }
+            View = _calendarList;
+        }
+
+        private void Generate()
+        {
+            // The options are saved by now; the add-in generates from the template chosen last.
+            BaseViewModel.ProgramSettings.DefaultTemplateTitle = CreateCalendar.SelectedTemplateFile.Title;
+            _generateCalendar();
         }
     }
 }

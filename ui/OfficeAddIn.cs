@@ -94,17 +94,22 @@ namespace Pribedex.PrintableCal.UI
             switch (title)
             {
                 case "PrintableCal - Create Calendar":
-                    return new CreateCalendarPaneControl(new CreateCalendarViewModel(Templates, DataUtils.GetTemplateFiles(), AddInType), GenerateCalendar, CustomizeTemplate);
+                    return new CreateCalendarPaneControl(new CreateCalendarViewModel(Templates, DataUtils.GetTemplateFiles(), AddInType), CalendarList(), GenerateCalendar, CustomizeTemplate);
                 case "PrintableCal - Insert Date":
                     return new InsertDatePaneControl(new InsertDateViewModel(CanInsertCells), InsertDate);
                 case "PrintableCal - Insert Mini Calendar":
                     return new InsertMiniCalendarPaneControl(new InsertMiniCalendarViewModel(), InsertMiniCalendar);
                 case "PrintableCal - Insert Legend":
-                    var calendars = new CalendarDataSourcesViewModel(Session.Sources, Session.Calendars, Session.CalendarData, new CategoriesViewModel());
-                    return new InsertLegendPaneControl(new InsertLegendViewModel(calendars, CanInsertCells), InsertLegend);
+                    return new InsertLegendPaneControl(new InsertLegendViewModel(CalendarList(), CanInsertCells), InsertLegend);
                 default:
                     throw new ArgumentException("There is no pane '" + title + "'.", nameof(title));
             }
+        }
+
+        /// <summary>The calendar list of a pane, over the session's sources, calendars and saved calendars.</summary>
+        private CalendarDataSourcesViewModel CalendarList()
+        {
+            return new CalendarDataSourcesViewModel(Session.Sources, Session.Calendars, Session.CalendarData, new CategoriesViewModel());
         }
 
         /// <summary>Generates the calendar of the template chosen last and puts it where the host puts it, showing the status window meanwhile.</summary>
@@ -125,7 +130,7 @@ namespace Pribedex.PrintableCal.UI
         }
 
         /// <summary>Generates the calendar through the session, reporting to the status, and puts it where the host puts it.</summary>
-        protected abstract void Generate(IStatus status);
+        public abstract void Generate(IStatus status);
 
         /// <summary>Calls the ribbon's RefreshQuickCalendarButton.</summary>
         public abstract void RefreshQuickCalendarMenu();

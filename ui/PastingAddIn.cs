@@ -12,7 +12,9 @@ namespace Pribedex.PrintableCal.UI
     /// An add-in of a host other than Excel (Word, PowerPoint). Calendars, mini calendars and
     /// legends are made in a hidden Excel workbook; the cells of each sheet are copied and pasted
     /// into the host in the format chosen, each sheet at a target of its own (TTarget: the slide,
-    /// the selection), and the workbook is closed.
+    /// the selection), and the workbook is closed. A calendar goes into the current document or,
+    /// as chosen, into a new one of the paper size chosen. The hidden Excel is quit when the
+    /// add-in shuts down.
     /// </summary>
     public abstract class PastingAddIn<TTarget> : OfficeAddIn
     {
@@ -21,6 +23,12 @@ namespace Pribedex.PrintableCal.UI
         protected PastingAddIn(Factory factory, IServiceProvider serviceProvider, string primaryCookie, string identifier)
             : base(factory, serviceProvider, primaryCookie, identifier)
         {
+        }
+
+        public override void FinishInitialization()
+        {
+            Shutdown += (sender, e) => _excel?.Quit();
+            base.FinishInitialization();
         }
 
         /// <summary>The Excel the calendars are made in, started unseen on first use.</summary>
@@ -39,10 +47,15 @@ namespace Pribedex.PrintableCal.UI
         /// <summary>Pastes the cells copied at the target in the format.</summary>
         protected abstract void PasteSpecial(TTarget target, PasteFormatType format);
 
-        protected override void Generate(IStatus status)
+        /// <summary>Adds a new document (a presentation with a blank slide) of the paper's size, which becomes the one the targets are in.</summary>
+        protected abstract void AddDocument(PaperInfo paper);
+
+        public override void Generate(IStatus status)
         {
             Excel.Workbook workbook = Session.GenerateCalendar(ExcelApplication, null, status);
-            if (workbook != null) Paste(workbook, Session.Settings.PasteFormatType);
+            if (workbook == null) return;
+            if (!Session.Settings.TargetCurrent) AddDocument(PaperSizes.Get(Session.Settings.PaperSize));
+            Paste(workbook, Session.Settings.PasteFormatType);
         }
 
         /// <summary>

@@ -50,7 +50,7 @@ namespace PrintableCalExcel
         }
 
         /// <summary>Generates into the active workbook or a new one as chosen.</summary>
-        protected override void Generate(IStatus status)
+        public override void Generate(IStatus status)
         {
             Session.GenerateCalendar(Application, Session.Settings.TargetCurrent ? Application.ActiveWorkbook : null, status);
         }

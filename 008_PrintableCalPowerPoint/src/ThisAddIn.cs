@@ -10,8 +10,8 @@ namespace PrintableCalPowerPoint
     /// <summary>
     /// The PowerPoint add-in, as PowerPoint calls it: the start, the panes, the generation and the
     /// dialogs that the three add-ins share (OfficeAddIn). Calendars, mini calendars and legends
-    /// are made in a hidden Excel workbook and pasted onto the slide shown (PastingAddIn); a date
-    /// goes into the text selected.
+    /// are made in a hidden Excel workbook and pasted onto the slide shown, a calendar into a new
+    /// presentation when that is chosen (PastingAddIn); a date goes into the text selected.
     /// </summary>
     public partial class ThisAddIn
     {
@@ -35,6 +35,16 @@ namespace PrintableCalPowerPoint
         public override void RefreshQuickCalendarMenu()
         {
             Globals.Ribbons.PrintableCalRibbon.RefreshQuickCalendarButton();
+        }
+
+        /// <summary>A new presentation, the active one from now on, its slides the paper's size, showing a blank slide.</summary>
+        protected override void AddDocument(PaperInfo paper)
+        {
+            Presentation presentation = Application.Presentations.Add();
+            presentation.PageSetup.SlideWidth = paper.Width;
+            presentation.PageSetup.SlideHeight = paper.Height;
+            presentation.Slides.Add(1, PpSlideLayout.ppLayoutBlank);
+            Application.ActiveWindow.View.GotoSlide(1);
         }
 
         /// <summary>The first sheet goes onto the slide shown, each further one onto a new blank slide after the one before.</summary>

@@ -10,8 +10,8 @@ namespace PrintableCalWord
     /// <summary>
     /// The Word add-in, as Word calls it: the start, the panes, the generation and the dialogs that
     /// the three add-ins share (OfficeAddIn). Calendars, mini calendars and legends are made in a
-    /// hidden Excel workbook and pasted into the document at the selection (PastingAddIn); a date
-    /// is typed there.
+    /// hidden Excel workbook and pasted into the document at the selection, a calendar into a new
+    /// document when that is chosen (PastingAddIn); a date is typed there.
     /// </summary>
     public partial class ThisAddIn
     {
@@ -35,6 +35,14 @@ namespace PrintableCalWord
         public override void RefreshQuickCalendarMenu()
         {
             Globals.Ribbons.PrintableCalRibbon.RefreshQuickCalendarButton();
+        }
+
+        /// <summary>A new document, the active one from now on, its page the paper's size.</summary>
+        protected override void AddDocument(PaperInfo paper)
+        {
+            PageSetup page = Application.Documents.Add().PageSetup;
+            page.PageWidth = paper.Width;
+            page.PageHeight = paper.Height;
         }
 
         /// <summary>Each sheet goes in at the selection, a page break between sheets.</summary>

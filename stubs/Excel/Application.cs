@@ -1,4 +1,6 @@
 // Stand-in for the Excel object model (Microsoft.Office.Interop.Excel): Application and its Workbooks.
+// An application that has quit closes its workbooks unsaved, and its workbooks can't be reached
+// after that, as a quit Excel can't.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -10,12 +12,14 @@ namespace Microsoft.Office.Interop.Excel
     {
         internal int BookCounter;
 
+        private Workbooks _workbooks;
+
         public Application()
         {
-            Workbooks = new Workbooks(this);
+            _workbooks = new Workbooks(this);
         }
 
-        public Workbooks Workbooks { get; }
+        public Workbooks Workbooks => _workbooks ?? throw new InvalidOperationException("Excel has quit.");
         public Workbook ActiveWorkbook { get; internal set; }
         public dynamic ActiveSheet => ActiveWorkbook?.Active;
 
@@ -32,6 +36,13 @@ namespace Microsoft.Office.Interop.Excel
 
         // The stand-in has no keyboard: keys sent go nowhere.
         public void SendKeys(object Keys, object Wait = null) { }
+
+        public void Quit()
+        {
+            _workbooks.List.Clear();
+            ActiveWorkbook = null;
+            _workbooks = null;
+        }
     }
 
     public class Workbooks

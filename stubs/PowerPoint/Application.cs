@@ -1,7 +1,9 @@
 // Stand-in for the PowerPoint object model (Microsoft.Office.Interop.PowerPoint, with the
 // Microsoft.Office.Core shape enums): the application with its version and its active presentation,
-// which it starts with, of one blank slide; the slides and their shapes; the active window, whose
-// view shows a slide and whose selection is the text range last selected. A slide's shapes take what
+// which it starts with, of one blank slide; the presentations, where one added, with no slides,
+// becomes the active one in a window of its own; a presentation's slide size (16:9 at first), its
+// slides and their shapes; the active window, whose view shows a slide and whose selection is the
+// text range last selected. A slide's shapes take what
 // the Excel stand-in copied (OfficeClipboard) in the format asked for:
 //   ppPasteOLEObject          an embedded Excel worksheet object;
 //   ppPasteEnhancedMetafile   a picture, the size of the cells;
@@ -32,14 +34,15 @@ namespace Microsoft.Office.Interop.PowerPoint
     {
         public Application()
         {
-            ActiveWindow = new DocumentWindow();
-            ActivePresentation = new Presentation(ActiveWindow);
-            ActiveWindow.View.Slide = ActivePresentation.Slides.Add(1, PpSlideLayout.ppLayoutBlank);
+            Presentations = new Presentations(this);
+            Presentations.Add().Slides.Add(1, PpSlideLayout.ppLayoutBlank);
+            ActiveWindow.View.GotoSlide(1);
         }
 
         public string Version => "16.0";
-        public Presentation ActivePresentation { get; }
-        public DocumentWindow ActiveWindow { get; }
+        public Presentations Presentations { get; }
+        public Presentation ActivePresentation { get; internal set; }
+        public DocumentWindow ActiveWindow { get; internal set; }
 
         // The stand-in has no window: 0, no window handle.
         public int HWND => 0;
@@ -53,8 +56,13 @@ namespace Microsoft.Office.Interop.PowerPoint
 
     public class View
     {
+        internal Slides Slides;
+
         /// <summary>The slide shown.</summary>
-        public dynamic Slide { get; internal set; }
+        public dynamic Slide { get; private set; }
+
+        /// <summary>Shows the slide of the index.</summary>
+        public void GotoSlide(int Index) => Slide = Slides[Index];
     }
 
     public class Selection
@@ -63,14 +71,46 @@ namespace Microsoft.Office.Interop.PowerPoint
         public TextRange TextRange { get; internal set; }
     }
 
+    public class Presentations
+    {
+        private readonly Application _application;
+        private readonly List<Presentation> _presentations = new List<Presentation>();
+
+        internal Presentations(Application application)
+        {
+            _application = application;
+        }
+
+        public int Count => _presentations.Count;
+
+        /// <summary>A new presentation with no slides, which becomes the active one in a new window.</summary>
+        public Presentation Add()
+        {
+            var window = new DocumentWindow();
+            var presentation = new Presentation(window);
+            _presentations.Add(presentation);
+            _application.ActiveWindow = window;
+            _application.ActivePresentation = presentation;
+            return presentation;
+        }
+    }
+
     public class Presentation
     {
         internal Presentation(DocumentWindow window)
         {
-            Slides = new Slides(window);
+            Slides = window.View.Slides = new Slides(window);
         }
 
         public Slides Slides { get; }
+        public PageSetup PageSetup { get; } = new PageSetup();
+    }
+
+    /// <summary>The slides' size in points.</summary>
+    public class PageSetup
+    {
+        public float SlideWidth { get; set; } = 960;
+        public float SlideHeight { get; set; } = 540;
     }
 
     public class Slides

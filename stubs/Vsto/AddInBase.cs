@@ -2,7 +2,8 @@
 // Factory) and Microsoft.Office.Tools.Excel.ApplicationFactory. The host (Office, through the VSTO
 // runtime) creates the add-in with its factory and services, then calls Initialize and
 // FinishInitialization, which raises Startup; Office calls CreateRibbonExtensibilityObject only
-// when it shows its ribbon. These calls are public here so that a host can make them.
+// when it shows its ribbon, and OnShutdown, which raises Shutdown, when it unloads the add-in.
+// These calls are public here so that a host can make them.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -24,6 +25,8 @@ namespace Microsoft.Office.Tools
 
         public event EventHandler Startup;
 
+        public event EventHandler Shutdown;
+
         public virtual void Initialize()
         {
         }
@@ -31,6 +34,11 @@ namespace Microsoft.Office.Tools
         public virtual void FinishInitialization()
         {
             Startup?.Invoke(this, EventArgs.Empty);
+        }
+
+        public virtual void OnShutdown()
+        {
+            Shutdown?.Invoke(this, EventArgs.Empty);
         }
 
         /// <summary>Creates the add-in's ribbons (CreateRibbonObjects) in its factory, where its ribbon collection finds them.</summary>

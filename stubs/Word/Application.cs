@@ -1,6 +1,7 @@
 // Stand-in for the Word object model (Microsoft.Office.Interop.Word): the application with its
-// version and its active document, which it starts with, blank, as Word does; the document's text,
-// tables and inline shapes; and the selection, an insertion point where text is typed and where what
+// version and its active document, which it starts with, blank, as Word does; the documents, where a
+// document added becomes the active one; a document's text, tables, inline shapes and page size
+// (Letter at first); and the selection in the active document, an insertion point where text is typed and where what
 // the Excel stand-in copied (OfficeClipboard) is pasted in the format asked for:
 //   wdPasteOLEObject          an inline shape holding an embedded Excel worksheet object;
 //   wdPasteEnhancedMetafile   an inline shape holding a picture, the size of the cells;
@@ -25,14 +26,43 @@ namespace Microsoft.Office.Interop.Word
     {
         public Application()
         {
-            ActiveDocument = new Document();
-            Selection = new Selection(ActiveDocument);
+            Documents = new Documents(this);
+            Documents.Add();
         }
 
         public string Version => "16.0";
-        public Document ActiveDocument { get; }
-        public Selection Selection { get; }
+        public Documents Documents { get; }
+        public Document ActiveDocument { get; private set; }
+        public Selection Selection { get; private set; }
         public Window ActiveWindow { get; } = new Window();
+
+        internal void Activate(Document document)
+        {
+            ActiveDocument = document;
+            Selection = new Selection(document);
+        }
+    }
+
+    public class Documents
+    {
+        private readonly Application _application;
+        private readonly List<Document> _documents = new List<Document>();
+
+        internal Documents(Application application)
+        {
+            _application = application;
+        }
+
+        public int Count => _documents.Count;
+
+        /// <summary>A new blank document, which becomes the active one.</summary>
+        public Document Add()
+        {
+            var document = new Document();
+            _documents.Add(document);
+            _application.Activate(document);
+            return document;
+        }
     }
 
     public class Window
@@ -47,8 +77,16 @@ namespace Microsoft.Office.Interop.Word
         internal readonly List<object> Parts = new List<object>();
 
         public Range Content => new Range(this);
+        public PageSetup PageSetup { get; } = new PageSetup();
         public Tables Tables => new Tables(Parts.OfType<Table>().ToList());
         public InlineShapes InlineShapes => new InlineShapes(Parts.OfType<InlineShape>().ToList());
+    }
+
+    /// <summary>The page's size in points.</summary>
+    public class PageSetup
+    {
+        public float PageWidth { get; set; } = 612;
+        public float PageHeight { get; set; } = 792;
     }
 
     public class Range
