@@ -137,6 +137,54 @@ namespace Tests
             Assert.Equal((Rows, "Mine", "My Year-Rows.xltp"), (saved.Type, saved.Description, Path.GetFileName(saved.Filename)));
         }
 
+        [Fact]
+        public void TheCalendarFilterKeepsOnlyTheItemsItNames()
+        {
+            ThisAddIn addIn = Start();
+            var work = new TestCalendar("Work", Color.Red);
+            work.AddItem("Dentist", new DateTime(2025, 3, 14, 10, 0, 0), new DateTime(2025, 3, 14, 11, 0, 0));
+            work.AddAllDayItem("Holiday", new DateTime(2025, 3, 17)).Categories.Add("Leave");
+            work.AddAllDayItem("Conference", new DateTime(2025, 3, 18));
+            addIn.Session.Calendars.Add(work);
+            addIn.Templates.Single(t => t.Metadata.Style == Rows).Value.TemplateOptions[0].Value = new DateTime(2025, 1, 1);
+            addIn.Session.Settings.DefaultTemplateTitle = Rows;
+
+            addIn.Session.Settings.FilterAllDayItems = true;
+            Workbook calendar = addIn.Session.GenerateCalendar(_excel, null, new Status());
+            Assert.Equal((false, true, true), (Shows(calendar, "Dentist"), Shows(calendar, "Holiday"), Shows(calendar, "Conference")));
+
+            addIn.Session.Settings.FilterCategories = "Travel; leave";
+            calendar = addIn.Session.GenerateCalendar(_excel, null, new Status());
+            Assert.Equal((false, true, false), (Shows(calendar, "Dentist"), Shows(calendar, "Holiday"), Shows(calendar, "Conference")));
+        }
+
+        [Fact]
+        public void TheLegendGoesInAsAPictureAtTheActiveCellWhenAsked()
+        {
+            ThisAddIn addIn = Start();
+            Worksheet sheet = _excel.Workbooks.Add().Sheets[1];
+            addIn.Session.Calendars.Add(new TestCalendar("Work", Color.Red));
+            Range cell = sheet.Cells[20, 2];
+            cell.Select();
+
+            addIn.InsertLegend(new LegendSettings { InsertLegendAsPicture = true });
+
+            Assert.Equal(1, sheet.Shapes.Count);
+            Microsoft.Office.Interop.Excel.Shape picture = sheet.Shapes[1];
+            Assert.Equal(((float)cell.Left, (float)cell.Top), (picture.Left, picture.Top));
+            Assert.True(picture.Width > 0 && picture.Height > 0);
+            Assert.Null(sheet.Cells[20, 3].Value);
+            Assert.Equal(1, _excel.Workbooks.Count);
+        }
+
+        [Fact]
+        public void EachSourcesIconIsTheDrawingImageTheCalendarListTakes()
+        {
+            var icons = Start().Session.Sources.Select(source => System.Xml.Linq.XElement.Parse(source.Value.CalendarIconXaml).Name).ToList();
+            Assert.Equal(2, icons.Count);
+            Assert.All(icons, name => Assert.Equal("{http://schemas.microsoft.com/winfx/2006/xaml/presentation}DrawingImage", name.ToString()));
+        }
+
         /// <summary>Whether a cell's value or comment shows the text.</summary>
         private static bool Shows(Workbook workbook, string text)
         {

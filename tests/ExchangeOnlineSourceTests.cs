@@ -10,6 +10,7 @@ using Microsoft.Graph.Models;
 using Pribedex.PrintableCal.Addins.CalendarSources.ExchangeOnlineSource;
 using Pribedex.PrintableCal.Common;
 using Pribedex.PrintableCal.Data;
+using Pribedex.PrintableCal.Data.Utilities;
 using Pribedex.PrintableCal.Interfaces;
 using Xunit;
 using CommonScheduleItem = Pribedex.PrintableCal.Common.ScheduleItem;
@@ -205,6 +206,28 @@ namespace Tests
             finally
             {
                 Categories.Collection.RemoveAll(category => category.Name == "work");
+            }
+        }
+
+        [Fact]
+        public void TheSavedCategoriesAreInForceFromTheAddInsStart()
+        {
+            var settings = new ProgramSettings();
+            settings.Categories.Add(new CategoryData { Name = "Travel", Appearance = DataUtils.ConvertToAppearanceData(new Pribedex.PrintableCal.Common.Appearance { BackgroundColor = Color.Orange }) });
+            settings.Save();
+            try
+            {
+                new Pribedex.PrintableCal.UI.AddInSession();
+                var source = Source("cal-work=", "Work", CalendarType.MyCalendar);
+                string errors = "";
+
+                Assert.True(source.InitializeItems(March1, March31, ref errors), errors);
+
+                Assert.Equal(Color.Orange.ToArgb(), Item(source, "Offsite").Appearance.BackgroundColor.ToArgb());
+            }
+            finally
+            {
+                Categories.Collection.Clear();
             }
         }
 

@@ -133,6 +133,12 @@ namespace Tests
                 UpdateInfo same = await CheckForUpdate();
                 Assert.False(same.UpdateIsAvailable);
                 Assert.Null(same.ErrorMessage);
+
+                // The check the add-in makes by itself at start asks only when the settings allow it.
+                _updateServer.Version = "2.1.0.0";
+                new UpdateChecker(new ProgramSettings { AutoUpdateCheckEnabled = false }, true).CheckForUpdate();
+                Assert.True((await CheckForUpdate(automatic: true)).UpdateIsAvailable);
+                Assert.Equal(3, _updateServer.Requests.Count);
             }
             finally
             {
@@ -140,9 +146,9 @@ namespace Tests
             }
         }
 
-        private static async Task<UpdateInfo> CheckForUpdate()
+        private static async Task<UpdateInfo> CheckForUpdate(bool automatic = false)
         {
-            var checker = new UpdateChecker(new ProgramSettings(), false);
+            var checker = new UpdateChecker(new ProgramSettings(), automatic);
             var outcome = new TaskCompletionSource<UpdateInfo>();
             checker.UpdateCheckCompleted += (sender, info) => outcome.TrySetResult(info);
             checker.UpdateCheckFailed += (sender, info) => outcome.TrySetException(new Exception(info.ErrorMessage));

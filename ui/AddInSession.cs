@@ -6,6 +6,7 @@ using System.IO;
 using System.Linq;
 using System.Reflection;
 using Microsoft.Office.Interop.Excel;
+using Pribedex.PrintableCal.Common;
 using Pribedex.PrintableCal.Common.Licensing;
 using Pribedex.PrintableCal.Data;
 using Pribedex.PrintableCal.Data.Utilities;
@@ -18,8 +19,8 @@ namespace Pribedex.PrintableCal.UI
     /// <summary>
     /// What an add-in holds from its start in an Office process, the same in Excel, Word and
     /// PowerPoint: the settings, the licence, the templates and calendar sources composed through
-    /// MEF from the add-in's folder, with the templates' saved options, and the saved calendars.
-    /// It also makes the calendars, in Excel workbooks.
+    /// MEF from the add-in's folder, with the templates' saved options, the saved calendars, and
+    /// the saved categories in force. It also makes the calendars, in Excel workbooks.
     /// </summary>
     public class AddInSession
     {
@@ -42,6 +43,8 @@ namespace Pribedex.PrintableCal.UI
             }
 
             CalendarData = DataUtils.LoadCalendars(Settings, Sources, Calendars);
+            Categories.Collection.Clear();
+            Categories.Collection.AddRange(Settings.Categories.Select(category => new Category(category.Name, DataUtils.ConvertToAppearance(category.Appearance))));
             License = new LicensingViewModel(CalendarData);
             BaseViewModel.Licensing = License;
         }
@@ -58,9 +61,9 @@ namespace Pribedex.PrintableCal.UI
         /// <summary>
         /// Makes the calendar of the template file chosen last (Settings.DefaultTemplateTitle) in a
         /// new workbook opened from that file, with the selected calendars, as many as the licence
-        /// allows, and reports its progress to the status. A file that fails its template's rules
-        /// is closed and its errors are shown. With a target workbook, the calendar's sheets then
-        /// move into it. The title goes first in the recent titles. Returns the workbook that holds
+        /// allows, and their items as the calendar filter keeps them, and reports its progress to
+        /// the status. A file that fails its template's rules is closed and its errors are shown.
+        /// With a target workbook, the calendar's sheets then move into it. The title goes first in the recent titles. Returns the workbook that holds
         /// the calendar, or null when the rules failed.
         /// </summary>
         public Workbook GenerateCalendar(Application excel, Workbook target, IStatus status)
@@ -79,7 +82,12 @@ namespace Pribedex.PrintableCal.UI
                 return null;
             }
 
-            var calendars = new CalendarCollection();
+            var calendars = new CalendarCollection
+            {
+                FilterCategories = Settings.FilterCategories,
+                FilterAllDayItems = Settings.FilterAllDayItems,
+                FilterTimedItems = Settings.FilterTimedItems
+            };
             foreach (ICalendarSource calendar in Calendars.SelectedCalendars.Take(LicenseValidator.Instance.MaxDataSources))
                 calendars.Add(calendar);
             template.Generate(workbook, calendars, status);

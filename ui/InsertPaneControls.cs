@@ -44,7 +44,8 @@ namespace Pribedex.PrintableCal.UI
 
     /// <summary>
     /// The Insert Legend pane: a legend of calendars or of categories, chosen in the calendar and
-    /// category lists, its columns and colours, and Insert, which hands the settings to the add-in.
+    /// category lists, its columns and colours, whether it goes in as a picture (always, where the
+    /// host can't take cells), and Insert, which hands the settings to the add-in.
     /// </summary>
     public class InsertLegendPaneControl : PaneControl
     {
@@ -55,9 +56,10 @@ namespace Pribedex.PrintableCal.UI
             {
                 ("Legend of", Views.Choice(new[] { "Calendars", "Categories" }, nameof(InsertLegendViewModel.SelectedLegendTypeIndex))),
                 ("Calendars", new CalendarDataSourcesControl().Bind(FrameworkElement.DataContextProperty, nameof(InsertLegendViewModel.CalendarDataSources))),
-                ("Categories", new CategoriesControl().Bind(FrameworkElement.DataContextProperty, "CalendarDataSources.Categories")),
+                ("Categories", new CategoriesControl().Bind(FrameworkElement.DataContextProperty, nameof(InsertLegendViewModel.CalendarDataSources))),
                 ("Columns", Views.Text(nameof(InsertLegendViewModel.MaxColumns))),
-                ("Colours", new AppearanceControl().Bind(FrameworkElement.DataContextProperty, nameof(InsertLegendViewModel.Appearance)))
+                ("Colours", new AppearanceControl().Bind(FrameworkElement.DataContextProperty, nameof(InsertLegendViewModel.Appearance))),
+                (null, Views.Check("As a picture", nameof(InsertLegendViewModel.InsertAsPicture)).Bind(UIElement.IsEnabledProperty, nameof(InsertLegendViewModel.CanInsertCells)))
             }, "Insert", nameof(InsertLegendViewModel.InsertCommand));
         }
     }

@@ -20,8 +20,9 @@ namespace Pribedex.PrintableCal.UI
     /// What each add-in's ThisAddIn does the same in Excel, Word and PowerPoint. At start it takes
     /// up its session: the settings, the licence, the saved calendars, and the templates and
     /// calendar sources composed through MEF. When the host shows its ribbon, it initializes the
-    /// ribbon and shows the Welcome or Trial window as the licence state calls for. It gives the
-    /// ribbon its task panes, the generation and the dialogs; what goes into the host, and where,
+    /// ribbon, shows the Welcome or Trial window as the licence state calls for, and, when the
+    /// settings allow it, checks for a newer version, which the Check for Updates window reports.
+    /// It gives the ribbon its task panes, the generation and the dialogs; what goes into the host, and where,
     /// is the host's part.
     /// </summary>
     public abstract class OfficeAddIn : AddInBase
@@ -76,6 +77,9 @@ namespace Pribedex.PrintableCal.UI
                 ShowDialog(new WelcomeWindow(Session.License.Welcome));
             else if (Session.License.Trial != null && !Session.Settings.SuppressNag)
                 ShowDialog(new TrialWindow(Session.License.Trial));
+            var updates = new UpdateChecker(Session.Settings, true);
+            updates.UpdateCheckCompleted += (sender, info) => ShowDialog(new CheckForUpdatesWindow(new CheckForUpdatesViewModel(info)));
+            updates.CheckForUpdate();
         }
 
         /// <summary>Calls the ribbon's Initialize with the settings and the licence.</summary>
@@ -142,10 +146,14 @@ namespace Pribedex.PrintableCal.UI
             return window.ShowDialog();
         }
 
+        /// <summary>Shows the Options window; on OK, the settings are saved with the categories edited there, which are put in force.</summary>
         public void ShowOptions(int tabIndex = ProgramOptionsViewModel.ItemTemplateTabIndex)
         {
             var options = new ProgramOptionsViewModel(Session.Settings) { SelectedTabIndex = tabIndex };
-            ShowDialog(new OptionsWindow(Session.Sources, Session.Calendars, Session.CalendarData, options, new CategoriesViewModel()));
+            var categories = new CategoriesViewModel();
+            if (ShowDialog(new OptionsWindow(Session.Sources, Session.Calendars, Session.CalendarData, options, categories)) != true) return;
+            categories.Save();
+            categories.ToCommonCategories();
         }
 
         public void ShowCarouselWindowOnTop(bool onTop)
@@ -160,13 +168,19 @@ namespace Pribedex.PrintableCal.UI
             InsertCells(cell => SheetInserts.InsertMiniCalendar(cell, settings));
         }
 
+        /// <summary>Inserts the legend as cells where the host can take them, unless the settings ask for a picture.</summary>
         public void InsertLegend(LegendSettings settings)
         {
-            InsertCells(cell => SheetInserts.InsertLegend(cell, settings, Session.Calendars.SelectedCalendars, Session.Settings.Categories));
+            Action<Excel.Range> insert = cell => SheetInserts.InsertLegend(cell, settings, Session.Calendars.SelectedCalendars, Session.Settings.Categories);
+            if (CanInsertCells && settings.InsertLegendAsPicture) InsertPicture(insert);
+            else InsertCells(insert);
         }
 
         /// <summary>Has the insert put its cells in from a cell on, and brings them into the host.</summary>
         protected abstract void InsertCells(Action<Excel.Range> insert);
+
+        /// <summary>Has the insert put its cells into a new hidden workbook from A1 on, and brings them into the host as a picture.</summary>
+        protected abstract void InsertPicture(Action<Excel.Range> insert);
 
         public abstract void CustomizeTemplate(TemplateFile templateFile);
     }

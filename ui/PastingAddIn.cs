@@ -74,11 +74,14 @@ namespace Pribedex.PrintableCal.UI
             workbook.Close(false);
         }
 
-        /// <summary>
-        /// Puts cells into a new hidden workbook from A1 on, and pastes them into the host as a
-        /// picture: what the Insert panes can't put into cells here goes in as a picture.
-        /// </summary>
+        /// <summary>What the Insert panes can't put into cells here goes in as a picture.</summary>
         protected override void InsertCells(Action<Excel.Range> insert)
+        {
+            InsertPicture(insert);
+        }
+
+        /// <summary>Puts cells into a new hidden workbook from A1 on, and pastes them into the host as a picture.</summary>
+        protected override void InsertPicture(Action<Excel.Range> insert)
         {
             Excel.Workbook workbook = ExcelApplication.Workbooks.Add();
             insert(workbook.ActiveSheet.Cells[1, 1]);

@@ -6,7 +6,9 @@ using System.Windows.Forms;
 using Microsoft.Office.Interop.Excel;
 using Microsoft.Office.Tools.Ribbon;
 using Pribedex.PrintableCal.Common;
+using Pribedex.PrintableCal.Common.Licensing;
 using Pribedex.PrintableCal.Data;
+using Pribedex.PrintableCal.Data.Licensing;
 using Pribedex.PrintableCal.Data.Utilities;
 using Pribedex.PrintableCal.Interfaces;
 using Pribedex.PrintableCal.UI;
@@ -80,6 +82,17 @@ namespace PrintableCalExcel
             insert(Application.ActiveCell);
         }
 
+        /// <summary>A picture of the cells put into a new workbook, which is then closed, goes in at the active cell.</summary>
+        protected override void InsertPicture(Action<Range> insert)
+        {
+            Range target = Application.ActiveCell;
+            Workbook workbook = Application.Workbooks.Add();
+            insert(workbook.ActiveSheet.Cells[1, 1]);
+            workbook.ActiveSheet.UsedRange.CopyPicture();
+            workbook.Close(false);
+            target.Worksheet.Paste(target);
+        }
+
         /// <summary>
         /// Opens the template file to edit. A template not yet among the user's is copied there
         /// first, so that the copy is edited and the installed one can be restored.
@@ -123,7 +136,39 @@ namespace PrintableCalExcel
             void Save()
             {
                 string path = SaveAsTemplate(saveAs.TemplateName, saveAs.SelectedTemplateStyle, saveAs.TemplateDescription);
-                if (saveAs.IsExportToFileChecked) new TemplateFile(path).Export();
+                if (saveAs.IsExportToFileChecked) Export(new TemplateFile(path));
+            }
+        }
+
+        /// <summary>Exports the template file where the licence allows it; otherwise offers the upgrade, as the template list's Export does.</summary>
+        private async void Export(TemplateFile templateFile)
+        {
+            try
+            {
+                if (LicenseValidator.Instance.IsFeatureAvailable(FeatureType.Export))
+                {
+                    templateFile.Export();
+                    return;
+                }
+
+                string message = $"The ability to export templates is not available in {LicenseValidator.Instance.LicenseType.GetDescription()}. Would you like to upgrade?";
+                if (Licensing.IsAffiliate)
+                {
+                    if (MessageBox.Show(message, "Upgrade?", MessageBoxButtons.YesNo, MessageBoxIcon.Question) == DialogResult.Yes)
+                        ProcessUtils.OpenWebPage("https://www.calendar-vendor.example/License");
+                    return;
+                }
+
+                var purchase = new PurchaseViewModel();
+                if (await purchase.InitializeAsync())
+                {
+                    purchase.IntroText = message;
+                    ShowDialog(new PurchaseWindow(purchase));
+                }
+            }
+            catch (Exception ex)
+            {
+                FormError.ShowError(ex);
             }
         }
 

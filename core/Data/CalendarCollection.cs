@@ -7,17 +7,39 @@ using Pribedex.PrintableCal.Interfaces;
 
 namespace Pribedex.PrintableCal.Data
 {
-    /// <summary>The user's calendars; generation reads the items of the selected ones.</summary>
+    /// <summary>
+    /// The user's calendars; generation reads the items of the selected ones that the filter keeps:
+    /// with categories named, only the items in one of them; only all-day items, or only timed ones.
+    /// </summary>
     public class CalendarCollection : ICalendarCollection
     {
         private readonly List<ICalendarSource> _calendars = new List<ICalendarSource>();
 
         public int Count => _calendars.Count;
 
+        /// <summary>The categories whose items are kept, separated by ';'; none named keeps every item.</summary>
+        public string FilterCategories { get; set; } = "";
+
+        /// <summary>Only all-day items are kept.</summary>
+        public bool FilterAllDayItems { get; set; }
+
+        /// <summary>Only timed items are kept.</summary>
+        public bool FilterTimedItems { get; set; }
+
         public IList<ICalendarSource> SelectedCalendars => _calendars.Where(calendar => calendar.IsSelected).ToList();
 
-        public IEnumerable<IScheduleItem> ItemsWithoutDates =>
-            SelectedCalendars.SelectMany(calendar => calendar.Items).Where(item => item.StartDateTime == DateTime.MinValue);
+        public IEnumerable<IScheduleItem> ItemsWithoutDates => Items.Where(item => item.StartDateTime == DateTime.MinValue);
+
+        private IEnumerable<IScheduleItem> Items
+        {
+            get
+            {
+                List<string> categories = (FilterCategories ?? "").Split(';').Select(x => x.Trim()).Where(x => x != "").ToList();
+                return SelectedCalendars.SelectMany(calendar => calendar.Items).Where(item =>
+                    (item.IsAllDay ? !FilterTimedItems : !FilterAllDayItems) &&
+                    (categories.Count == 0 || item is ScheduleItem scheduleItem && scheduleItem.Categories.Any(x => categories.Contains(x, StringComparer.CurrentCultureIgnoreCase))));
+            }
+        }
 
         public event EventHandler<CalendarEventArgs> CalendarAdded;
         public event EventHandler<CalendarEventArgs> CalendarRemoved;
@@ -60,7 +82,7 @@ namespace Pribedex.PrintableCal.Data
         public List<IScheduleItem> GetItemsInRange(DateTime start, DateTime end, bool includeTimed, bool includeAllDay, bool includeMultiday, bool tasksOnly = false)
         {
             var items = new List<IScheduleItem>();
-            foreach (IScheduleItem item in SelectedCalendars.SelectMany(calendar => calendar.Items))
+            foreach (IScheduleItem item in Items)
             {
                 if (item.StartDateTime == DateTime.MinValue) continue;
                 if (item.IsAllDay ? !includeAllDay : !includeTimed) continue;

@@ -307,9 +307,16 @@ namespace Microsoft.Office.Interop.Excel
         // the range goes onto the clipboard (OfficeClipboard).
         public void Copy(object Destination = null)
         {
-            if (Xl.IsMissing(Destination)) { OfficeClipboard.Range = this; return; }
+            if (Xl.IsMissing(Destination)) { OfficeClipboard.Range = this; OfficeClipboard.IsPicture = false; return; }
             if (!(Destination is Range d)) throw new NotSupportedException("The Excel stand-in copies to a range or to the clipboard.");
             _ws.CopyTo(Rect, d.Worksheet, d.Rect);
+        }
+
+        // Puts a picture of the range on the clipboard (OfficeClipboard), which Worksheet.Paste pastes.
+        public void CopyPicture(object Appearance = null, object Format = null)
+        {
+            OfficeClipboard.Range = this;
+            OfficeClipboard.IsPicture = true;
         }
 
         public void AutoFit()

@@ -316,6 +316,15 @@ namespace Microsoft.Office.Interop.Excel
         private Range _activeCell;
         internal Range ActiveCell { get => _activeCell ?? new Range(this, new Rect(1, 1, 1, 1)); set => _activeCell = value; }
 
+        // Pastes the picture on the clipboard (Range.CopyPicture) at the destination: a shape the size of the cells pictured.
+        public void Paste(object Destination = null, object Link = null)
+        {
+            Range cells = OfficeClipboard.Range;
+            if (cells == null || !OfficeClipboard.IsPicture) throw new NotSupportedException("The Excel stand-in pastes only a picture of cells.");
+            var at = (Range)Destination;
+            Shapes.List.Add(new Shape(null) { Left = (float)at.Left, Top = (float)at.Top, Width = (float)cells.Width, Height = (float)cells.Height });
+        }
+
         public void Copy(object Before = null, object After = null)
         {
             Worksheet anchor;
