@@ -2,10 +2,10 @@
 // the Todoist stand-in with todoist.json, creates Excel's application and a workbook, and starts the
 // add-in as Excel does: the add-in made with VSTO's factory and Excel's services, then VSTO's start
 // calls (this Excel shows no ribbon). Then, as the user would in the add-in's panes, it adds a
-// Todoist calendar (the add-calendar dialog), sets the template's start month and chooses the
-// template of the style given (Create Calendar), and runs the add-in's own calendar generation on
-// that workbook with the program's status. It saves the workbook (SpreadsheetML 2003) and prints
-// the cells where the items landed.
+// Todoist calendar (the add-calendar dialog), sets the template's start month (the month's year
+// for the templates that start from a year) and chooses the template of the style given (Create
+// Calendar), and runs the add-in's own calendar generation on that workbook with the program's
+// status. It saves the workbook (SpreadsheetML 2003) and prints the cells where the items landed.
 //
 //     mono Example.exe "Year - Months as Rows" 2025-01 out.xml
 using System;
@@ -67,7 +67,8 @@ namespace Example
                 calendar.LoadSettings(new Dictionary<string, object> { { "ApiToken", account.Token } });
                 addIn.Session.Calendars.Add(calendar);
 
-                template.TemplateOptions.First(option => option.Value is DateTime).Value = start;
+                ITemplateOption startOption = template.TemplateOptions.First(option => option.Value is DateTime || option is TemplateOptionYear);
+                startOption.Value = startOption is TemplateOptionYear ? (object)start.Year : start;
                 addIn.Session.Settings.DefaultTemplateTitle = style;
                 addIn.Session.GenerateCalendar(excel, workbook, new Status());
                 workbook.SaveAs(args[2]);

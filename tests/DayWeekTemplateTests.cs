@@ -97,6 +97,22 @@ namespace Tests
             AssertBlock(sheet, "Retro", week2 + 18, 2, week2 + 19, 7);
         }
 
+        [Theory]
+        [InlineData("Week - Columns, 2 Weeks/Page")]
+        [InlineData("Week - Columns with Task List")]
+        public void AnOvernightMeetingRunsIntoTheAllDayAreaAboveTheNextDaysAllDayItem(string style)
+        {
+            var work = new TestCalendar("Work", Color.Red);
+            work.AddAllDayItem("Holiday", March(6));
+            work.AddItem("Launch", March(5, 22), March(6, 2));
+
+            Worksheet sheet = Host.Generate(style, Host.Calendars(work), ("Start date:", March(3))).Sheets[1];
+
+            // Both sheets have the all-day area from row 3 and six columns a day from Monday in B.
+            AssertBlock(sheet, "Launch", 3, 14, 3, 25);
+            AssertBlock(sheet, "Holiday", 4, 20, 4, 25);
+        }
+
         [Fact]
         public void TimeslotColumnsGiveEachCalendarABandOfRowsAcrossTheSlots()
         {

@@ -92,14 +92,14 @@ namespace Tests
 
             Workbook calendar = addIn.Session.GenerateCalendar(_excel, null, new Status());
             Assert.NotSame(current, calendar);
-            Assert.True(Shows(calendar, "Dentist"));
+            Assert.True(Host.Shows(calendar, "Dentist"));
             // The free edition includes one calendar source.
-            Assert.False(Shows(calendar, "Plumber"));
+            Assert.False(Host.Shows(calendar, "Plumber"));
             Assert.Equal(new[] { Rows }, DataUtils.LoadProgramSettings().RecentTemplateTitles);
 
             // Into the current workbook: the calendar's sheets move there.
             Assert.Same(current, addIn.Session.GenerateCalendar(_excel, current, new Status()));
-            Assert.True(Shows(current, "Dentist"));
+            Assert.True(Host.Shows(current, "Dentist"));
             Assert.Equal(2, _excel.Workbooks.Count);
         }
 
@@ -137,20 +137,15 @@ namespace Tests
             Assert.Equal((Rows, "Mine", "My Year-Rows.xltp"), (saved.Type, saved.Description, Path.GetFileName(saved.Filename)));
         }
 
-        /// <summary>Whether a cell's value or comment shows the text.</summary>
-        private static bool Shows(Workbook workbook, string text)
+        [Fact]
+        public void TheExampleStartsATemplateOfYearsFromTheGivenMonthsYear()
         {
-            foreach (Worksheet sheet in workbook.Sheets)
-            {
-                Range used = sheet.UsedRange;
-                for (int row = used.Row; row < used.Row + used.Rows.Count; row++)
-                    for (int column = used.Column; column < used.Column + used.Columns.Count; column++)
-                    {
-                        Range cell = sheet.Cells[row, column];
-                        if ((Convert.ToString((object)cell.Value) + cell.Comment?.Text()).Contains(text)) return true;
-                    }
-            }
-            return false;
+            string output = Path.GetTempFileName();
+
+            Assert.Equal(0, Example.Program.Main(new[] { "Year - 2 Years/Page", "2031-05", output }));
+
+            Assert.Equal("2031-2032", ((Worksheet)_excel.Workbooks.Open(output).Sheets[2]).Name);
+            File.Delete(output);
         }
     }
 }

@@ -4,6 +4,7 @@ using System.Drawing.Imaging;
 using System.Globalization;
 using System.IO;
 using Microsoft.Office.Interop.Excel;
+using Pribedex.PrintableCal.Common;
 using Xunit;
 
 namespace Tests
@@ -51,6 +52,20 @@ namespace Tests
             Assert.Equal("Work", (string)march.Cells[1, 9].Value);
             Assert.Equal("+6 more", (string)april.Cells[18, 4].Value);
             Assert.StartsWith("06:14 Chore 14\n", (string)april.Cells[18, 4].Comment.Text());
+        }
+
+        [Fact]
+        public void MonthSpanningPagesNotesAnItemOnlyWhenTheTooltipOptionAsksForIt()
+        {
+            TestCalendar[] calendars = Calendars();
+            ((ScheduleItem)calendars[0].Items[0]).Description = "Bring the forms";
+            Range Dentist(bool tooltips) => ((Worksheet)Host.Generate("Month - Span Multiple Pages", Host.Calendars(calendars), ("Start date:", new DateTime(2025, 3, 1)),
+                ("Number of months:", 1), ("First day of week:", Sunday), ("Show descriptions in tooltips", tooltips)).Sheets[1]).Cells[18, 6];
+
+            Range dentist = Dentist(false);
+            Assert.Equal("10:00 Dentist", (string)dentist.Value);
+            Assert.Null((object)dentist.Comment);
+            Assert.Equal("10:00 Dentist\nBring the forms", (string)Dentist(true).Comment.Text());
         }
 
         [Fact]

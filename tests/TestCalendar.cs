@@ -115,6 +115,22 @@ namespace Tests
             return workbook;
         }
 
+        /// <summary>Whether a cell's value or comment shows the text.</summary>
+        public static bool Shows(Workbook workbook, string text)
+        {
+            foreach (Worksheet sheet in workbook.Sheets)
+            {
+                Range used = sheet.UsedRange;
+                for (int row = used.Row; row < used.Row + used.Rows.Count; row++)
+                    for (int column = used.Column; column < used.Column + used.Columns.Count; column++)
+                    {
+                        Range cell = sheet.Cells[row, column];
+                        if ((Convert.ToString((object)cell.Value) + cell.Comment?.Text()).Contains(text)) return true;
+                    }
+            }
+            return false;
+        }
+
         public static CalendarCollection Calendars(params ICalendarSource[] sources)
         {
             var calendars = new CalendarCollection();

@@ -19,10 +19,10 @@ namespace Tests
 
         private static string Day(int offset) => Today.AddDays(offset).ToString("yyyy-MM-dd", CultureInfo.InvariantCulture);
 
-        /// <summary>Starts the stand-in with one account and points the code at it.</summary>
-        private static TodoistServer StartServer()
+        /// <summary>Starts the stand-in with one account (and the tasks given) and points the code at it.</summary>
+        private static TodoistServer StartServer(params TodoistTask[] more)
         {
-            var server = new TodoistServer(new TodoistData
+            var data = new TodoistData
             {
                 Token = Token,
                 Projects = { new TodoistObject { Id = 100, Name = "Work", Color = 30 }, new TodoistObject { Id = 101, Name = "Home", Color = 31 } },
@@ -38,13 +38,15 @@ namespace Tests
                     new TodoistTask { Id = 6, ProjectId = 100, Content = "Someday" },
                     new TodoistTask { Id = 7, ProjectId = 101, Content = "Groceries", Due = Day(0) + "T23:30:00" },
                 }
-            });
+            };
+            data.Tasks.AddRange(more);
+            var server = new TodoistServer(data);
             Environment.SetEnvironmentVariable("TODOIST_API_URL", server.BaseAddress);
             return server;
         }
 
         private static TodoistSource Source(string id, string token = Token) =>
-            new TodoistSource { CalendarId = id, CalendarName = "Calendar " + id, ApiToken = token, ItemAppearance = new Appearance() };
+            new TodoistSource { CalendarId = id, CalendarName = "Calendar " + id, ApiToken = token, ItemAppearance = new Appearance(), IsSelected = true };
 
         [Fact]
         public void LoadsAProjectsAndAFiltersTasksInRange()
@@ -73,6 +75,24 @@ namespace Tests
                 TodoistSource label = Source("200");
                 Assert.True(label.InitializeItems(Today, Today.AddDays(14), ref errors), errors);
                 Assert.Equal("Report", label.Items.Single().Title);
+            }
+        }
+
+        /// <summary>The templates pass their range's last day at 00:00 as its end.</summary>
+        [Theory]
+        [InlineData("Month - Span Multiple Pages", "Start date:", 3)]
+        [InlineData("Year - Photo Calendar", "Start month and year:", 12)]
+        [InlineData("Year - 2 Years/Page", "Starting year:", 24)]
+        [InlineData("Year - 3 Years/Page", "Starting year:", 36)]
+        [InlineData("Year - 4 Years/Page", "Starting year:", 48)]
+        public void ATaskDueOnTheLastDayOfATemplatesRangeIsInItsCalendar(string style, string startOption, int months)
+        {
+            // With its default options each template's range, of the months given, ends on 31 December next year.
+            DateTime lastDay = new DateTime(Today.Year + 1, 12, 31), start = lastDay.AddDays(1).AddMonths(-months);
+            using (StartServer(new TodoistTask { Id = 8, ProjectId = 100, Content = "Year end", Due = lastDay.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture) }))
+            {
+                Host.Template(style).TemplateOptions.ForEach(option => option.ResetValue());
+                Assert.True(Host.Shows(Host.Generate(style, Host.Calendars(Source("100")), (startOption, startOption == "Starting year:" ? (object)start.Year : start)), "Year end"));
             }
         }
 

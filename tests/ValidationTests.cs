@@ -29,17 +29,19 @@ namespace Tests
             Assert.All(results, result => Assert.Equal(ValidationResultType.Success, result.Type));
         }
 
-        [Fact]
-        public void ATemplateFileLackingANamedCellFailsWithTheRulesMessage()
+        [Theory]
+        [InlineData("Year - Months as Columns", "Date5", "This name is used to determine where the date number should be placed.")]
+        [InlineData("Year - Photo Calendar", "DayNumber37", "This name is used to determine where a day number should be placed.")]
+        public void ATemplateFileLackingANamedCellFailsWithTheRulesMessage(string style, string name, string rationale)
         {
-            Workbook workbook = Host.OpenTemplateFile("Year - Months as Columns");
-            workbook.Names.Item("Date5").Delete();
+            Workbook workbook = Host.OpenTemplateFile(style);
+            workbook.Names.Item(name).Delete();
 
-            var failed = Host.Template("Year - Months as Columns").Validate(workbook).Single(result => result.Type != ValidationResultType.Success);
+            var failed = Host.Template(style).Validate(workbook).Single(result => result.Type != ValidationResultType.Success);
 
             Assert.Equal(ValidationResultType.Error, failed.Type);
-            Assert.Contains("'Date5'", failed.Summary);
-            Assert.Equal("This name is used to determine where the date number should be placed.", failed.Rationale);
+            Assert.Contains("'" + name + "'", failed.Summary);
+            Assert.Equal(rationale, failed.Rationale);
         }
 
         [Fact]

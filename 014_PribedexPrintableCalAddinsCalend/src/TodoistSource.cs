@@ -85,6 +85,9 @@ namespace Pribedex.PrintableCal.Addins.CalendarSources.TodoistSource
             try
             {
                 this.Items.Clear();
+                // The range is widened by a day, as the Microsoft 365 source does, so a task due on
+                // its last day, which the templates pass at 00:00, still overlaps it.
+                endRange = endRange.AddDays(1);
 
                 ITodoistClient client = new TodoistClient(this.ApiToken);
 

@@ -120,7 +120,7 @@ namespace Pribedex.PrintableCal.Addins.Templates.YearPhotoTemplate
 					"DayName" + i,
 					"This name is used to determine where a day-of-week name should be placed.",
 					ValidationResultType.Error));
-			for(int i = 1; i <= 36; i++)
+			for(int i = 1; i <= 37; i++)
 				ValidationRules.Add(new NamedCellValidation(
 					"DayNumber" + i,
 					"This name is used to determine where a day number should be placed.",

@@ -60,8 +60,15 @@ namespace Pribedex.PrintableCal.Common
 
             string description = string.IsNullOrEmpty(item.Description) ? "" : "\n" + item.Description.Trim();
             Text = (includeDescription ? text + description : text).Trim();
-            // The tooltip is plain text: only cell text is formatted from the bold marks.
-            Tooltip = (includeDescriptionInTooltip ? text + description : text).Replace("<b>", "").Replace("</b>", "").Trim();
+            // The tooltip is plain text: only cell text is formatted from the bold marks. It is given
+            // only when asked for, and only when it adds to what the cell shows.
+            string tooltip = includeDescriptionInTooltip ? Plain(text + description) : "";
+            Tooltip = tooltip == Plain(Text) ? "" : tooltip;
+        }
+
+        private static string Plain(string text)
+        {
+            return text.Replace("<b>", "").Replace("</b>", "").Trim();
         }
     }
 }

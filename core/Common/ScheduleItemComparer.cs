@@ -6,7 +6,9 @@ namespace Pribedex.PrintableCal.Common
 {
     /// <summary>
     /// The order of items in a cell: grouped by calendar when GroupByCalendarDataSource is set,
-    /// then all-day items first, then by start, longer items first, then by title.
+    /// then by the start's day, all-day items first within a day, then by start, longer items
+    /// first, then by title. Items that started on an earlier day lead, as the all-day areas that
+    /// lay items out across days need.
     /// </summary>
     public class ScheduleItemComparer : IComparer<IScheduleItem>
     {
@@ -15,6 +17,7 @@ namespace Pribedex.PrintableCal.Common
         public int Compare(IScheduleItem x, IScheduleItem y)
         {
             int result = GroupByCalendarDataSource ? string.Compare(x.Owner?.CalendarName, y.Owner?.CalendarName, StringComparison.CurrentCulture) : 0;
+            if (result == 0) result = x.StartDateTime.Date.CompareTo(y.StartDateTime.Date);
             if (result == 0) result = y.IsAllDay.CompareTo(x.IsAllDay);
             if (result == 0) result = x.StartDateTime.CompareTo(y.StartDateTime);
             if (result == 0) result = y.EndDateTime.CompareTo(x.EndDateTime);
