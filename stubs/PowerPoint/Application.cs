@@ -3,8 +3,8 @@
 // which it starts with, of one blank slide; the presentations, where one added, with no slides,
 // becomes the active one in a window of its own; a presentation's slide size (16:9 at first), its
 // slides and their shapes; the active window, whose view shows a slide and whose selection is the
-// text range last selected. A slide's shapes take what
-// the Excel stand-in copied (OfficeClipboard) in the format asked for:
+// text range last selected. A slide's shapes take what the Excel stand-in copied (OfficeClipboard)
+// in the format asked for:
 //   ppPasteOLEObject          an embedded Excel worksheet object;
 //   ppPasteEnhancedMetafile   a picture, the size of the cells;
 //   ppPasteRTF                a text box of the cells' values as text, a tab between cells, a line a row;
