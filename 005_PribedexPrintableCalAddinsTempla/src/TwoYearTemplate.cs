@@ -211,10 +211,8 @@ namespace Pribedex.PrintableCal.Addins.Templates.TwoYearTemplate
                     int? weekNumber = null;
                     if (weekNumberCell != null)
                     {
-                        // Both passes seed from startDate, January 1 of the first year. The second
-                        // year relies on the January reset inside PopulateMonth to get back to
-                        // week 1.
-                        weekNumber = CalendarUtils.GetWeekNumber(startDate, _firstDayOfWeek);
+                        // Each pass seeds from January 1 of its own year.
+                        weekNumber = CalendarUtils.GetWeekNumber(month, _firstDayOfWeek);
                     }
 
                     // Runs exactly 12 times, January through December, and stops once AddMonths
