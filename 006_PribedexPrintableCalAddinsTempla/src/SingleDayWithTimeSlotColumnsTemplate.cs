@@ -406,7 +406,7 @@ namespace Pribedex.PrintableCal.Addins.Templates.SingleDayWithTimeSlotColumnsTem
                             }
                             // A dashed right edge likewise marks an item that continues past the
                             // last visible slot.
-                            if (tsi.Item.EndDateTime > endCardSource)
+                            if (tsi.Item.EndDateTime > endCardSource.AddSeconds(1))
                             {
                                 range.Borders[Excel.XlBordersIndex.xlEdgeRight].LineStyle = Excel.XlLineStyle.xlDash;
                                 if (itemCell.Appearance.BorderThickness == BorderThicknessType.Medium)
