@@ -1,3 +1,4 @@
+using System;
 using System.IO;
 using System.Windows;
 using System.Windows.Controls;
@@ -31,17 +32,26 @@ namespace UI.Wpf.View.Controls
             {
                 // Create source.
                 BitmapImage bi = new BitmapImage();
-                using (var stream = File.OpenRead(dialog.FileName))
+                try
                 {
-                    // BitmapImage.StreamSource must be set in a BeginInit/EndInit block
-                    bi.BeginInit();
-                    // OnLoad decodes the whole image during EndInit, so the stream can be closed
-                    // when the using block ends.
-                    bi.CacheOption = BitmapCacheOption.OnLoad;
-                    bi.StreamSource = stream;
-                    bi.EndInit();
-                    // This line is important, it ensures the BitmapImage is ready regardless of where it's used.
-                    bi.Freeze();
+                    using (var stream = File.OpenRead(dialog.FileName))
+                    {
+                        // BitmapImage.StreamSource must be set in a BeginInit/EndInit block
+                        bi.BeginInit();
+                        // OnLoad decodes the whole image during EndInit, so the stream can be closed
+                        // when the using block ends.
+                        bi.CacheOption = BitmapCacheOption.OnLoad;
+                        bi.StreamSource = stream;
+                        bi.EndInit();
+                        // This line is important, it ensures the BitmapImage is ready regardless of where it's used.
+                        bi.Freeze();
+                    }
+                }
+                catch (Exception)
+                {
+                    // The chosen file could not be read or decoded as an image; keep the current thumbnail.
+                    e.Handled = true;
+                    return;
                 }
 
 
