@@ -11,15 +11,15 @@ namespace UI.Wpf.View.ValueConverters
     {
         #region Methods
         /// <summary>
-        /// True gives the parameter as an integer width; false or null gives 0. For example, true
+        /// True gives the parameter as a whole-number double width; false or null gives 0. For example, true
         /// with parameter "200" gives 200.
         /// </summary>
         public object Convert(object value, Type targetType, object parameter, CultureInfo culture)
         {
             if (System.Convert.ToBoolean(value))
-                return System.Convert.ToInt32(parameter);
+                return (double)System.Convert.ToInt32(parameter);
 
-            return 0;
+            return 0d;
         }
 
         /// <summary>
