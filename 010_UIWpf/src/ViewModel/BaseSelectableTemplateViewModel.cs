@@ -571,7 +571,6 @@ namespace UI.Wpf.ViewModel
                             if (templateFile != null)
                             {
                                 style.TemplateFiles.Remove(templateFile);
-                                break;
                             }
                         }
                         var templateStyle = TemplateFiles.FirstOrDefault(x => x.File.Filename == e.FullPath);
@@ -603,6 +602,8 @@ namespace UI.Wpf.ViewModel
 
         private async void SelectedTemplateFile_ExportCommanded(object sender, EventArgs e)
         {
+            try
+            {
             // Without the export feature, affiliates get a question box leading to the licence
             // page. Everyone else gets the purchase window, created once and reused, shown only
             // when InitializeAsync returns true.
@@ -640,6 +641,11 @@ namespace UI.Wpf.ViewModel
             }
             else
                 SelectedTemplateFile.File?.Export();
+            }
+            catch (Exception ex)
+            {
+                FormError.ShowError(ex);
+            }
         }
 
         private void SelectedTemplateFile_RemoveCommanded(object sender, EventArgs e)
