@@ -495,8 +495,11 @@ namespace UI.Wpf.ViewModel
                         ProgramSettings.ProxySettings.Domain = ProxyDomain;
                         // Only the encrypted form is written to settings; the plain text stays in
                         // ProxyPassword.
-                        ProgramSettings.ProxySettings.EncryptedPassword =
-                            Security.EncryptString(Security.ToSecureString(ProxyPassword));
+                        if (ProxyPassword != null)
+                        {
+                            ProgramSettings.ProxySettings.EncryptedPassword =
+                                Security.EncryptString(Security.ToSecureString(ProxyPassword));
+                        }
                     }
                     else
                     {
