@@ -314,11 +314,6 @@ namespace UI.Wpf.ViewModel
                 return _moveDownCommand ?? (_moveDownCommand = new RelayCommand(() =>
                 {
                     var currentIndex = _calendarDataSourcesViewModel.CalendarDataSourceTypes.IndexOf(this);
-                    // Reads the first calendar of this type and of the next type, so both must
-                    // list at least one calendar.
-                    var currentCalendarProvider = Calendars[0].Source;
-                    var nextCalendarProvider = _calendarDataSourcesViewModel.CalendarDataSourceTypes[currentIndex + 1].Calendars[0].Source;
-
                     _calendarDataSourcesViewModel.CalendarDataSourceTypes.Move(currentIndex, currentIndex + 1);
                     _calendarDataSourcesViewModel.UpdateCalendarOrder();
                 }, () => _calendarDataSourcesViewModel.CalendarDataSourceTypes.IndexOf(this) < _calendarDataSourcesViewModel.CalendarDataSourceTypes.Count - 1));
@@ -332,11 +327,6 @@ namespace UI.Wpf.ViewModel
                 return _moveUpCommand ?? (_moveUpCommand = new RelayCommand(() =>
                 {
                     var currentIndex = _calendarDataSourcesViewModel.CalendarDataSourceTypes.IndexOf(this);
-                    // Reads the first calendar of this type and of the previous type, so both must
-                    // list at least one calendar.
-                    var currentCalendarProvider = Calendars[0].Source;
-                    var previousCalendarProvider = _calendarDataSourcesViewModel.CalendarDataSourceTypes[currentIndex - 1].Calendars[0].Source;
-
                     _calendarDataSourcesViewModel.CalendarDataSourceTypes.Move(currentIndex, currentIndex - 1);
                     _calendarDataSourcesViewModel.UpdateCalendarOrder();
                 }, () => _calendarDataSourcesViewModel.CalendarDataSourceTypes.IndexOf(this) > 0));
