@@ -339,6 +339,8 @@ namespace UI.Wpf.ViewModel
 
             // These setters rewrite ProgramSettings.CategoryFilterType and TitleFilterType and
             // save the settings when the value changes.
+            _categoryFilterType = ProgramSettings.CategoryFilterType == FilterType.Exclude ? 1 : 0;
+            _titleFilterType = ProgramSettings.TitleFilterType == FilterType.Exclude ? 1 : 0;
             IsCategoryFilterSelected = ProgramSettings.CategoryFilterType != FilterType.NoFilter;
             IsTitleFilterSelected = ProgramSettings.TitleFilterType != FilterType.NoFilter;
 
@@ -1005,10 +1007,20 @@ namespace UI.Wpf.ViewModel
                         FilterAllDayItems = _selectedPreset.FilterAllDayItems;
                         FilterTimedItems = _selectedPreset.FilterTimedItems;
 
-                        // Only whether each filter is on comes from the preset. The setters derive
-                        // Include or Exclude from the current CategoryFilterType and
-                        // TitleFilterType, which are not read from the preset. When the on/off
-                        // state already matches, the setter does nothing at all.
+                        // Include or Exclude is taken from the preset when its filter is on, and
+                        // the current CategoryFilterType and TitleFilterType are kept otherwise.
+                        // When the on/off state already matches, the selection setter does
+                        // nothing at all.
+                        if (_selectedPreset.CategoryFilterType != FilterType.NoFilter)
+                        {
+                            CategoryFilterType = _selectedPreset.CategoryFilterType == FilterType.Exclude ? 1 : 0;
+                        }
+
+                        if (_selectedPreset.TitleFilterType != FilterType.NoFilter)
+                        {
+                            TitleFilterType = _selectedPreset.TitleFilterType == FilterType.Exclude ? 1 : 0;
+                        }
+
                         IsCategoryFilterSelected = _selectedPreset.CategoryFilterType != FilterType.NoFilter;
                         IsTitleFilterSelected = _selectedPreset.TitleFilterType != FilterType.NoFilter;
                     }
