@@ -234,6 +234,11 @@ namespace UI.Wpf.ViewModel
             {
                 RefreshSelectionInfo();
             }
+            else if (e.PropertyName == "Name")
+            {
+                Names.Clear();
+                Names.AddRange(All.Select(x => x.Name));
+            }
         }
 
         private void InitializeCategories()
