@@ -524,6 +524,7 @@ namespace UI.Wpf.ViewModel
         {
             ProgramSettings.ItemTitleTemplate = ItemTitleTemplate;
             ProgramSettings.TimeTemplate = TimeTemplate;
+            ProgramSettings.CalendarNameTemplate = CalendarNameTemplate;
             ProgramSettings.CalendarPrefixTemplate = CalendarPrefixTemplate;
             ProgramSettings.OccurrenceTemplate = OccurrenceTemplate;
             ProgramSettings.LocationTemplate = LocationTemplate;
@@ -561,8 +562,11 @@ namespace UI.Wpf.ViewModel
                         ProgramSettings.ProxySettings.Domain = ProxyDomain;
                         // Only the encrypted form is stored, and the plain password goes through a
                         // SecureString first.
-                        ProgramSettings.ProxySettings.EncryptedPassword =
-                            Security.EncryptString(Security.ToSecureString(ProxyPassword));
+                        if (ProxyPassword != null)
+                        {
+                            ProgramSettings.ProxySettings.EncryptedPassword =
+                                Security.EncryptString(Security.ToSecureString(ProxyPassword));
+                        }
                     }
                     else
                     {
