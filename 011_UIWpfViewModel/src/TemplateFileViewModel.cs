@@ -496,8 +496,9 @@ namespace UI.Wpf.ViewModel
                 var optionsCache = new Dictionary<string, ITemplateOption>();
                 foreach (var option in _addIn.TemplateOptions)
                 {
-                    // Dictionary.Add throws if the add-in offers two options with the same label.
-                    optionsCache.Add(option.Label, option);                    
+                    // The first option with a label is kept, the same one whose editor CreateOption reuses.
+                    if (!optionsCache.ContainsKey(option.Label))
+                        optionsCache.Add(option.Label, option);
                 }
 
                 foreach (var extendedOption in myTemplateSettings.ExtendedOptions)
