@@ -5,7 +5,7 @@ namespace UI.Wpf.ViewModel
 {
     public class TemplateOptionDateRangeViewModel : TemplateOptionViewModelBase
     {
-        private readonly DateRangeOptionData _dateRange;
+        private DateRangeOptionData _dateRange;
 
         public TemplateOptionDateRangeViewModel(TemplateOptionDateRange option, TemplateFileViewModel parent) :
             base(option, parent)
@@ -58,6 +58,7 @@ namespace UI.Wpf.ViewModel
         public override void ResetValue()
         {
             base.ResetValue();
+            _dateRange = (DateRangeOptionData) Value;
             RaisePropertyChanged(() => StartDate);
             RaisePropertyChanged(() => EndDate);
         }
