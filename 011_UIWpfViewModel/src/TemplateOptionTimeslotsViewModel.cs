@@ -104,6 +104,12 @@ namespace UI.Wpf.ViewModel
         public override void ResetValue()
         {
             base.ResetValue();
+            _firstTimeslot = ((TimeslotOptionData)Option.Value).FirstTimeslot;
+            _lastTimeslot = ((TimeslotOptionData)Option.Value).LastTimeslot;
+            if (_lastTimeslot.Hours == 23 && _lastTimeslot.Minutes == 59 && _lastTimeslot.Seconds == 59)
+            {
+                _lastTimeslot = new TimeSpan(0, 0, 0);
+            }
             RaisePropertyChanged(() => FirstTimeslot);
             RaisePropertyChanged(() => LastTimeslot);
             RaisePropertyChanged(() => TimeslotLength);
