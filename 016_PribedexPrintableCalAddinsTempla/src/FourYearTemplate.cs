@@ -248,7 +248,7 @@ namespace Pribedex.PrintableCal.Addins.Templates.FourYearTemplate
                     if (weekNumberColumn != null)
                     {
                         //Write week number
-                        weekNumber = fromDate.GetWeekNumber(_firstDayOfWeek);
+                        weekNumber = currentDate.GetWeekNumber(_firstDayOfWeek);
                     }
 
                     // Loops until AddMonths crosses into the next year, which is exactly 12
