@@ -128,6 +128,8 @@ namespace Pribedex.PrintableCal.Addins.Templates.SingleDayWithTwoColumnsTemplate
                 // dependency set in the constructor.
                 _boldTimeText = _showStartTime && Convert.ToBoolean(this.GetTemplateOption(OPTION_USE_BOLD_TIMES));
                 _boldTitleText = Convert.ToBoolean(this.GetTemplateOption(OPTION_USE_BOLD_TITLE));
+                object fontSizeOption = this.GetTemplateOption(OPTION_ITEM_FONT_SIZE);
+                this._overrideFontSize = (fontSizeOption == null || OPTION_ITEM_FONT_SIZE_DEFAULT.Equals(fontSizeOption.ToString())) ? (int?)null : Convert.ToInt32(fontSizeOption);
 
                 // Timeslots run every 15 minutes from 5:00, with 23:00 as the end. The last
                 // timeslot shown is 22:45.
@@ -253,13 +255,13 @@ namespace Pribedex.PrintableCal.Addins.Templates.SingleDayWithTwoColumnsTemplate
                     if (this._maxAllDayRows > allDayRows)
                     {
                         // With a maximum of 6 and 4 existing rows, difference is 2. The insert
-                        // below then covers rows Row+2 through Row+4, which is difference + 1
+                        // below then covers rows Row+2 through Row+3, which is difference
                         // rows.
                         int difference = this._maxAllDayRows - allDayRows;
 
                         // Find the first row following the maximum all-day row
                         Range firstRowToDelete = ws.Cells[allDayRange.Row + 2, 1];
-                        Range lastRowToDelete = ws.Cells[(allDayRange.Row + 2) + difference, 1];
+                        Range lastRowToDelete = ws.Cells[(allDayRange.Row + 1) + difference, 1];
 
                         // Insert those rows
                         ws.Range[firstRowToDelete.EntireRow, lastRowToDelete.EntireRow].Insert(Microsoft.Office.Interop.Excel.XlInsertShiftDirection.xlShiftDown,
@@ -267,7 +269,7 @@ namespace Pribedex.PrintableCal.Addins.Templates.SingleDayWithTwoColumnsTemplate
                         // Each inserted row gets the formatting of the second all-day row, so the
                         // new rows look like the template's rows.
                         ws.Cells[allDayRange.Row + 1, 1].EntireRow.Copy(ws.Range[ws.Cells[(allDayRange.Row + 2), 1].EntireRow,
-                            ws.Cells[(allDayRange.Row + 2) + difference, 1].EntireRow]);
+                            ws.Cells[(allDayRange.Row + 1) + difference, 1].EntireRow]);
                     }
                     else if (allDayRows > this._maxAllDayRows)
                     {
@@ -277,7 +279,7 @@ namespace Pribedex.PrintableCal.Addins.Templates.SingleDayWithTwoColumnsTemplate
                         int difference = allDayRows - this._maxAllDayRows - 1;
 
                         // Delete those rows
-                        if (difference > 0)
+                        if (difference >= 0)
                         {
                             Range firstRowToDelete = ws.Cells[allDayRange.Row + 1, 1];
                             Range lastRowToDelete = ws.Cells[(allDayRange.Row + 1) + difference, 1];
@@ -571,6 +573,7 @@ namespace Pribedex.PrintableCal.Addins.Templates.SingleDayWithTwoColumnsTemplate
             // Font sizes of 0 or 1 are treated as unset and keep the template's size. An empty
             // font name likewise keeps the template's font.
             if (calendarCell.Appearance.FontSize > 1) { cell.Font.Size = calendarCell.Appearance.FontSize; }
+            if (_overrideFontSize.HasValue) { cell.Font.Size = _overrideFontSize.Value; }
             if (!string.IsNullOrEmpty(calendarCell.Appearance.FontName)) { cell.Font.Name = calendarCell.Appearance.FontName; }
             cell.Font.Bold = calendarCell.Appearance.IsBold;
             cell.Font.Italic = calendarCell.Appearance.IsItalic;
@@ -706,6 +709,7 @@ namespace Pribedex.PrintableCal.Addins.Templates.SingleDayWithTwoColumnsTemplate
                 }
 
                 if (item.Appearance.FontSize > 1) { cell.Font.Size = item.Appearance.FontSize; }
+                if (_overrideFontSize.HasValue) { cell.Font.Size = _overrideFontSize.Value; }
                 if (!string.IsNullOrEmpty(item.Appearance.FontName)) { cell.Font.Name = item.Appearance.FontName; }
                 cell.Font.Bold = item.Appearance.IsBold;
                 cell.Font.Italic = item.Appearance.IsItalic;
