@@ -678,9 +678,9 @@ namespace Pribedex.PrintableCal.Addins.Templates.WeekColumnWithTaskListTemplate
 							// Leftover label rows after the first one are removed across all day
 							// columns, up to DayName7's column, with cells shifting up.
 							Excel.Range deleteRange = ws.Range[ws.Cells[lastDataRow + 1, colIndex], ws.Cells[lastDataRowCol3, endNumbersCol]];
-							deleteRange.Delete(Excel.XlDeleteShiftDirection.xlShiftUp);
 							if (lastDataRowCol3 > lastDataRow)
 							{
+								deleteRange.Delete(Excel.XlDeleteShiftDirection.xlShiftUp);
 								// The height of the removed rows is spread over the timeslot rows.
 								// For example, 3 leftover rows of 15 pt add 45 pt divided among
 								// the labelled rows.
@@ -1437,7 +1437,7 @@ namespace Pribedex.PrintableCal.Addins.Templates.WeekColumnWithTaskListTemplate
 						// The scratch column is widened in 0.5 steps until it matches the merged
 						// width in points, capped at 250 characters.
 						testCell.ColumnWidth = Math.Min(cellToUseWidthFrom.ColumnWidth * cellCount, 250);
-						while (testCell.Width < cellToUseWidthFrom.Width * cellCount && testCell.ColumnWidth < 250)
+						while (testCell.Width < cell.Width && testCell.ColumnWidth < 250)
 						{
 							testCell.ColumnWidth += 0.5;
 						} // while
