@@ -491,9 +491,8 @@ namespace Pribedex.PrintableCal.Addins.Templates.WeekGridWithTaskListTemplate
 					TemplateUtilities.PopulateTaskList(currentSheet, currentWeekStart, endDate, _showCompletedTasks, _showOverdueTasks, _showTasksThatHaveNoDueDate, taskListDueRowRange, taskListTitleRowRange, taskListLastRowRange, tasks);
 					scheduleItemsShown.AddRange(tasks);
 					ExcelUtils.InsertLegend(names, workbook, scheduleItemsShown);
-					// Every sheet's mini calendar is based on startDate, not on that sheet's own
-					// week.
-					ExcelUtils.InsertMiniMonthCalendar(names, workbook, startDate);
+					// Each sheet's mini calendar is based on that sheet's own week.
+					ExcelUtils.InsertMiniMonthCalendar(names, workbook, currentWeekStart);
 					status.EndOperation();
 				}
 
