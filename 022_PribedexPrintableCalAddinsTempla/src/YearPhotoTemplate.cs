@@ -400,7 +400,7 @@ namespace Pribedex.PrintableCal.Addins.Templates.YearPhotoTemplate
 					InsertImage(ws, currentStartDate);
 					PopulateItems(workbook, ws, testCell, currentStartDate, currentEndDate, nameMap, populatedCells, workingItems, overflowItems, rowsPerDayMap);
 					ExcelUtils.InsertLegend(names, workbook, workingItems);
-					ExcelUtils.InsertMiniMonthCalendar(names, workbook, startDate);
+					ExcelUtils.InsertMiniMonthCalendar(names, workbook, currentStartDate);
 
 					// While overflow remains, the month, dates and status operation are left
 					// unchanged so the next loop pass creates another sheet for the same month
@@ -879,7 +879,7 @@ namespace Pribedex.PrintableCal.Addins.Templates.YearPhotoTemplate
 						// the column width limit, so AutoFit measures the height the text would
 						// need.
 						testCell.ColumnWidth = Math.Min((double)cell.ColumnWidth * mergedCols, 250);
-						while(testCell.Width < cell.Width * mergedCols && testCell.ColumnWidth < 250)
+						while(testCell.Width < cell.Width && testCell.ColumnWidth < 250)
 							testCell.ColumnWidth += 0.5d;
 					}
 					catch
