@@ -426,8 +426,6 @@ namespace UI.Wpf.ViewModel
                 {
                     // Move.
                     var index = _calendarDataSourcesViewModel.CalendarDataSourceTypes.IndexOf(this);
-                    var currentCalendarSource = Calendars[0].Source;
-                    var previousCalendarSource = _calendarDataSourcesViewModel.CalendarDataSourceTypes[index + 1].Calendars[0].Source;
                     // Moves this group one place down in the parent list, then UpdateCalendarOrder
                     // applies the new order. CanExecute keeps the last group from moving, so index
                     // + 1 stays in range.
@@ -452,9 +450,6 @@ namespace UI.Wpf.ViewModel
                 {
                     // Move.
                     var index = _calendarDataSourcesViewModel.CalendarDataSourceTypes.IndexOf(this);
-                    var currentCalendarSource = Calendars[0].Source;
-                    var previousCalendarSource = _calendarDataSourcesViewModel.CalendarDataSourceTypes[index - 1]
-                        .Calendars[0].Source;
                     // Moves this group one place up, then applies the new order. CanExecute keeps
                     // the first group from moving, so index - 1 stays in range.
                     _calendarDataSourcesViewModel.CalendarDataSourceTypes.Move(index, index - 1);
