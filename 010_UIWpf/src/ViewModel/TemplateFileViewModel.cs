@@ -377,7 +377,8 @@ namespace UI.Wpf.ViewModel
 
         /// <summary>
         /// Saved values are matched by label. Unknown saved labels are ignored, and options with no
-        /// saved value keep their current value. Duplicate add-in labels make Dictionary.Add throw.
+        /// saved value keep their current value. Of options sharing a label, the first is kept, as in
+        /// CreateOption.
         /// </summary>
         private void LoadOptions()
         {
@@ -389,7 +390,8 @@ namespace UI.Wpf.ViewModel
 
                 foreach (var templateOption in _addIn.TemplateOptions)
                 {
-                    tempOptHash.Add(templateOption.Label, templateOption);
+                    if (!tempOptHash.ContainsKey(templateOption.Label))
+                        tempOptHash.Add(templateOption.Label, templateOption);
                 }
 
                 foreach (var option in templateSettings.ExtendedOptions)
