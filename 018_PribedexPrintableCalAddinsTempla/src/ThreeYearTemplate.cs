@@ -212,12 +212,10 @@ namespace Pribedex.PrintableCal.Addins.Templates.ThreeYearTemplate
                     ////Set startyear
                     workbookNames.Item(string.Format("CalendarYear{0}", i), Type.Missing, Type.Missing).RefersToRange.Value = year;
                     Range rngWeekNumber = ExcelUtils.GetNamedRange(workbookNames, string.Format("WeekNumber{0}", i));
-                    // The counter starts from the first year's 1 January for every year block. It
-                    // stays correct for the later blocks only because the January reset and
-                    // year-end recalculation in PopulateMonth bring it back in line. A null value
+                    // The counter starts from 1 January of the block's own year. A null value
                     // means the template has no WeekNumber name for this block, so PopulateMonth
                     // writes no week numbers.
-                    int? weekNumber = rngWeekNumber == null ? default(int?) : CalendarUtils.GetWeekNumber(startDate, _firstDayOfWeek);
+                    int? weekNumber = rngWeekNumber == null ? default(int?) : CalendarUtils.GetWeekNumber(month, _firstDayOfWeek);
 
                     ////Populate month
                     while (month.Year == year)
