@@ -851,7 +851,7 @@ namespace Pribedex.PrintableCal.Addins.Templates.WeekColumnWithTaskListTemplate
 							cell.Borders.Weight = ExcelUtils.ConvertToBorderWeight(itemCell.Appearance.BorderThickness);
 							// A dashed bottom edge marks an item that continues past the last
 							// timeslot of the day.
-							if (itemInfo.Item.EndDateTime > dayEndDate)
+							if (itemInfo.Item.EndDateTime > dayEndDate.AddSeconds(1))
 							{
 								cell.Borders[Excel.XlBordersIndex.xlEdgeBottom].LineStyle = Excel.XlLineStyle.xlDash;
 								// A double border is drawn as a medium dashed bottom edge.
@@ -939,8 +939,8 @@ namespace Pribedex.PrintableCal.Addins.Templates.WeekColumnWithTaskListTemplate
 					legendItems.AddRange(taskItems);
 					// The legend is built per sheet from the items shown on that sheet.
 					ExcelUtils.InsertLegend(names, workbook, legendItems);
-					// Every sheet's mini calendar is based on the overall start date.
-					ExcelUtils.InsertMiniMonthCalendar(names, workbook, startDate);
+					// Each sheet's mini calendar is based on that sheet's own week.
+					ExcelUtils.InsertMiniMonthCalendar(names, workbook, firstDate);
 				} // for
 				// The scratch sheet is removed only after every week has been measured against it.
 				templateSheet.Delete();
