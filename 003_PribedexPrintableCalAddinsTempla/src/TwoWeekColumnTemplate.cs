@@ -634,7 +634,7 @@ namespace Pribedex.PrintableCal.Addins.Templates.TwoWeekColumnTemplate
 
 								// A dashed bottom edge marks an item that continues past the last
 								// slot shown for the day.
-								if (itemInfo.Item.EndDateTime > lastDate)
+								if (itemInfo.Item.EndDateTime > lastDate.AddSeconds(1))
 								{
 									//if this item goes past the last time slot for the current day, add a dashed border at the bottom
 									cell.Borders[XL.XlBordersIndex.xlEdgeBottom].LineStyle = XL.XlLineStyle.xlDash;
@@ -712,8 +712,8 @@ namespace Pribedex.PrintableCal.Addins.Templates.TwoWeekColumnTemplate
 					MK.ExcelUtils.InsertLegend(names, workbook, scheduleItemsOnCalendar);
 
 					// The legend and mini calendar are placed once per sheet, using that sheet's
-					// names.
-					MK.ExcelUtils.InsertMiniMonthCalendar(names, workbook, startDate);
+					// names and, for the mini calendar, its first date.
+					MK.ExcelUtils.InsertMiniMonthCalendar(names, workbook, dateNames.Keys.Min());
 				}
 
 				lastWs.Delete();
@@ -1116,7 +1116,7 @@ namespace Pribedex.PrintableCal.Addins.Templates.TwoWeekColumnTemplate
 					{
 						//widen the test cell until it is as wide as the item's cell
 						testCell.ColumnWidth = Math.Min(250, column.ColumnWidth * cellCols);
-						while (testCell.Width < column.Width * cellCols && testCell.ColumnWidth < 250)
+						while (testCell.Width < cell.Width && testCell.ColumnWidth < 250)
 							testCell.ColumnWidth += 0.5;
 					}
 					catch
