@@ -1320,7 +1320,7 @@ namespace Pribedex.PrintableCal.Addins.Templates.MonthMultiPageTemplate
                         // Widens in steps of 0.5 until the test cell is at least as wide in points
                         // as the real merged range, because character width and point width do not
                         // map one to one.
-                        while (testCell.Width < cell.Width * originalColumnWidth && testCell.ColumnWidth < 250)
+                        while (testCell.Width < cell.Width && testCell.ColumnWidth < 250)
                         {
                             testCell.ColumnWidth = testCell.ColumnWidth + .5;
                         }
