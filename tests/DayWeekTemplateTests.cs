@@ -165,7 +165,8 @@ namespace Tests
             // The all-day area lies between the date and the first slot.
             AssertBlock(sheet, "Holiday", 2, 2, 2, 7);
             AssertBlock(sheet, "Report", 20, 2, 20, 7);
-            Assert.Equal((int)XlLineStyle.xlDash, (int)sheet.Cells[31, 2].Borders[XlBordersIndex.xlEdgeBottom].LineStyle);
+            // Late ends with the last slot, at 8 PM, so it does not continue past the page.
+            Assert.NotEqual((int)XlLineStyle.xlDash, (int)sheet.Cells[31, 2].Borders[XlBordersIndex.xlEdgeBottom].LineStyle);
         }
 
         [Fact]

@@ -812,7 +812,7 @@ namespace Pribedex.PrintableCal.Addins.Templates.DayAndWeekTemplate
                 rr.Borders.Weight = ExcelUtils.ConvertToBorderWeight(timeslotCell.Appearance.BorderThickness);
 
                 // If item continues on past last visible timeslot in the day, use a dashed bottom border.
-                if (timeslotItemInfo.Item.EndDateTime > daySearchEnd)
+                if (timeslotItemInfo.Item.EndDateTime > daySearchEnd.AddSeconds(1))
                 {
                     rr.Borders[Excel.XlBordersIndex.xlEdgeBottom].LineStyle = Excel.XlLineStyle.xlDash;
 
