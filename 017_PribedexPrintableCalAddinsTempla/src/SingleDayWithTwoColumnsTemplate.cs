@@ -694,7 +694,7 @@ namespace Pribedex.PrintableCal.Addins.Templates.SingleDayWithTwoColumnsTemplate
 
                 // An item that runs past the end of this half gets a dashed bottom edge, showing
                 // that it continues in the next column or past the last timeslot.
-                if (timeslotInfo.Item.EndDateTime > endOfDay)
+                if (timeslotInfo.Item.EndDateTime > endOfDay.AddSeconds(1))
                 {
                     cell.Borders[XlBordersIndex.xlEdgeBottom].LineStyle = XlLineStyle.xlDash;
                     if (item.Appearance.BorderThickness == BorderThicknessType.ExtraThick)
