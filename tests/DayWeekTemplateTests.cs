@@ -120,6 +120,7 @@ namespace Tests
             var home = new TestCalendar("Home", Color.Red);
             home.AddAllDayItem("Holiday", March(3));
             home.AddItem("Lunch", March(3, 12), March(3, 13));
+            home.AddItem("Dinner", March(3, 18), March(3, 19));
 
             Workbook workbook = Host.Generate("Day - 1 Day/Page with Timeslot Columns", Host.Calendars(home, work), ("Start date:", March(3)));
 
@@ -133,6 +134,9 @@ namespace Tests
             AssertBlock(sheet, "Holiday", 4, 2, 6, 25);
             Assert.Equal((int)XlLineStyle.xlDash, (int)sheet.Cells[4, 2].Borders[XlBordersIndex.xlEdgeLeft].LineStyle);
             AssertBlock(sheet, "Lunch", 7, 12, 9, 13);
+            // Dinner ends with the last slot, at 7 PM, so it does not continue past the page.
+            AssertBlock(sheet, "Dinner", 7, 24, 9, 25);
+            Assert.NotEqual((int)XlLineStyle.xlDash, (int)sheet.Cells[7, 25].Borders[XlBordersIndex.xlEdgeRight].LineStyle);
             AssertBlock(sheet, "Standup", 10, 6, 12, 7);
             AssertBlock(sheet, "Review", 13, 7, 15, 9);
         }
@@ -189,6 +193,13 @@ namespace Tests
             sheet = Host.Generate("Day - 1 Day/Page with Split Timeslots", Host.Calendars(Work()), ("Start date:", March(5))).Sheets[1];
             AssertBlock(sheet, "Holiday", 2, 2, 2, 21);
             AssertBlock(sheet, "Late", 24, 13, 31, 21);
+
+            // The template has six all-day rows, from row 2; a maximum of seven adds one, of five removes one.
+            foreach (int rows in new[] { 7, 5 })
+            {
+                sheet = Host.Generate("Day - 1 Day/Page with Split Timeslots", Host.Calendars(Work()), ("Start date:", March(5)), ("Max. all-day rows:", rows)).Sheets[1];
+                Assert.Equal(2 + rows, sheet.Names.Item("StartTime1").RefersToRange.Row);
+            }
         }
 
         [Fact]
@@ -232,6 +243,11 @@ namespace Tests
             Assert.Equal("Completed", (string)sheet.Cells[3, 4].Value);
             Assert.Equal("Report", (string)sheet.Cells[4, 5].Value);
             Assert.Equal("Someday", (string)sheet.Cells[5, 5].Value);
+
+            // Each week's sheet has the mini calendar of its own month.
+            workbook = Host.Generate("Week - Grid with Task List", Host.Calendars(Work()), ("Start date:", March(3).AddDays(-7)), ("Number of weeks:", 2));
+            Assert.Equal("February 2025", (string)((Worksheet)workbook.Sheets[1]).Names.Item("MiniCalendar").RefersToRange.Value);
+            Assert.Equal("March 2025", (string)((Worksheet)workbook.Sheets[2]).Names.Item("MiniCalendar").RefersToRange.Value);
         }
 
         [Fact]

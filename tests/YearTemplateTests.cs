@@ -71,9 +71,21 @@ namespace Tests
             work.AddItem("Dentist", new DateTime(2025, 3, 14, 10, 0, 0), new DateTime(2025, 3, 14, 11, 0, 0)).Location = "Main St";
             work.AddItem("Review", new DateTime(2025, 3, 14, 15, 0, 0), new DateTime(2025, 3, 14, 16, 0, 0));
             work.AddAllDayItem("Trip", new DateTime(2026, 3, 14));
-
-            Workbook workbook = Host.Generate(style, Host.Calendars(work), ("Starting year:", 2025),
-                ("First day of week:", DateTimeFormatInfo.CurrentInfo.GetDayName(DayOfWeek.Sunday)));
+            // Where a week belongs to the year that holds four of its days, Thursday 1 January 2026
+            // is in 2025's week 53, while Wednesday 1 January 2025 is in week 1.
+            CultureInfo culture = CultureInfo.CurrentCulture;
+            CultureInfo.CurrentCulture = (CultureInfo)culture.Clone();
+            CultureInfo.CurrentCulture.DateTimeFormat.CalendarWeekRule = CalendarWeekRule.FirstFourDayWeek;
+            Workbook workbook;
+            try
+            {
+                workbook = Host.Generate(style, Host.Calendars(work), ("Starting year:", 2025),
+                    ("First day of week:", DateTimeFormatInfo.CurrentInfo.GetDayName(DayOfWeek.Sunday)));
+            }
+            finally
+            {
+                CultureInfo.CurrentCulture = culture;
+            }
 
             Worksheet sheet = workbook.Sheets[1];
             Assert.Equal(sheetName, sheet.Name);
@@ -89,6 +101,9 @@ namespace Tests
             // March of the second year (Month3_2, row 31) starts on Sunday 1 March 2026.
             Assert.Equal("Trip", (string)sheet.Cells[34, 27].Comment.Text());
             Assert.Null((object)sheet.Cells[6, 25].Comment);
+            Range secondYearsFirstWeek = sheet.Names.Item("WeekNumber2").RefersToRange;
+            Assert.Equal(53, Convert.ToInt32(secondYearsFirstWeek.Value));
+            Assert.Equal(1, Convert.ToInt32(sheet.Cells[secondYearsFirstWeek.Row + 1, 2].Value));
         }
     }
 }
