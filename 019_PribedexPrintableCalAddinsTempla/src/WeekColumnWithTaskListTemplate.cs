@@ -678,9 +678,9 @@ namespace Pribedex.PrintableCal.Addins.Templates.WeekColumnWithTaskListTemplate
 							// Leftover label rows after the first one are removed across all day
 							// columns, up to DayName7's column, with cells shifting up.
 							Excel.Range deleteRange = ws.Range[ws.Cells[lastDataRow + 1, colIndex], ws.Cells[lastDataRowCol3, endNumbersCol]];
-							deleteRange.Delete(Excel.XlDeleteShiftDirection.xlShiftUp);
 							if (lastDataRowCol3 > lastDataRow)
 							{
+								deleteRange.Delete(Excel.XlDeleteShiftDirection.xlShiftUp);
 								// The height of the removed rows is spread over the timeslot rows.
 								// For example, 3 leftover rows of 15 pt add 45 pt divided among
 								// the labelled rows.
@@ -851,7 +851,7 @@ namespace Pribedex.PrintableCal.Addins.Templates.WeekColumnWithTaskListTemplate
 							cell.Borders.Weight = ExcelUtils.ConvertToBorderWeight(itemCell.Appearance.BorderThickness);
 							// A dashed bottom edge marks an item that continues past the last
 							// timeslot of the day.
-							if (itemInfo.Item.EndDateTime > dayEndDate)
+							if (itemInfo.Item.EndDateTime > dayEndDate.AddSeconds(1))
 							{
 								cell.Borders[Excel.XlBordersIndex.xlEdgeBottom].LineStyle = Excel.XlLineStyle.xlDash;
 								// A double border is drawn as a medium dashed bottom edge.
@@ -939,8 +939,8 @@ namespace Pribedex.PrintableCal.Addins.Templates.WeekColumnWithTaskListTemplate
 					legendItems.AddRange(taskItems);
 					// The legend is built per sheet from the items shown on that sheet.
 					ExcelUtils.InsertLegend(names, workbook, legendItems);
-					// Every sheet's mini calendar is based on the overall start date.
-					ExcelUtils.InsertMiniMonthCalendar(names, workbook, startDate);
+					// Each sheet's mini calendar is based on that sheet's own week.
+					ExcelUtils.InsertMiniMonthCalendar(names, workbook, firstDate);
 				} // for
 				// The scratch sheet is removed only after every week has been measured against it.
 				templateSheet.Delete();
@@ -1437,7 +1437,7 @@ namespace Pribedex.PrintableCal.Addins.Templates.WeekColumnWithTaskListTemplate
 						// The scratch column is widened in 0.5 steps until it matches the merged
 						// width in points, capped at 250 characters.
 						testCell.ColumnWidth = Math.Min(cellToUseWidthFrom.ColumnWidth * cellCount, 250);
-						while (testCell.Width < cellToUseWidthFrom.Width * cellCount && testCell.ColumnWidth < 250)
+						while (testCell.Width < cell.Width && testCell.ColumnWidth < 250)
 						{
 							testCell.ColumnWidth += 0.5;
 						} // while
