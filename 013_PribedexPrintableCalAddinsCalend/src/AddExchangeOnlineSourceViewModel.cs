@@ -68,8 +68,7 @@ namespace Pribedex.PrintableCal.Addins.CalendarSources.ExchangeOnlineSource
 					Error = "";
 					IsBusy = true;
 					List<Microsoft.Identity.Client.IAccount> accounts;
-					var client = await ExchangeOnlineSource.GetServiceClientAsync(null).ConfigureAwait(true);
-					_client = client;
+					_client = await ExchangeOnlineSource.GetServiceClientAsync(null).ConfigureAwait(true);
 					accounts = await ExchangeOnlineSource.GetAccountsAsync().ConfigureAwait(true);
 					AccountNames.Clear();
 					AccountNames.AddRange(accounts.Select(x => x.Username));
@@ -78,8 +77,7 @@ namespace Pribedex.PrintableCal.Addins.CalendarSources.ExchangeOnlineSource
 					// This second profile request overwrites the values InitializeUserAsync just
 					// set, with the same values: the principal name or, failing that, the mail
 					// address.
-					var user = await _client.Me.GetAsync(x => x.QueryParameters.Select = new[] { "displayName", "id", "mail", "userPrincipalName"});
-					_user = user;
+					_user = await _client.Me.GetAsync(x => x.QueryParameters.Select = new[] { "displayName", "id", "mail", "userPrincipalName"});
 					AccountDisplayName = _user.DisplayName;
 					AccountMailbox = _user.UserPrincipalName ?? _user.Mail;
 				}
@@ -137,8 +135,7 @@ namespace Pribedex.PrintableCal.Addins.CalendarSources.ExchangeOnlineSource
 					var accounts = await ExchangeOnlineSource.GetAccountsAsync().ConfigureAwait(true);
 					AccountNames.Clear();
 					AccountNames.AddRange(accounts.Select(x => x.Username));
-					var client = await ExchangeOnlineSource.GetServiceClientAsync(accounts.FirstOrDefault()).ConfigureAwait(true);
-					_client = client;
+					_client = await ExchangeOnlineSource.GetServiceClientAsync(accounts.FirstOrDefault()).ConfigureAwait(true);
 					await InitializeUserAsync().ConfigureAwait(true);
 					await InitializeCalendarsAsync().ConfigureAwait(true);
 				}
@@ -186,8 +183,7 @@ namespace Pribedex.PrintableCal.Addins.CalendarSources.ExchangeOnlineSource
 							IsBusy = true;
 							// An unknown name yields null, which makes GetServiceClientAsync
 							// behave as for a new account.
-							var client = await ExchangeOnlineSource.GetServiceClientAsync((await ExchangeOnlineSource.GetAccountsAsync().ConfigureAwait(true)).FirstOrDefault(x => x.Username == accountName)).ConfigureAwait(true);
-							_client = client;
+							_client = await ExchangeOnlineSource.GetServiceClientAsync((await ExchangeOnlineSource.GetAccountsAsync().ConfigureAwait(true)).FirstOrDefault(x => x.Username == accountName)).ConfigureAwait(true);
 							await InitializeUserAsync();
 							await InitializeCalendarsAsync();
 						}
@@ -334,8 +330,7 @@ namespace Pribedex.PrintableCal.Addins.CalendarSources.ExchangeOnlineSource
 		/// </summary>
 		private async Task InitializeUserAsync()
 		{
-			var user = await _client.Me.GetAsync();
-			_user = user;
+			_user = await _client.Me.GetAsync();
 			AccountDisplayName = _user.DisplayName;
 			AccountMailbox = _user.UserPrincipalName ?? _user.Mail;
 		}
