@@ -298,13 +298,13 @@ namespace Pribedex.PrintableCal.Addins.CalendarSources.ExchangeOnlineSource
 				await toDoIterator.IterateAsync();
 				var myTasksRootNode = new CalendarNodeViewModel(CalendarType.TasksRoot, "To Do Lists");
 				var myTaskNodes = new List<CalendarNodeViewModel>();
-				foreach (var calendar in myToDoLists)
+				foreach (var toDoList in myToDoLists)
 				{
 					try
 					{
-						CalendarNodeViewModel taskNode = new CalendarNodeViewModel(CalendarType.ToDoList, calendar.DisplayName, calendar.Id)
+						CalendarNodeViewModel taskNode = new CalendarNodeViewModel(CalendarType.ToDoList, toDoList.DisplayName, toDoList.Id)
 						{
-							IsChecked = _calendars.Any(x => x.CalendarId == calendar.Id),
+							IsChecked = _calendars.Any(x => x.CalendarId == toDoList.Id),
 							MailboxName = AccountMailbox
 						};
 						myTaskNodes.Add(taskNode);
