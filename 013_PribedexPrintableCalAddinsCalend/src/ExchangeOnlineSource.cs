@@ -255,15 +255,15 @@ namespace Pribedex.PrintableCal.Addins.CalendarSources.ExchangeOnlineSource
 
                             pageIterator.IterateAsync().GetAwaiter().GetResult();
 
-                            foreach (var evt in tasks)
+                            foreach (var task in tasks)
                             {
                                 // Details holds the description and is a separate request, so it
                                 // is only fetched for tasks that have one or have checklist items.
                                 // This costs one call per such task.
-                                if(evt.HasDescription == true || evt.ChecklistItemCount > 0)
-                                    evt.Details = client.Planner.Tasks[evt.Id].Details.GetAsync().GetAwaiter().GetResult();
+                                if(task.HasDescription == true || task.ChecklistItemCount > 0)
+                                    task.Details = client.Planner.Tasks[task.Id].Details.GetAsync().GetAwaiter().GetResult();
 
-                                IScheduleItem item = new ExchangeOnlineScheduleItem(this, evt);
+                                IScheduleItem item = new ExchangeOnlineScheduleItem(this, task);
 
                                 Items.Add(item);
                             }
@@ -290,9 +290,9 @@ namespace Pribedex.PrintableCal.Addins.CalendarSources.ExchangeOnlineSource
 
                             pageIterator.IterateAsync().GetAwaiter().GetResult();
 
-                            foreach (var evt in todos)
+                            foreach (var todo in todos)
                             {
-                                IScheduleItem item = new ExchangeOnlineScheduleItem(this, evt);
+                                IScheduleItem item = new ExchangeOnlineScheduleItem(this, todo);
 
                                 Items.Add(item);
                             }
