@@ -174,9 +174,7 @@ namespace Pribedex.PrintableCal.Addins.CalendarSources.ExchangeOnlineSource
 
             var client = await GetServiceClientAsync(account);
 
-            var list = await ImportCategoriesInternalAsync(client);
-
-            return list;
+            return await ImportCategoriesInternalAsync(client);
         }
 
         /// <summary>
