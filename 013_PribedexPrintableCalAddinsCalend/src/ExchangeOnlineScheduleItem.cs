@@ -216,17 +216,17 @@ namespace Pribedex.PrintableCal.Addins.CalendarSources.ExchangeOnlineSource
                     latitude = Math.Abs(latitude);
                     // Dividing by 1 does nothing here, so this is the fractional degrees times 60.
                     // For 47.6062 this gives 36.372, printed as 36'.
-                    double latTemp = (latitude - Math.Truncate(latitude) / 1) * 60;
+                    double latMinutes = (latitude - Math.Truncate(latitude) / 1) * 60;
                     // Seconds from the remaining fraction: 0.372 * 60 = 22.32, printed as 22".
                     // Result: 47° 36' 22" N.
-                    double latTemp2 = (latTemp - Math.Truncate(latTemp) / 1) * 60;
+                    double latSeconds = (latMinutes - Math.Truncate(latMinutes) / 1) * 60;
 
                     string eastWest = longitude >= 0 ? "E" : "W";
                     longitude = Math.Abs(longitude);
-                    double longTemp = (longitude - Math.Truncate(longitude) / 1) * 60;
-                    double longTemp2 = (longTemp - Math.Truncate(longTemp) / 1) * 60;
+                    double longMinutes = (longitude - Math.Truncate(longitude) / 1) * 60;
+                    double longSeconds = (longMinutes - Math.Truncate(longMinutes) / 1) * 60;
 
-                    strRet = string.Format(@"{0}° {1}' {2}"" {3} / {4}° {5}' {6}"" {7}", Math.Truncate(latitude), Math.Truncate(latTemp), Math.Truncate(latTemp2), northSouth, Math.Truncate(longitude), Math.Truncate(longTemp), Math.Truncate(longTemp2), eastWest);
+                    strRet = string.Format(@"{0}° {1}' {2}"" {3} / {4}° {5}' {6}"" {7}", Math.Truncate(latitude), Math.Truncate(latMinutes), Math.Truncate(latSeconds), northSouth, Math.Truncate(longitude), Math.Truncate(longMinutes), Math.Truncate(longSeconds), eastWest);
 
                 }
             }
