@@ -173,7 +173,7 @@ namespace Pribedex.PrintableCal.Addins.CalendarSources.TodoistSource
                 result = false;
                 // Errors are appended to the caller's text rather than replacing it, so messages
                 // from several calendars build up in one report.
-                errors += "An error was encountered while processing the calendar '" + this.CalendarName + "':" + Environment.NewLine + ex.Message.ToString() + Environment.NewLine + Environment.NewLine;
+                errors += "An error was encountered while processing the calendar '" + this.CalendarName + "':" + Environment.NewLine + ex.Message + Environment.NewLine + Environment.NewLine;
             }
             return result;
         }
