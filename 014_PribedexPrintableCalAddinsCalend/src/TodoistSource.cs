@@ -115,8 +115,8 @@ namespace Pribedex.PrintableCal.Addins.CalendarSources.TodoistSource
                 {
                     // Filter queries are run through the REST endpoint with the query URL-encoded,
                     // since characters such as '&' or '#' would otherwise break the query string.
-                    string url = HttpUtility.UrlEncode(filter.Query);
-                    WebRequest webRequest = WebRequest.Create((Environment.GetEnvironmentVariable("TODOIST_API_URL") ?? "https://api.todoist.com/") + "rest/v1/tasks?filter="+url);
+                    string encodedQuery = HttpUtility.UrlEncode(filter.Query);
+                    WebRequest webRequest = WebRequest.Create((Environment.GetEnvironmentVariable("TODOIST_API_URL") ?? "https://api.todoist.com/") + "rest/v1/tasks?filter="+encodedQuery);
                     webRequest.Headers.Add("Authorization", $"Bearer {ApiToken}");
                     using (WebResponse response = webRequest.GetResponse())
                     {
