@@ -126,8 +126,7 @@ namespace Pribedex.PrintableCal.Addins.CalendarSources.TodoistSource
                             using (StreamReader r = new StreamReader(stream))
                             {
 
-                                string ss = r.ReadToEnd();
-                                var items = JsonConvert.DeserializeObject<List<TodoistRestApiTask>>(ss);
+                                var items = JsonConvert.DeserializeObject<List<TodoistRestApiTask>>(r.ReadToEnd());
                                 foreach (var item in items)
                                 {
 
