@@ -80,7 +80,7 @@ namespace Pribedex.PrintableCal.Addins.Templates.YearMonthRowsTemplate {
                 // Range end is one minute before the start of the thirteenth month, so it is still
                 // inside the last month. For example, a 1 Jan 2025 start gives 31 Dec 2025 23:59,
                 // which is what makes the "Month == 12" full-year test below work.
-                DateTime firstDayOfDateRange = firstDayOfLabelMonth.AddMonths(NUMBER_OF_MONTHS).AddMinutes(-1);
+                DateTime lastDayOfDateRange = firstDayOfLabelMonth.AddMonths(NUMBER_OF_MONTHS).AddMinutes(-1);
                 DateTime firstDayOfMonth = firstDayOfLabelMonth;
 
                 DateTimeFormatInfo dayOfWeekNames = DateTimeFormatInfo.CurrentInfo;
@@ -105,7 +105,7 @@ namespace Pribedex.PrintableCal.Addins.Templates.YearMonthRowsTemplate {
                 #region Retrieve Data from Calendar Sources
 
                 status.StartOperation("Retrieving data from calendar sources...", 50);
-                calendars.Initialize(firstDayOfLabelMonth, firstDayOfDateRange, status);
+                calendars.Initialize(firstDayOfLabelMonth, lastDayOfDateRange, status);
                 status.EndOperation();
 
                 #endregion
@@ -116,15 +116,15 @@ namespace Pribedex.PrintableCal.Addins.Templates.YearMonthRowsTemplate {
                 String worksheetName = "";
                 // Sheet and year-label naming. A January start gives "2025"; a March start gives
                 // "Mar 2025 - Feb 2026".
-                if (firstDayOfLabelMonth.Month == 1 && firstDayOfDateRange.Month == 12) {
+                if (firstDayOfLabelMonth.Month == 1 && lastDayOfDateRange.Month == 12) {
                     // Full Year
                     worksheetName = firstDayOfLabelMonth.ToString("yyyy");
-                } else if (firstDayOfLabelMonth.Year == firstDayOfDateRange.Year) {
+                } else if (firstDayOfLabelMonth.Year == lastDayOfDateRange.Year) {
                     // Same Year, Partial Range
-                    worksheetName = firstDayOfLabelMonth.ToString("MMM") + " - " + firstDayOfDateRange.ToString("MMM yyyy");
-                } else if (firstDayOfLabelMonth.Month != firstDayOfDateRange.Month) {
+                    worksheetName = firstDayOfLabelMonth.ToString("MMM") + " - " + lastDayOfDateRange.ToString("MMM yyyy");
+                } else if (firstDayOfLabelMonth.Month != lastDayOfDateRange.Month) {
                     // Different Month, Partial Range
-                    worksheetName = firstDayOfLabelMonth.ToString("MMM yyyy") + " - " + firstDayOfDateRange.ToString("MMM yyyy");
+                    worksheetName = firstDayOfLabelMonth.ToString("MMM yyyy") + " - " + lastDayOfDateRange.ToString("MMM yyyy");
                 } else {
                     // Single Month
                     worksheetName = firstDayOfLabelMonth.ToString("MMM yyyy");
@@ -195,7 +195,7 @@ namespace Pribedex.PrintableCal.Addins.Templates.YearMonthRowsTemplate {
                 // This runs once per month, twelve times in all, because the range end lies inside
                 // the twelfth month. gridNumber 1..12 selects the Month1..Month12 names required
                 // by the validation rules.
-                while (firstDayOfMonth < firstDayOfDateRange) {
+                while (firstDayOfMonth < lastDayOfDateRange) {
                     Range monthCell = namedRanges.Item(String.Format("Month{0}", gridNumber), System.Type.Missing, System.Type.Missing).RefersToRange;
 
                     int currentCol = monthCell.Column;
