@@ -1242,16 +1242,16 @@ namespace Pribedex.PrintableCal.Addins.Templates.MonthMultiPageTemplate
             {
                 try
                 {
-                    var toolColor = ColorTranslator.ToOle(calendarCell.Appearance.BorderColor);
+                    var borderColor = ColorTranslator.ToOle(calendarCell.Appearance.BorderColor);
 
                     // Borders are rewritten only when the color or style differs. Conditional
                     // formats are cleared first so they cannot override the new border.
-                    if (cell.Borders.Color != toolColor ||
+                    if (cell.Borders.Color != borderColor ||
                         cell.Borders.LineStyle.ToString() != XlLineStyle.xlContinuous.ToString())
                     {
                         cell.FormatConditions.Delete();
                         cell.Borders.LineStyle = XlLineStyle.xlContinuous;
-                        cell.Borders.Color = toolColor;
+                        cell.Borders.Color = borderColor;
                         cell.Borders.Weight = ExcelUtils.ConvertToBorderWeight(calendarCell.Appearance.BorderThickness);
                     }
                 }
