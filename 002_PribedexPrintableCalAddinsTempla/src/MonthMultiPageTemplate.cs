@@ -533,11 +533,11 @@ namespace Pribedex.PrintableCal.Addins.Templates.MonthMultiPageTemplate
                         }
                     }
 
-                    var testCell = names.Item("DayNumber1").RefersToRange;
+                    var dayNumber1Cell = names.Item("DayNumber1").RefersToRange;
                     // The template's week block is taken to be the used rows below the day-number
                     // row, excluding the final used row, so it does not count the header or the
                     // spacer row.
-                    var monthRows = ws.UsedRange.Rows.Count - testCell.Row - 1;
+                    var monthRows = ws.UsedRange.Rows.Count - dayNumber1Cell.Row - 1;
                     // Grows or shrinks the template's single week block to the item-row count
                     // needed before it is copied for the remaining weeks. That way every week gets
                     // the same height.
@@ -547,8 +547,8 @@ namespace Pribedex.PrintableCal.Addins.Templates.MonthMultiPageTemplate
                     {
                         // Rows are inserted two below the day-number row, so the formats come from
                         // an existing item row and not from the day-number row.
-                        var anchor = ws.Cells[testCell.Row + 2, 1];
-                        var paste = ws.Cells[testCell.Row + rowDelta + 1, 1];
+                        var anchor = ws.Cells[dayNumber1Cell.Row + 2, 1];
+                        var paste = ws.Cells[dayNumber1Cell.Row + rowDelta + 1, 1];
                         ws.Range[anchor.EntireRow, paste.EntireRow].Insert(XlInsertShiftDirection.xlShiftDown,
                                                                                    XlInsertFormatOrigin.
                                                                                        xlFormatFromLeftOrAbove);
@@ -558,13 +558,13 @@ namespace Pribedex.PrintableCal.Addins.Templates.MonthMultiPageTemplate
                     }
                     else if (rowDelta < 0)
                     {
-                        var anchor = ws.Cells[testCell.Row + 1, 1];
-                        var paste = ws.Cells[testCell.Row - rowDelta, 1];
+                        var anchor = ws.Cells[dayNumber1Cell.Row + 1, 1];
+                        var paste = ws.Cells[dayNumber1Cell.Row - rowDelta, 1];
                         ws.Range[anchor.EntireRow, paste.EntireRow].Delete(XlDeleteShiftDirection.xlShiftUp);
                     }
 
-                    var startCell = ws.Cells[testCell.Row, 1];
-                    var endCell = ws.Cells[testCell.Row + monthRows - 1, 1];
+                    var startCell = ws.Cells[dayNumber1Cell.Row, 1];
+                    var endCell = ws.Cells[dayNumber1Cell.Row + monthRows - 1, 1];
                     var daysToCells = new Dictionary<DateTime, Range>();
                     var iterDate = currentDate;
                     var rowIndex = endCell.Row + 1;
