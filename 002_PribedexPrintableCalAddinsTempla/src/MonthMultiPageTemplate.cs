@@ -373,7 +373,7 @@ namespace Pribedex.PrintableCal.Addins.Templates.MonthMultiPageTemplate
                 masterWs.Visible = XlSheetVisibility.xlSheetHidden;
 
                 // Used to test if a cell can be word-wrapped before actually trying it...need to have it off-screen so it does not flash repaint
-                Range wrapText = masterWs.Cells[1, 1];
+                Range testCell = masterWs.Cells[1, 1];
 
                 if (_wrapText)
                 {
@@ -647,7 +647,7 @@ namespace Pribedex.PrintableCal.Addins.Templates.MonthMultiPageTemplate
 
                         items = calendars.GetItemsInRange(iterDate, currentDateEnd, true, true, true, false);
                         monthItems.AddRange(items);
-                        PopulateItems(workbook, ws, wrapText, iterDate,
+                        PopulateItems(workbook, ws, testCell, iterDate,
                                       currentDateEnd, daysToCells,
                                       populatedCells, items);
 
