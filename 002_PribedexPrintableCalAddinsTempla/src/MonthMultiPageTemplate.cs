@@ -429,9 +429,8 @@ namespace Pribedex.PrintableCal.Addins.Templates.MonthMultiPageTemplate
                     templateWorksheet.Copy(Type.Missing, previousWs);
 
                     Worksheet ws = workbook.Sheets[previousWs.Index + 1];
-                    var sheetName = startDate.ToString(format);
 
-                    ExcelUtils.SetWorkSheetName(workbook, ws, sheetName);
+                    ExcelUtils.SetWorkSheetName(workbook, ws, startDate.ToString(format));
 
                     previousWs = ws;
 
@@ -1093,8 +1092,7 @@ namespace Pribedex.PrintableCal.Addins.Templates.MonthMultiPageTemplate
                 // A single overflowed item is shown as itself in the spare row, not as "+1 more".
                 if (itemCount == 1)
                 {
-                    var calendarCell = moreInfo.Items[0];
-                    PopulateCell(calendarCell, cell);
+                    PopulateCell(moreInfo.Items[0], cell);
                     cell.VerticalAlignment = XlVAlign.xlVAlignTop;
                 }
                 else
