@@ -471,21 +471,21 @@ namespace Pribedex.PrintableCal.Addins.Templates.TwoWeekColumnTemplate
 						//resize the all-day area above the time slots to the requested number of rows
 						var allDayStart = allDayCell.Row;
 						var firstAllDayRow = allDayStart - 1;
-						var height = ws.Names.Item(string.Format("Week{0}AllDayRow1", j), Type.Missing, Type.Missing).RefersToRange.Row;
+						var allDayRow1Row = ws.Names.Item(string.Format("Week{0}AllDayRow1", j), Type.Missing, Type.Missing).RefersToRange.Row;
 						// The all-day area runs from the AllDayRow1 name down to the row just
 						// above the first time slot. For example, AllDayRow1 at row 5 and start
 						// time at row 10 gives 5 rows.
-						var allDayRows = firstAllDayRow - height + 1;
+						var allDayRows = firstAllDayRow - allDayRow1Row + 1;
 						if (_maxAllDayRows > allDayRows)
 						{
 							//add rows to the all-day area and copy the format of its first row into them
 							var rowsToInsert = _maxAllDayRows - allDayRows;
 							// New rows are inserted below the second all-day row, and they copy
-							// row height+1 so they look like the existing band rows.
-							var mergeArea = ws.Cells[height + 2, 1];
-							var spareArea = ws.Cells[height + 2 + rowsToInsert, 1];
+							// row allDayRow1Row+1 so they look like the existing band rows.
+							var mergeArea = ws.Cells[allDayRow1Row + 2, 1];
+							var spareArea = ws.Cells[allDayRow1Row + 2 + rowsToInsert, 1];
 							ws.Range[mergeArea.EntireRow, spareArea.EntireRow].Insert(XL.XlInsertShiftDirection.xlShiftDown, XL.XlInsertFormatOrigin.xlFormatFromLeftOrAbove);
-							ws.Cells[height + 1, 1].EntireRow.Copy(ws.Range[ws.Cells[height + 2, 1].EntireRow, ws.Cells[height + 2 + rowsToInsert, 1].EntireRow]);
+							ws.Cells[allDayRow1Row + 1, 1].EntireRow.Copy(ws.Range[ws.Cells[allDayRow1Row + 2, 1].EntireRow, ws.Cells[allDayRow1Row + 2 + rowsToInsert, 1].EntireRow]);
 						}
 						else if (allDayRows > _maxAllDayRows)
 						{
@@ -493,8 +493,8 @@ namespace Pribedex.PrintableCal.Addins.Templates.TwoWeekColumnTemplate
 							var rowsToCut = allDayRows - _maxAllDayRows - 1;
 							if (rowsToCut > 0)
 							{
-								var mergeArea = ws.Cells[height + 1, 1];
-								var spareArea = ws.Cells[height + rowsToCut, 1];
+								var mergeArea = ws.Cells[allDayRow1Row + 1, 1];
+								var spareArea = ws.Cells[allDayRow1Row + rowsToCut, 1];
 								ws.Range[mergeArea.EntireRow, spareArea.EntireRow].Delete();
 							}
 						}
