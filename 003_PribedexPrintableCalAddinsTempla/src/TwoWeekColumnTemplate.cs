@@ -470,12 +470,12 @@ namespace Pribedex.PrintableCal.Addins.Templates.TwoWeekColumnTemplate
 
 						//resize the all-day area above the time slots to the requested number of rows
 						var allDayStart = allDayCell.Row;
-						var firstAllDayRow = allDayStart - 1;
+						var lastAllDayRow = allDayStart - 1;
 						var allDayRow1Row = ws.Names.Item(string.Format("Week{0}AllDayRow1", j), Type.Missing, Type.Missing).RefersToRange.Row;
 						// The all-day area runs from the AllDayRow1 name down to the row just
 						// above the first time slot. For example, AllDayRow1 at row 5 and start
 						// time at row 10 gives 5 rows.
-						var allDayRows = firstAllDayRow - allDayRow1Row + 1;
+						var allDayRows = lastAllDayRow - allDayRow1Row + 1;
 						if (_maxAllDayRows > allDayRows)
 						{
 							//add rows to the all-day area and copy the format of its first row into them
