@@ -342,21 +342,21 @@ namespace Pribedex.PrintableCal.Addins.Templates.TwoWeekColumnTemplate
 								rangeName.Value = weekStart.ToString("MMMM dd, yyyy") + " - " + weekEnd.ToString("MMMM dd, yyyy");
 						}
 
-						XL.Range allDayCell;
+						XL.Range startTimeCell;
 						if (j == 1)
 						{
 							// Week 1's start-time cell is kept because FitToPage uses its column
 							// after both weeks are filled.
 							firstStartTimeCell = (names.Item("Week1StartTime", Type.Missing, Type.Missing) as XL.Name).RefersToRange;
-							allDayCell = firstStartTimeCell;
+							startTimeCell = firstStartTimeCell;
 						}
 						else
 						{
-							allDayCell = (names.Item("Week2StartTime", Type.Missing, Type.Missing) as XL.Name).RefersToRange;
+							startTimeCell = (names.Item("Week2StartTime", Type.Missing, Type.Missing) as XL.Name).RefersToRange;
 						}
 
-						var row = allDayCell.Row;
-						var column = allDayCell.Column;
+						var row = startTimeCell.Row;
+						var column = startTimeCell.Column;
 						var partOfDay = attributes.FirstTimeslot;
 						var needsRow = false;
 
@@ -455,7 +455,7 @@ namespace Pribedex.PrintableCal.Addins.Templates.TwoWeekColumnTemplate
 									// spread over the kept rows.
 									double removedHeight = Convert.ToDouble(first.Height * (lastEmptyCellRow - firstEmptyCellRow + 1));
 									first.Value = null;
-									XL.Range timeArea = ws.Range[allDayCell, ws.Cells[firstEmptyCellRow - 1, testColumn]];
+									XL.Range timeArea = ws.Range[startTimeCell, ws.Cells[firstEmptyCellRow - 1, testColumn]];
 									try
 									{
 										timeArea.RowHeight += removedHeight / timeArea.Rows.Count;
@@ -469,7 +469,7 @@ namespace Pribedex.PrintableCal.Addins.Templates.TwoWeekColumnTemplate
 						}
 
 						//resize the all-day area above the time slots to the requested number of rows
-						var allDayStart = allDayCell.Row;
+						var allDayStart = startTimeCell.Row;
 						var lastAllDayRow = allDayStart - 1;
 						var allDayRow1Row = ws.Names.Item(string.Format("Week{0}AllDayRow1", j), Type.Missing, Type.Missing).RefersToRange.Row;
 						// The all-day area runs from the AllDayRow1 name down to the row just
@@ -533,8 +533,8 @@ namespace Pribedex.PrintableCal.Addins.Templates.TwoWeekColumnTemplate
 						//start/end time and timeslot length
 						if (timeslotRows.Count == 0)
 						{
-							row = allDayCell.Row;
-							column = allDayCell.Column;
+							row = startTimeCell.Row;
+							column = startTimeCell.Column;
 							for (partOfDay = attributes.FirstTimeslot; partOfDay <= attributes.LastTimeslot; partOfDay += attributes.TimeslotLength)
 							{
 								timeslotRows.Add(partOfDay, row);
@@ -584,7 +584,7 @@ namespace Pribedex.PrintableCal.Addins.Templates.TwoWeekColumnTemplate
 
 								// StartRow is relative to the first time-slot row, and StartColumn
 								// is relative to the date's own column.
-								itemInfo.FirstRow = allDayCell.Row + item.StartRow;
+								itemInfo.FirstRow = startTimeCell.Row + item.StartRow;
 								itemInfo.LastRow = itemInfo.FirstRow + item.Height - 1;
 								itemInfo.FirstCol = dateColumns[currentDate] + item.StartColumn;
 								itemInfo.LastCol = itemInfo.FirstCol + item.Width - 1;
