@@ -469,8 +469,7 @@ namespace Pribedex.PrintableCal.Addins.Templates.TwoWeekColumnTemplate
 						}
 
 						//resize the all-day area above the time slots to the requested number of rows
-						var allDayStart = startTimeCell.Row;
-						var lastAllDayRow = allDayStart - 1;
+						var lastAllDayRow = startTimeCell.Row - 1;
 						var allDayRow1Row = ws.Names.Item(string.Format("Week{0}AllDayRow1", j), Type.Missing, Type.Missing).RefersToRange.Row;
 						// The all-day area runs from the AllDayRow1 name down to the row just
 						// above the first time slot. For example, AllDayRow1 at row 5 and start
@@ -974,8 +973,7 @@ namespace Pribedex.PrintableCal.Addins.Templates.TwoWeekColumnTemplate
 				// A single overflow item is shown directly instead of as "+1 more".
 				if (count == 1)
 				{
-					var noCountItem = toMore.Items[0];
-					PopulateAllDayCell(noCountItem, cell);
+					PopulateAllDayCell(toMore.Items[0], cell);
 					cell.VerticalAlignment = XL.XlVAlign.xlVAlignTop;
 					continue;
 				}
