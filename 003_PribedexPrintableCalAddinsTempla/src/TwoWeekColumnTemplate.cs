@@ -325,7 +325,7 @@ namespace Pribedex.PrintableCal.Addins.Templates.TwoWeekColumnTemplate
 
 						// A missing date-range name is tolerated here. The label falls back to
 						// cell C1.
-						try { rangeName = ((XL.Name)names.Item(string.Format("Week{0}DateRange", j), Type.Missing, Type.Missing)).RefersToRange; }
+						try { rangeName = names.Item(string.Format("Week{0}DateRange", j), Type.Missing, Type.Missing).RefersToRange; }
 						catch { }
 						if (rangeName == null)
 						{
@@ -1046,7 +1046,7 @@ namespace Pribedex.PrintableCal.Addins.Templates.TwoWeekColumnTemplate
 			// goes on the top-left cell of the merge.
 			if (!string.IsNullOrEmpty(calendarCell.Tooltip) && calendarCell.Text != calendarCell.Tooltip)
 			{
-				XL.Range commentCell = ((XL.Worksheet)cell.Worksheet).Cells[cell.Row, cell.Column];
+				XL.Range commentCell = cell.Worksheet.Cells[cell.Row, cell.Column];
 				commentCell.ClearComments();
 				var comment = commentCell.AddComment(calendarCell.Tooltip);
 
