@@ -373,7 +373,7 @@ namespace Pribedex.PrintableCal.Addins.Templates.MonthMultiPageTemplate
                 masterWs.Visible = XlSheetVisibility.xlSheetHidden;
 
                 // Used to test if a cell can be word-wrapped before actually trying it...need to have it off-screen so it does not flash repaint
-                Range wrapText = masterWs.Cells[1, 1];
+                Range testCell = masterWs.Cells[1, 1];
 
                 if (_wrapText)
                 {
@@ -429,9 +429,8 @@ namespace Pribedex.PrintableCal.Addins.Templates.MonthMultiPageTemplate
                     templateWorksheet.Copy(Type.Missing, previousWs);
 
                     Worksheet ws = workbook.Sheets[previousWs.Index + 1];
-                    var sheetName = startDate.ToString(format);
 
-                    ExcelUtils.SetWorkSheetName(workbook, ws, sheetName);
+                    ExcelUtils.SetWorkSheetName(workbook, ws, startDate.ToString(format));
 
                     previousWs = ws;
 
@@ -533,11 +532,11 @@ namespace Pribedex.PrintableCal.Addins.Templates.MonthMultiPageTemplate
                         }
                     }
 
-                    var testCell = names.Item("DayNumber1").RefersToRange;
+                    var dayNumber1Cell = names.Item("DayNumber1").RefersToRange;
                     // The template's week block is taken to be the used rows below the day-number
                     // row, excluding the final used row, so it does not count the header or the
                     // spacer row.
-                    var monthRows = ws.UsedRange.Rows.Count - testCell.Row - 1;
+                    var monthRows = ws.UsedRange.Rows.Count - dayNumber1Cell.Row - 1;
                     // Grows or shrinks the template's single week block to the item-row count
                     // needed before it is copied for the remaining weeks. That way every week gets
                     // the same height.
@@ -547,8 +546,8 @@ namespace Pribedex.PrintableCal.Addins.Templates.MonthMultiPageTemplate
                     {
                         // Rows are inserted two below the day-number row, so the formats come from
                         // an existing item row and not from the day-number row.
-                        var anchor = ws.Cells[testCell.Row + 2, 1];
-                        var paste = ws.Cells[testCell.Row + rowDelta + 1, 1];
+                        var anchor = ws.Cells[dayNumber1Cell.Row + 2, 1];
+                        var paste = ws.Cells[dayNumber1Cell.Row + rowDelta + 1, 1];
                         ws.Range[anchor.EntireRow, paste.EntireRow].Insert(XlInsertShiftDirection.xlShiftDown,
                                                                                    XlInsertFormatOrigin.
                                                                                        xlFormatFromLeftOrAbove);
@@ -558,13 +557,13 @@ namespace Pribedex.PrintableCal.Addins.Templates.MonthMultiPageTemplate
                     }
                     else if (rowDelta < 0)
                     {
-                        var anchor = ws.Cells[testCell.Row + 1, 1];
-                        var paste = ws.Cells[testCell.Row - rowDelta, 1];
+                        var anchor = ws.Cells[dayNumber1Cell.Row + 1, 1];
+                        var paste = ws.Cells[dayNumber1Cell.Row - rowDelta, 1];
                         ws.Range[anchor.EntireRow, paste.EntireRow].Delete(XlDeleteShiftDirection.xlShiftUp);
                     }
 
-                    var startCell = ws.Cells[testCell.Row, 1];
-                    var endCell = ws.Cells[testCell.Row + monthRows - 1, 1];
+                    var startCell = ws.Cells[dayNumber1Cell.Row, 1];
+                    var endCell = ws.Cells[dayNumber1Cell.Row + monthRows - 1, 1];
                     var daysToCells = new Dictionary<DateTime, Range>();
                     var iterDate = currentDate;
                     var rowIndex = endCell.Row + 1;
@@ -647,7 +646,7 @@ namespace Pribedex.PrintableCal.Addins.Templates.MonthMultiPageTemplate
 
                         items = calendars.GetItemsInRange(iterDate, currentDateEnd, true, true, true, false);
                         monthItems.AddRange(items);
-                        PopulateItems(workbook, ws, wrapText, iterDate,
+                        PopulateItems(workbook, ws, testCell, iterDate,
                                       currentDateEnd, daysToCells,
                                       populatedCells, items);
 
@@ -1093,8 +1092,7 @@ namespace Pribedex.PrintableCal.Addins.Templates.MonthMultiPageTemplate
                 // A single overflowed item is shown as itself in the spare row, not as "+1 more".
                 if (itemCount == 1)
                 {
-                    var calendarCell = moreInfo.Items[0];
-                    PopulateCell(calendarCell, cell);
+                    PopulateCell(moreInfo.Items[0], cell);
                     cell.VerticalAlignment = XlVAlign.xlVAlignTop;
                 }
                 else
@@ -1242,16 +1240,16 @@ namespace Pribedex.PrintableCal.Addins.Templates.MonthMultiPageTemplate
             {
                 try
                 {
-                    var toolColor = ColorTranslator.ToOle(calendarCell.Appearance.BorderColor);
+                    var borderColor = ColorTranslator.ToOle(calendarCell.Appearance.BorderColor);
 
                     // Borders are rewritten only when the color or style differs. Conditional
                     // formats are cleared first so they cannot override the new border.
-                    if (cell.Borders.Color != toolColor ||
+                    if (cell.Borders.Color != borderColor ||
                         cell.Borders.LineStyle.ToString() != XlLineStyle.xlContinuous.ToString())
                     {
                         cell.FormatConditions.Delete();
                         cell.Borders.LineStyle = XlLineStyle.xlContinuous;
-                        cell.Borders.Color = toolColor;
+                        cell.Borders.Color = borderColor;
                         cell.Borders.Weight = ExcelUtils.ConvertToBorderWeight(calendarCell.Appearance.BorderThickness);
                     }
                 }

@@ -325,7 +325,7 @@ namespace Pribedex.PrintableCal.Addins.Templates.TwoWeekColumnTemplate
 
 						// A missing date-range name is tolerated here. The label falls back to
 						// cell C1.
-						try { rangeName = ((XL.Name)names.Item(string.Format("Week{0}DateRange", j), Type.Missing, Type.Missing)).RefersToRange; }
+						try { rangeName = names.Item(string.Format("Week{0}DateRange", j), Type.Missing, Type.Missing).RefersToRange; }
 						catch { }
 						if (rangeName == null)
 						{
@@ -342,21 +342,21 @@ namespace Pribedex.PrintableCal.Addins.Templates.TwoWeekColumnTemplate
 								rangeName.Value = weekStart.ToString("MMMM dd, yyyy") + " - " + weekEnd.ToString("MMMM dd, yyyy");
 						}
 
-						XL.Range allDayCell;
+						XL.Range startTimeCell;
 						if (j == 1)
 						{
 							// Week 1's start-time cell is kept because FitToPage uses its column
 							// after both weeks are filled.
 							firstStartTimeCell = (names.Item("Week1StartTime", Type.Missing, Type.Missing) as XL.Name).RefersToRange;
-							allDayCell = firstStartTimeCell;
+							startTimeCell = firstStartTimeCell;
 						}
 						else
 						{
-							allDayCell = (names.Item("Week2StartTime", Type.Missing, Type.Missing) as XL.Name).RefersToRange;
+							startTimeCell = (names.Item("Week2StartTime", Type.Missing, Type.Missing) as XL.Name).RefersToRange;
 						}
 
-						var row = allDayCell.Row;
-						var column = allDayCell.Column;
+						var row = startTimeCell.Row;
+						var column = startTimeCell.Column;
 						var partOfDay = attributes.FirstTimeslot;
 						var needsRow = false;
 
@@ -455,7 +455,7 @@ namespace Pribedex.PrintableCal.Addins.Templates.TwoWeekColumnTemplate
 									// spread over the kept rows.
 									double removedHeight = Convert.ToDouble(first.Height * (lastEmptyCellRow - firstEmptyCellRow + 1));
 									first.Value = null;
-									XL.Range timeArea = ws.Range[allDayCell, ws.Cells[firstEmptyCellRow - 1, testColumn]];
+									XL.Range timeArea = ws.Range[startTimeCell, ws.Cells[firstEmptyCellRow - 1, testColumn]];
 									try
 									{
 										timeArea.RowHeight += removedHeight / timeArea.Rows.Count;
@@ -469,23 +469,22 @@ namespace Pribedex.PrintableCal.Addins.Templates.TwoWeekColumnTemplate
 						}
 
 						//resize the all-day area above the time slots to the requested number of rows
-						var allDayStart = allDayCell.Row;
-						var firstAllDayRow = allDayStart - 1;
-						var height = ws.Names.Item(string.Format("Week{0}AllDayRow1", j), Type.Missing, Type.Missing).RefersToRange.Row;
+						var lastAllDayRow = startTimeCell.Row - 1;
+						var allDayRow1Row = ws.Names.Item(string.Format("Week{0}AllDayRow1", j), Type.Missing, Type.Missing).RefersToRange.Row;
 						// The all-day area runs from the AllDayRow1 name down to the row just
 						// above the first time slot. For example, AllDayRow1 at row 5 and start
 						// time at row 10 gives 5 rows.
-						var allDayRows = firstAllDayRow - height + 1;
+						var allDayRows = lastAllDayRow - allDayRow1Row + 1;
 						if (_maxAllDayRows > allDayRows)
 						{
 							//add rows to the all-day area and copy the format of its first row into them
 							var rowsToInsert = _maxAllDayRows - allDayRows;
 							// New rows are inserted below the second all-day row, and they copy
-							// row height+1 so they look like the existing band rows.
-							var mergeArea = ws.Cells[height + 2, 1];
-							var spareArea = ws.Cells[height + 2 + rowsToInsert, 1];
+							// row allDayRow1Row+1 so they look like the existing band rows.
+							var mergeArea = ws.Cells[allDayRow1Row + 2, 1];
+							var spareArea = ws.Cells[allDayRow1Row + 2 + rowsToInsert, 1];
 							ws.Range[mergeArea.EntireRow, spareArea.EntireRow].Insert(XL.XlInsertShiftDirection.xlShiftDown, XL.XlInsertFormatOrigin.xlFormatFromLeftOrAbove);
-							ws.Cells[height + 1, 1].EntireRow.Copy(ws.Range[ws.Cells[height + 2, 1].EntireRow, ws.Cells[height + 2 + rowsToInsert, 1].EntireRow]);
+							ws.Cells[allDayRow1Row + 1, 1].EntireRow.Copy(ws.Range[ws.Cells[allDayRow1Row + 2, 1].EntireRow, ws.Cells[allDayRow1Row + 2 + rowsToInsert, 1].EntireRow]);
 						}
 						else if (allDayRows > _maxAllDayRows)
 						{
@@ -493,8 +492,8 @@ namespace Pribedex.PrintableCal.Addins.Templates.TwoWeekColumnTemplate
 							var rowsToCut = allDayRows - _maxAllDayRows - 1;
 							if (rowsToCut > 0)
 							{
-								var mergeArea = ws.Cells[height + 1, 1];
-								var spareArea = ws.Cells[height + rowsToCut, 1];
+								var mergeArea = ws.Cells[allDayRow1Row + 1, 1];
+								var spareArea = ws.Cells[allDayRow1Row + rowsToCut, 1];
 								ws.Range[mergeArea.EntireRow, spareArea.EntireRow].Delete();
 							}
 						}
@@ -533,8 +532,8 @@ namespace Pribedex.PrintableCal.Addins.Templates.TwoWeekColumnTemplate
 						//start/end time and timeslot length
 						if (timeslotRows.Count == 0)
 						{
-							row = allDayCell.Row;
-							column = allDayCell.Column;
+							row = startTimeCell.Row;
+							column = startTimeCell.Column;
 							for (partOfDay = attributes.FirstTimeslot; partOfDay <= attributes.LastTimeslot; partOfDay += attributes.TimeslotLength)
 							{
 								timeslotRows.Add(partOfDay, row);
@@ -584,7 +583,7 @@ namespace Pribedex.PrintableCal.Addins.Templates.TwoWeekColumnTemplate
 
 								// StartRow is relative to the first time-slot row, and StartColumn
 								// is relative to the date's own column.
-								itemInfo.FirstRow = allDayCell.Row + item.StartRow;
+								itemInfo.FirstRow = startTimeCell.Row + item.StartRow;
 								itemInfo.LastRow = itemInfo.FirstRow + item.Height - 1;
 								itemInfo.FirstCol = dateColumns[currentDate] + item.StartColumn;
 								itemInfo.LastCol = itemInfo.FirstCol + item.Width - 1;
@@ -974,8 +973,7 @@ namespace Pribedex.PrintableCal.Addins.Templates.TwoWeekColumnTemplate
 				// A single overflow item is shown directly instead of as "+1 more".
 				if (count == 1)
 				{
-					var noCountItem = toMore.Items[0];
-					PopulateAllDayCell(noCountItem, cell);
+					PopulateAllDayCell(toMore.Items[0], cell);
 					cell.VerticalAlignment = XL.XlVAlign.xlVAlignTop;
 					continue;
 				}
@@ -1048,7 +1046,7 @@ namespace Pribedex.PrintableCal.Addins.Templates.TwoWeekColumnTemplate
 			// goes on the top-left cell of the merge.
 			if (!string.IsNullOrEmpty(calendarCell.Tooltip) && calendarCell.Text != calendarCell.Tooltip)
 			{
-				XL.Range commentCell = ((XL.Worksheet)cell.Worksheet).Cells[cell.Row, cell.Column];
+				XL.Range commentCell = cell.Worksheet.Cells[cell.Row, cell.Column];
 				commentCell.ClearComments();
 				var comment = commentCell.AddComment(calendarCell.Tooltip);
 
