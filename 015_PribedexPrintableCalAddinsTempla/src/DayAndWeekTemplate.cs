@@ -920,7 +920,7 @@ namespace Pribedex.PrintableCal.Addins.Templates.DayAndWeekTemplate
             }
             Dictionary<int, int> desiredHorizontalSpansByColumn = new Dictionary<int, int>();
             // Find the row after the last used row in the worksheet.
-            int success = (int)ws.UsedRange[ws.UsedRange.Rows.Count, 1].Row + 1;
+            int rowAfterUsedRange = (int)ws.UsedRange[ws.UsedRange.Rows.Count, 1].Row + 1;
             // Determine the number of rows available below each day number.
             for (int i = 0; i < dateOnlyRanges.Count; i++)
             {
@@ -931,7 +931,7 @@ namespace Pribedex.PrintableCal.Addins.Templates.DayAndWeekTemplate
                 // This counts rows below the day number until the next day number in the same
                 // column or the scan limit. For example, a day number at row 10 with the next one
                 // at row 16 counts 6, and the stored span of 5 means rows 11 to 15.
-                while (currentRow <= success)
+                while (currentRow <= rowAfterUsedRange)
                 {
                     // Stop at the next day number cell in the same column.
                     foreach (Excel.Range cell in dateOnlyRanges)
