@@ -872,10 +872,7 @@ namespace Pribedex.PrintableCal.Addins.Templates.DayAndWeekTemplate
             }
 
             // Populate all-day appointments such as "all-day" and holidays.
-            ICalendarCollection cc = calendars;
-            DateTime dateToFind = currentDate.Date;
-            DateTime dateToFind2 = currentDate.Date;
-            List<IScheduleItem> allDayEvents = cc.GetItemsInRange(dateToFind, dateToFind2.AddDays(1).AddSeconds(-1), false, true, true, false);
+            List<IScheduleItem> allDayEvents = calendars.GetItemsInRange(currentDate.Date, currentDate.Date.AddDays(1).AddSeconds(-1), false, true, true, false);
             if (_showTimedMultidayItemsInAllDayArea)
             {
                 // Timed items that start and end on different dates are added only when the option
