@@ -305,10 +305,10 @@ namespace Pribedex.PrintableCal.Addins.Templates.FourYearTemplate
             {
                 // Day initials go in the row directly under the month name cell. Dates start one
                 // row below that.
-                var cell = monthNameCell.Row + 1;
+                var headerRow = monthNameCell.Row + 1;
 
                 // Only the first character of the localized day name is shown.
-                ws.Cells[cell, monthNameCell.Column + column].Value = currentDate.ToString("dddd").Substring(0, 1);
+                ws.Cells[headerRow, monthNameCell.Column + column].Value = currentDate.ToString("dddd").Substring(0, 1);
 
                 currentDate = currentDate.AddDays(1);
             }
