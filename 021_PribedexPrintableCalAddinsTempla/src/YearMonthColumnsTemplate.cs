@@ -87,10 +87,9 @@ namespace Pribedex.PrintableCal.Addins.Templates.YearMonthColumnsTemplate
                 // Names are rescoped to the worksheet first so the copy below carries its own
                 // Date/Month names, which are then read through worksheetDest.Names.
                 ExcelUtils.RescopeWorkbookNamesToWorksheet(workbook, worksheetSrc);
-                Excel.Worksheet refCopy = worksheetSrc;
                 // Copying after the source puts the copy at index 2; the source is deleted once
                 // the copy is named.
-                worksheetSrc.Copy(Type.Missing, refCopy);
+                worksheetSrc.Copy(Type.Missing, worksheetSrc);
                 Excel.Worksheet worksheetDest = workbook.Sheets[2] as Excel.Worksheet;
                 ExcelUtils.SetWorkSheetName(workbook, worksheetDest, worksheetName);
                 Excel.Names rangeNames = worksheetDest.Names;
