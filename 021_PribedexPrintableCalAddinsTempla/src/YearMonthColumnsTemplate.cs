@@ -100,7 +100,7 @@ namespace Pribedex.PrintableCal.Addins.Templates.YearMonthColumnsTemplate
                 Excel.Range rngDate1 = rangeNames.Item("Date1").RefersToRange;
 
                 // Initialize property for each month's data
-                int yearIncrement = 0;
+                int lastShownYear = 0;
                 int monthNameX = 1;
                 List<Pribedex.PrintableCal.Interfaces.IScheduleItem> allItems = new List<Pribedex.PrintableCal.Interfaces.IScheduleItem>();
                 while (dtLoop < dtEndRange)
@@ -113,12 +113,12 @@ namespace Pribedex.PrintableCal.Addins.Templates.YearMonthColumnsTemplate
                     int initialCol = rngMonthName.Column;
 
                     // Display month/year name
-                    if (yearIncrement != dtLoop.Year)
+                    if (lastShownYear != dtLoop.Year)
                     {
                         // The year is shown on the first month and again whenever the year changes
                         // (e.g. "Jan 2025" after "Dec").
                         worksheetDest.Cells[rngMonthName.Row, initialCol].Value = dtLoop.ToString("MMM") + " " + dtLoop.ToString("yyyy");
-                        yearIncrement = dtLoop.Year;
+                        lastShownYear = dtLoop.Year;
                     }
                     else
                         worksheetDest.Cells[rngMonthName.Row, initialCol].Value = dtLoop.ToString("MMM");
