@@ -225,8 +225,8 @@ namespace Pribedex.PrintableCal.Addins.Templates.SingleDayWithTimeSlotColumnsTem
                     //Remove extra columns (could use table as guide, but keeping things simple)
                     if (timesAlreadyListed > numberTimeslotsConfigured)
                     {
-                        int colsToInsert = timesAlreadyListed - numberTimeslotsConfigured;
-                        Excel.Range lastTimeSlotHeader = workSheet.Columns[lastTimeSlotCell.Column - colsToInsert];
+                        int colsToRemove = timesAlreadyListed - numberTimeslotsConfigured;
+                        Excel.Range lastTimeSlotHeader = workSheet.Columns[lastTimeSlotCell.Column - colsToRemove];
                         Excel.Range deletionColumn = workSheet.Columns[lastTimeSlotCell.Column - 1];
                         workSheet.Range[lastTimeSlotHeader.EntireColumn, deletionColumn.EntireColumn].Delete();
                     }
@@ -347,13 +347,13 @@ namespace Pribedex.PrintableCal.Addins.Templates.SingleDayWithTimeSlotColumnsTem
                         CalendarRow calendarRowInformation = new CalendarRow();
                         calendarRowInformation.Initialize(calendars, calendarSource, startCardSource, endCardSource, timeslotData.TimeslotLength, rowsPerCalendar, fillSpace);
 
-                        List<TimeSlotItem> allDayEvents = calendarRowInformation.TimeslotItems;
+                        List<TimeSlotItem> timeslotItems = calendarRowInformation.TimeslotItems;
 
                         // Convert from relative row/col to actual locations in the page so we can
                         // deal with merging multiple cells for an item that spans 2 or more slots.
                         List<TimeslotItemInfo> targetRanges = new List<TimeslotItemInfo>();
 
-                        foreach (TimeSlotItem tsItem in allDayEvents)
+                        foreach (TimeSlotItem tsItem in timeslotItems)
                         {
                             TimeslotItemInfo tsi = new TimeslotItemInfo();
                             tsi.Item = tsItem.Item;
