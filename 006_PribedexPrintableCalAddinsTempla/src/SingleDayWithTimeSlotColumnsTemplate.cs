@@ -203,8 +203,7 @@ namespace Pribedex.PrintableCal.Addins.Templates.SingleDayWithTimeSlotColumnsTem
 
                     // Set the date and start time
                     // ----------------------------------
-                    string dateName = "Date";
-                    names.Item(dateName).RefersToRange.Value = currentDate;
+                    names.Item("Date").RefersToRange.Value = currentDate;
 
                     // Get the top-left corner of the timeslot grid
                     Excel.Range timeCell = names.Item("StartTime").RefersToRange;
@@ -387,10 +386,9 @@ namespace Pribedex.PrintableCal.Addins.Templates.SingleDayWithTimeSlotColumnsTem
 
                             ExcelUtils.ClearConditionalFormats(workSheet, range, itemCell);
 
-                            string celltext = itemCell.Text;
                             // The text is written to the merged range so it shows in the range's
                             // top-left cell.
-                            range.Value = celltext;
+                            range.Value = itemCell.Text;
 
                             FormatCell(range, itemCell.Appearance);
                             // A dashed left edge marks an item that began before the first visible
