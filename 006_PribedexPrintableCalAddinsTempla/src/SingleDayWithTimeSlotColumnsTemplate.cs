@@ -203,8 +203,7 @@ namespace Pribedex.PrintableCal.Addins.Templates.SingleDayWithTimeSlotColumnsTem
 
                     // Set the date and start time
                     // ----------------------------------
-                    string dateName = "Date";
-                    names.Item(dateName).RefersToRange.Value = currentDate;
+                    names.Item("Date").RefersToRange.Value = currentDate;
 
                     // Get the top-left corner of the timeslot grid
                     Excel.Range timeCell = names.Item("StartTime").RefersToRange;
@@ -225,8 +224,8 @@ namespace Pribedex.PrintableCal.Addins.Templates.SingleDayWithTimeSlotColumnsTem
                     //Remove extra columns (could use table as guide, but keeping things simple)
                     if (timesAlreadyListed > numberTimeslotsConfigured)
                     {
-                        int colsToInsert = timesAlreadyListed - numberTimeslotsConfigured;
-                        Excel.Range lastTimeSlotHeader = workSheet.Columns[lastTimeSlotCell.Column - colsToInsert];
+                        int colsToRemove = timesAlreadyListed - numberTimeslotsConfigured;
+                        Excel.Range lastTimeSlotHeader = workSheet.Columns[lastTimeSlotCell.Column - colsToRemove];
                         Excel.Range deletionColumn = workSheet.Columns[lastTimeSlotCell.Column - 1];
                         workSheet.Range[lastTimeSlotHeader.EntireColumn, deletionColumn.EntireColumn].Delete();
                     }
@@ -347,13 +346,13 @@ namespace Pribedex.PrintableCal.Addins.Templates.SingleDayWithTimeSlotColumnsTem
                         CalendarRow calendarRowInformation = new CalendarRow();
                         calendarRowInformation.Initialize(calendars, calendarSource, startCardSource, endCardSource, timeslotData.TimeslotLength, rowsPerCalendar, fillSpace);
 
-                        List<TimeSlotItem> allDayEvents = calendarRowInformation.TimeslotItems;
+                        List<TimeSlotItem> timeslotItems = calendarRowInformation.TimeslotItems;
 
                         // Convert from relative row/col to actual locations in the page so we can
                         // deal with merging multiple cells for an item that spans 2 or more slots.
                         List<TimeslotItemInfo> targetRanges = new List<TimeslotItemInfo>();
 
-                        foreach (TimeSlotItem tsItem in allDayEvents)
+                        foreach (TimeSlotItem tsItem in timeslotItems)
                         {
                             TimeslotItemInfo tsi = new TimeslotItemInfo();
                             tsi.Item = tsItem.Item;
@@ -387,10 +386,9 @@ namespace Pribedex.PrintableCal.Addins.Templates.SingleDayWithTimeSlotColumnsTem
 
                             ExcelUtils.ClearConditionalFormats(workSheet, range, itemCell);
 
-                            string celltext = itemCell.Text;
                             // The text is written to the merged range so it shows in the range's
                             // top-left cell.
-                            range.Value = celltext;
+                            range.Value = itemCell.Text;
 
                             FormatCell(range, itemCell.Appearance);
                             // A dashed left edge marks an item that began before the first visible
