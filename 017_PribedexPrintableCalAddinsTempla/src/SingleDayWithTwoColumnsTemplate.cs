@@ -139,7 +139,7 @@ namespace Pribedex.PrintableCal.Addins.Templates.SingleDayWithTwoColumnsTemplate
                 Dictionary<System.TimeSpan, int> timeslotCellDictionary = new Dictionary<System.TimeSpan, int>();
 
                 // Create a copy of the template for for each day and modify it to match the provided calendar data
-                DateTime originalStartDate = startDate;
+                DateTime currentDate = startDate;
                 status.StartOperation("Retrieving data from calendar sources...", 50);
                 // The data range covers whole days, from midnight on the start date to one second
                 // before midnight after the last day. For 3 days starting on the 1st, that runs
@@ -163,8 +163,8 @@ namespace Pribedex.PrintableCal.Addins.Templates.SingleDayWithTwoColumnsTemplate
                     Worksheet ws = workbook.Sheets[i + 1];
                     // Sheet names use the "MMM d" pattern in the current culture, for example "Mar
                     // 5", so each day in the range needs a distinct name.
-                    ws.Name = originalStartDate.ToString(titleFormat);
-                    originalStartDate = originalStartDate.AddDays(1);
+                    ws.Name = currentDate.ToString(titleFormat);
+                    currentDate = currentDate.AddDays(1);
                     placeholderWs = ws;
                 }
                 // Once the template sheet is deleted, day i moves to index i, which the populate
@@ -177,11 +177,11 @@ namespace Pribedex.PrintableCal.Addins.Templates.SingleDayWithTwoColumnsTemplate
                 double percentPerDay = 40.0 / daysToDisplay;
 
                 // Now populate the sheets whose names are actually dates for each day being selected
-                originalStartDate = startDate;
+                currentDate = startDate;
                 for (int i = 1; i <= daysToDisplay; i++)
                 {
                     Worksheet ws = workbook.Sheets[i];
-                    status.StartOperation("Processing " + originalStartDate.ToShortDateString() + "...",
+                    status.StartOperation("Processing " + currentDate.ToShortDateString() + "...",
                         Convert.ToInt32(status.PercentComplete + percentPerDay));
 
                     Names names = ws.Names;
@@ -189,7 +189,7 @@ namespace Pribedex.PrintableCal.Addins.Templates.SingleDayWithTwoColumnsTemplate
                     // the first day's sheet.
                     if (lastWs == null) { lastWs = ws; }
                     Name dateName = names.Item("Date");
-                    dateName.RefersToRange.Value = originalStartDate;
+                    dateName.RefersToRange.Value = currentDate;
 
                     Range firstTimeslot1Cell = names.Item("StartTime1").RefersToRange;
                     Range firstTimeslot2Cell = names.Item("StartTime2").RefersToRange;
@@ -294,19 +294,19 @@ namespace Pribedex.PrintableCal.Addins.Templates.SingleDayWithTwoColumnsTemplate
                     // 2 and StartTime2 in column 12 there are 8 columns.
                     maxDayColumns = names.Item("StartTime2").RefersToRange.Column - names.Item("StartTime1").RefersToRange.Column - 2;
 
-                    this.PopulateDay(ws, calendars, originalStartDate, timeslotData.FirstTimeslot, midPoint, timeslotData.TimeslotLength, firstTimeslot1Cell, maxDayColumns, allSourceItems);
+                    this.PopulateDay(ws, calendars, currentDate, timeslotData.FirstTimeslot, midPoint, timeslotData.TimeslotLength, firstTimeslot1Cell, maxDayColumns, allSourceItems);
                     // Both halves append to the same allSourceItems list, so the legend built
                     // below covers items from both columns as well as the all-day items.
-                    this.PopulateDay(ws, calendars, originalStartDate, midPoint, timeslotData.LastTimeslot, timeslotData.TimeslotLength, firstTimeslot2Cell, maxDayColumns, allSourceItems);
-                    List<IScheduleItem> allDayItems = calendars.GetItemsInRange(originalStartDate.Date, originalStartDate.Date.AddDays(1).AddSeconds(-1), false, true, true, false);
-                    this.PopulateAllDayArea(ws, originalStartDate, dateName, allDayItems);
+                    this.PopulateDay(ws, calendars, currentDate, midPoint, timeslotData.LastTimeslot, timeslotData.TimeslotLength, firstTimeslot2Cell, maxDayColumns, allSourceItems);
+                    List<IScheduleItem> allDayItems = calendars.GetItemsInRange(currentDate.Date, currentDate.Date.AddDays(1).AddSeconds(-1), false, true, true, false);
+                    this.PopulateAllDayArea(ws, currentDate, dateName, allDayItems);
 
                     allSourceItems.AddRange(allDayItems);
                     ExcelUtils.FitToPage(ws);
                     ExcelUtils.InsertLegend(names, workbook, allSourceItems);
-                    ExcelUtils.InsertMiniMonthCalendar(names, workbook, originalStartDate);
+                    ExcelUtils.InsertMiniMonthCalendar(names, workbook, currentDate);
                     status.EndOperation();
-                    originalStartDate = originalStartDate.AddDays(1);
+                    currentDate = currentDate.AddDays(1);
                 }
 
                 if (lastWs != null)
