@@ -153,7 +153,7 @@ namespace Pribedex.PrintableCal.Addins.Templates.SingleDayWithTwoColumnsTemplate
                 // Names are rescoped to the template sheet before copying, so each copy gets its
                 // own Date, StartTime and AllDayRow names that resolve on that sheet.
                 ExcelUtils.RescopeWorkbookNamesToWorksheet(workbook, firstWs);
-                Worksheet placeholderWs = firstWs, lastWs = null;
+                Worksheet placeholderWs = firstWs, firstDayWs = null;
                 for (int i = 1; i <= daysToDisplay; i++)
                 {
                     // Each copy is placed after the previous one, so the day sheets keep date
@@ -185,9 +185,9 @@ namespace Pribedex.PrintableCal.Addins.Templates.SingleDayWithTwoColumnsTemplate
                         Convert.ToInt32(status.PercentComplete + percentPerDay));
 
                     Names names = ws.Names;
-                    // lastWs is set only on the first pass, so the sheet activated at the end is
+                    // firstDayWs is set only on the first pass, so the sheet activated at the end is
                     // the first day's sheet.
-                    if (lastWs == null) { lastWs = ws; }
+                    if (firstDayWs == null) { firstDayWs = ws; }
                     Name dateName = names.Item("Date");
                     dateName.RefersToRange.Value = currentDate;
 
@@ -309,9 +309,9 @@ namespace Pribedex.PrintableCal.Addins.Templates.SingleDayWithTwoColumnsTemplate
                     currentDate = currentDate.AddDays(1);
                 }
 
-                if (lastWs != null)
+                if (firstDayWs != null)
                 {
-                    lastWs.Activate();
+                    firstDayWs.Activate();
                 }
             }
             catch (Exception ex)
