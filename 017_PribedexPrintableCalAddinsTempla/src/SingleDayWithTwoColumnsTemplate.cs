@@ -260,11 +260,11 @@ namespace Pribedex.PrintableCal.Addins.Templates.SingleDayWithTwoColumnsTemplate
                         int difference = this._maxAllDayRows - allDayRows;
 
                         // Find the first row following the maximum all-day row
-                        Range firstRowToDelete = ws.Cells[allDayRange.Row + 2, 1];
-                        Range lastRowToDelete = ws.Cells[(allDayRange.Row + 1) + difference, 1];
+                        Range firstRowToInsert = ws.Cells[allDayRange.Row + 2, 1];
+                        Range lastRowToInsert = ws.Cells[(allDayRange.Row + 1) + difference, 1];
 
                         // Insert those rows
-                        ws.Range[firstRowToDelete.EntireRow, lastRowToDelete.EntireRow].Insert(Microsoft.Office.Interop.Excel.XlInsertShiftDirection.xlShiftDown,
+                        ws.Range[firstRowToInsert.EntireRow, lastRowToInsert.EntireRow].Insert(Microsoft.Office.Interop.Excel.XlInsertShiftDirection.xlShiftDown,
                             Microsoft.Office.Interop.Excel.XlInsertFormatOrigin.xlFormatFromLeftOrAbove);
                         // Each inserted row gets the formatting of the second all-day row, so the
                         // new rows look like the template's rows.
