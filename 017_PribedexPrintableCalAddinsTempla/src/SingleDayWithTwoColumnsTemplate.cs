@@ -57,9 +57,7 @@ namespace Pribedex.PrintableCal.Addins.Templates.SingleDayWithTwoColumnsTemplate
         public SingleDayWithTwoColumnsTemplate()
             : base(SingleDayWithTwoColumnsTemplate.STYLE)
         {
-            DateTime today = DateTime.Today;
-
-            this.TemplateOptions.Add(new TemplateOptionDate(OPTION_START_DATE, today));
+            this.TemplateOptions.Add(new TemplateOptionDate(OPTION_START_DATE, DateTime.Today));
             this.TemplateOptions.Add(new TemplateOptionComboBox(OPTION_NUMBER_OF_DAYS, 1, 1, 180, true));
             this.TemplateOptions.Add(new TemplateOptionComboBox(OPTION_MAX_ALL_DAY_ROWS, 6, 3, 60, true));
             // The first entry is text, not a number. Any code reading this option must handle "Use
