@@ -426,7 +426,6 @@ namespace Pribedex.PrintableCal.Addins.Templates.SingleDayWithTwoColumnsTemplate
 
                     // First place it in the first available row
                     Int32 row = -1;
-                    Int32 newRow = -1;
                     Int32 newColumn = -1;
 
                     // Adjust this value each time we switch rows
@@ -503,7 +502,6 @@ namespace Pribedex.PrintableCal.Addins.Templates.SingleDayWithTwoColumnsTemplate
                     }
 
                     if (cell == null) { break; }
-                    newRow = cell.Row;
 
                     PopulateAllDayCell(calendarCell, mergedCell != null ? mergedCell : cell);
                     cellDate = cellDate.AddDays(1);
@@ -672,8 +670,6 @@ namespace Pribedex.PrintableCal.Addins.Templates.SingleDayWithTwoColumnsTemplate
 
                 // Add the text, followed by the description if it is shown
                 string text = item.Text;
-                // breakLine records where the item text ends, before any description is appended.
-                Int32 breakLine = text.Length;
 
                 if (_showDescription)
                 {
