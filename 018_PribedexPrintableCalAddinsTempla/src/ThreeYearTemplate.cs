@@ -140,12 +140,11 @@ namespace Pribedex.PrintableCal.Addins.Templates.ThreeYearTemplate
                 Worksheet templateWorksheet = workbook.Sheets[1] as Worksheet;
                 ExcelUtils.RescopeWorkbookNamesToWorksheet(workbook, templateWorksheet);
 
-                Worksheet newWorksheet = templateWorksheet;
                 // Copying the first sheet after itself puts the copy at index 2, and the copy is
                 // what gets filled. The names were rescoped to the template sheet first, so the
                 // copy carries its own sheet-level names. Only after that can the original be
                 // deleted.
-                templateWorksheet.Copy(Type.Missing, newWorksheet);
+                templateWorksheet.Copy(Type.Missing, templateWorksheet);
                 Worksheet ws = workbook.Sheets[2] as Worksheet;
 
                 // After this delete the working sheet is the only one left, and it moves to index
