@@ -505,9 +505,9 @@ namespace Pribedex.PrintableCal.Addins.Templates.WeekColumnWithTaskListTemplate
 				} // for
 				// This hidden scratch sheet is added last. Its A1 cell is used only to measure
 				// wrapped all-day text, and it is deleted after all weeks are done.
-				Excel.Worksheet templateSheet = (Excel.Worksheet)workbook.Sheets.Add(Type.Missing, workbook.Sheets[workbook.Sheets.Count]);
-				templateSheet.Visible = Excel.XlSheetVisibility.xlSheetHidden;
-				Excel.Range testCell = templateSheet.Cells[1, 1];
+				Excel.Worksheet scratchSheet = (Excel.Worksheet)workbook.Sheets.Add(Type.Missing, workbook.Sheets[workbook.Sheets.Count]);
+				scratchSheet.Visible = Excel.XlSheetVisibility.xlSheetHidden;
+				Excel.Range testCell = scratchSheet.Cells[1, 1];
 				// The Normal style is updated from the template sheet before that sheet is
 				// deleted.
 				if (_wrapAllDayText)
@@ -943,7 +943,7 @@ namespace Pribedex.PrintableCal.Addins.Templates.WeekColumnWithTaskListTemplate
 					ExcelUtils.InsertMiniMonthCalendar(names, workbook, firstDate);
 				} // for
 				// The scratch sheet is removed only after every week has been measured against it.
-				templateSheet.Delete();
+				scratchSheet.Delete();
 				if (firstSheet != null)
 				{
 					firstSheet.Activate();
