@@ -520,7 +520,7 @@ namespace Pribedex.PrintableCal.Addins.Templates.WeekColumnWithTaskListTemplate
 				status.EndOperation();
 				// About 40% of progress is spread evenly over all days. For example, 2 weeks gives
 				// 40 / 2 / 7 ≈ 2.86 per day.
-				double percentComplete = 40.0 / numberOfWeeks / 7;
+				double percentPerDay = 40.0 / numberOfWeeks / 7;
 				currentDate = startDate;
 				for (int n = 0; n < numberOfWeeks; n++)
 				{
@@ -793,7 +793,7 @@ namespace Pribedex.PrintableCal.Addins.Templates.WeekColumnWithTaskListTemplate
 					while (currentDate <= currentEndDate)
 					{
 						// we want day processing to be about 40% of overall processing
-						status.StartOperation("Processing " + currentDate.ToLongDateString() + "...", status.PercentComplete + percentComplete);
+						status.StartOperation("Processing " + currentDate.ToLongDateString() + "...", status.PercentComplete + percentPerDay);
 						// the day ends 1 second before the end of the last timeslot
 						DateTime dayEndDate = currentDate.Date.AddSeconds(-1) + timeslotOptions.LastTimeslot;
 						// Each day's timed items are laid out into rows and columns by DayColumn,
