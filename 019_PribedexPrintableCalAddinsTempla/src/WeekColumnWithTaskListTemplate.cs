@@ -1458,11 +1458,11 @@ namespace Pribedex.PrintableCal.Addins.Templates.WeekColumnWithTaskListTemplate
 					// All Day rows.
 					if (testCellHeight > originalCellHeight)
 					{
-						double heightDiff = testCellHeight / originalCellHeight;
+						double heightRatio = testCellHeight / originalCellHeight;
 						// Extra rows come from the height ratio, rounded up when the fraction is
 						// over 0.2. For example, 40/15 = 2.67 gives 3 − 1 = 2 extra rows, while
 						// 31/15 = 2.07 gives 2 − 1 = 1.
-						int numberOfRowsToShrink = Convert.ToInt32((heightDiff - Math.Truncate(heightDiff)) > 0.2 ? Math.Ceiling(heightDiff) : Math.Floor(heightDiff)) - 1;
+						int rowsToMerge = Convert.ToInt32((heightRatio - Math.Truncate(heightRatio)) > 0.2 ? Math.Ceiling(heightRatio) : Math.Floor(heightRatio)) - 1;
 						// Growth stops at the overflow row, and one row above it unless this is
 						// the last item.
 						int endRow = resolvedDataName.RefersToRange.Row + _maxAllDayRows;
@@ -1471,12 +1471,12 @@ namespace Pribedex.PrintableCal.Addins.Templates.WeekColumnWithTaskListTemplate
 						{
 							endRow--;
 						} // if
-						if ((cell.Row + numberOfRowsToShrink) > endRow)
+						if ((cell.Row + rowsToMerge) > endRow)
 						{
-							numberOfRowsToShrink = endRow - cell.Row;
+							rowsToMerge = endRow - cell.Row;
 						} // if
 						// this should iterate to verify we havent already used the rows we physically want to add to populate our.. protruding content
-						for (int row = cell.Row + 1; row <= cell.Row + numberOfRowsToShrink; row++)
+						for (int row = cell.Row + 1; row <= cell.Row + rowsToMerge; row++)
 						{
 							if (populatedCells.ContainsKey(row))
 							{
@@ -1484,17 +1484,17 @@ namespace Pribedex.PrintableCal.Addins.Templates.WeekColumnWithTaskListTemplate
 								{
 									if (populatedCells[row].Contains(col))
 									{
-										numberOfRowsToShrink = row - cell.Row - 1;
+										rowsToMerge = row - cell.Row - 1;
 										break;
 									} // if
 								} // for
 							} // if
 						} // for
-						if (numberOfRowsToShrink > 0)
+						if (rowsToMerge > 0)
 						{
 							// The rows the item grows into are marked occupied so later items skip
 							// them.
-							for (int i = cell.Row + 1; i <= cell.Row + numberOfRowsToShrink; i++)
+							for (int i = cell.Row + 1; i <= cell.Row + rowsToMerge; i++)
 							{
 								if (!populatedCells.ContainsKey(i))
 								{
@@ -1505,7 +1505,7 @@ namespace Pribedex.PrintableCal.Addins.Templates.WeekColumnWithTaskListTemplate
 									populatedCells[i].Add(j);
 								} // for
 							} // for
-							Excel.Range extendToCell = (Excel.Range)ws.Cells[cell.Row + numberOfRowsToShrink, endCol];
+							Excel.Range extendToCell = (Excel.Range)ws.Cells[cell.Row + rowsToMerge, endCol];
 							cell = ws.Range[cell, extendToCell];
 							cell.UnMerge();
 							cell.Merge();
