@@ -1396,7 +1396,6 @@ namespace Pribedex.PrintableCal.Addins.Templates.WeekColumnWithTaskListTemplate
 			Dictionary<int, List<int>> populatedCells, ScheduleItemCell calendarCell, Excel.Range cell,
 			Excel.Name resolvedDataName, int startCol, int endCol, bool isLastItem)
 		{
-			Excel.Range outCell;
 			// Nothing is measured for an empty cell or a cell with no date name. The cell is
 			// returned unchanged.
 			if (_wrapAllDayText && cell?.Value != null && resolvedDataName != null)
@@ -1445,8 +1444,7 @@ namespace Pribedex.PrintableCal.Addins.Templates.WeekColumnWithTaskListTemplate
 					catch
 					{
 						// If a width is rejected, the cell is left as it is.
-						outCell = cell;
-						return outCell;
+						return cell;
 					} // catch
 					testCell.WrapText = true;
 					// The scratch row is auto-fitted with wrapping on, so its height is the height
@@ -1516,8 +1514,7 @@ namespace Pribedex.PrintableCal.Addins.Templates.WeekColumnWithTaskListTemplate
 					} //if
 				} //if
 			} //if
-			outCell = cell;
-			return outCell;
+			return cell;
 		} // function
 	}
 }
