@@ -58,9 +58,6 @@ namespace Pribedex.PrintableCal.Addins.Templates.WeekGridWithTaskListTemplate
 
 			TemplateOptions.Add(new TemplateOptionDate(OPTION_START_DATE, firstDayOfCurrentWeek, false, "", null));
 			TemplateOptions.Add(new TemplateOptionComboBox(OPTION_NUMBER_OF_WEEKS, 1, 1, 100, true, "", null));
-			List<object> fonts = new List<object>();
-
-			for (int fontSize = 2; fontSize <= 60;fontSize += 2) fonts.Add(fontSize);
 
 			TemplateOptions.Add(new TemplateOptionComboBox(OPTION_TEXT_BEHAVIOR, OPTION_TEXT_BEHAVIOR_WRAP_TEXT, new object[] { OPTION_TEXT_BEHAVIOR_WRAP_TEXT, OPTION_TEXT_BEHAVIOR_DO_NOT_WRAP_TEXT, OPTION_TEXT_BEHAVIOR_SHRINK_TEXT },
 																							true, "", null));
@@ -111,7 +108,6 @@ namespace Pribedex.PrintableCal.Addins.Templates.WeekGridWithTaskListTemplate
 			try
 			{
 				Dictionary<DateTime, Excel.Name> dayNameCellDictionary = new Dictionary<DateTime, Excel.Name>();
-				DateTimeFormatInfo dtfi = DateTimeFormatInfo.CurrentInfo;
 				DateTime startDate = (DateTime)GetTemplateOption(OPTION_START_DATE);
 				DateTime endDate;
 				int numberOfWeeks = Convert.ToInt32(GetTemplateOption(OPTION_NUMBER_OF_WEEKS));
