@@ -154,14 +154,14 @@ namespace Pribedex.PrintableCal.Addins.Templates.WeekGridWithTaskListTemplate
 				// currentSheet.Names.
 				ExcelUtils.RescopeWorkbookNamesToWorksheet(workbook, templateSheet);
 
-				Excel.Worksheet sheetToCopyFrom = templateSheet;
+				Excel.Worksheet sheetToCopyAfter = templateSheet;
 				Excel.Worksheet firstSheet = null;
 				for (int weekCounter = 1; weekCounter <= numberOfWeeks; weekCounter++)
 				{
 					// Each copy is placed after the previous copy, so the week sheets come out in
 					// date order right after the template. This lets workbook.Sheets[weekCounter +
 					// 1] pick out the new copy.
-					templateSheet.Copy(Type.Missing, sheetToCopyFrom);
+					templateSheet.Copy(Type.Missing, sheetToCopyAfter);
 
 					Excel.Worksheet copiedSheet = workbook.Sheets[weekCounter + 1];
 
@@ -169,7 +169,7 @@ namespace Pribedex.PrintableCal.Addins.Templates.WeekGridWithTaskListTemplate
 
 					currentWeekStart = currentWeekStart.AddDays(7);
 					currentWeekEnd = currentWeekStart.AddDays(6);
-					sheetToCopyFrom = copiedSheet;
+					sheetToCopyAfter = copiedSheet;
 				}
 				// The hidden sheet is added last, so it does not shift the week sheet indexes. It
 				// is deleted once every week has been filled.
