@@ -189,7 +189,7 @@ namespace Pribedex.PrintableCal.Addins.Templates.WeekGridWithTaskListTemplate
 				status.EndOperation();
 				// The 40% left for processing is split evenly across weeks, after the 60% reached
 				// by data loading and preparation.
-				double percentMultiplier = 40.0 / numberOfWeeks;
+				double percentPerWeek = 40.0 / numberOfWeeks;
 				DateTime lastDate = startDate;
 				List<Excel.Range> dayColumns = new List<Excel.Range>();
 
@@ -204,7 +204,7 @@ namespace Pribedex.PrintableCal.Addins.Templates.WeekGridWithTaskListTemplate
 					currentWeekEnd = currentWeekEnd.AddMinutes(-1);
 
 					Excel.Worksheet currentSheet = workbook.Sheets[weekCounter];
-					status.StartOperation("Processing " + currentSheet.Name + "...", status.PercentComplete + percentMultiplier);
+					status.StartOperation("Processing " + currentSheet.Name + "...", status.PercentComplete + percentPerWeek);
 
 					if (firstSheet == null) firstSheet = currentSheet;
 
