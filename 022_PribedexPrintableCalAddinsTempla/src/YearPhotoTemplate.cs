@@ -201,8 +201,8 @@ namespace Pribedex.PrintableCal.Addins.Templates.YearPhotoTemplate
 				this._showDescription = Convert.ToBoolean(this.GetTemplateOption(OPTION_SHOW_DESCRIPTION));
 				this._showTooltips = Convert.ToBoolean(this.GetTemplateOption(OPTION_SHOW_TOOLTIPS));
 				this._boldTitleText = this._showDescription && Convert.ToBoolean(this.GetTemplateOption(OPTION_USE_BOLD_TITLES));
-				this._wrapText =    ((string)this.GetTemplateOption(OPTION_TEXT_BEHAVIOR)).ToString() == OPTION_TEXT_BEHAVIOR_WRAP_TEXT;
-				this._shrinkText =  ((string)this.GetTemplateOption(OPTION_TEXT_BEHAVIOR)).ToString() == OPTION_TEXT_BEHAVIOR_SHRINK_TEXT;
+				this._wrapText =    (string)this.GetTemplateOption(OPTION_TEXT_BEHAVIOR) == OPTION_TEXT_BEHAVIOR_WRAP_TEXT;
+				this._shrinkText =  (string)this.GetTemplateOption(OPTION_TEXT_BEHAVIOR) == OPTION_TEXT_BEHAVIOR_SHRINK_TEXT;
 				this._clipItemsInAlternateMonths = Convert.ToBoolean(this.GetTemplateOption(OPTION_CLIP_ITEMS));
 
 				int tmp;
