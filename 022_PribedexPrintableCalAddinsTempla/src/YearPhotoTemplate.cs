@@ -532,42 +532,42 @@ namespace Pribedex.PrintableCal.Addins.Templates.YearPhotoTemplate
 				{
 					float left = Convert.ToSingle(range.Left);
 					float top = Convert.ToSingle(range.Top);
-					float cellWidth = img.Width;
-					float cellHeight = img.Height;
+					float pictureWidth = img.Width;
+					float pictureHeight = img.Height;
 					float maxWidth = Convert.ToSingle(range.Width);
 					float maxHeight = Convert.ToSingle(range.Height);
 					// Scales the photo to fit the Image range keeping its aspect ratio, never
 					// enlarging it, then centres it; for example 4000x3000 into 400x200 points
 					// gives width 400, height 300, then is reduced to 266.7x200.
-					float originalRatio = cellWidth / cellHeight;
-					if(cellWidth > cellHeight)
+					float originalRatio = pictureWidth / pictureHeight;
+					if(pictureWidth > pictureHeight)
 					{
-						cellWidth = Math.Min(cellWidth, maxWidth);
-						cellHeight = cellWidth / originalRatio;
-						if(cellHeight > maxHeight)
+						pictureWidth = Math.Min(pictureWidth, maxWidth);
+						pictureHeight = pictureWidth / originalRatio;
+						if(pictureHeight > maxHeight)
 						{
-							cellHeight = maxHeight;
-							cellWidth = maxHeight * originalRatio;
+							pictureHeight = maxHeight;
+							pictureWidth = maxHeight * originalRatio;
 						}
 					}
 					else
 					{
-						cellHeight = Math.Min(cellHeight, maxHeight);
-						cellWidth = cellHeight * originalRatio;
-						if(cellWidth > maxWidth)
+						pictureHeight = Math.Min(pictureHeight, maxHeight);
+						pictureWidth = pictureHeight * originalRatio;
+						if(pictureWidth > maxWidth)
 						{
-							cellWidth = maxWidth;
-							cellHeight = maxWidth / originalRatio;
+							pictureWidth = maxWidth;
+							pictureHeight = maxWidth / originalRatio;
 						}
 					}
 
-					left = left + ((maxWidth - cellWidth) / 2);
-					top = top + ((maxHeight - cellHeight) / 2);
+					left = left + ((maxWidth - pictureWidth) / 2);
+					top = top + ((maxHeight - pictureHeight) / 2);
 
 					// The range fill is cleared so template shading does not show around a
 					// smaller, centred photo.
 					range.Interior.ColorIndex = Excel.XlColorIndex.xlColorIndexNone;
-					ws.Shapes.AddPicture(imagePath, Microsoft.Office.Core.MsoTriState.msoFalse, Microsoft.Office.Core.MsoTriState.msoTrue, left, top, cellWidth, cellHeight);
+					ws.Shapes.AddPicture(imagePath, Microsoft.Office.Core.MsoTriState.msoFalse, Microsoft.Office.Core.MsoTriState.msoTrue, left, top, pictureWidth, pictureHeight);
 				}
 			}
 		}
