@@ -242,11 +242,11 @@ namespace Pribedex.PrintableCal.Addins.Templates.YearPhotoTemplate
 					status.StartOperation("Preparing output...", 20);
 				}
 
-				string tabName = "MMM";
+				string tabNameFormat = "MMM";
 				// The year is added to tab names only when the twelve months span two calendar
 				// years, which keeps sheet names unique.
 				if(startDate.Year != endDate.Year)
-					tabName = "MMM yyyy";
+					tabNameFormat = "MMM yyyy";
 
 				Excel.Worksheet originalWs = workbook.Sheets[1];
 				// Names are rescoped to the template sheet so every copy gets its own sheet-level
@@ -280,7 +280,7 @@ namespace Pribedex.PrintableCal.Addins.Templates.YearPhotoTemplate
 					// Copying after tmpWs keeps the output sheets in month order, each to the
 					// right of the previous one.
 					Excel.Worksheet ws = workbook.Sheets[tmpWs.Index + 1]; // copy is created to the right
-					string name = currentStartDate.ToString(tabName);
+					string name = currentStartDate.ToString(tabNameFormat);
 					if(tabSuffix > 1)
 						name += " (" + tabSuffix + ")";
 					ExcelUtils.SetWorkSheetName(workbook, ws, name);
@@ -419,7 +419,7 @@ namespace Pribedex.PrintableCal.Addins.Templates.YearPhotoTemplate
 						// its continuation sheets read "(2)", "(3)" and so on.
 						if(tabSuffix == 1)
 						{
-							name = String.Format("{0} ({1})", currentStartDate.ToString(tabName), tabSuffix);
+							name = String.Format("{0} ({1})", currentStartDate.ToString(tabNameFormat), tabSuffix);
 							ExcelUtils.SetWorkSheetName(workbook, ws, name);
 						}
 						tabSuffix++;
