@@ -256,9 +256,9 @@ namespace Pribedex.PrintableCal.Addins.Templates.YearPhotoTemplate
 				Excel.Worksheet firstPopulatedWs = null;
 				// A hidden scratch sheet supplies testCell, used to measure wrapped text height
 				// without disturbing the output sheets; it is deleted at the end.
-				Excel.Worksheet defaultWs = workbook.Sheets.Add(Type.Missing, workbook.Sheets[workbook.Sheets.Count]);
-				defaultWs.Visible = Excel.XlSheetVisibility.xlSheetHidden;
-				Excel.Range testCell = defaultWs.Cells[1, 1];
+				Excel.Worksheet scratchWs = workbook.Sheets.Add(Type.Missing, workbook.Sheets[workbook.Sheets.Count]);
+				scratchWs.Visible = Excel.XlSheetVisibility.xlSheetHidden;
+				Excel.Range testCell = scratchWs.Cells[1, 1];
 				if(this._wrapText)
 					ExcelUtils.UpdateNormalStyle(workbook, originalWs, this._overrideFontSize, calendars);
 
@@ -429,7 +429,7 @@ namespace Pribedex.PrintableCal.Addins.Templates.YearPhotoTemplate
 				// The template and scratch sheets are removed only after all months are produced
 				// because every month is copied from the template.
 				originalWs.Delete();
-				defaultWs.Delete();
+				scratchWs.Delete();
 				if(firstPopulatedWs != null)
 					firstPopulatedWs.Activate();
 			}
