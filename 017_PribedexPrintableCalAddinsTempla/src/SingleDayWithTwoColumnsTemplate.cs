@@ -57,9 +57,7 @@ namespace Pribedex.PrintableCal.Addins.Templates.SingleDayWithTwoColumnsTemplate
         public SingleDayWithTwoColumnsTemplate()
             : base(SingleDayWithTwoColumnsTemplate.STYLE)
         {
-            DateTime today = DateTime.Today;
-
-            this.TemplateOptions.Add(new TemplateOptionDate(OPTION_START_DATE, today));
+            this.TemplateOptions.Add(new TemplateOptionDate(OPTION_START_DATE, DateTime.Today));
             this.TemplateOptions.Add(new TemplateOptionComboBox(OPTION_NUMBER_OF_DAYS, 1, 1, 180, true));
             this.TemplateOptions.Add(new TemplateOptionComboBox(OPTION_MAX_ALL_DAY_ROWS, 6, 3, 60, true));
             // The first entry is text, not a number. Any code reading this option must handle "Use
@@ -139,7 +137,7 @@ namespace Pribedex.PrintableCal.Addins.Templates.SingleDayWithTwoColumnsTemplate
                 Dictionary<System.TimeSpan, int> timeslotCellDictionary = new Dictionary<System.TimeSpan, int>();
 
                 // Create a copy of the template for for each day and modify it to match the provided calendar data
-                DateTime originalStartDate = startDate;
+                DateTime currentDate = startDate;
                 status.StartOperation("Retrieving data from calendar sources...", 50);
                 // The data range covers whole days, from midnight on the start date to one second
                 // before midnight after the last day. For 3 days starting on the 1st, that runs
@@ -153,7 +151,7 @@ namespace Pribedex.PrintableCal.Addins.Templates.SingleDayWithTwoColumnsTemplate
                 // Names are rescoped to the template sheet before copying, so each copy gets its
                 // own Date, StartTime and AllDayRow names that resolve on that sheet.
                 ExcelUtils.RescopeWorkbookNamesToWorksheet(workbook, firstWs);
-                Worksheet placeholderWs = firstWs, lastWs = null;
+                Worksheet placeholderWs = firstWs, firstDayWs = null;
                 for (int i = 1; i <= daysToDisplay; i++)
                 {
                     // Each copy is placed after the previous one, so the day sheets keep date
@@ -163,8 +161,8 @@ namespace Pribedex.PrintableCal.Addins.Templates.SingleDayWithTwoColumnsTemplate
                     Worksheet ws = workbook.Sheets[i + 1];
                     // Sheet names use the "MMM d" pattern in the current culture, for example "Mar
                     // 5", so each day in the range needs a distinct name.
-                    ws.Name = originalStartDate.ToString(titleFormat);
-                    originalStartDate = originalStartDate.AddDays(1);
+                    ws.Name = currentDate.ToString(titleFormat);
+                    currentDate = currentDate.AddDays(1);
                     placeholderWs = ws;
                 }
                 // Once the template sheet is deleted, day i moves to index i, which the populate
@@ -177,19 +175,19 @@ namespace Pribedex.PrintableCal.Addins.Templates.SingleDayWithTwoColumnsTemplate
                 double percentPerDay = 40.0 / daysToDisplay;
 
                 // Now populate the sheets whose names are actually dates for each day being selected
-                originalStartDate = startDate;
+                currentDate = startDate;
                 for (int i = 1; i <= daysToDisplay; i++)
                 {
                     Worksheet ws = workbook.Sheets[i];
-                    status.StartOperation("Processing " + originalStartDate.ToShortDateString() + "...",
+                    status.StartOperation("Processing " + currentDate.ToShortDateString() + "...",
                         Convert.ToInt32(status.PercentComplete + percentPerDay));
 
                     Names names = ws.Names;
-                    // lastWs is set only on the first pass, so the sheet activated at the end is
+                    // firstDayWs is set only on the first pass, so the sheet activated at the end is
                     // the first day's sheet.
-                    if (lastWs == null) { lastWs = ws; }
+                    if (firstDayWs == null) { firstDayWs = ws; }
                     Name dateName = names.Item("Date");
-                    dateName.RefersToRange.Value = originalStartDate;
+                    dateName.RefersToRange.Value = currentDate;
 
                     Range firstTimeslot1Cell = names.Item("StartTime1").RefersToRange;
                     Range firstTimeslot2Cell = names.Item("StartTime2").RefersToRange;
@@ -260,11 +258,11 @@ namespace Pribedex.PrintableCal.Addins.Templates.SingleDayWithTwoColumnsTemplate
                         int difference = this._maxAllDayRows - allDayRows;
 
                         // Find the first row following the maximum all-day row
-                        Range firstRowToDelete = ws.Cells[allDayRange.Row + 2, 1];
-                        Range lastRowToDelete = ws.Cells[(allDayRange.Row + 1) + difference, 1];
+                        Range firstRowToInsert = ws.Cells[allDayRange.Row + 2, 1];
+                        Range lastRowToInsert = ws.Cells[(allDayRange.Row + 1) + difference, 1];
 
                         // Insert those rows
-                        ws.Range[firstRowToDelete.EntireRow, lastRowToDelete.EntireRow].Insert(Microsoft.Office.Interop.Excel.XlInsertShiftDirection.xlShiftDown,
+                        ws.Range[firstRowToInsert.EntireRow, lastRowToInsert.EntireRow].Insert(Microsoft.Office.Interop.Excel.XlInsertShiftDirection.xlShiftDown,
                             Microsoft.Office.Interop.Excel.XlInsertFormatOrigin.xlFormatFromLeftOrAbove);
                         // Each inserted row gets the formatting of the second all-day row, so the
                         // new rows look like the template's rows.
@@ -294,24 +292,24 @@ namespace Pribedex.PrintableCal.Addins.Templates.SingleDayWithTwoColumnsTemplate
                     // 2 and StartTime2 in column 12 there are 8 columns.
                     maxDayColumns = names.Item("StartTime2").RefersToRange.Column - names.Item("StartTime1").RefersToRange.Column - 2;
 
-                    this.PopulateDay(ws, calendars, originalStartDate, timeslotData.FirstTimeslot, midPoint, timeslotData.TimeslotLength, firstTimeslot1Cell, maxDayColumns, allSourceItems);
+                    this.PopulateDay(ws, calendars, currentDate, timeslotData.FirstTimeslot, midPoint, timeslotData.TimeslotLength, firstTimeslot1Cell, maxDayColumns, allSourceItems);
                     // Both halves append to the same allSourceItems list, so the legend built
                     // below covers items from both columns as well as the all-day items.
-                    this.PopulateDay(ws, calendars, originalStartDate, midPoint, timeslotData.LastTimeslot, timeslotData.TimeslotLength, firstTimeslot2Cell, maxDayColumns, allSourceItems);
-                    List<IScheduleItem> allDayItems = calendars.GetItemsInRange(originalStartDate.Date, originalStartDate.Date.AddDays(1).AddSeconds(-1), false, true, true, false);
-                    this.PopulateAllDayArea(ws, originalStartDate, dateName, allDayItems);
+                    this.PopulateDay(ws, calendars, currentDate, midPoint, timeslotData.LastTimeslot, timeslotData.TimeslotLength, firstTimeslot2Cell, maxDayColumns, allSourceItems);
+                    List<IScheduleItem> allDayItems = calendars.GetItemsInRange(currentDate.Date, currentDate.Date.AddDays(1).AddSeconds(-1), false, true, true, false);
+                    this.PopulateAllDayArea(ws, currentDate, dateName, allDayItems);
 
                     allSourceItems.AddRange(allDayItems);
                     ExcelUtils.FitToPage(ws);
                     ExcelUtils.InsertLegend(names, workbook, allSourceItems);
-                    ExcelUtils.InsertMiniMonthCalendar(names, workbook, originalStartDate);
+                    ExcelUtils.InsertMiniMonthCalendar(names, workbook, currentDate);
                     status.EndOperation();
-                    originalStartDate = originalStartDate.AddDays(1);
+                    currentDate = currentDate.AddDays(1);
                 }
 
-                if (lastWs != null)
+                if (firstDayWs != null)
                 {
-                    lastWs.Activate();
+                    firstDayWs.Activate();
                 }
             }
             catch (Exception ex)
@@ -428,7 +426,6 @@ namespace Pribedex.PrintableCal.Addins.Templates.SingleDayWithTwoColumnsTemplate
 
                     // First place it in the first available row
                     Int32 row = -1;
-                    Int32 newRow = -1;
                     Int32 newColumn = -1;
 
                     // Adjust this value each time we switch rows
@@ -505,7 +502,6 @@ namespace Pribedex.PrintableCal.Addins.Templates.SingleDayWithTwoColumnsTemplate
                     }
 
                     if (cell == null) { break; }
-                    newRow = cell.Row;
 
                     PopulateAllDayCell(calendarCell, mergedCell != null ? mergedCell : cell);
                     cellDate = cellDate.AddDays(1);
@@ -674,8 +670,6 @@ namespace Pribedex.PrintableCal.Addins.Templates.SingleDayWithTwoColumnsTemplate
 
                 // Add the text, followed by the description if it is shown
                 string text = item.Text;
-                // breakLine records where the item text ends, before any description is appended.
-                Int32 breakLine = text.Length;
 
                 if (_showDescription)
                 {

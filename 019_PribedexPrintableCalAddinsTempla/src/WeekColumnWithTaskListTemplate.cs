@@ -505,9 +505,9 @@ namespace Pribedex.PrintableCal.Addins.Templates.WeekColumnWithTaskListTemplate
 				} // for
 				// This hidden scratch sheet is added last. Its A1 cell is used only to measure
 				// wrapped all-day text, and it is deleted after all weeks are done.
-				Excel.Worksheet templateSheet = (Excel.Worksheet)workbook.Sheets.Add(Type.Missing, workbook.Sheets[workbook.Sheets.Count]);
-				templateSheet.Visible = Excel.XlSheetVisibility.xlSheetHidden;
-				Excel.Range testCell = templateSheet.Cells[1, 1];
+				Excel.Worksheet scratchSheet = (Excel.Worksheet)workbook.Sheets.Add(Type.Missing, workbook.Sheets[workbook.Sheets.Count]);
+				scratchSheet.Visible = Excel.XlSheetVisibility.xlSheetHidden;
+				Excel.Range testCell = scratchSheet.Cells[1, 1];
 				// The Normal style is updated from the template sheet before that sheet is
 				// deleted.
 				if (_wrapAllDayText)
@@ -520,7 +520,7 @@ namespace Pribedex.PrintableCal.Addins.Templates.WeekColumnWithTaskListTemplate
 				status.EndOperation();
 				// About 40% of progress is spread evenly over all days. For example, 2 weeks gives
 				// 40 / 2 / 7 ≈ 2.86 per day.
-				double percentComplete = 40.0 / numberOfWeeks / 7;
+				double percentPerDay = 40.0 / numberOfWeeks / 7;
 				currentDate = startDate;
 				for (int n = 0; n < numberOfWeeks; n++)
 				{
@@ -793,7 +793,7 @@ namespace Pribedex.PrintableCal.Addins.Templates.WeekColumnWithTaskListTemplate
 					while (currentDate <= currentEndDate)
 					{
 						// we want day processing to be about 40% of overall processing
-						status.StartOperation("Processing " + currentDate.ToLongDateString() + "...", status.PercentComplete + percentComplete);
+						status.StartOperation("Processing " + currentDate.ToLongDateString() + "...", status.PercentComplete + percentPerDay);
 						// the day ends 1 second before the end of the last timeslot
 						DateTime dayEndDate = currentDate.Date.AddSeconds(-1) + timeslotOptions.LastTimeslot;
 						// Each day's timed items are laid out into rows and columns by DayColumn,
@@ -943,7 +943,7 @@ namespace Pribedex.PrintableCal.Addins.Templates.WeekColumnWithTaskListTemplate
 					ExcelUtils.InsertMiniMonthCalendar(names, workbook, firstDate);
 				} // for
 				// The scratch sheet is removed only after every week has been measured against it.
-				templateSheet.Delete();
+				scratchSheet.Delete();
 				if (firstSheet != null)
 				{
 					firstSheet.Activate();
@@ -1396,7 +1396,6 @@ namespace Pribedex.PrintableCal.Addins.Templates.WeekColumnWithTaskListTemplate
 			Dictionary<int, List<int>> populatedCells, ScheduleItemCell calendarCell, Excel.Range cell,
 			Excel.Name resolvedDataName, int startCol, int endCol, bool isLastItem)
 		{
-			Excel.Range outCell;
 			// Nothing is measured for an empty cell or a cell with no date name. The cell is
 			// returned unchanged.
 			if (_wrapAllDayText && cell?.Value != null && resolvedDataName != null)
@@ -1445,8 +1444,7 @@ namespace Pribedex.PrintableCal.Addins.Templates.WeekColumnWithTaskListTemplate
 					catch
 					{
 						// If a width is rejected, the cell is left as it is.
-						outCell = cell;
-						return outCell;
+						return cell;
 					} // catch
 					testCell.WrapText = true;
 					// The scratch row is auto-fitted with wrapping on, so its height is the height
@@ -1458,11 +1456,11 @@ namespace Pribedex.PrintableCal.Addins.Templates.WeekColumnWithTaskListTemplate
 					// All Day rows.
 					if (testCellHeight > originalCellHeight)
 					{
-						double heightDiff = testCellHeight / originalCellHeight;
+						double heightRatio = testCellHeight / originalCellHeight;
 						// Extra rows come from the height ratio, rounded up when the fraction is
 						// over 0.2. For example, 40/15 = 2.67 gives 3 − 1 = 2 extra rows, while
 						// 31/15 = 2.07 gives 2 − 1 = 1.
-						int numberOfRowsToShrink = Convert.ToInt32((heightDiff - Math.Truncate(heightDiff)) > 0.2 ? Math.Ceiling(heightDiff) : Math.Floor(heightDiff)) - 1;
+						int rowsToMerge = Convert.ToInt32((heightRatio - Math.Truncate(heightRatio)) > 0.2 ? Math.Ceiling(heightRatio) : Math.Floor(heightRatio)) - 1;
 						// Growth stops at the overflow row, and one row above it unless this is
 						// the last item.
 						int endRow = resolvedDataName.RefersToRange.Row + _maxAllDayRows;
@@ -1471,12 +1469,12 @@ namespace Pribedex.PrintableCal.Addins.Templates.WeekColumnWithTaskListTemplate
 						{
 							endRow--;
 						} // if
-						if ((cell.Row + numberOfRowsToShrink) > endRow)
+						if ((cell.Row + rowsToMerge) > endRow)
 						{
-							numberOfRowsToShrink = endRow - cell.Row;
+							rowsToMerge = endRow - cell.Row;
 						} // if
 						// this should iterate to verify we havent already used the rows we physically want to add to populate our.. protruding content
-						for (int row = cell.Row + 1; row <= cell.Row + numberOfRowsToShrink; row++)
+						for (int row = cell.Row + 1; row <= cell.Row + rowsToMerge; row++)
 						{
 							if (populatedCells.ContainsKey(row))
 							{
@@ -1484,17 +1482,17 @@ namespace Pribedex.PrintableCal.Addins.Templates.WeekColumnWithTaskListTemplate
 								{
 									if (populatedCells[row].Contains(col))
 									{
-										numberOfRowsToShrink = row - cell.Row - 1;
+										rowsToMerge = row - cell.Row - 1;
 										break;
 									} // if
 								} // for
 							} // if
 						} // for
-						if (numberOfRowsToShrink > 0)
+						if (rowsToMerge > 0)
 						{
 							// The rows the item grows into are marked occupied so later items skip
 							// them.
-							for (int i = cell.Row + 1; i <= cell.Row + numberOfRowsToShrink; i++)
+							for (int i = cell.Row + 1; i <= cell.Row + rowsToMerge; i++)
 							{
 								if (!populatedCells.ContainsKey(i))
 								{
@@ -1505,7 +1503,7 @@ namespace Pribedex.PrintableCal.Addins.Templates.WeekColumnWithTaskListTemplate
 									populatedCells[i].Add(j);
 								} // for
 							} // for
-							Excel.Range extendToCell = (Excel.Range)ws.Cells[cell.Row + numberOfRowsToShrink, endCol];
+							Excel.Range extendToCell = (Excel.Range)ws.Cells[cell.Row + rowsToMerge, endCol];
 							cell = ws.Range[cell, extendToCell];
 							cell.UnMerge();
 							cell.Merge();
@@ -1516,8 +1514,7 @@ namespace Pribedex.PrintableCal.Addins.Templates.WeekColumnWithTaskListTemplate
 					} //if
 				} //if
 			} //if
-			outCell = cell;
-			return outCell;
+			return cell;
 		} // function
 	}
 }

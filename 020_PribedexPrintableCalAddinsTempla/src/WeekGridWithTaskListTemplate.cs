@@ -58,9 +58,6 @@ namespace Pribedex.PrintableCal.Addins.Templates.WeekGridWithTaskListTemplate
 
 			TemplateOptions.Add(new TemplateOptionDate(OPTION_START_DATE, firstDayOfCurrentWeek, false, "", null));
 			TemplateOptions.Add(new TemplateOptionComboBox(OPTION_NUMBER_OF_WEEKS, 1, 1, 100, true, "", null));
-			List<object> fonts = new List<object>();
-
-			for (int fontSize = 2; fontSize <= 60;fontSize += 2) fonts.Add(fontSize);
 
 			TemplateOptions.Add(new TemplateOptionComboBox(OPTION_TEXT_BEHAVIOR, OPTION_TEXT_BEHAVIOR_WRAP_TEXT, new object[] { OPTION_TEXT_BEHAVIOR_WRAP_TEXT, OPTION_TEXT_BEHAVIOR_DO_NOT_WRAP_TEXT, OPTION_TEXT_BEHAVIOR_SHRINK_TEXT },
 																							true, "", null));
@@ -111,7 +108,6 @@ namespace Pribedex.PrintableCal.Addins.Templates.WeekGridWithTaskListTemplate
 			try
 			{
 				Dictionary<DateTime, Excel.Name> dayNameCellDictionary = new Dictionary<DateTime, Excel.Name>();
-				DateTimeFormatInfo dtfi = DateTimeFormatInfo.CurrentInfo;
 				DateTime startDate = (DateTime)GetTemplateOption(OPTION_START_DATE);
 				DateTime endDate;
 				int numberOfWeeks = Convert.ToInt32(GetTemplateOption(OPTION_NUMBER_OF_WEEKS));
@@ -158,14 +154,14 @@ namespace Pribedex.PrintableCal.Addins.Templates.WeekGridWithTaskListTemplate
 				// currentSheet.Names.
 				ExcelUtils.RescopeWorkbookNamesToWorksheet(workbook, templateSheet);
 
-				Excel.Worksheet sheetToCopyFrom = templateSheet;
+				Excel.Worksheet sheetToCopyAfter = templateSheet;
 				Excel.Worksheet firstSheet = null;
 				for (int weekCounter = 1; weekCounter <= numberOfWeeks; weekCounter++)
 				{
 					// Each copy is placed after the previous copy, so the week sheets come out in
 					// date order right after the template. This lets workbook.Sheets[weekCounter +
 					// 1] pick out the new copy.
-					templateSheet.Copy(Type.Missing, sheetToCopyFrom);
+					templateSheet.Copy(Type.Missing, sheetToCopyAfter);
 
 					Excel.Worksheet copiedSheet = workbook.Sheets[weekCounter + 1];
 
@@ -173,7 +169,7 @@ namespace Pribedex.PrintableCal.Addins.Templates.WeekGridWithTaskListTemplate
 
 					currentWeekStart = currentWeekStart.AddDays(7);
 					currentWeekEnd = currentWeekStart.AddDays(6);
-					sheetToCopyFrom = copiedSheet;
+					sheetToCopyAfter = copiedSheet;
 				}
 				// The hidden sheet is added last, so it does not shift the week sheet indexes. It
 				// is deleted once every week has been filled.
@@ -193,7 +189,7 @@ namespace Pribedex.PrintableCal.Addins.Templates.WeekGridWithTaskListTemplate
 				status.EndOperation();
 				// The 40% left for processing is split evenly across weeks, after the 60% reached
 				// by data loading and preparation.
-				double percentMultiplier = 40.0 / numberOfWeeks;
+				double percentPerWeek = 40.0 / numberOfWeeks;
 				DateTime lastDate = startDate;
 				List<Excel.Range> dayColumns = new List<Excel.Range>();
 
@@ -208,7 +204,7 @@ namespace Pribedex.PrintableCal.Addins.Templates.WeekGridWithTaskListTemplate
 					currentWeekEnd = currentWeekEnd.AddMinutes(-1);
 
 					Excel.Worksheet currentSheet = workbook.Sheets[weekCounter];
-					status.StartOperation("Processing " + currentSheet.Name + "...", status.PercentComplete + percentMultiplier);
+					status.StartOperation("Processing " + currentSheet.Name + "...", status.PercentComplete + percentPerWeek);
 
 					if (firstSheet == null) firstSheet = currentSheet;
 

@@ -201,8 +201,8 @@ namespace Pribedex.PrintableCal.Addins.Templates.YearPhotoTemplate
 				this._showDescription = Convert.ToBoolean(this.GetTemplateOption(OPTION_SHOW_DESCRIPTION));
 				this._showTooltips = Convert.ToBoolean(this.GetTemplateOption(OPTION_SHOW_TOOLTIPS));
 				this._boldTitleText = this._showDescription && Convert.ToBoolean(this.GetTemplateOption(OPTION_USE_BOLD_TITLES));
-				this._wrapText =    ((string)this.GetTemplateOption(OPTION_TEXT_BEHAVIOR)).ToString() == OPTION_TEXT_BEHAVIOR_WRAP_TEXT;
-				this._shrinkText =  ((string)this.GetTemplateOption(OPTION_TEXT_BEHAVIOR)).ToString() == OPTION_TEXT_BEHAVIOR_SHRINK_TEXT;
+				this._wrapText =    (string)this.GetTemplateOption(OPTION_TEXT_BEHAVIOR) == OPTION_TEXT_BEHAVIOR_WRAP_TEXT;
+				this._shrinkText =  (string)this.GetTemplateOption(OPTION_TEXT_BEHAVIOR) == OPTION_TEXT_BEHAVIOR_SHRINK_TEXT;
 				this._clipItemsInAlternateMonths = Convert.ToBoolean(this.GetTemplateOption(OPTION_CLIP_ITEMS));
 
 				int tmp;
@@ -242,11 +242,11 @@ namespace Pribedex.PrintableCal.Addins.Templates.YearPhotoTemplate
 					status.StartOperation("Preparing output...", 20);
 				}
 
-				string tabName = "MMM";
+				string tabNameFormat = "MMM";
 				// The year is added to tab names only when the twelve months span two calendar
 				// years, which keeps sheet names unique.
 				if(startDate.Year != endDate.Year)
-					tabName = "MMM yyyy";
+					tabNameFormat = "MMM yyyy";
 
 				Excel.Worksheet originalWs = workbook.Sheets[1];
 				// Names are rescoped to the template sheet so every copy gets its own sheet-level
@@ -256,9 +256,9 @@ namespace Pribedex.PrintableCal.Addins.Templates.YearPhotoTemplate
 				Excel.Worksheet firstPopulatedWs = null;
 				// A hidden scratch sheet supplies testCell, used to measure wrapped text height
 				// without disturbing the output sheets; it is deleted at the end.
-				Excel.Worksheet defaultWs = workbook.Sheets.Add(Type.Missing, workbook.Sheets[workbook.Sheets.Count]);
-				defaultWs.Visible = Excel.XlSheetVisibility.xlSheetHidden;
-				Excel.Range testCell = defaultWs.Cells[1, 1];
+				Excel.Worksheet scratchWs = workbook.Sheets.Add(Type.Missing, workbook.Sheets[workbook.Sheets.Count]);
+				scratchWs.Visible = Excel.XlSheetVisibility.xlSheetHidden;
+				Excel.Range testCell = scratchWs.Cells[1, 1];
 				if(this._wrapText)
 					ExcelUtils.UpdateNormalStyle(workbook, originalWs, this._overrideFontSize, calendars);
 
@@ -280,7 +280,7 @@ namespace Pribedex.PrintableCal.Addins.Templates.YearPhotoTemplate
 					// Copying after tmpWs keeps the output sheets in month order, each to the
 					// right of the previous one.
 					Excel.Worksheet ws = workbook.Sheets[tmpWs.Index + 1]; // copy is created to the right
-					string name = currentStartDate.ToString(tabName);
+					string name = currentStartDate.ToString(tabNameFormat);
 					if(tabSuffix > 1)
 						name += " (" + tabSuffix + ")";
 					ExcelUtils.SetWorkSheetName(workbook, ws, name);
@@ -419,7 +419,7 @@ namespace Pribedex.PrintableCal.Addins.Templates.YearPhotoTemplate
 						// its continuation sheets read "(2)", "(3)" and so on.
 						if(tabSuffix == 1)
 						{
-							name = String.Format("{0} ({1})", currentStartDate.ToString(tabName), tabSuffix);
+							name = String.Format("{0} ({1})", currentStartDate.ToString(tabNameFormat), tabSuffix);
 							ExcelUtils.SetWorkSheetName(workbook, ws, name);
 						}
 						tabSuffix++;
@@ -429,7 +429,7 @@ namespace Pribedex.PrintableCal.Addins.Templates.YearPhotoTemplate
 				// The template and scratch sheets are removed only after all months are produced
 				// because every month is copied from the template.
 				originalWs.Delete();
-				defaultWs.Delete();
+				scratchWs.Delete();
 				if(firstPopulatedWs != null)
 					firstPopulatedWs.Activate();
 			}
@@ -532,42 +532,42 @@ namespace Pribedex.PrintableCal.Addins.Templates.YearPhotoTemplate
 				{
 					float left = Convert.ToSingle(range.Left);
 					float top = Convert.ToSingle(range.Top);
-					float cellWidth = img.Width;
-					float cellHeight = img.Height;
+					float pictureWidth = img.Width;
+					float pictureHeight = img.Height;
 					float maxWidth = Convert.ToSingle(range.Width);
 					float maxHeight = Convert.ToSingle(range.Height);
 					// Scales the photo to fit the Image range keeping its aspect ratio, never
 					// enlarging it, then centres it; for example 4000x3000 into 400x200 points
 					// gives width 400, height 300, then is reduced to 266.7x200.
-					float originalRatio = cellWidth / cellHeight;
-					if(cellWidth > cellHeight)
+					float originalRatio = pictureWidth / pictureHeight;
+					if(pictureWidth > pictureHeight)
 					{
-						cellWidth = Math.Min(cellWidth, maxWidth);
-						cellHeight = cellWidth / originalRatio;
-						if(cellHeight > maxHeight)
+						pictureWidth = Math.Min(pictureWidth, maxWidth);
+						pictureHeight = pictureWidth / originalRatio;
+						if(pictureHeight > maxHeight)
 						{
-							cellHeight = maxHeight;
-							cellWidth = maxHeight * originalRatio;
+							pictureHeight = maxHeight;
+							pictureWidth = maxHeight * originalRatio;
 						}
 					}
 					else
 					{
-						cellHeight = Math.Min(cellHeight, maxHeight);
-						cellWidth = cellHeight * originalRatio;
-						if(cellWidth > maxWidth)
+						pictureHeight = Math.Min(pictureHeight, maxHeight);
+						pictureWidth = pictureHeight * originalRatio;
+						if(pictureWidth > maxWidth)
 						{
-							cellWidth = maxWidth;
-							cellHeight = maxWidth / originalRatio;
+							pictureWidth = maxWidth;
+							pictureHeight = maxWidth / originalRatio;
 						}
 					}
 
-					left = left + ((maxWidth - cellWidth) / 2);
-					top = top + ((maxHeight - cellHeight) / 2);
+					left = left + ((maxWidth - pictureWidth) / 2);
+					top = top + ((maxHeight - pictureHeight) / 2);
 
 					// The range fill is cleared so template shading does not show around a
 					// smaller, centred photo.
 					range.Interior.ColorIndex = Excel.XlColorIndex.xlColorIndexNone;
-					ws.Shapes.AddPicture(imagePath, Microsoft.Office.Core.MsoTriState.msoFalse, Microsoft.Office.Core.MsoTriState.msoTrue, left, top, cellWidth, cellHeight);
+					ws.Shapes.AddPicture(imagePath, Microsoft.Office.Core.MsoTriState.msoFalse, Microsoft.Office.Core.MsoTriState.msoTrue, left, top, pictureWidth, pictureHeight);
 				}
 			}
 		}
