@@ -548,7 +548,7 @@ namespace PrintableCalExcel
         {
             try
             {
-                Globals.ThisAddIn.ShowOptions(0);
+                Globals.ThisAddIn.ShowOptions(ProgramOptionsViewModel.ItemTemplateTabIndex);
             }
             catch (Exception ex)
             {
