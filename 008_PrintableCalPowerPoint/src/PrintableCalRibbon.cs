@@ -554,8 +554,8 @@ namespace PrintableCalPowerPoint {
         /// </summary>
         private void RecentTemplateButton_Click(object sender, RibbonControlEventArgs e) {
             try {
-                RibbonButton menu = (RibbonButton)sender;
-                _programSettings.DefaultTemplateTitle = menu.Label;
+                RibbonButton button = (RibbonButton)sender;
+                _programSettings.DefaultTemplateTitle = button.Label;
                 Globals.ThisAddIn.GenerateCalendar();
             } catch(Exception ex) {
                 FormError.ShowError(ex);
