@@ -257,10 +257,10 @@ namespace PrintableCalPowerPoint {
                             // A title with no matching template file, or whose type matches no
                             // loaded template style, gets a button with no image rather than being
                             // dropped.
-                            List<TemplateFile> templates = DataUtils.GetTemplateFiles();
+                            List<TemplateFile> templateFiles = DataUtils.GetTemplateFiles();
                             Image image = null;
 
-                            foreach(TemplateFile templateFile in templates) {
+                            foreach(TemplateFile templateFile in templateFiles) {
                                 if(templateFile.Title == recentTemplateTitle) {
                                     foreach(Lazy<ITemplate, ITemplateType> t in Globals.ThisAddIn.Templates) {
                                         if(templateFile.Type == t.Metadata.Style) {
