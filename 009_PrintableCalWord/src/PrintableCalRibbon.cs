@@ -296,8 +296,7 @@ namespace PrintableCalWord
 							{
 								if (file.Title == title)
 								{
-									var templates = Globals.ThisAddIn.Templates;
-									foreach (var template in templates)
+									foreach (var template in Globals.ThisAddIn.Templates)
 									{
 										if (file.Type == template.Metadata.Style)
 										{
