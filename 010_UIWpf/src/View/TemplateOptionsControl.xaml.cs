@@ -144,7 +144,7 @@ namespace UI.Wpf.View
 
                         break;
 
-                    case TemplateOptionMonthAndYearViewModel andYearViewModel:
+                    case TemplateOptionMonthAndYearViewModel monthAndYearViewModel:
                         RadDateTimePicker monthAndYearPicker = new RadDateTimePicker();
                         monthAndYearPicker.InputMode = InputMode.DatePicker;
                         monthAndYearPicker.DateSelectionMode = Telerik.Windows.Controls.Calendar.DateSelectionMode.Month;
