@@ -265,7 +265,7 @@ namespace UI.Wpf.View
                             Path = new PropertyPath("SelectedValue"),
                             Mode = BindingMode.OneWay
                         };
-                        Binding styleBinding = new Binding
+                        Binding pickerHeightBinding = new Binding
                         {
                             Source = startTimeslotPicker, 
                             Path = new PropertyPath("ActualHeight"),
@@ -293,7 +293,7 @@ namespace UI.Wpf.View
                         BindingOperations.SetBinding(endTimeslotPicker, RadDateTimePicker.TimeIntervalProperty, timeIntervalLengthBinding);
                         // The length box takes the rendered height of one time picker, even though
                         // it is centred across both picker rows.
-                        BindingOperations.SetBinding(timeslotsLengthBox, FrameworkElement.HeightProperty, styleBinding);
+                        BindingOperations.SetBinding(timeslotsLengthBox, FrameworkElement.HeightProperty, pickerHeightBinding);
                         // SelectedValue has no SelectedValuePath, so the item itself is compared.
                         // The selection therefore shows only when TimeslotLength equals one of the
                         // four TimeSpan items.
