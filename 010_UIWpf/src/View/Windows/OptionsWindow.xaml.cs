@@ -192,10 +192,9 @@ namespace UI.Wpf.View.Windows
             if (!string.IsNullOrEmpty(BaseViewModel.ProgramSettings.ProxySettings?.EncryptedPassword))
             {
                 var securePassword = Security.DecryptString(BaseViewModel.ProgramSettings.ProxySettings.EncryptedPassword);
-                // Despite its name, encryptedPassword holds the decrypted plain text that is put
-                // into the box.
-                var encryptedPassword = Security.ToInsecureString(securePassword);
-                ProxyPasswordBox.Password = encryptedPassword;
+                // plainPassword holds the decrypted plain text that is put into the box.
+                var plainPassword = Security.ToInsecureString(securePassword);
+                ProxyPasswordBox.Password = plainPassword;
             }
         }
 
