@@ -207,7 +207,7 @@ namespace UI.Wpf.View.Windows
             var content = ((RadButton)sender).Content.ToString();
             // The caret is saved first because assigning Text moves it. With no selection, caret 5
             // and a 7-character tag leave the caret at 12.
-            var cIndex = ItemTemplateTextBox.CaretIndex;
+            var caretIndex = ItemTemplateTextBox.CaretIndex;
 
             if (ItemTemplateTextBox.SelectedText?.Length > 0)
             {
@@ -217,7 +217,7 @@ namespace UI.Wpf.View.Windows
             {
                 ItemTemplateTextBox.Text = ItemTemplateTextBox.Text.Insert(ItemTemplateTextBox.CaretIndex, content);
             }
-            ItemTemplateTextBox.CaretIndex = cIndex + content.Length;
+            ItemTemplateTextBox.CaretIndex = caretIndex + content.Length;
             ItemTemplateTextBox.SelectionLength = 0;
         }
 
