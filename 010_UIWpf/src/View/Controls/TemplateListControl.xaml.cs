@@ -57,8 +57,8 @@ namespace UI.Wpf.View.Controls
                             {
                                 // Places the item 32 pixels below the top, e.g. an item at Y=500
                                 // gives offset 468.
-                                var ptn = selectedListBoxItem.TranslatePoint(new System.Windows.Point(0, 0), ScrollViewer.Content as System.Windows.UIElement);
-                                ScrollViewer.ScrollToVerticalOffset(ptn.Y - 32);
+                                var point = selectedListBoxItem.TranslatePoint(new System.Windows.Point(0, 0), ScrollViewer.Content as System.Windows.UIElement);
+                                ScrollViewer.ScrollToVerticalOffset(point.Y - 32);
                             }
                             else
                             {
