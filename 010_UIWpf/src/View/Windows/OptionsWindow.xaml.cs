@@ -192,10 +192,9 @@ namespace UI.Wpf.View.Windows
             if (!string.IsNullOrEmpty(BaseViewModel.ProgramSettings.ProxySettings?.EncryptedPassword))
             {
                 var securePassword = Security.DecryptString(BaseViewModel.ProgramSettings.ProxySettings.EncryptedPassword);
-                // Despite its name, encryptedPassword holds the decrypted plain text that is put
-                // into the box.
-                var encryptedPassword = Security.ToInsecureString(securePassword);
-                ProxyPasswordBox.Password = encryptedPassword;
+                // plainPassword holds the decrypted plain text that is put into the box.
+                var plainPassword = Security.ToInsecureString(securePassword);
+                ProxyPasswordBox.Password = plainPassword;
             }
         }
 
@@ -208,7 +207,7 @@ namespace UI.Wpf.View.Windows
             var content = ((RadButton)sender).Content.ToString();
             // The caret is saved first because assigning Text moves it. With no selection, caret 5
             // and a 7-character tag leave the caret at 12.
-            var cIndex = ItemTemplateTextBox.CaretIndex;
+            var caretIndex = ItemTemplateTextBox.CaretIndex;
 
             if (ItemTemplateTextBox.SelectedText?.Length > 0)
             {
@@ -218,7 +217,7 @@ namespace UI.Wpf.View.Windows
             {
                 ItemTemplateTextBox.Text = ItemTemplateTextBox.Text.Insert(ItemTemplateTextBox.CaretIndex, content);
             }
-            ItemTemplateTextBox.CaretIndex = cIndex + content.Length;
+            ItemTemplateTextBox.CaretIndex = caretIndex + content.Length;
             ItemTemplateTextBox.SelectionLength = 0;
         }
 
