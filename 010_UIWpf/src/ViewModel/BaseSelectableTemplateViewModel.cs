@@ -234,7 +234,7 @@ namespace UI.Wpf.ViewModel
                     var search = _searchText.Trim();
                     foreach (var templateStyle in TemplateStyles)
                     {
-                        var style = false;
+                        var anyFileMatches = false;
                         foreach (var templateFile in templateStyle.TemplateFiles)
                         {
                             // IndexOf with an empty string returns 0, so a blank search filters
@@ -246,7 +246,7 @@ namespace UI.Wpf.ViewModel
                             // A hidden file is deselected so it cannot stay highlighted while out
                             // of view.
                             if (!templateFile.IsFiltered)
-                                style = true;
+                                anyFileMatches = true;
                             else
                                 templateFile.IsSelected = false;
                         }
@@ -254,7 +254,7 @@ namespace UI.Wpf.ViewModel
                         // A style stays visible if any of its files match, the search is blank, or
                         // its own name contains the text. For example, "week" hides a style with
                         // no matching file unless its name contains "week".
-                        templateStyle.IsFiltered = !style && !string.IsNullOrEmpty(search) &&
+                        templateStyle.IsFiltered = !anyFileMatches && !string.IsNullOrEmpty(search) &&
                                                    templateStyle.Name.IndexOf(search, StringComparison.OrdinalIgnoreCase) < 0;
                         templateStyle.IsExpanded = !templateStyle.IsFiltered;
                     }
