@@ -573,9 +573,9 @@ namespace UI.Wpf.ViewModel
                                 style.TemplateFiles.Remove(templateFile);
                             }
                         }
-                        var templateStyle = TemplateFiles.FirstOrDefault(x => x.File.Filename == e.FullPath);
-                        if (templateStyle != null)
-                            TemplateFiles.Remove(templateStyle);
+                        var flatListEntry = TemplateFiles.FirstOrDefault(x => x.File.Filename == e.FullPath);
+                        if (flatListEntry != null)
+                            TemplateFiles.Remove(flatListEntry);
                     }
                 });
             }
