@@ -134,14 +134,14 @@ namespace UI.Wpf.ViewModel
             if (source.CalendarOptions?.Count > 0)
             {
                 // Merge the current options.
-                var option = CalendarDataSourceTypeViewModel.ProgramSettings.CalendarSourceSettings
+                var sourceSettings = CalendarDataSourceTypeViewModel.ProgramSettings.CalendarSourceSettings
                     .FirstOrDefault(x => x.SourceName == source.SourceName);
                 // Saved values for this source are matched to its options by Label. Saved entries
                 // whose label no longer exists are ignored, and options with no saved entry keep
                 // their current value.
-                if (option != null)
+                if (sourceSettings != null)
                 {
-                    foreach (var extendedOption in option.ExtendedOptions)
+                    foreach (var extendedOption in sourceSettings.ExtendedOptions)
                     {
                         var currentOption =
                             source.CalendarOptions.FirstOrDefault(x => x.Label == extendedOption.Label);
