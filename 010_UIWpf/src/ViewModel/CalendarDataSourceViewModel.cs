@@ -199,7 +199,6 @@ namespace UI.Wpf.ViewModel
                 {
                     // Move.
                     var index = CalendarType.Calendars.IndexOf(this);
-                    var current = CalendarType.Calendars[index + 1].Source;
                     // Moves within this group only. CanExecute keeps the last row from moving, so
                     // index + 1 is valid; UpdateCalendarOrder then applies the new order.
                     CalendarType.Calendars.Move(index, index + 1);
@@ -220,7 +219,6 @@ namespace UI.Wpf.ViewModel
                 {
                     // Move.
                     var index = CalendarType.Calendars.IndexOf(this);
-                    var calendarSource = CalendarType.Calendars[index - 1].Source;
                     // CanExecute keeps the first row from moving, so index - 1 is valid.
                     CalendarType.Calendars.Move(index, index - 1);
                     _calendarDataSourcesViewModel.UpdateCalendarOrder();
