@@ -99,9 +99,9 @@ namespace UI.Wpf.ViewModel
 
          List<CalendarSourceInfo> calendarTypes = new List<CalendarSourceInfo>();
          // Reading Value creates every source instance up front, in SourceName order.
-         foreach (Lazy<ICalendarSource, ICalendarSourceType> stuff in sourceTypes.OrderBy(x => x.Metadata.SourceName))
+         foreach (Lazy<ICalendarSource, ICalendarSourceType> sourceType in sourceTypes.OrderBy(x => x.Metadata.SourceName))
          {
-            calendarTypes.Add(new CalendarSourceInfo(stuff.Metadata.SourceName, stuff.Value.CalendarIcon, stuff.Value.CalendarIconXaml, stuff.Value));
+            calendarTypes.Add(new CalendarSourceInfo(sourceType.Metadata.SourceName, sourceType.Value.CalendarIcon, sourceType.Value.CalendarIconXaml, sourceType.Value));
          }
 
          foreach (CalendarSourceInfo info in calendarTypes)
