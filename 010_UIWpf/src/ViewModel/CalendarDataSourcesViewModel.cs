@@ -648,10 +648,10 @@ namespace UI.Wpf.ViewModel
                {
                   // Pushes each option value into every live calendar of that source whose option
                   // has the same label. Labels with no match are skipped.
-                  ICalendarSourceOption source = calendarSource.CalendarOptions.FirstOrDefault(x => x.Label == option.Label);
-                  if (source != null)
+                  ICalendarSourceOption calendarOption = calendarSource.CalendarOptions.FirstOrDefault(x => x.Label == option.Label);
+                  if (calendarOption != null)
                   {
-                     source.Value = option.Value;
+                     calendarOption.Value = option.Value;
                   }
                }
             }
