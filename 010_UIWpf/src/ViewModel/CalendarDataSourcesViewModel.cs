@@ -335,8 +335,7 @@ namespace UI.Wpf.ViewModel
                // Typing a name that matches an existing preset (case-insensitive) selects it,
                // which immediately re-applies that preset's checkboxes over the current selection.
                // A name with no match sets SelectedPreset to null.
-               PresetViewModel preset = Presets.FirstOrDefault(x => x.Name.Equals(_presetName, StringComparison.OrdinalIgnoreCase));
-               SelectedPreset = preset;
+               SelectedPreset = Presets.FirstOrDefault(x => x.Name.Equals(_presetName, StringComparison.OrdinalIgnoreCase));
             }
          }
       }
