@@ -144,8 +144,8 @@ namespace UI.Wpf.ViewModel
             // Add the common categories to the list if they don't already exist.
             foreach (var category in Categories.Collection)
             {
-                var exists = All.FirstOrDefault(x => x.Name == category.Name);
-                if (exists == null)
+                var existingCategory = All.FirstOrDefault(x => x.Name == category.Name);
+                if (existingCategory == null)
                 {
                     var added = false;
                     for (var i = 0; i < All.Count; i++)
@@ -165,7 +165,7 @@ namespace UI.Wpf.ViewModel
                 }
                 else
                 {// Update the appearance settings.
-                    exists.Appearance = new AppearanceViewModel(category.Appearance);
+                    existingCategory.Appearance = new AppearanceViewModel(category.Appearance);
                 }
             }
 
