@@ -99,9 +99,9 @@ namespace UI.Wpf.ViewModel
 
          List<CalendarSourceInfo> calendarTypes = new List<CalendarSourceInfo>();
          // Reading Value creates every source instance up front, in SourceName order.
-         foreach (Lazy<ICalendarSource, ICalendarSourceType> stuff in sourceTypes.OrderBy(x => x.Metadata.SourceName))
+         foreach (Lazy<ICalendarSource, ICalendarSourceType> sourceType in sourceTypes.OrderBy(x => x.Metadata.SourceName))
          {
-            calendarTypes.Add(new CalendarSourceInfo(stuff.Metadata.SourceName, stuff.Value.CalendarIcon, stuff.Value.CalendarIconXaml, stuff.Value));
+            calendarTypes.Add(new CalendarSourceInfo(sourceType.Metadata.SourceName, sourceType.Value.CalendarIcon, sourceType.Value.CalendarIconXaml, sourceType.Value));
          }
 
          foreach (CalendarSourceInfo info in calendarTypes)
@@ -335,8 +335,7 @@ namespace UI.Wpf.ViewModel
                // Typing a name that matches an existing preset (case-insensitive) selects it,
                // which immediately re-applies that preset's checkboxes over the current selection.
                // A name with no match sets SelectedPreset to null.
-               PresetViewModel preset = Presets.FirstOrDefault(x => x.Name.Equals(_presetName, StringComparison.OrdinalIgnoreCase));
-               SelectedPreset = preset;
+               SelectedPreset = Presets.FirstOrDefault(x => x.Name.Equals(_presetName, StringComparison.OrdinalIgnoreCase));
             }
          }
       }
@@ -648,10 +647,10 @@ namespace UI.Wpf.ViewModel
                {
                   // Pushes each option value into every live calendar of that source whose option
                   // has the same label. Labels with no match are skipped.
-                  ICalendarSourceOption source = calendarSource.CalendarOptions.FirstOrDefault(x => x.Label == option.Label);
-                  if (source != null)
+                  ICalendarSourceOption calendarOption = calendarSource.CalendarOptions.FirstOrDefault(x => x.Label == option.Label);
+                  if (calendarOption != null)
                   {
-                     source.Value = option.Value;
+                     calendarOption.Value = option.Value;
                   }
                }
             }
