@@ -44,8 +44,7 @@ public class SaveAsTemplateViewModel : BaseViewModel
 
 			if(template is null) continue;
 
-			var viewModel = new TemplateFileViewModel(templateFile, template, null);
-			TemplateFiles.Add(viewModel);
+			TemplateFiles.Add(new TemplateFileViewModel(templateFile, template, null));
 		}
 
 		// Preselects the file whose file name matches the current template. If none matches,
@@ -109,9 +108,7 @@ public class SaveAsTemplateViewModel : BaseViewModel
 										   {
 											   // Save is enabled only when both a name and a style
 											   // are non-empty.
-											   var valid = !string.IsNullOrEmpty(TemplateName) && !string.IsNullOrEmpty(SelectedTemplateStyle);
-
-											   return valid;
+											   return !string.IsNullOrEmpty(TemplateName) && !string.IsNullOrEmpty(SelectedTemplateStyle);
 										   }));
 
 	public TemplateFileViewModel SelectedTemplateFile
