@@ -55,19 +55,19 @@ public class SaveAsTemplateViewModel : BaseViewModel
 			TemplateThumbnail = SelectedTemplateFile?.Thumbnail;
 		}
 
-		var distinctTypes = new List<string>();
+		var styles = new List<string>();
 
 		foreach(var template in templateList)
 		{
-			distinctTypes.Add(template.Metadata.Style);
+			styles.Add(template.Metadata.Style);
 		}
 
 		// Sorted before being added, so TemplateStyles shows in ascending string order.
-		distinctTypes.Sort();
+		styles.Sort();
 
-		foreach(var type in distinctTypes)
+		foreach(var style in styles)
 		{
-			TemplateStyles.Add(type);
+			TemplateStyles.Add(style);
 		}
 	}
 
