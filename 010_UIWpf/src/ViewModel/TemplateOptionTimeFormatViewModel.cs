@@ -67,8 +67,7 @@ public class TemplateOptionTimeFormatViewModel : TemplateOptionViewModelBase
 		{
 			// Value must be a TimeFormat present in AllowedFormats. Any other value gives an
 			// IndexOf of -1, and Formats[-1] throws.
-			var actualValue = (TimeFormat)Value;
-			return Formats[AllowedFormats.IndexOf(actualValue)];
+			return Formats[AllowedFormats.IndexOf((TimeFormat)Value)];
 		}
 		set
 		{
