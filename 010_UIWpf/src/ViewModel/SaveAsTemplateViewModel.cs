@@ -44,8 +44,7 @@ public class SaveAsTemplateViewModel : BaseViewModel
 
 			if(template is null) continue;
 
-			var viewModel = new TemplateFileViewModel(templateFile, template, null);
-			TemplateFiles.Add(viewModel);
+			TemplateFiles.Add(new TemplateFileViewModel(templateFile, template, null));
 		}
 
 		// Preselects the file whose file name matches the current template. If none matches,
@@ -56,19 +55,19 @@ public class SaveAsTemplateViewModel : BaseViewModel
 			TemplateThumbnail = SelectedTemplateFile?.Thumbnail;
 		}
 
-		var distinctTypes = new List<string>();
+		var styles = new List<string>();
 
 		foreach(var template in templateList)
 		{
-			distinctTypes.Add(template.Metadata.Style);
+			styles.Add(template.Metadata.Style);
 		}
 
 		// Sorted before being added, so TemplateStyles shows in ascending string order.
-		distinctTypes.Sort();
+		styles.Sort();
 
-		foreach(var type in distinctTypes)
+		foreach(var style in styles)
 		{
-			TemplateStyles.Add(type);
+			TemplateStyles.Add(style);
 		}
 	}
 
@@ -109,9 +108,7 @@ public class SaveAsTemplateViewModel : BaseViewModel
 										   {
 											   // Save is enabled only when both a name and a style
 											   // are non-empty.
-											   var valid = !string.IsNullOrEmpty(TemplateName) && !string.IsNullOrEmpty(SelectedTemplateStyle);
-
-											   return valid;
+											   return !string.IsNullOrEmpty(TemplateName) && !string.IsNullOrEmpty(SelectedTemplateStyle);
 										   }));
 
 	public TemplateFileViewModel SelectedTemplateFile
