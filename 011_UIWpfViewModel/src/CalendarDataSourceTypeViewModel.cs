@@ -77,9 +77,9 @@ namespace UI.Wpf.ViewModel
             }
             else
             {
-                using (var strr = new StringReader(iconXaml))
+                using (var stringReader = new StringReader(iconXaml))
                 {
-                    using (var xmlReader = XmlReader.Create(strr))
+                    using (var xmlReader = XmlReader.Create(stringReader))
                     {
                         // The XAML root must be a DrawingImage, or this cast throws.
                         var xaml = (DrawingImage)XamlReader.Load(xmlReader);
