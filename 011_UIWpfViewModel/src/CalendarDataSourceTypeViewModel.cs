@@ -82,8 +82,7 @@ namespace UI.Wpf.ViewModel
                     using (var xmlReader = XmlReader.Create(stringReader))
                     {
                         // The XAML root must be a DrawingImage, or this cast throws.
-                        var xaml = (DrawingImage)XamlReader.Load(xmlReader);
-                        Icon = xaml;
+                        Icon = (DrawingImage)XamlReader.Load(xmlReader);
                     }
                 }
             }
