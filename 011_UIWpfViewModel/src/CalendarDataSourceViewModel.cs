@@ -114,7 +114,6 @@ namespace UI.Wpf.ViewModel
                 return _moveDownCommand ?? (_moveDownCommand = new RelayCommand(() =>
                 {
                     var currentIndex = CalendarType.Calendars.IndexOf(this);
-                    var nextCalendarProvider = CalendarType.Calendars[currentIndex + 1].Source;
 
                     CalendarType.Calendars.Move(currentIndex, currentIndex + 1);
                     _calendarDataSourcesViewModel.UpdateCalendarOrder();
@@ -129,7 +128,6 @@ namespace UI.Wpf.ViewModel
                 return _moveUpCommand ?? (_moveUpCommand = new RelayCommand(() =>
                 {
                     var currentIndex = CalendarType.Calendars.IndexOf(this);
-                    var previousCalendarProvider = CalendarType.Calendars[currentIndex - 1].Source;
 
                     CalendarType.Calendars.Move(currentIndex, currentIndex - 1);
                     _calendarDataSourcesViewModel.UpdateCalendarOrder();
