@@ -99,10 +99,10 @@ namespace UI.Wpf.ViewModel
                     }
                 }
 
-                var vm = new CategoryData()
+                var categoryData = new CategoryData()
                 { Name = name, Appearance = new AppearanceData() };
 
-                var cvm = new CategoryDataViewModel(All, vm);
+                var cvm = new CategoryDataViewModel(All, categoryData);
                 All.Add(cvm);
                 cvm.IsChecked = true;
                 cvm.IsSelected = true;
