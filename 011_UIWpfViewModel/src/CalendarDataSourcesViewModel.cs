@@ -451,41 +451,41 @@ namespace UI.Wpf.ViewModel
                     ProgramSettings.Presets.Remove(preset);
                 }
 
-                var preset2 = new PresetData
+                var newPreset = new PresetData
                 {
                     Name = PresetName
                 };
 
-                preset2.CalendarIds.AddRange(SelectedCalendars.Select(x => x.Id));
+                newPreset.CalendarIds.AddRange(SelectedCalendars.Select(x => x.Id));
 
                 // Filter state is read from ProgramSettings rather than from this view model's
                 // properties. It relies on the setters and collection handlers having kept the two
                 // in sync.
-                preset2.CategoryFilterType = ProgramSettings.CategoryFilterType;
-                preset2.TitleFilterType = ProgramSettings.TitleFilterType;
+                newPreset.CategoryFilterType = ProgramSettings.CategoryFilterType;
+                newPreset.TitleFilterType = ProgramSettings.TitleFilterType;
 
-                preset2.FilterCategories = ProgramSettings.FilterCategories;
-                preset2.FilterTitles = ProgramSettings.FilterTitles;
+                newPreset.FilterCategories = ProgramSettings.FilterCategories;
+                newPreset.FilterTitles = ProgramSettings.FilterTitles;
 
-                preset2.FilterAllDayItems = ProgramSettings.FilterAllDayItems;
-                preset2.FilterTimedItems = ProgramSettings.FilterTimedItems;
+                newPreset.FilterAllDayItems = ProgramSettings.FilterAllDayItems;
+                newPreset.FilterTimedItems = ProgramSettings.FilterTimedItems;
 
-                ProgramSettings.Presets.Add(preset2);
+                ProgramSettings.Presets.Add(newPreset);
                 ProgramSettings.Save();
 
                 // Add or update in the UI.
-                var temp = Presets.FirstOrDefault(x => x.Name.Equals(PresetName, StringComparison.OrdinalIgnoreCase));
-                if (temp != null)
+                var listedPreset = Presets.FirstOrDefault(x => x.Name.Equals(PresetName, StringComparison.OrdinalIgnoreCase));
+                if (listedPreset != null)
                 {
-                    Presets.Remove(temp);
+                    Presets.Remove(listedPreset);
                 }
 
-                Presets.Add(preset2);
+                Presets.Add(newPreset);
 
                 // Selecting the new preset re-applies it. The checks already match, but the filter
                 // lists are cleared and reloaded, which saves settings again through the
                 // CollectionChanged handlers.
-                SelectedPreset = preset2;
+                SelectedPreset = newPreset;
             }
             catch (Exception ex)
             {
