@@ -939,8 +939,7 @@ namespace UI.Wpf.ViewModel
                     // Typing a name that matches an existing preset, ignoring case, selects that
                     // preset and immediately applies its checks and filters. Any other name clears
                     // SelectedPreset without changing the current state.
-                    var selectedPreset = Presets.FirstOrDefault(x => x.Name.Equals(_presetName, StringComparison.OrdinalIgnoreCase));
-                    SelectedPreset = selectedPreset;
+                    SelectedPreset = Presets.FirstOrDefault(x => x.Name.Equals(_presetName, StringComparison.OrdinalIgnoreCase));
                 }
             }
         }
