@@ -36,13 +36,13 @@ namespace UI.Wpf.ViewModel
                 PageSizes.Add(pageSize);
             }
 
-            var sp = PaperSizes.Get(ProgramSettings.PaperSize);
+            var savedPageSize = PaperSizes.Get(ProgramSettings.PaperSize);
 
             // If no format matches the stored type, SelectedFormat stays null. A null selection is
             // never written back to the settings.
             SelectedFormat = Formats.FirstOrDefault(x => x.Format == ProgramSettings.PasteFormatType);
 
-            SelectedPageSize = sp;
+            SelectedPageSize = savedPageSize;
 
             // Both targets come from one stored flag, so exactly one starts true.
             GenerateInCurrentDocument = ProgramSettings.TargetCurrent;
