@@ -61,8 +61,7 @@ namespace UI.Wpf.ViewModel
         {
             get
             {
-                var v = (TimeFormat) Value;
-                return Formats[AllowedFormats.IndexOf(v)];
+                return Formats[AllowedFormats.IndexOf((TimeFormat) Value)];
             }
             set
             {
