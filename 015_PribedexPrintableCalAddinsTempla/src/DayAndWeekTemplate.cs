@@ -464,10 +464,10 @@ namespace Pribedex.PrintableCal.Addins.Templates.DayAndWeekTemplate
             foreach (MoreItemInfo moreItem in moreItems.Values)
             {
                 Excel.Range cell = moreItem.Cell;
-                int availableAllDayRows = moreItem.Items.Count;
+                int numberOfMoreItems = moreItem.Items.Count;
 
                 // A single overflow item is shown in full instead of a "+1 more" count.
-                if (availableAllDayRows == 1)
+                if (numberOfMoreItems == 1)
                 {
                     PopulateAllDayCell(moreItem.Items[0], cell);
                     cell.VerticalAlignment = Excel.XlVAlign.xlVAlignTop;
@@ -485,7 +485,7 @@ namespace Pribedex.PrintableCal.Addins.Templates.DayAndWeekTemplate
                         }
                     }
                     tooltip = tooltip.Trim();
-                    cell.Value = "+" + availableAllDayRows.ToString() + " more";
+                    cell.Value = "+" + numberOfMoreItems.ToString() + " more";
                     cell.ClearComments();
                     comment = cell.AddComment(tooltip);
                     comment.Shape.TextFrame.AutoSize = true;
@@ -695,7 +695,7 @@ namespace Pribedex.PrintableCal.Addins.Templates.DayAndWeekTemplate
             int firstAllDayRow = ws.Names.Item("FirstAllDayRow").RefersToRange.Row;
             // This is a row count, not a row number: LastAllDayRow minus FirstAllDayRow. For
             // example, rows 5 and 9 give 4 usable all-day rows.
-            int lastAllDayRow = ws.Names.Item("LastAllDayRow").RefersToRange.Row - 1 - firstAllDayRow + 1;
+            int allDayRows = ws.Names.Item("LastAllDayRow").RefersToRange.Row - 1 - firstAllDayRow + 1;
 
             // Map the timeslots to rows if no timeslot labels were placed.
             if (shadingMap.Count == 0)
@@ -791,20 +791,20 @@ namespace Pribedex.PrintableCal.Addins.Templates.DayAndWeekTemplate
                     }
                 }
 
-                string tooltip = timeslotCell.Text;
+                string cellText = timeslotCell.Text;
 
                 // Cell text consists of the time slot text plus the entire description.
                 if (_showDescription && !String.IsNullOrWhiteSpace(timeslotItemInfo.Item.Description))
                 {
-                    tooltip += "\n";
+                    cellText += "\n";
                     if (_blankLineAboveDescription)
                     {
-                        tooltip += "\n";
+                        cellText += "\n";
                     }
-                    tooltip += timeslotItemInfo.Item.Description;
+                    cellText += timeslotItemInfo.Item.Description;
                 }
 
-                rr.Value = tooltip;
+                rr.Value = cellText;
                 rr.VerticalAlignment = Excel.XlVAlign.xlVAlignTop;
 
                 rr.Borders.LineStyle = Excel.XlLineStyle.xlContinuous;
@@ -883,7 +883,7 @@ namespace Pribedex.PrintableCal.Addins.Templates.DayAndWeekTemplate
                 allDayEvents.Sort();
             }
             allItems.AddRange(allDayEvents);
-            PopulateAllDayArea(ws, testCell, currentDate, resolvedDateName, allDayEvents, lastAllDayRow, daySpan);
+            PopulateAllDayArea(ws, testCell, currentDate, resolvedDateName, allDayEvents, allDayRows, daySpan);
         }
 
         private void PopulateWeek(ICalendarCollection calendars, List<IScheduleItem> allItems, DateTime dayAreaDate, Excel.Worksheet ws, Excel.Range testCell)
@@ -1081,9 +1081,9 @@ namespace Pribedex.PrintableCal.Addins.Templates.DayAndWeekTemplate
                 if (moreItems != null)
                 {
                     Excel.Range target = moreItems.Cell;
-                    int availableAllDayRows = moreItems.Items.Count;
+                    int numberOfMoreItems = moreItems.Items.Count;
 
-                    if (availableAllDayRows == 1)
+                    if (numberOfMoreItems == 1)
                     {
                         PopulateWeekCell(moreItems.Items[0], target);
                         target.VerticalAlignment = Excel.XlVAlign.xlVAlignTop;
@@ -1097,7 +1097,7 @@ namespace Pribedex.PrintableCal.Addins.Templates.DayAndWeekTemplate
                             tooltip += item.Text.Replace("<b>", "").Replace("</b>", "") + "\n";
                         }
                         tooltip = tooltip.Trim();
-                        target.Value = "+" + availableAllDayRows.ToString() + " more";
+                        target.Value = "+" + numberOfMoreItems.ToString() + " more";
                         target.ClearComments();
                         comment = target.AddComment(tooltip);
                         comment.Shape.TextFrame.AutoSize = true;
