@@ -161,7 +161,7 @@ namespace Pribedex.PrintableCal.Addins.Templates.SingleDayWithTimeSlotColumnsTem
                 status.StartOperation("Preparing output...", 60);
 
                 // sheet name format
-                string weekFormat = "MMM d";
+                string sheetNameFormat = "MMM d";
                 // Workbook-level names are moved onto the first sheet so each copy carries its own
                 // Date, StartTime and StartCalendar names. Later code reads them through
                 // workSheet.Names.
@@ -176,7 +176,7 @@ namespace Pribedex.PrintableCal.Addins.Templates.SingleDayWithTimeSlotColumnsTem
                     // index count + 1.
                     firstSheet.Copy(System.Reflection.Missing.Value, previousSheet);
                     Excel.Worksheet newSheet = workbook.Sheets[count + 1];
-                    ExcelUtils.SetWorkSheetName(workbook, newSheet, currentDate.ToString(weekFormat));
+                    ExcelUtils.SetWorkSheetName(workbook, newSheet, currentDate.ToString(sheetNameFormat));
                     currentDate = currentDate.AddDays(1);
                     previousSheet = newSheet;
                 }
@@ -225,9 +225,9 @@ namespace Pribedex.PrintableCal.Addins.Templates.SingleDayWithTimeSlotColumnsTem
                     if (timesAlreadyListed > numberTimeslotsConfigured)
                     {
                         int colsToRemove = timesAlreadyListed - numberTimeslotsConfigured;
-                        Excel.Range lastTimeSlotHeader = workSheet.Columns[lastTimeSlotCell.Column - colsToRemove];
+                        Excel.Range firstDeletionColumn = workSheet.Columns[lastTimeSlotCell.Column - colsToRemove];
                         Excel.Range deletionColumn = workSheet.Columns[lastTimeSlotCell.Column - 1];
-                        workSheet.Range[lastTimeSlotHeader.EntireColumn, deletionColumn.EntireColumn].Delete();
+                        workSheet.Range[firstDeletionColumn.EntireColumn, deletionColumn.EntireColumn].Delete();
                     }
                     //Add extra columns (could use table as guide, but keeping things simple)
                     else if (timesAlreadyListed < numberTimeslotsConfigured)
