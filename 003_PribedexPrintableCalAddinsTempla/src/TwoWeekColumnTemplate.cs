@@ -184,7 +184,7 @@ namespace Pribedex.PrintableCal.Addins.Templates.TwoWeekColumnTemplate
 				Dictionary<TimeSpan, int> timeslotRows;
 				Dictionary<DateTime, int> dateColumns;
 				Dictionary<DateTime, XL.Name> dateNames;
-				string weekSheetName;
+				string sheetNameFormat;
 
 				//user inputs
 				var startDate = (DateTime)GetTemplateOption(OPTION_START_DATE);
@@ -238,7 +238,7 @@ namespace Pribedex.PrintableCal.Addins.Templates.TwoWeekColumnTemplate
 
 				status.StartOperation("Preparing output...", 60);
 
-				weekSheetName = "MMM d";
+				sheetNameFormat = "MMM d";
 
 				masterWs = workbook.Sheets[1];
 				MK.ExcelUtils.RescopeWorkbookNamesToWorksheet(workbook, masterWs);
@@ -256,7 +256,7 @@ namespace Pribedex.PrintableCal.Addins.Templates.TwoWeekColumnTemplate
 					masterWs.Copy(Type.Missing, previousWs);
 					XL.Worksheet copiedSheet = workbook.Sheets[i + 1];
 
-					MK.ExcelUtils.SetWorkSheetName(workbook, copiedSheet, weekStart.ToString(weekSheetName) + " - " + weekEnd.ToString(weekSheetName));
+					MK.ExcelUtils.SetWorkSheetName(workbook, copiedSheet, weekStart.ToString(sheetNameFormat) + " - " + weekEnd.ToString(sheetNameFormat));
 					weekStart = weekStart.AddDays(14);
 					weekEnd = weekStart.AddDays(13);
 					previousWs = copiedSheet;
