@@ -222,6 +222,13 @@ namespace Tests
             Assert.Null((object)sheet.Cells[4, 45].Value);
             Assert.Equal("Someday", (string)sheet.Cells[4, 46].Value);
             Assert.Null((object)sheet.Cells[5, 46].Value);
+
+            // The template has six all-day rows, from row 3; a maximum of seven adds one, of five removes one.
+            foreach (int rows in new[] { 7, 5 })
+            {
+                sheet = Host.Generate("Week - Columns with Task List", Host.Calendars(Work()), ("Start date:", March(3)), ("Max. all-day rows:", rows)).Sheets[1];
+                Assert.Equal(3 + rows, sheet.Names.Item("StartTime").RefersToRange.Row);
+            }
         }
 
         [Fact]

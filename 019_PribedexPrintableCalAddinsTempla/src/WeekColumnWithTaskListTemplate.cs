@@ -707,22 +707,21 @@ namespace Pribedex.PrintableCal.Addins.Templates.WeekColumnWithTaskListTemplate
 					{
 						int numRowsToAdd = _maxAllDayRows - maxExistingAllDay;
 						Excel.Range copyRange = (Excel.Range)ws.Cells[allDayRow1Row + 2, 1];
-						Excel.Range toPasteRange = (Excel.Range)ws.Cells[allDayRow1Row + 2 + numRowsToAdd, 1];
+						Excel.Range toPasteRange = (Excel.Range)ws.Cells[allDayRow1Row + 1 + numRowsToAdd, 1];
 						// New rows are inserted below the second all-day row, and then row
 						// AllDayRow1+1 is copied over them so they share its formatting.
 						ws.Range[copyRange.EntireRow, toPasteRange.EntireRow].Insert(Excel.XlInsertShiftDirection.xlShiftDown,
 							Excel.XlInsertFormatOrigin.xlFormatFromLeftOrAbove);
 						ws.Cells[allDayRow1Row + 1, 1].EntireRow.Copy(ws.Range[
 							ws.Cells[allDayRow1Row + 2, 1].EntireRow,
-							ws.Cells[allDayRow1Row + 2 + numRowsToAdd, 1].EntireRow]);
+							ws.Cells[allDayRow1Row + 1 + numRowsToAdd, 1].EntireRow]);
 					} // if
 					else if (maxExistingAllDay > _maxAllDayRows)
 					{
-						// One row fewer than the difference is deleted. For example, 8 existing
-						// rows with a maximum of 6 deletes 1 row, starting from the second all-day
-						// row.
+						// The rows from the second all-day row through numRowsToDelete below it are
+						// deleted. For example, 8 existing rows with a maximum of 6 deletes 2 rows.
 						int numRowsToDelete = maxExistingAllDay - _maxAllDayRows - 1;
-						if (numRowsToDelete > 0)
+						if (numRowsToDelete >= 0)
 						{
 							Excel.Range deleteRange = (Excel.Range)ws.Cells[allDayRow1Row + 1, 1];
 							Excel.Range toDeleteThroughRange = (Excel.Range)ws.Cells[allDayRow1Row + 1 + numRowsToDelete, 1];
