@@ -507,7 +507,7 @@ namespace UI.Wpf.ViewModel
         public void Refresh()
         {
             // Determine if we should update selections.
-            var firstCalendar = false;
+            var hasSelectedCalendar = false;
             // Handlers are detached from the old rows before the list is cleared, so discarded
             // rows no longer recount or save. Their ids are kept to spot calendars that are new
             // since the last refresh.
@@ -539,7 +539,7 @@ namespace UI.Wpf.ViewModel
                     Calendars.Add(viewModel);
 
                     // ReSharper disable once InvertIf
-                    if (!firstCalendar && !existingIds.Contains(viewModel.Id))
+                    if (!hasSelectedCalendar && !existingIds.Contains(viewModel.Id))
                     {
                         // Set first one to checked.
                         if (_initialized)
@@ -554,7 +554,7 @@ namespace UI.Wpf.ViewModel
                         // the first pass existingIds is empty, so the group's first calendar gets
                         // it. This is row selection, not the checked state.
                         viewModel.IsSelected = true;
-                        firstCalendar = true;
+                        hasSelectedCalendar = true;
                     }
                 }
             }
