@@ -153,7 +153,7 @@ namespace UI.Wpf.ViewModel
                     CreateCalendarViewModel.ProgramSettings.TargetCurrent = value;
                     RaisePropertyChanged("GenerateInCurrentDocument");
 
-                    // Can our select our paper size now?
+                    // Can the paper size be selected now?
                     if (AddInType == AddInType.Print)
                     {
                         // For Print, paper size is selectable only when not generating into the
@@ -180,7 +180,7 @@ namespace UI.Wpf.ViewModel
                     CreateCalendarViewModel.ProgramSettings.TargetCurrent = value == false;
                     RaisePropertyChanged("GenerateInNewDocument");
 
-                    // Can our select our paper size now?
+                    // Can the paper size be selected now?
                     if (AddInType == AddInType.Print)
                     {
                         CanSelectPaperSize = value;
