@@ -21,7 +21,6 @@ namespace Pribedex.PrintableCal.Addins.CalendarSources.ExchangeOnlineSource
     [ExportMetadata("SourceName", Pribedex.PrintableCal.Addins.CalendarSources.ExchangeOnlineSource.ExchangeOnlineSource.SOURCE_NAME)]
     public class ExchangeOnlineSource : ICalendarSource, ICalendarSourceType, IDisposable
     {
-        // Private
         public const string SOURCE_NAME = "Microsoft 365 / Office 365";
 
         /// <summary>
