@@ -271,18 +271,15 @@ namespace Pribedex.PrintableCal.Addins.Templates.SingleDayWithTwoColumnsTemplate
                     }
                     else if (allDayRows > this._maxAllDayRows)
                     {
-                        // For example, 10 existing rows and a maximum of 6 gives 3. The delete
-                        // below removes Row+1 through Row+4, which is difference + 1 rows.
+                        // For example, 10 existing rows and a maximum of 6 gives 4. The delete
+                        // below removes Row+1 through Row+4, which is difference rows.
                         // AllDayRow1 itself is always kept.
-                        int difference = allDayRows - this._maxAllDayRows - 1;
+                        int difference = allDayRows - this._maxAllDayRows;
 
                         // Delete those rows
-                        if (difference >= 0)
-                        {
-                            Range firstRowToDelete = ws.Cells[allDayRange.Row + 1, 1];
-                            Range lastRowToDelete = ws.Cells[(allDayRange.Row + 1) + difference, 1];
-                            ws.Range[firstRowToDelete.EntireRow, lastRowToDelete.EntireRow].Delete();
-                        }
+                        Range firstRowToDelete = ws.Cells[allDayRange.Row + 1, 1];
+                        Range lastRowToDelete = ws.Cells[allDayRange.Row + difference, 1];
+                        ws.Range[firstRowToDelete.EntireRow, lastRowToDelete.EntireRow].Delete();
                     }
 
                     // Now populate the actual items; find out how much space is available

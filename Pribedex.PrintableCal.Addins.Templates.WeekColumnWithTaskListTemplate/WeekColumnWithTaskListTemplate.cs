@@ -718,15 +718,12 @@ namespace Pribedex.PrintableCal.Addins.Templates.WeekColumnWithTaskListTemplate
 					} // if
 					else if (maxExistingAllDay > _maxAllDayRows)
 					{
-						// The rows from the second all-day row through numRowsToDelete below it are
-						// deleted. For example, 8 existing rows with a maximum of 6 deletes 2 rows.
-						int numRowsToDelete = maxExistingAllDay - _maxAllDayRows - 1;
-						if (numRowsToDelete >= 0)
-						{
-							Excel.Range deleteRange = (Excel.Range)ws.Cells[allDayRow1Row + 1, 1];
-							Excel.Range toDeleteThroughRange = (Excel.Range)ws.Cells[allDayRow1Row + 1 + numRowsToDelete, 1];
-							ws.Range[deleteRange.EntireRow, toDeleteThroughRange.EntireRow].Delete();
-						} // if
+						// The rows from the second all-day row on are deleted. For example, 8
+						// existing rows with a maximum of 6 deletes 2 rows.
+						int numRowsToDelete = maxExistingAllDay - _maxAllDayRows;
+						Excel.Range deleteRange = (Excel.Range)ws.Cells[allDayRow1Row + 1, 1];
+						Excel.Range toDeleteThroughRange = (Excel.Range)ws.Cells[allDayRow1Row + numRowsToDelete, 1];
+						ws.Range[deleteRange.EntireRow, toDeleteThroughRange.EntireRow].Delete();
 					} // else if
 					Excel.Range date1 = names.Item("Date1").RefersToRange;
 					// The existing columns per day are taken from the distance between the Date1
