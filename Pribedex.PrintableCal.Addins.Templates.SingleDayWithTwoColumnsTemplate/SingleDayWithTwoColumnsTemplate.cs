@@ -126,8 +126,12 @@ namespace Pribedex.PrintableCal.Addins.Templates.SingleDayWithTwoColumnsTemplate
                 // dependency set in the constructor.
                 _boldTimeText = _showStartTime && Convert.ToBoolean(this.GetTemplateOption(OPTION_USE_BOLD_TIMES));
                 _boldTitleText = Convert.ToBoolean(this.GetTemplateOption(OPTION_USE_BOLD_TITLE));
-                object fontSizeOption = this.GetTemplateOption(OPTION_ITEM_FONT_SIZE);
-                this._overrideFontSize = (fontSizeOption == null || OPTION_ITEM_FONT_SIZE_DEFAULT.Equals(fontSizeOption.ToString())) ? (int?)null : Convert.ToInt32(fontSizeOption);
+                // "Use default" does not parse as a number, so it leaves the override null.
+                int overrideFontSize;
+                if (int.TryParse(Convert.ToString(this.GetTemplateOption(OPTION_ITEM_FONT_SIZE)), out overrideFontSize))
+                    this._overrideFontSize = overrideFontSize;
+                else
+                    this._overrideFontSize = null;
 
                 // Timeslots run every 15 minutes from 5:00, with 23:00 as the end. The last
                 // timeslot shown is 22:45.
