@@ -108,6 +108,9 @@ namespace Tests
         public static Workbook Generate(string style, ICalendarCollection calendars, params (string label, object value)[] options)
         {
             ITemplate template = Template(style);
+            // The template is one shared export, so the options of an earlier test go back to their defaults.
+            foreach (ITemplateOption option in template.TemplateOptions)
+                option.ResetValue();
             foreach (var (label, value) in options)
                 template.TemplateOptions.Single(option => option.Label == label).Value = value;
             Workbook workbook = OpenTemplateFile(style);
