@@ -335,7 +335,7 @@ namespace Pribedex.PrintableCal.Addins.Templates.MonthMultiPageTemplate
                 else if (firstDayOfWeek == "Use start date")
                 {
                     originalFirstDayOfWeek = startDate.DayOfWeek;
-                    originalLastDayOfWeek = last.DayOfWeek;
+                    originalLastDayOfWeek = startDate.AddDays(-1).DayOfWeek;
                 }
 
                 // Backs the start date up to the week's first day, but never past the 1st of the
@@ -551,9 +551,6 @@ namespace Pribedex.PrintableCal.Addins.Templates.MonthMultiPageTemplate
                         ws.Range[anchor.EntireRow, paste.EntireRow].Insert(XlInsertShiftDirection.xlShiftDown,
                                                                                    XlInsertFormatOrigin.
                                                                                        xlFormatFromLeftOrAbove);
-                        // The inserted rows plus the day-number row and the spacer give the new
-                        // block height.
-                        monthRows += rowDelta + 2;
                     }
                     else if (rowDelta < 0)
                     {
@@ -561,6 +558,10 @@ namespace Pribedex.PrintableCal.Addins.Templates.MonthMultiPageTemplate
                         var paste = ws.Cells[dayNumber1Cell.Row - rowDelta, 1];
                         ws.Range[anchor.EntireRow, paste.EntireRow].Delete(XlDeleteShiftDirection.xlShiftUp);
                     }
+
+                    // The item rows after the insert or delete, plus the day-number row and the
+                    // spacer, give the new block height.
+                    monthRows += rowDelta + 2;
 
                     var startCell = ws.Cells[dayNumber1Cell.Row, 1];
                     var endCell = ws.Cells[dayNumber1Cell.Row + monthRows - 1, 1];

@@ -52,6 +52,24 @@ namespace Tests
             Assert.Equal("Work", (string)march.Cells[1, 9].Value);
             Assert.Equal("+6 more", (string)april.Cells[18, 4].Value);
             Assert.StartsWith("06:14 Chore 14\n", (string)april.Cells[18, 4].Comment.Text());
+
+            // At most 4 or 5 rows a day, fewer than or as many as the template's: each week's block is a
+            // day row, its item rows and the "+N more" row.
+            foreach (int rows in new[] { 4, 5 })
+            {
+                march = Host.Generate("Month - Span Multiple Pages", Host.Calendars(Calendars()), ("Start date:", new DateTime(2025, 3, 1)),
+                    ("Number of months:", 1), ("First day of week:", Sunday), ("Max rows per day:", rows)).Sheets[1];
+                Assert.Equal(new DateTime(2025, 3, 14), (DateTime)march.Cells[3 + 2 * (rows + 1), 6].Value);
+                Assert.Equal("10:00 Dentist", (string)march.Cells[4 + 2 * (rows + 1), 6].Value);
+                Assert.Equal(new DateTime(2025, 3, 31), (DateTime)march.Cells[3 + 5 * (rows + 1), 2].Value);
+            }
+
+            // Weeks from the start date's weekday, Sunday 1 February 2026, end on Saturdays, though the range ends on a Tuesday.
+            var work = new TestCalendar("Work", Color.Red);
+            work.AddItem("Audit", new DateTime(2026, 2, 26, 9, 0, 0), new DateTime(2026, 2, 26, 10, 0, 0));
+            workbook = Host.Generate("Month - Span Multiple Pages", Host.Calendars(work), ("Start date:", new DateTime(2026, 2, 1)),
+                ("Number of months:", 2), ("First day of week:", "Use start date"));
+            Assert.True(Host.Shows(workbook, "09:00 Audit"));
         }
 
         [Fact]
