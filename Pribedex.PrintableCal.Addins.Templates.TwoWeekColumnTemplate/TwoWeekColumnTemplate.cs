@@ -446,10 +446,10 @@ namespace Pribedex.PrintableCal.Addins.Templates.TwoWeekColumnTemplate
 								// The first extra label row is kept and the rest are deleted.
 								// Their total height is then spread over the remaining time rows
 								// so the page height stays about the same.
-								ws.Range[ws.Cells[firstEmptyCellRow + 1, testColumn], ws.Cells[lastEmptyCellRow, locatorColumn]].EntireRow.Delete(XL.XlDeleteShiftDirection.xlShiftUp);
-
 								if (lastEmptyCellRow > firstEmptyCellRow)
 								{
+									ws.Range[ws.Cells[firstEmptyCellRow + 1, testColumn], ws.Cells[lastEmptyCellRow, locatorColumn]].EntireRow.Delete(XL.XlDeleteShiftDirection.xlShiftUp);
+
 									// The height is taken from the first row times the number of
 									// extra rows. For example, 4 extra rows of 15pt give 60pt,
 									// spread over the kept rows.
@@ -697,9 +697,9 @@ namespace Pribedex.PrintableCal.Addins.Templates.TwoWeekColumnTemplate
 
 						MK.ExcelUtils.FitToPage(ws, new int[] { firstStartTimeCell.Column });
 
-						// lastVisibleDate is passed in, and wrapping happens on the date where an
-						// item's visible span ends.
-						PopulateAllDayArea(ws, lastCell, weekStart, lastVisibleDate, dateNames, weekItemsForRange);
+						// The week's last date is passed in, and wrapping happens on the date where
+						// an item's visible span in this week ends.
+						PopulateAllDayArea(ws, lastCell, weekStart, weekEnd.Date, dateNames, weekItemsForRange);
 
 						//shift a week forward
 						weekStart = weekStart.AddDays(7);

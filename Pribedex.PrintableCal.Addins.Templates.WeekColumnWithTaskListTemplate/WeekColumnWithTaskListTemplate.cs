@@ -924,7 +924,7 @@ namespace Pribedex.PrintableCal.Addins.Templates.WeekColumnWithTaskListTemplate
 					legendItems.AddRange(allDayItems);
 					// adjust width of first column to fit time labels
 					ExcelUtils.FitToPage(ws, new [] { startTimeCell.Column });
-					PopulateAllDayArea(ws, testCell, firstDate, lastDate, dateToNameMap, allDayItems);
+					PopulateAllDayArea(ws, testCell, firstDate, firstDate.AddDays(6), dateToNameMap, allDayItems);
 					List<IScheduleItem> taskItems;
 					// Tasks are queried from this week's first date through the end of the whole
 					// output, and undated tasks are added after them.

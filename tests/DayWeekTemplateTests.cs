@@ -95,6 +95,11 @@ namespace Tests
             int week2 = sheet.Names.Item("Week2StartTime").RefersToRange.Row;
             Assert.Equal(March(10), (DateTime)sheet.Names.Item("Week2Date1").RefersToRange.Value);
             AssertBlock(sheet, "Retro", week2 + 18, 2, week2 + 19, 7);
+
+            // Slots up to 6:30 PM leave one of the template's 24 time rows over: it stays, and the rows below it too.
+            sheet = Host.Generate("Week - Columns, 2 Weeks/Page", Host.Calendars(Work()), ("Start date:", March(3)),
+                ("Timeslots:", new TimeslotOptionData(TimeSpan.FromHours(7), TimeSpan.FromHours(18.5), TimeSpan.FromMinutes(30)))).Sheets[1];
+            Assert.Equal(33, sheet.Names.Item("Week2DateRange").RefersToRange.Row);
         }
 
         [Theory]
@@ -111,6 +116,12 @@ namespace Tests
             // Both sheets have the all-day area from row 3 and six columns a day from Monday in B.
             AssertBlock(sheet, "Launch", 3, 14, 3, 25);
             AssertBlock(sheet, "Holiday", 4, 20, 4, 25);
+
+            // An all-day item running from Sunday into the next week wraps down its first week's rows too.
+            work.AddAllDayItem("Conference on calendar printing", March(9), 3);
+            sheet = Host.Generate(style, Host.Calendars(work), ("Start date:", March(3)), ("Number of weeks:", 2)).Sheets[1];
+            Assert.Equal("Conference on calendar printing", (string)sheet.Cells[3, 38].Value);
+            Assert.Equal(true, (object)sheet.Range[sheet.Cells[3, 38], sheet.Cells[4, 43]].MergeCells);
         }
 
         [Fact]
